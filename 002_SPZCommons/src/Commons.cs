@@ -10,6 +10,12 @@ namespace SPZCommons
         eWriteInOut
     }
 
+    public enum MessageType
+    {
+        INFO = 1,
+        EXCEPTION = 2
+    }
+
     public enum ESPZLicenseType
     {
         eNoLicense = 0,

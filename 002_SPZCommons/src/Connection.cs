@@ -355,16 +355,16 @@ public class Connection
                 int dayCount = -1;
                 int newIdofInput = InsertToCarresults(WriteAction.eWriteInput, plate, inList, name, company, note, gate, sqlDate, InputTime, dayCount);
                 Connection.LineItOt = 681;
-                InsertToOtherTables(newIdofInput, "carstoday", plate.m_plate, (int)ESPZAction.eInput);
+                InsertToOtherTables(newIdofInput, "carstoday", plate.m_plate, (int)ESPZInputType.eInput);
                 Connection.LineItOt = 681;
 
                 if (emergency == 1)
                 {
-                    InsertToOtherTables(newIdofInput, "carsemergency", plate.m_plate, (int)ESPZAction.eInput);
+                    InsertToOtherTables(newIdofInput, "carsemergency", plate.m_plate, (int)ESPZInputType.eInput);
                 }
 
                 Connection.LineItOt = 5000;
-                InsertToOtherTables(newIdofInput, allow ? "carswithoutoutput" : "waitingcars", plate.m_plate, (int)ESPZAction.eInput, plate.m_TypZakazu);
+                InsertToOtherTables(newIdofInput, allow ? "carswithoutoutput" : "waitingcars", plate.m_plate, (int)ESPZInputType.eInput, plate.m_TypZakazu);
             }
 
 
@@ -647,12 +647,12 @@ public class Connection
                         DelFromWCAndInsertToCDIorCDOafterOutput(plate.m_plate, outputGate);
                         DelCarFromCustomTable(Id_Old, "waitingcars");
                         Connection.LineItOt = 935;
-                        InsertToOtherTables(Id_Old, "carstoday", plate.m_plate, (int)ESPZAction.eOutput);
+                        InsertToOtherTables(Id_Old, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
 
                         if (emergency == 1)
                         {
                             Connection.LineItOt = 958;
-                            InsertToOtherTables(Id_Old, "carsemergency", plate.m_plate, (int)ESPZAction.eOutput);
+                            InsertToOtherTables(Id_Old, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
 
                         }
 
@@ -662,12 +662,12 @@ public class Connection
                     {
                         int newIdofOutput = InsertToCarresults(WriteAction.eWriteOutput, plate, inList, name, company, note, outputGate, sqlDate, OutputTime, dayCount);
                         Connection.LineItOt = 945;
-                        InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZAction.eOutput);
-                        InsertToOtherTables(newIdofOutput, "carswithoutmergeinput", plate.m_plate, (int)ESPZAction.eOutput);
+                        InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
+                        InsertToOtherTables(newIdofOutput, "carswithoutmergeinput", plate.m_plate, (int)ESPZInputType.eOutput);
                         if (emergency == 1)
                         {
                             Connection.LineItOt = 1027;
-                            InsertToOtherTables(newIdofOutput, "carsemergency", plate.m_plate, (int)ESPZAction.eOutput);
+                            InsertToOtherTables(newIdofOutput, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
 
                         }
 
@@ -678,11 +678,11 @@ public class Connection
                 {
                     int newIdofOutput = InsertToCarresults(WriteAction.eWriteOutput, plate, inList, name, company, note, outputGate, sqlDate, OutputTime, dayCount);
                     Connection.LineItOt = 954;
-                    InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZAction.eOutput);
+                    InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
 
                     if (newIdofOutput >= 0)
                     {
-                        InsertToOtherTables(newIdofOutput, "waitingcars", plate.m_plate, (int)ESPZAction.eOutput, plate.m_TypZakazu);
+                        InsertToOtherTables(newIdofOutput, "waitingcars", plate.m_plate, (int)ESPZInputType.eOutput, plate.m_TypZakazu);
                     }
                     else
                     {
@@ -691,7 +691,7 @@ public class Connection
                         if ((con = NewConnection()) == null) return;
                         int newIdofOutputAux = InsertToCarresults(WriteAction.eWriteOutput, plate, inList, name, company, note, outputGate, sqlDate, OutputTime, dayCount);
                         Connection.LineItOt = 969;
-                        InsertToOtherTables(newIdofOutputAux, "carstoday", plate.m_plate, (int)ESPZAction.eOutput);
+                        InsertToOtherTables(newIdofOutputAux, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
                         sql = string.Format("UPDATE {0} SET ticksOutput = {1}, dateOutput = @sqlDate, outputGate = @gate WHERE id = {4}",
                                       "carresults", OutputTime.Ticks, sqlDate, outputGate, newIdofOutputAux);
                         cmd = new MySqlCommand(sql, con);
@@ -701,9 +701,9 @@ public class Connection
                         con.Close();
                         string tablename = "carsdeniedoutput";
 
-                        InsertToOtherTables(newIdofOutputAux, tablename, plate.m_plate, (int)ESPZAction.eOutput);
+                        InsertToOtherTables(newIdofOutputAux, tablename, plate.m_plate, (int)ESPZInputType.eOutput);
 
-                        InsertToOtherTables(newIdofOutput, "waitingcars", plate.m_plate, (int)ESPZAction.eOutput, plate.m_TypZakazu);
+                        InsertToOtherTables(newIdofOutput, "waitingcars", plate.m_plate, (int)ESPZInputType.eOutput, plate.m_TypZakazu);
 
                     }
                 }
@@ -1901,7 +1901,7 @@ public class Connection
             if (id >= 0)
             {
 
-                if (action == (int)ESPZAction.eInput)
+                if (action == (int)ESPZInputType.eInput)
                 {
                     InsertToOtherTables(id, "carsdeniedinput", plate, action);
                     sql = string.Format("DELETE FROM  {1} WHERE id =  {0}", id, tableNameWL);
@@ -1909,7 +1909,7 @@ public class Connection
                     cmd.ExecuteNonQuery();
 
                 }
-                if (action == (int)ESPZAction.eOutput)
+                if (action == (int)ESPZInputType.eOutput)
                 {
                     InsertToOtherTables(id, "carsdeniedoutput", plate, action);
                     sql = string.Format("DELETE FROM  {1} WHERE id =  {0}", id, tableNameWL);
@@ -2354,7 +2354,7 @@ public class Connection
             }
             if (urole == -1)
             {
-                MySqlCommand cmd = new MySqlCommand(string.Format("SELECT COUNT(*) FROM users WHERE role={0}", (int)EUserRole.eAdministrator), con);
+                MySqlCommand cmd = new MySqlCommand(string.Format("SELECT COUNT(*) FROM users WHERE role={0}", (int)UserRole.eAdminUser), con);
 
                 long userCount = (long)cmd.ExecuteScalar();
                 if (userCount == 0 && userName=="admin") 
@@ -2794,7 +2794,7 @@ public class Connection
             cmdUpdate.Parameters.AddWithValue("@plate", txtPlate ?? "");
             cmdUpdate.Parameters.AddWithValue("@company", txtCompany ?? "");
             cmdUpdate.Parameters.AddWithValue("@name", txtName ?? "");
-            cmdUpdate.Parameters.AddWithValue("@dateOutput", (new DateTime(mTicks)).ToSQLDate());
+            cmdUpdate.Parameters.AddWithValue("@dateOutput", ServerCommon.ToSQLDate(new DateTime(mTicks)));
             cmdUpdate.Parameters.AddWithValue("@gate", mGateId ?? "");
             cmdUpdate.Parameters.AddWithValue("@note", txtNote ?? "");
             cmdUpdate.ExecuteNonQuery();
@@ -2807,7 +2807,7 @@ public class Connection
             Logger.Log("DELETE from carresults: "+ ret);
 
             LineItOt = 3003;
-            InsertToOtherTables(id_new, "carstoday", txtPlate, (int)ESPZAction.eOutput);
+            InsertToOtherTables(id_new, "carstoday", txtPlate, (int)ESPZInputType.eOutput);
             if (con != null) con.Close();
             return true;
         }
@@ -2843,7 +2843,7 @@ public class Connection
             if (pom != null)
             {
          
-                InsertToOtherTables(id, "carswithoutoutput", txtPlate, (int)ESPZAction.eInput);
+                InsertToOtherTables(id, "carswithoutoutput", txtPlate, (int)ESPZInputType.eInput);
             }
             sql = string.Format("INSERT INTO carswithoutoutput (id)  VALUES ('{0}')", id);
             new MySqlCommand(sql, con).ExecuteNonQuery();
@@ -2871,7 +2871,7 @@ public class Connection
             cmd.Parameters.AddWithValue("@name", txtName ?? "");
             cmd.Parameters.AddWithValue("@company", txtCompany ?? "");
             cmd.Parameters.AddWithValue("@note", txtNote ?? "");
-            cmd.Parameters.AddWithValue("@dateOutput", (new DateTime(mTicks)).ToSQLDate());
+            cmd.Parameters.AddWithValue("@dateOutput", ServerCommon.ToSQLDate(new DateTime(mTicks)));
             cmd.Parameters.AddWithValue("@gate", mGateId ?? "");
             cmd.ExecuteNonQuery();
             if (con != null) con.Close();

@@ -29,7 +29,7 @@ namespace SPZCommons
         /// </summary>
         public LprSettings()
         {
-            m_engineType = EngineType.eLPR;
+            m_engineType = (int)ESPZEngineVersion.eZALVINIALpr;
             MinLength = 3;
             MaxLength = 8;
             MaxCharHeight = 120;
@@ -120,7 +120,7 @@ namespace SPZCommons
                 if (!int.TryParse(engineType, out engine))
                     return;
 
-                if (engine != (int)EngineType.eLPR)
+                if (engine != (int)ESPZEngineVersion.eZALVINIALpr)
                     return;
 
                 int val;

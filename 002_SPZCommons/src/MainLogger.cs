@@ -77,7 +77,7 @@ namespace SPZCommons
             {
                 // Plain messages are written only when the logsmore setting is on. Exceptions
                 // passed to Log(Exception) are always written.
-                if (Settings.Default.logsmore)
+                if (Properties.Settings.Default.logsmore)
                     WriteLogMessage(logMessage, "", (int)MessageType.INFO);
             }
             catch (Exception ex)

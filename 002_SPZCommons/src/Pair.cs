@@ -27,8 +27,8 @@ namespace SPZCommons
             {
                 // The array is sized by the largest enum value, so an index equal to that value is
                 // out of range; only index eNoIgnore is used here.
-                m_lastPlate = new PlateInfo[(int)Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max() ];
-                m_lastFrom = new long[(int)Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
+                m_lastPlate = new PlateInfo[(int)System.Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max() ];
+                m_lastFrom = new long[(int)System.Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
                 m_lock = new object();
                 m_monitorLock = new object();
                 m_waitingState = ESPZPairingState.eNoState;
@@ -43,8 +43,8 @@ namespace SPZCommons
         {
             try
             {
-                m_lastPlate = new PlateInfo[(int)Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
-                m_lastFrom = new long[(int)Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
+                m_lastPlate = new PlateInfo[(int)System.Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
+                m_lastFrom = new long[(int)System.Enum.GetValues(typeof(ESPZPairingModes)).Cast<ESPZPairingModes>().Max()];
                 m_lock = new object();
                 m_monitorLock = new object();
                 m_waitingState = ESPZPairingState.eNoState;

@@ -23,7 +23,7 @@ namespace SPZCommons
             start = end = DateTime.Now;
             try
             {
-                if (Settings.Default.logsmore)
+                if (Properties.Settings.Default.logsmore)
                 {
                     
                 }
