@@ -17,7 +17,7 @@ using System.Reflection;
 
 namespace SPZCommons
 {
-public class Connection
+public class Connection : IRPCService
 {
     [ProtoBuf.ProtoContract]
     public enum ESPZSettingsTypes

@@ -68,7 +68,7 @@ namespace SPZCommons
         }
         public void ChangeServer(string sServer)
         {
-            m_connection.ChangeDatabase(sServer);
+            m_connection.ChangeServer(sServer);
         }
 
         public void CreateConString()
@@ -109,7 +109,7 @@ namespace SPZCommons
         }
         public void DelFromWCAndInsertToCDIorCDOafterOutput(string plate, string gate)
         {
-            m_connection.DelFromWCAndInsertToCDIorCDOafterInput(plate, gate);
+            m_connection.DelFromWCAndInsertToCDIorCDOafterOutput(plate, gate);
         }
 
         public void WriteWaitingCar(long ticks, PlateInfo plate, string gateId, int gateType, DriverInfo driver)
