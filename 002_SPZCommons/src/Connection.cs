@@ -111,6 +111,7 @@ public class Connection : IRPCService
         try
         {
             this.ActualizeSettings();
+            ret = SPZTSSTESTCONNECTION();
         }
         catch (MySqlException)
         {
@@ -2312,6 +2313,9 @@ public class Connection : IRPCService
 
     public bool SPZTSSTESTCONNECTION()
     {
+        MySqlConnection con = NewConnection();
+        if (con == null) return false;
+        con.Close();
         return true;
     }
     public UserPermissions CheckUser(string userName, string hashPass)
@@ -2460,14 +2464,14 @@ public class Connection : IRPCService
                                 DrawRegionRectangle(image, imageInfo);
                             }
 
-                            image.Save(PathPictureSec, ImageFormat.Jpeg);
+                            image.Save(Path.GetFullPath(PathPictureSec), ImageFormat.Jpeg);
 
                         }
                         catch(Exception ex)
                         {
                             Console.WriteLine("Riadeny catch(ak fotka sa neda prepisat tak sa ulozi do alternativneho subru)"+ex.Message);
                             image = new Bitmap(image);
-                            image.Save(PathPictureSec + "_s.jpg",ImageFormat.Jpeg);
+                            image.Save(Path.GetFullPath(PathPictureSec + "_s.jpg"),ImageFormat.Jpeg);
                             image.Dispose();
                         }
                     }
@@ -2483,7 +2487,7 @@ public class Connection : IRPCService
                         {
                             DrawRegionRectangle(image, imageInfo);
                         }
-                        image.Save(PathPicture, ImageFormat.Jpeg);
+                        image.Save(Path.GetFullPath(PathPicture), ImageFormat.Jpeg);
                     }
                 }
                 image.Dispose();
@@ -2568,7 +2572,7 @@ public class Connection : IRPCService
             {
                 if (System.IO.File.Exists(fullPath + ".jpg"))
                 {
-                    Image image = Image.FromFile(fullPath + ".jpg");
+                    Image image = Image.FromFile(Path.GetFullPath(fullPath + ".jpg"));
                     retMsg.imgArray = ServerCommon.Image2Byte(image);
                 }
                 else
@@ -2685,7 +2689,7 @@ public class Connection : IRPCService
     {
         try
         {
-            return Image.FromFile(s);
+            return Image.FromFile(Path.GetFullPath(s));
         }
         catch (Exception ex)
         {
@@ -3057,7 +3061,7 @@ public class Connection : IRPCService
         try
         {
             Filename += ".tmp";
-            string dirPath = "update\\";
+            string dirPath = "update/";
             if (!System.IO.Directory.Exists(dirPath))
                 System.IO.Directory.CreateDirectory(dirPath);
             newFile = new FileStream(dirPath + Filename, FileMode.Append);
@@ -3083,7 +3087,7 @@ public class Connection : IRPCService
         {
             if (id > -1)
             {
-                string path = "update\\spzserver_update.exe";
+                string path = "update/spzserver_update.exe";
                 path += ".tmp";
                 if (System.IO.File.Exists(path))
                 {
@@ -3113,7 +3117,7 @@ public class Connection : IRPCService
             }
             else
             {
-                string path = "update\\mainserver_update.exe";
+                string path = "update/mainserver_update.exe";
                 path += ".tmp";
                 if (File.Exists(path))
                 {
@@ -3160,7 +3164,7 @@ public class Connection : IRPCService
         FileStream fs = null;
         try
         {
-            string path = "update\\";
+            string path = "update/";
             if (!System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);
             string file = path + "spzserver_update.exe";
@@ -3186,7 +3190,7 @@ public class Connection : IRPCService
             string file = "spzserver_update.exe";
             int bufferSize = 8192;
             byte[] buffer = null;
-            string path = "update\\";
+            string path = "update/";
             if (!System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);
             fs = new System.IO.FileStream(path + file, System.IO.FileMode.OpenOrCreate);
