@@ -6,11 +6,9 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 
-using ProtoBufRemote;
 using SPZCommons;
 
 
-using ZalviniaLprEngine;
 using System.Drawing;
 using System.Drawing.Imaging;
 
@@ -19,7 +17,6 @@ using System.Collections;
 using System.Globalization;
 
 
-using Communication;
 
 using System.Linq;
 using System.Timers;
@@ -47,7 +44,7 @@ namespace SPZServerSerivce
 
         public void EnableInput()
         {
-            m_inp.m_type = ESPZInputType.ESPZI_ReadPlates;
+            m_inp.m_type = ESPZInputType.eInput;
         }
 
         public static String GetCurrentDateTimeString()
@@ -65,7 +62,7 @@ namespace SPZServerSerivce
             try
             {
                 Logger.Log("PNI:plate_BF");
-                if (m_inp.m_type == ESPZInputType.ESPZI_Disabled) return false;
+                if (m_inp.m_type == ESPZInputType.eDisabled) return false;
                 DateTime receivedTime = DateTime.Now;
 
                 PlateInfo resultPlate = new PlateInfo();
@@ -124,7 +121,7 @@ namespace SPZServerSerivce
 
                 DriverInfo info = new DriverInfo();
                 ESPZInList enDriver = 0;
-                WriteAction enAction = WriteAction.WA_WriteNowhere;
+                WriteAction enAction = WriteAction.eNoWrite;
                 bool openGate = false;
 
                 Logger.Log($"PNI:plate={resultPlate.m_plate}{Environment.NewLine}{resultPlate.m_colAndMess}>>>>>>>>>>");
@@ -132,10 +129,10 @@ namespace SPZServerSerivce
                 if (emergency == 1 && !m_inp.m_bDoCount)
                 {
                     openGate = true;
-                    if (m_inp.m_type == ESPZInputType.ESPZI_OutputReale)
-                        enAction = WriteAction.WA_WriteOuput;
-                    else if (m_inp.m_type == ESPZInputType.ESPZI_ReadPlates)
-                        enAction = WriteAction.WA_WriteInput;
+                    if (m_inp.m_type == ESPZInputType.eOutput)
+                        enAction = WriteAction.eWriteOutput;
+                    else if (m_inp.m_type == ESPZInputType.eInput)
+                        enAction = WriteAction.eWriteInput;
                 }
                 else
                     openGate = DecideAction(resultPlate, ref info, ref enDriver, ref enAction, receivedTime);
@@ -152,17 +149,17 @@ namespace SPZServerSerivce
                 // Invisible drivers are logged only when m_onePass is 1.
                 if (!info.m_invisible || info.m_onePass == 1)
                 {
-                    if (enAction == WriteAction.WA_WriteInput)
+                    if (enAction == WriteAction.eWriteInput)
                     {
                         m_connection.WriteInput(receivedTime.Ticks, resultPlate, m_inp.m_inputName, (int)enDriver, info.m_name,
                             info.m_company, info.m_note, m_inp.m_id, openGate, emergency);
                     }
-                    else if (enAction == WriteAction.WA_WriteOuput)
+                    else if (enAction == WriteAction.eWriteOutput)
                     {
                         m_connection.WriteOutput(resultPlate, receivedTime.Ticks, m_inp.m_id, 0, openGate, (int)enDriver,
                             info.m_name, info.m_company, info.m_note, emergency);
                     }
-                    else if (enAction == WriteAction.WA_WriteStatic)
+                    else if (enAction == WriteAction.eWriteInOut)
                     {
                         m_connection.WriteOutput(resultPlate, receivedTime.Ticks, m_inp.m_id, 0, openGate, (int)enDriver,
                             info.m_name, info.m_company, info.m_note, emergency);
@@ -210,13 +207,13 @@ namespace SPZServerSerivce
                 m_inp.m_outputRestriction = input.m_outputRestriction;
 
                 if (m_inp.m_id == "")
-                    m_inp.m_type = ESPZInputType.ESPZI_Disabled;
+                    m_inp.m_type = ESPZInputType.eDisabled;
             }
             catch (Exception ex)
             {
                 Logger.Log(ex);
                 if (m_inp.m_id == "")
-                    m_inp.m_type = ESPZInputType.ESPZI_Disabled;
+                    m_inp.m_type = ESPZInputType.eDisabled;
             }
         }
 
@@ -417,7 +414,7 @@ namespace SPZServerSerivce
                     if (priority && frominput.m_inp.m_outputRelePriority > 0)
                         outputRele = frominput.m_inp.m_outputRelePriority;
 
-                    m_barixComunicator.SendData(outputRele, frominput.m_inp.m_BxHoldInputTimne, "");
+                    m_barixComunicator.SendData(outputRele, (int)frominput.m_inp.m_BxHoldInputTimne, "");
                 }
             }
             catch (Exception ex)
@@ -560,7 +557,7 @@ namespace SPZServerSerivce
                             else
                                 outputRele = m_inputs[i].m_inp.m_outputRele;
 
-                            m_barixComunicator.SendData(outputRele, m_inputs[i].m_inp.m_BxHoldInputTimne, "");
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[i].m_inp.m_BxHoldInputTimne, "");
                         }
                     }
                 }
@@ -650,16 +647,16 @@ namespace SPZServerSerivce
                 {
                     InputInfo input = barixInfo.m_inputs[inpInd];
 
-                    if (input.m_type == ESPZInputType.ESPZI_Disabled)
+                    if (input.m_type == ESPZInputType.eDisabled)
                         continue;
 
-                    if (input.m_type != ESPZInputType.ESPZI_CustomTrigger && maxCount <= 0)
+                    if (input.m_type != ESPZInputType.eSignal && maxCount <= 0)
                         continue;
 
-                    if (input.m_type != ESPZInputType.ESPZI_CustomTrigger)
+                    if (input.m_type != ESPZInputType.eSignal)
                         maxCount = maxCount - 1;
 
-                    if (input.m_type == ESPZInputType.ESPZI_CustomTrigger)
+                    if (input.m_type == ESPZInputType.eSignal)
                     {
                         // Third value is 2 in TCP mode, otherwise 0.
                         folderToBarixIndex.Add(input.m_id, new BarixIndex(barixInfo.m_id, inpInd, m_isTCP == 1 ? 2 : 0));
@@ -875,7 +872,7 @@ namespace SPZServerSerivce
                             else
                                 outputRele = m_inputs[iInput].m_inp.m_outputRele;
 
-                            m_barixComunicator.SendData(outputRele, m_inputs[iInput].m_inp.m_BxHoldInputTimne, "");
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTimne, "");
                         }
                     }
                     catch (Exception ex)
@@ -945,7 +942,7 @@ namespace SPZServerSerivce
                             int attemps = 3;
                             while (attemps > 0 && bCommandSent == false)
                             {
-                                bCommandSent = m_barixComunicator.SendData(outputRele, m_inputs[iInput].m_inp.m_BxHoldInputTimne);
+                                bCommandSent = m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTimne);
                                 attemps--;
                             }
                         }
@@ -990,7 +987,7 @@ namespace SPZServerSerivce
                                 outputRele = m_inputs[inputIndex].m_inp.m_outputRelePriority;
                             else
                                 outputRele = m_inputs[inputIndex].m_inp.m_outputRele;
-                            m_barixComunicator.SendData(outputRele, m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
                         }
                     }
                 }
@@ -1029,7 +1026,7 @@ namespace SPZServerSerivce
                     else
                         outputRele = m_inputs[inputIndex].m_inp.m_outputRele;
 
-                    m_barixComunicator.SendData(outputRele, m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
+                    m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
                 }
             }
             catch (System.Exception ex)

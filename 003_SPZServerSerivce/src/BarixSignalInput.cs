@@ -2,7 +2,6 @@ using System;
 
 using SPZCommons;
 
-using Communication;
 
 
 namespace SPZServerSerivce
@@ -22,7 +21,7 @@ namespace SPZServerSerivce
         {
             try
             {
-                if (m_inp.m_type == ESPZInputType.ESPZI_Disabled) return false;
+                if (m_inp.m_type == ESPZInputType.eDisabled) return false;
 
                 DateTime receivedTime = DateTime.Now;
 

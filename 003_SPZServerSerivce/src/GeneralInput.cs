@@ -69,11 +69,11 @@ namespace SPZServerSerivce
             {
                 m_inp = new InputInfo();
                 m_inp.m_engineSettings = new EngineSettings();
-                m_inp.m_type = ESPZInputType.NONE;
+                m_inp.m_type = ESPZInputType.eDisabled;
                 m_inp.m_inputName = "";
                 m_camera = new Camera();
                 m_secondCamera = new Camera();
-                m_inp.m_version = ESPZEngineVersion.NONE;
+                m_inp.m_version = ESPZEngineVersion.eError;
                 m_tcpServer = null;
                 m_pairingInfo = null;
                 thr_TryGetResponse = new Thread(new ThreadStart(TryGetResponse));
@@ -93,7 +93,7 @@ namespace SPZServerSerivce
                 
                 m_inp = new InputInfo();
                 m_inp.m_engineSettings = engineSettings;
-                m_inp.m_type = ESPZInputType.NONE;
+                m_inp.m_type = ESPZInputType.eDisabled;
                 m_inp.m_inputName = inputName;
                 m_camera = new Camera();
                 m_secondCamera = new Camera();
@@ -104,17 +104,17 @@ namespace SPZServerSerivce
 
                 switch (m_inp.m_version)
                 {
-                    case ESPZEngineVersion.ZALVINIA_NG_64:
+                    case ESPZEngineVersion.eZALVINIALpr:
                         {
                             
                             m_recognEngine = new RecognZalviniaLpr(m_inp.m_engineSettings); 
                         } break;
-                    case ESPZEngineVersion.ES_PARKING:
+                    case ESPZEngineVersion.eParking:
                         {
                             
                             m_recognEngine = new RecogParking(m_inp.m_engineSettings);
                         } break;
-                    case (ESPZEngineVersion.FREEFLOW):
+                    case (ESPZEngineVersion.eFreeFlow):
                         {
                             
                             m_recognEngine = new RecognFreeFlow(m_inp.m_engineSettings);
@@ -229,7 +229,7 @@ namespace SPZServerSerivce
         {
             try
             {
-                string path = AppDomain.CurrentDomain.BaseDirectory + "ifc\\";
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ifc\\");
                 if (path == "") return "";
                 string pathDat = path + dat;
                 if (Directory.Exists(pathDat))
@@ -334,11 +334,11 @@ namespace SPZServerSerivce
                 // previous plate would still be there when isNote reads it.
                 noteTmp = "";
 
-                if (m_inp.m_type == ESPZInputType.ENTRY)
+                if (m_inp.m_type == ESPZInputType.eInput)
                 {
                     // The note comes from the newest waiting-car row for this plate. The plate is
                     // passed through ToSQLString before it is formatted into the query text.
-                    string query = String.Format("SELECT note,ticksinput from waitingcars JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksinput desc LIMIT 1  ", Vypocty.sql.ToSQLString(plate.m_plate, false));
+                    string query = String.Format("SELECT note,ticksinput from waitingcars JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksinput desc LIMIT 1  ", SPZCommons.Vypocty.sql.ToSQLString(plate.m_plate, false));
                     GetTableMSG getTable = m_connection.GetTableAsDatasetCustom(query);
                     if (getTable != null)
                     {
@@ -352,7 +352,7 @@ namespace SPZServerSerivce
                             // Used only when no waiting-car row exists. This takes the newest
                             // denied-entry note recorded after the plate's latest exit, so a
                             // denial from an earlier visit is not reused.
-                            query = String.Format("SELECT note,ticksinput from carsdeniedinput JOIN carresults using(id) WHERE plate = {0} AND ticksinput > (select ticksoutput from carresults WHERE plate = {0} ORDER BY ticksoutput desc LIMIT 1 )  ORDER BY ticksinput desc LIMIT 1  ", Vypocty.sql.ToSQLString(plate.m_plate, false));
+                            query = String.Format("SELECT note,ticksinput from carsdeniedinput JOIN carresults using(id) WHERE plate = {0} AND ticksinput > (select ticksoutput from carresults WHERE plate = {0} ORDER BY ticksoutput desc LIMIT 1 )  ORDER BY ticksinput desc LIMIT 1  ", SPZCommons.Vypocty.sql.ToSQLString(plate.m_plate, false));
                            getTable = m_connection.GetTableAsDatasetCustom(query);
                             if (getTable != null)
                             {
@@ -371,9 +371,9 @@ namespace SPZServerSerivce
                     CheckCountryFreeHour(plate, driverInfo, dtNow);
                 }
 
-                if (m_inp.m_type == ESPZInputType.EXIT)
+                if (m_inp.m_type == ESPZInputType.eOutput)
                 {
-                    string query = String.Format("SELECT note from waitingcars JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksoutput desc LIMIT 1  ", Vypocty.sql.ToSQLString(plate.m_plate, false));
+                    string query = String.Format("SELECT note from waitingcars JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksoutput desc LIMIT 1  ", SPZCommons.Vypocty.sql.ToSQLString(plate.m_plate, false));
                     GetTableMSG getTable = m_connection.GetTableAsDatasetCustom(query);
                     if (getTable != null)
                     {
@@ -386,7 +386,7 @@ namespace SPZServerSerivce
                         {
                             // Used only when no waiting-car row exists. On exit lanes there is no
                             // time filter, so the newest denied-exit note of any age is taken.
-                            query = String.Format("SELECT note from carsdeniedoutput JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksinput desc LIMIT 1  ", Vypocty.sql.ToSQLString(plate.m_plate, false));
+                            query = String.Format("SELECT note from carsdeniedoutput JOIN carresults using(id) WHERE plate = {0} ORDER BY ticksinput desc LIMIT 1  ", SPZCommons.Vypocty.sql.ToSQLString(plate.m_plate, false));
                             getTable = m_connection.GetTableAsDatasetCustom(query);
                             if (getTable != null)
                             {
@@ -403,24 +403,24 @@ namespace SPZServerSerivce
                 Logger.Log("DecideAction " + plate.m_plate + " >" + listType);
                 // OTHER lanes never open. This return comes after the note lookups, so noteTmp is
                 // already set.
-                if (m_inp.m_type == ESPZInputType.OTHER)
+                if (m_inp.m_type == ESPZInputType.eSignal)
                 {
                     Logger.Log("DecideAction AFTER " + plate.m_plate + " >" + listType);
                     return false;
                 }
                 // Entry lanes count as paid. Exit lanes keep that default only while no output
                 // candidate exists; otherwise bRet decides.
-                bool nopayed = m_inp.m_type == ESPZInputType.ENTRY? true:false;
-                if (m_inp.m_type == ESPZInputType.EXIT)
+                bool nopayed = m_inp.m_type == ESPZInputType.eInput? true:false;
+                if (m_inp.m_type == ESPZInputType.eOutput)
                     if (plateCand != null) nopayed = plateCand.bRet;
-                if (m_inp.m_type == ESPZInputType.EXIT)
+                if (m_inp.m_type == ESPZInputType.eOutput)
                 {
-                    action = WriteAction.WRITE_OUTPUT;
+                    action = WriteAction.eWriteOutput;
 
                 }
-                else if (m_inp.m_type == ESPZInputType.ENTRY)
+                else if (m_inp.m_type == ESPZInputType.eInput)
                 {
-                    action = WriteAction.WRITE_INPUT;
+                    action = WriteAction.eWriteInput;
                 }
                     #region GARANTOVANE MIESTA
 
@@ -432,7 +432,7 @@ namespace SPZServerSerivce
 
                 // Vehicles inside that belong to the driver's company. This is compared against
                 // that company's limit in MainThread.m_companies.
-                long pocetAutCNaParkoviskuFC = m_connection.GetCountofSelect(string.Format("select count(*) from carswithoutoutput natural join carresults where company={0};", Vypocty.sql.ToSQLString(driverInfo.m_company, false)));
+                long pocetAutCNaParkoviskuFC = m_connection.GetCountofSelect(string.Format("select count(*) from carswithoutoutput natural join carresults where company={0};", SPZCommons.Vypocty.sql.ToSQLString(driverInfo.m_company, false)));
 
                 // Total overflow across companies: for each company with more cars inside than its
                 // capacity, count minus capacity, summed. This yields zero or null when no company
@@ -468,7 +468,7 @@ namespace SPZServerSerivce
                 if (decidePlace && MainThread.m_parkingSize <= pocetAutsNaParkovisku2 + GarantovaneMiesta())
                 {
                     Logger.Log(" *<<**NIE JE VOLNE MIESTO NA PARKOVISKU **>>* ----(" + pocetAutsNaParkovisku + "[G" + (GarantovaneMiesta() - pocetAutCNaParkoviskuInOutOfRange+ pocetAutCNaParkoviskuOutOfRange) + "] / " + MainThread.m_parkingSize + " )");
-                    plate.m_TypZakazu = ESPZNotAllowed.PLACE_PARKING_FULL;
+                    plate.m_TypZakazu = ESPZNotAllowed.eWholeCapacity;
                     decidePlace2 = false;
                 }
 
@@ -479,23 +479,23 @@ namespace SPZServerSerivce
                     if (decidePlace && MainThread.m_companies[driverInfo.m_company] <= pocetAutCNaParkoviskuFC)
                     {
                         Logger.Log(" *<<**NIE JE VOLNE MIESTO NA PARKOVISKU PRE FIRMU"+"*"+ driverInfo.m_company +"*"+">>* ----(" + pocetAutCNaParkoviskuFC + "[Out pocetAutCnaParkoviskuOutOfRange] / " + MainThread.m_companies[driverInfo.m_company] + " )");
-                        plate.m_TypZakazu = ESPZNotAllowed.PLACE_COMPANY_FULL;
+                        plate.m_TypZakazu = ESPZNotAllowed.eCompanyCapacity;
                         decidePlace2 = false;
                     }
 
                     // This runs whether or not the company check above failed. For any listed
                     // company, it clears both the refusal reason and the place flag, overriding
                     // the company-full result and also the parking-full result.
-                    plate.m_TypZakazu = ESPZNotAllowed.NONE;
+                    plate.m_TypZakazu = ESPZNotAllowed.eAllowed;
                     decidePlace2 = true;
                 }
                 #endregion
 
                 // The blacklist is checked before the output restriction, so it refuses under
                 // every restriction mode.
-                if (listType == ESPZInList.BLACK)
+                if (listType == ESPZInList.eInBlacklist)
                 {
-                    plate.m_TypZakazu = ESPZNotAllowed.LISTED_ON_BLACKLIST;
+                    plate.m_TypZakazu = ESPZNotAllowed.eInBlacklist;
                     return false;
                 }
                 Logger.Log("DecideAction MIDDLE " + plate.m_plate + " >" + listType);
@@ -504,68 +504,68 @@ namespace SPZServerSerivce
                 // restriction value falls through and returns false.
                 switch (m_inp.m_outputRestriction)
                 {
-                    case ESPZOutputRestriction.ALL:
+                    case ESPZOutputRestriction.eNoRestriction:
                         {
                             return isNote(plate, plateCand, ref driverInfo, decidePlace2);
                         }
-                    case ESPZOutputRestriction.BLACKONLY:
+                    case ESPZOutputRestriction.eNobody:
                         {
-                            plate.m_TypZakazu = ESPZNotAllowed.BLACKLIST_ONLY;
+                            plate.m_TypZakazu = ESPZNotAllowed.eNobodyNot;
                             return false;
 
                         }
-                    case ESPZOutputRestriction.READABLE:
+                    case ESPZOutputRestriction.eSPZOnly:
                         {
                             // A plate counts as readable when it is neither empty nor
                             // ServerCommon.NoPlate.
                             if (plate.m_plate != "" && plate.m_plate != ServerCommon.NoPlate)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.NOT_READABLE;
+                            plate.m_TypZakazu = ESPZNotAllowed.eSPZOnlyNot;
                             return false;
                         }
-                    case ESPZOutputRestriction.WHITEONLY:
+                    case ESPZOutputRestriction.eNameListOnly:
                         {
                             Logger.Log("DecideAction " + plate.m_plate + "NAMELISTONLY");
                             // Name-list members with m_onePass equal to 1 are refused here like
                             // non-members.
-                            if (listType == ESPZInList.NAME_MEMBERSHIP && driverInfo.m_onePass != 1)
+                            if (listType == ESPZInList.eInWhitelist && driverInfo.m_onePass != 1)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.CARD_LISTED_ON_WHITELIST_ONLY;
+                            plate.m_TypZakazu = ESPZNotAllowed.eNameListOnlyNot;
                             return false;
                         }
-                    case  ESPZOutputRestriction.PAYMENT:
+                    case  ESPZOutputRestriction.eInsideOnly:
                         {
                             if (nopayed)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.NO_PAYMENT;
+                            plate.m_TypZakazu = ESPZNotAllowed.eInsideOnlyNot;
                             return false;
                         }
-                    case  ESPZOutputRestriction.WHITE_AND_PAYMENT:
+                    case  ESPZOutputRestriction.eNameListInside:
                         {
-                            if (listType == ESPZInList.NAME_MEMBERSHIP && nopayed && driverInfo.m_onePass != 1)
+                            if (listType == ESPZInList.eInWhitelist && nopayed && driverInfo.m_onePass != 1)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.CARD_LISTED_ON_WHITE_AND_NO_PAYMENT;
+                            plate.m_TypZakazu = ESPZNotAllowed.eNameListInsideNot;
                             return false;
                         }
-                    case  ESPZOutputRestriction.WHITE_OR_PAYMENT:
+                    case  ESPZOutputRestriction.eNameListOrInside:
                         {
-                            if ((listType == ESPZInList.NAME_MEMBERSHIP && driverInfo.m_onePass != 1) || nopayed)
+                            if ((listType == ESPZInList.eInWhitelist && driverInfo.m_onePass != 1) || nopayed)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.CARD_LISTED_ON_WHITE_OR_NO_PAYMENT;
+                            plate.m_TypZakazu = ESPZNotAllowed.eNameListOrInsideNot;
                             return false;
                         }
-                    case  ESPZOutputRestriction.READABLE_AND_PAYMENT:
+                    case  ESPZOutputRestriction.ePlateInside:
                         {
                             if (plate.m_plate != "" && plate.m_plate != ServerCommon.NoPlate && nopayed)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.LICENCE_PLATE_NOT_READABLE_AND_NO_PAYMENT;
+                            plate.m_TypZakazu = ESPZNotAllowed.ePlateInsideNot;
                             return false;
                         }
-                    case  ESPZOutputRestriction.READABLE_OR_PAYMENT:
+                    case  ESPZOutputRestriction.ePlateOrInside:
                         {
                             if ((plate.m_plate != "" && plate.m_plate != ServerCommon.NoPlate) || nopayed)
                                 return isNote(plate, plateCand, ref driverInfo, decidePlace2);
-                            plate.m_TypZakazu = ESPZNotAllowed.LICENCE_NOT_READABLE_OR_NO_PAYMENT;
+                            plate.m_TypZakazu = ESPZNotAllowed.ePlateOrInsideNot;
                             return false;
                         }
                 }
@@ -604,11 +604,11 @@ namespace SPZServerSerivce
                 if (m_inp?.CountryConditionsList?.Count > 0)
                 {
                     bool isNotCovered = true;
-                    foreach (StructuresInfo.CountryCondition item in m_inp.CountryConditionsList)
+                    foreach (SPZCommons.StructuresInfo.CountryCondition item in m_inp.CountryConditionsList)
                     {
                         // When several items match, later ones overwrite retVal, so list order
                         // decides the outcome.
-                        if (item.Country.Equals(new StructuresInfo.Country(plate.m_country_str)))
+                        if (item.Country.Equals(new SPZCommons.StructuresInfo.Country(plate.m_country_str)))
                         {
                             isNotCovered = false;
                             // FreeHours is added as minutes throughout this method.
@@ -679,7 +679,7 @@ namespace SPZServerSerivce
                         // The "ALL" fallback applies only while no earlier item matched the
                         // plate's country. An item listed before the country match can still
                         // apply.
-                        if (item.Country.Equals(new StructuresInfo.Country("ALL")) && isNotCovered)
+                        if (item.Country.Equals(new SPZCommons.StructuresInfo.Country("ALL")) && isNotCovered)
                         {
                             // Only the fallback path trims seconds and milliseconds from dtNow.
                             // That trimmed value is also what special plates get below.
@@ -733,7 +733,7 @@ namespace SPZServerSerivce
                     }
                     // Special plates get the current time as their note instead of the computed
                     // window.
-                    if (!plate.m_plate.IsSpecial())
+                    if (!ServerCommon.IsSpecial(plate.m_plate))
                         driverInfo.m_note = retVal;
                     else
                     {
@@ -775,7 +775,7 @@ namespace SPZServerSerivce
                 {
                     // On exit, a valid note on the output candidate passes. If it differs from the
                     // driver's note, the candidate note is cleared.
-                    if (m_inp.m_type == ESPZInputType.EXIT && outputMsg != null &&
+                    if (m_inp.m_type == ESPZInputType.eOutput && outputMsg != null &&
                         HaveNote(outputMsg.m_driverInfo.m_note, plate))
                     {
                         Logger.Log("DecideAction " + plate.m_plate + " > poznamka = " + outputMsg.m_driverInfo.m_note);
@@ -821,7 +821,7 @@ namespace SPZServerSerivce
                 if (m_inp.m_bRequiredPayed == false)
                 {
                     if (String.IsNullOrEmpty(pnote))
-                        plate.m_TypZakazu = ESPZNotAllowed.UNPAID_PARKING_FEE;
+                        plate.m_TypZakazu = ESPZNotAllowed.eNotNote;
                     return !String.IsNullOrEmpty(pnote);
                 }
                 DateTime dtNow = DateTime.Now;
@@ -835,7 +835,7 @@ namespace SPZServerSerivce
                     if (dtNow < limitTime)
                         return true;
 
-                    plate.m_TypZakazu = ESPZNotAllowed.NOT_PAID_PARKING_FEE_EXPIRED;
+                    plate.m_TypZakazu = ESPZNotAllowed.eNotPayedNote;
                     return false;
                 }
                 else
@@ -844,7 +844,7 @@ namespace SPZServerSerivce
                     else
                     {
                         Logger.Log("NEMOHOL SOM PARSNUT DATUM Z POZNAMKY!!!" + pnote + "!!!" + MethodBase.GetCurrentMethod().Name);
-                        plate.m_TypZakazu = ESPZNotAllowed.NOT_PAID_PARKING_FEE_EXPIRED;
+                        plate.m_TypZakazu = ESPZNotAllowed.eNotPayedNote;
                         return false;
                     }
             }

@@ -87,7 +87,7 @@ namespace SPZServerSerivce
             {
                 // Settings of any other engine type are replaced with defaults, so the cast below
                 // always sees ParkingSettings.
-                if (settings.m_engineType != EngineTypes.R_PARKING)
+                if (settings.m_engineType != (int)ESPZEngineVersion.eParking)
                 {
                     settings = new ParkingSettings();
                 }

@@ -15,7 +15,7 @@ namespace SPZServerSerivce
     internal class RecognZalviniaLpr : RecognEngine
     {
         private string strKey;
-        private IZalviniaLprEngine m_lpr;
+        private ITalvoTor m_lpr;
         public LprSettings m_settings;
         private IProcessor proc = null;
         int resX = -1;
@@ -25,7 +25,6 @@ namespace SPZServerSerivce
         int h = -1;
         int w = -1;
 
-        public ZalviniaLprEngine engine = null;
         /// <summary>
         /// Serialises calls to the shared processor.
         /// </summary>
@@ -55,14 +54,14 @@ namespace SPZServerSerivce
         {
             try
             {
-                if (settings.m_engineType != EngineTypes.R_LPR)
+                if (settings.m_engineType != (int)ESPZEngineVersion.eZALVINIALpr)
                 {
                     settings = new LprSettings();
                 }
                 m_settings = (LprSettings)settings;
                 // The product key must be set before country weights are realised and before the
                 // processor is created.
-                m_lpr = ZalviniaLprEngine.Setup();
+                m_lpr = TalvoTor.Setup();
                     strKey = @"<?xml version=``1.0`` encoding=``UTF-8``?>
 <license>
   <e k=``PRODUCT`` v=``SimpleLPR`` />
@@ -94,7 +93,7 @@ namespace SPZServerSerivce
                     var doub = new string('`', 2);
                     strKey = strKey.Replace(doub, "\"");
                     byte[] tmpKey = System.Text.Encoding.UTF8.GetBytes(strKey);
-                    m_lpr.productKey = tmpKey;
+                    m_lpr.set_productKey(tmpKey);
                 var tmp = "";
                 // The first loop clears country weights so that only the configured countries are
                 // enabled; it stops one short of numSupportedCountries, so the last index is left
