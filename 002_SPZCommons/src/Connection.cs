@@ -67,7 +67,7 @@ public class Connection : IRPCService
     private const string SWAITINGCARSIN = @"ticks,plate,name,company,note,gateType,gateId";
     static int m_dtbVersion = 1;
     static int m_dtbMinimumVersion = 1;
-    private static readonly string DICFORRESULT = AppDomain.CurrentDomain.BaseDirectory + "results\\";
+    private static readonly string DICFORRESULT = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results\\");
 
     private int pom = -1;
     public static int LineItOt = 0;
@@ -77,22 +77,22 @@ public class Connection : IRPCService
         this.m_conString = "";
 
         this.m_bclient = client;
-        string logPath = AppDomain.CurrentDomain.BaseDirectory + "logs\\";
+        string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs\\");
         this.logMain = new MainLogger(logPath);
     }
     public Connection(Connection other)
     {
         this.m_bInit = other.m_bInit;
         this.m_conString = other.m_conString;
-        string logPath = AppDomain.CurrentDomain.BaseDirectory + "logs\\";
+        string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs\\");
         this.logMain = new MainLogger(logPath);
     }
     public bool InitMainServer(string Clientname = "neznamy")
     {
         try
         {
-            this.m_imageDirectory = AppDomain.CurrentDomain.BaseDirectory + "pics\\";
-            string logPath = AppDomain.CurrentDomain.BaseDirectory + "logs\\";
+            this.m_imageDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pics\\");
+            string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs\\");
             this.logMain = new MainLogger(logPath);
             this.logMain.Init("main", this);
             this.logMain.FileLog("INIT " + this.m_Server + this.m_Database + this.m_UserName);
