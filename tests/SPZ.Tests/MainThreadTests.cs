@@ -1,0 +1,202 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SPZCommons;
+using SPZServerSerivce;
+using Xunit;
+
+namespace SPZ.Tests
+{
+    // Job 1 (the service's MainThread), job 3 (reload and licence check) and the build step behind the
+    // licence. Under Mono no licence verifies (no WMI), so Init builds only what needs none.
+    public class MainThreadTests
+    {
+        // One TCP-message device serving its port, with a signal input and a plate input (engine 0).
+        static string Inputs(int port, string signal, string plate)
+        {
+            return $"<settings><inputs><tcp id=\"0\" activated=\"1\" isTCPServer=\"1\" port=\"{port}\">"
+                + $"<input id=\"0\"><type>3</type><id>{signal}</id></input>"
+                + $"<input id=\"1\"><type>1</type><id>{plate}</id><engine>0</engine></input></tcp></inputs></settings>";
+        }
+
+        static RecognitionSetting Parse(string xml)
+        {
+            var settings = new RecognitionSetting();
+            RecognitionSetting.GetSettings(xml, settings);
+            return settings;
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static bool Listens(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        // The input settings are the global row (type 1): the hardware token is empty under Mono.
+        static void WithInputSettings(string xml, Action test)
+        {
+            Connection db = Db.Connect();
+            GetSettingsMsg before = db.GetSettings(1, "", "", "");
+            db.WriteNewSettings(xml, 1, "");
+            try
+            {
+                test();
+            }
+            finally
+            {
+                if (before.bRet)
+                    db.WriteNewSettings(before.m_settings, 1, "");
+                else
+                    db.CustomExecuteNonQuery("DELETE FROM settings WHERE type=1");
+            }
+        }
+
+        [Fact]
+        public void InitBuildsWhatNeedsNoLicence_LogsToItsFolder_AndStopTearsItDown()
+        {
+            int port = FreePort();
+            string signal = Db.Unique("S"), plate = Db.Unique("P"), marker = Db.Unique("LOG");
+            WithInputSettings(Inputs(port, signal, plate), () =>
+            {
+                var main = new MainThread();
+                Assert.Equal(0, main.Init());
+                try
+                {
+                    Assert.True(Listens(port));
+                    Assert.Equal(new[] { signal }, main.m_folderToBarixIndex.Keys.ToArray());
+
+                    Logger.Log(new Exception(marker));
+                    Thread.Sleep(500);
+                    Assert.Contains(Directory.GetFiles(MainThread.LogDirectory), f => File.ReadAllText(f).Contains(marker));
+                }
+                finally
+                {
+                    main.Stop();
+                }
+                main.Stop();
+                Assert.False(Listens(port));
+                Assert.Empty(main.m_folderToBarixIndex);
+                Assert.All(main.m_barixs, kind => Assert.All(kind, Assert.Null));
+            });
+        }
+
+        [Fact]
+        public void ReloadAndLicenceCheckRebuild()
+        {
+            int port = FreePort();
+            string signal = Db.Unique("S"), plate = Db.Unique("P"), signal2 = Db.Unique("S");
+            WithInputSettings(Inputs(port, signal, plate), () =>
+            {
+                var main = new MainThread();
+                Assert.Equal(0, main.Init());
+                try
+                {
+                    // The test's licence builds the plate input; the database's licence does not verify.
+                    main.Build(Parse(Inputs(port, signal, plate)), (int)ESPZLicenseType.eBasic, 10);
+                    Assert.Contains(plate, main.m_folderToBarixIndex.Keys);
+                    main.CheckLicense();
+                    Assert.Equal(new[] { signal }, main.m_folderToBarixIndex.Keys.ToArray());
+
+                    Db.Connect().WriteNewSettings(Inputs(port, signal2, plate), 1, "");
+                    main.OnNewSettinigs();
+                    Assert.Equal(new[] { signal2 }, main.m_folderToBarixIndex.Keys.ToArray());
+                    Assert.True(Listens(port));
+                }
+                finally
+                {
+                    main.Stop();
+                }
+            });
+        }
+
+        [Fact]
+        public void BuildStepBuildsDevicesCamerasAndSharedPairsBehindTheLicence()
+        {
+            string a = Db.Unique("A"), b = Db.Unique("B"), s = Db.Unique("S"), off = Db.Unique("O");
+            RecognitionSetting settings = Parse("<settings><inputs>"
+                + $"<barix id=\"2\" activated=\"1\"><input id=\"0\"><type>1</type><id>{a}</id><engine>0</engine><camera>cam</camera></input>"
+                + $"<input id=\"1\"><type>3</type><id>{s}</id></input></barix>"
+                + $"<barix id=\"3\" activated=\"0\"><input id=\"0\"><type>1</type><id>{off}</id><engine>0</engine></input></barix>"
+                + $"<tcp id=\"0\" activated=\"1\"><input id=\"2\"><type>2</type><id>{b}</id><engine>0</engine></input></tcp>"
+                + "</inputs><cameras><camera><name>cam</name></camera></cameras>"
+                + $"<pairings><pair><firstGate>{a}</firstGate><secondGate>{b}</secondGate><signalGate>{s}</signalGate></pair></pairings></settings>");
+            var main = new MainThread();
+            try
+            {
+                main.Build(settings, (int)ESPZLicenseType.eBasic, 10);
+                Assert.NotNull(main.m_barixs[0][2]);
+                Assert.Null(main.m_barixs[0][3]);
+                Assert.NotNull(main.m_barixs[1][0]);
+                Assert.Equal("cam", main.m_cameras["cam"].GetName());
+                Assert.Same(main.m_pairs[a], main.m_pairs[b]);
+                Assert.Same(main.m_pairs[a], main.m_pairs[s]);
+                Assert.Equal(new[] { a, b, s }.OrderBy(k => k), main.m_folderToBarixIndex.Keys.OrderBy(k => k));
+                BarixIndex index = main.m_folderToBarixIndex[b];
+                Assert.Equal(new[] { 0, 2, 2 }, new[] { index.m_barixIndex, index.m_inputIndex, index.m_iputType });
+
+                main.Build(settings, (int)ESPZLicenseType.eNoLicense, 10);
+                Assert.Equal(new[] { s }, main.m_folderToBarixIndex.Keys.ToArray());
+
+                // One input's worth of licence: the first device's plate input takes it.
+                main.Build(settings, (int)ESPZLicenseType.eBasic, 1);
+                Assert.Equal(new[] { a, s }.OrderBy(k => k), main.m_folderToBarixIndex.Keys.OrderBy(k => k));
+            }
+            finally
+            {
+                main.Stop();
+            }
+        }
+
+        [Fact]
+        public void IsInListReadsTheListsInit_Loaded_AndIsEngineAllowedNeedsALicence()
+        {
+            string black = Db.Unique("B"), white = Db.Unique("W");
+            Connection db = Db.Connect();
+            db.CustomExecuteNonQuery($"INSERT INTO blackList (plate, name) VALUES ('{black}', 'Bad')");
+            db.CustomExecuteNonQuery($"INSERT INTO whiteList (plate, name, fromTime, toTime) VALUES ('{white}', 'Jan', '08:00', '09:00')");
+            try
+            {
+                var main = new MainThread();
+                Assert.Equal(0, main.Init());
+                main.Stop();
+
+                var driver = new DriverInfo();
+                DateTime today = DateTime.Today;
+                Assert.Equal(ESPZInList.eInBlacklist, MainThread.IsInList(black, ref driver, today.AddHours(12)));
+                Assert.Equal("Bad", driver.m_name);
+                driver = new DriverInfo();
+                Assert.Equal(ESPZInList.eInWhitelist, MainThread.IsInList(white.ToLower(), ref driver, today.AddHours(8.5)));
+                Assert.Equal("Jan", driver.m_name);
+                Assert.Equal(ESPZInList.eNotInList, MainThread.IsInList(white, ref driver, today.AddHours(10)));
+                Assert.Equal(ESPZInList.eNotInList, MainThread.IsInList(Db.Unique("U"), ref driver, today.AddHours(8.5)));
+
+                Assert.True(MainThread.IsEngineAllowed((int)ESPZLicenseType.eBasic, (int)ESPZEngineVersion.eParking));
+                Assert.False(MainThread.IsEngineAllowed((int)ESPZLicenseType.eNoLicense, (int)ESPZEngineVersion.eZALVINIALpr));
+                Assert.False(MainThread.IsEngineAllowed((int)ESPZLicenseType.ePro, (int)ESPZEngineVersion.eError));
+            }
+            finally
+            {
+                db.CustomExecuteNonQuery($"DELETE FROM blackList WHERE plate='{black}'; DELETE FROM whiteList WHERE plate='{white}'");
+            }
+        }
+    }
+}
