@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -197,6 +198,64 @@ namespace SPZ.Tests
             {
                 db.CustomExecuteNonQuery($"DELETE FROM blackList WHERE plate='{black}'; DELETE FROM whiteList WHERE plate='{white}'");
             }
+        }
+
+        static Process Start(string file, string args, string dir, string registry)
+        {
+            var start = new ProcessStartInfo(file, args) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        static string LogSince(DateTime since, string text, int timeoutMs)
+        {
+            string logs = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48", "logs");
+            for (DateTime end = DateTime.Now.AddMilliseconds(timeoutMs); DateTime.Now < end; Thread.Sleep(200))
+            {
+                string log = string.Concat(Directory.GetFiles(logs, "*L.txt").Where(f => File.GetLastWriteTime(f) >= since).Select(File.ReadAllText));
+                if (log.Contains(text))
+                    return log;
+            }
+            return null;
+        }
+
+        // Job 2 and job 1 as the program runs: -server writes mainServer, and the service under
+        // mono-service, pointed at it, retries while it cannot be reached and stops on SIGTERM. The
+        // children get a registry of their own, holding the local database's values as run.sh writes them.
+        [Fact]
+        public void ServerSwitchPointsTheServiceAtTheMainServer_ItRetriesUntilSigterm()
+        {
+            string dir = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48");
+            string registry = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Db.Unique("registry"))).FullName;
+            Start("mono", "SPZServerService.exe -server no-such-host.invalid", dir, registry).WaitForExit();
+            string script = "var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"" + SPZCommons.Settings.m_rootMain + "\");";
+            foreach (string name in new[] { "server", "database", "user", "password" })
+            {
+                string value = "";
+                SPZCommons.Settings.GetValue(name, ref value, "", 2);
+                script += $"k.SetValue(\"{name}\", \"{value}\");";
+            }
+            var check = new ProcessStartInfo("csharp", $"-r:SPZCommons.dll -e '{script} print(SPZCommons.Settings.GetServerAddress(1));'")
+            {
+                WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true
+            };
+            check.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            using (Process child = Process.Start(check))
+                Assert.Equal("no-such-host.invalid", child.StandardOutput.ReadToEnd().Trim());
+
+            DateTime since = DateTime.Now.AddSeconds(-1);
+            using (Process service = Start("mono-service", $"--no-daemon -l:{registry}/lock SPZServerService.exe", dir, registry))
+            {
+                Assert.NotNull(LogSince(since, "the database cannot be reached, retrying", 30000));
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(15000));
+            }
+            Assert.NotNull(LogSince(since, "MainThread: stopped", 5000));
+            Directory.Delete(registry, true);
         }
     }
 }
