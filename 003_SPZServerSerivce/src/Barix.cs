@@ -677,6 +677,9 @@ namespace SPZServerSerivce
                             m_inputs[inpInd].SetPairingInfo(null);
                         }
                         m_inputs[inpInd].SetConnection(ref m_refConnection);
+                        // In TCP mode a signal, too, fires on the messages holding its text.
+                        if (m_isTCP == 1)
+                            m_inputFormats[inpInd] = input.m_tcpID;
                         continue;
                     }
 

@@ -482,12 +482,12 @@ namespace SPZServerSerivce
                         plate.m_TypZakazu = ESPZNotAllowed.eCompanyCapacity;
                         decidePlace2 = false;
                     }
-
-                    // This runs whether or not the company check above failed. For any listed
-                    // company, it clears both the refusal reason and the place flag, overriding
-                    // the company-full result and also the parking-full result.
-                    plate.m_TypZakazu = ESPZNotAllowed.eAllowed;
-                    decidePlace2 = true;
+                    // A company with room has its guaranteed place even when the parking is full.
+                    else
+                    {
+                        plate.m_TypZakazu = ESPZNotAllowed.eAllowed;
+                        decidePlace2 = true;
+                    }
                 }
                 #endregion
 
@@ -827,9 +827,9 @@ namespace SPZServerSerivce
                 DateTime dtNow = DateTime.Now;
                 DateTime limitTime = DateTime.Now.AddMinutes(-1);
                 bool parsed = true;
-                // TryParse uses the current culture. This is the same format DatetimeToStrng
-                // writes for country conditions.
-                if (parsed = DateTime.TryParse(pnote, out limitTime))
+                // The format DatetimeToStrng writes for country conditions first, then the current
+                // culture's.
+                if (parsed = DateTime.TryParseExact(pnote, "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out limitTime) || DateTime.TryParse(pnote, out limitTime))
                 {
                     Logger.Log("DATUM Z POZNAMKY = " + limitTime + " " + MethodBase.GetCurrentMethod().Name);
                     if (dtNow < limitTime)

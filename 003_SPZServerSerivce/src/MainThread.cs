@@ -248,6 +248,9 @@ namespace SPZServerSerivce
             m_db.SetFileFormat(server.m_FileFormat);
             m_db.SetPictureFormat(m_pictureFormat);
             m_db.SetWriteIntoPicture(server.m_writeIntoPicture);
+            // Without server settings the images stay where InitMainServer put them.
+            if (serverSettings.bRet)
+                m_db.SetImageDirectory(server.m_PicturePath);
 
             m_whiteList = m_connection.GetList(1).m_list;
             m_blackList = m_connection.GetList(2).m_list;

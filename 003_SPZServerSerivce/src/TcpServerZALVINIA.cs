@@ -69,7 +69,8 @@ namespace TcpVysielac
             {
                 // Only the last message's answer is kept.
                 lock (m_responses) m_responses.Clear();
-                long id = m_lastId + 1;
+                // The id is the last one before the message goes out, so a quick answer is kept for it.
+                long id = ++m_lastId;
                 bool sent = false;
                 foreach (TcpClient client in m_clients.ToArray())
                 {
@@ -84,10 +85,7 @@ namespace TcpVysielac
                         m_clients.Remove(client);
                     }
                 }
-                if (!sent)
-                    return noMessage;
-                m_lastId = id;
-                return id;
+                return sent ? id : noMessage;
             }
         }
 
