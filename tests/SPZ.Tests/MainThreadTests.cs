@@ -39,16 +39,23 @@ namespace SPZ.Tests
             return port;
         }
 
-        static bool Listens(int port)
+        // The device's listener starts on a thread of its own, so this waits a while for the state expected.
+        static bool Listens(int port, bool expected = true)
         {
-            try
+            for (int i = 0; ; i++, Thread.Sleep(100))
             {
-                using (new TcpClient("127.0.0.1", port))
-                    return true;
-            }
-            catch (SocketException)
-            {
-                return false;
+                bool listens;
+                try
+                {
+                    using (new TcpClient("127.0.0.1", port))
+                        listens = true;
+                }
+                catch (SocketException)
+                {
+                    listens = false;
+                }
+                if (listens == expected || i == 30)
+                    return listens;
             }
         }
 
@@ -94,7 +101,7 @@ namespace SPZ.Tests
                     main.Stop();
                 }
                 main.Stop();
-                Assert.False(Listens(port));
+                Assert.False(Listens(port, false));
                 Assert.Empty(main.m_folderToBarixIndex);
                 Assert.All(main.m_barixs, kind => Assert.All(kind, Assert.Null));
             });
