@@ -76,15 +76,15 @@ namespace SPZServerSerivce
                     m_hwToken = ServerCommon.GenerateHWToken();
                     m_mac = ServerCommon.GetMacAddress();
                     m_ip = GetLocalAddress();
-                    Connect();
+                    string server = Connect();
                     int settingsId = m_connection.CheckDatabase(m_dtbVersion, m_dtbMinVersion, m_hwToken, m_mac, m_ip);
                     if (settingsId == -1)
                     {
-                        Logger.Log("MainThread: the database cannot be reached, retrying");
+                        Logger.Log("MainThread: the database on " + server + " cannot be reached, retrying");
                         return 1;
                     }
                     InitLog(settingsId.ToString());
-                    Logger.Log("MainThread: connected, settings id " + settingsId);
+                    Logger.Log("MainThread: connected to " + server + ", settings id " + settingsId);
 
                     RecognitionSetting settings = ReadSettings();
                     string numbers;
@@ -258,9 +258,9 @@ namespace SPZServerSerivce
 
         /// <summary>
         /// The database named by the registry (HKLM\...\MainService); the main server's host, when
-        /// -server has set one, takes the place of its server.
+        /// -server has set one, takes the place of its server. Returns the server's host.
         /// </summary>
-        private void Connect()
+        private string Connect()
         {
             if (m_db == null)
             {
@@ -273,6 +273,7 @@ namespace SPZServerSerivce
             string mainServer = SPZCommons.Settings.GetServerAddress(1);
             if (mainServer != "")
                 m_db.ChangeServer(mainServer);
+            return mainServer != "" ? mainServer : SPZCommons.Settings.GetServerAddress(2);
         }
 
         private void TearDown()

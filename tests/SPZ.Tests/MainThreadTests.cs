@@ -218,13 +218,14 @@ namespace SPZ.Tests
             return process;
         }
 
+        // The service's log file, written since then, that holds the text.
         static string LogSince(DateTime since, string text, int timeoutMs)
         {
             string logs = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48", "logs");
             for (DateTime end = DateTime.Now.AddMilliseconds(timeoutMs); DateTime.Now < end; Thread.Sleep(200))
             {
-                string log = string.Concat(Directory.GetFiles(logs, "*L.txt").Where(f => File.GetLastWriteTime(f) >= since).Select(File.ReadAllText));
-                if (log.Contains(text))
+                string log = Directory.GetFiles(logs, "*L.txt").Where(f => File.GetLastWriteTime(f) >= since).Select(File.ReadAllText).FirstOrDefault(l => l.Contains(text));
+                if (log != null)
                     return log;
             }
             return null;
@@ -238,7 +239,8 @@ namespace SPZ.Tests
         {
             string dir = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48");
             string registry = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Db.Unique("registry"))).FullName;
-            Start("mono", "SPZServerService.exe -server no-such-host.invalid", dir, registry).WaitForExit();
+            string host = Db.Unique("host").ToLower() + ".invalid";
+            Start("mono", "SPZServerService.exe -server " + host, dir, registry).WaitForExit();
             string script = "var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"" + SPZCommons.Settings.m_rootMain + "\");";
             foreach (string name in new[] { "server", "database", "user", "password" })
             {
@@ -252,16 +254,16 @@ namespace SPZ.Tests
             };
             check.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (Process child = Process.Start(check))
-                Assert.Equal("no-such-host.invalid", child.StandardOutput.ReadToEnd().Trim());
+                Assert.Equal(host, child.StandardOutput.ReadToEnd().Trim());
 
             DateTime since = DateTime.Now.AddSeconds(-1);
             using (Process service = Start("mono-service", $"--no-daemon -l:{registry}/lock SPZServerService.exe", dir, registry))
             {
-                Assert.NotNull(LogSince(since, "the database cannot be reached, retrying", 30000));
+                Assert.NotNull(LogSince(since, "the database on " + host + " cannot be reached, retrying", 30000));
                 Process.Start("kill", "-TERM " + service.Id).WaitForExit();
                 Assert.True(service.WaitForExit(15000));
             }
-            Assert.NotNull(LogSince(since, "MainThread: stopped", 5000));
+            Assert.Contains("MainThread: stopped", LogSince(since, host, 5000));
             Directory.Delete(registry, true);
         }
     }
