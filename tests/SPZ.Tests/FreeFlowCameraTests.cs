@@ -44,7 +44,7 @@ namespace SPZ.Tests
         [Fact]
         public void InitPlaysTheStreamIntoPicturesOfTheCameraResolution_AndStopStopsIt()
         {
-            string video = TestMedia.Make("testsrc=size=320x240:rate=25:duration=20", ".mp4");
+            string video = TestMedia.Make("testsrc=size=320x240:rate=25:duration=10", ".mp4");
             var cam = new FreeFlowCamera(StreamCamera(video));
             try
             {
@@ -67,7 +67,8 @@ namespace SPZ.Tests
         [Fact]
         public void WhereNothingPlaysGetPictureGivesTheBlank_AndTheWatchdogTriesAgain()
         {
-            string video = Path.Combine(Path.GetTempPath(), "spz_" + Guid.NewGuid().ToString("N") + ".mp4");
+            string made = TestMedia.Make("testsrc=size=320x240:rate=25:duration=10", ".mp4");
+            string video = made + ".later.mp4";
             var cam = new FreeFlowCamera(StreamCamera(video));
             try
             {
@@ -75,12 +76,14 @@ namespace SPZ.Tests
                 Assert.False(cam.m_player.IsPlaying);
                 Assert.Equal(new Size(1024, 1024), WaitForFrame(cam, 0));
 
-                TestMedia.Make("testsrc=size=320x240:rate=25:duration=20", ".mp4", video);
+                // Moved in whole before the watchdog's next look (2 s).
+                File.Move(made, video);
                 Assert.Equal(new Size(200, 150), WaitForFrame(cam, 8000));
             }
             finally
             {
                 cam.Stop();
+                File.Delete(made);
                 File.Delete(video);
             }
         }
