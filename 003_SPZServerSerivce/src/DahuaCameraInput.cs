@@ -14,7 +14,7 @@ namespace SPZServerSerivce
         public DahuaCameraInput(string inputName, ESPZEngineVersion engineVersion, EngineSettings engineSettings)
         : base(inputName, engineVersion, engineSettings)
         {
-            m_inp.m_type = ESPZInputType.notUsed;
+            m_inp.m_type = ESPZInputType.eDisabled;
             m_lastPlate = new PlateInfo();
             m_bLastWasSave = false;
             m_bLastCount = 1;
@@ -32,7 +32,7 @@ namespace SPZServerSerivce
                 {
                     m_plateITC = (PlateInfo)img;
                 }
-                if (m_inp.m_type == ESPZInputType.notUsed)
+                if (m_inp.m_type == ESPZInputType.eDisabled)
                 {
                     return false;//prazdny vstup je zbytocny seviditelne generuje stare
                 }
@@ -74,16 +74,16 @@ namespace SPZServerSerivce
                     Logger.Log("MameZnacku_ITC| " + m_plateITC?.m_plate + " |+>time:" + actualTime.ToString("HH:mm:ss:ff -->> ") + m_inp?.m_id + Environment.NewLine);
                     switch ((ESPZcamAemerg)emergency)
                     {
-                        case ESPZcamAemerg.none:
-                        case ESPZcamAemerg.P_RELEASE:
-                        case ESPZcamAemerg.sec_sent:
+                        case ESPZcamAemerg.eNoEmerg:
+                        case ESPZcamAemerg.eEmerg:
+                        case ESPZcamAemerg.eGeneralCam:
                             bNormalPicture = true;
                             break;
-                        case ESPZcamAemerg.S_RELEASE:
+                        case ESPZcamAemerg.eSecCam:
                             bNormalPicture = false;
                             m_plateITC = ((ItcCamera)m_camera).GetPictureWithPlate();
                             break;
-                        case ESPZcamAemerg.itc_forced_whitelist:
+                        case ESPZcamAemerg.eBothCam:
                             bNormalPicture = true;
                             m_plateITC = ((ItcCamera)m_camera).GetPictureWithPlate();//pouzivame img a znacku
                             break;
@@ -92,7 +92,7 @@ namespace SPZServerSerivce
                     IsMinLenghtAcc(ref m_plateITC);
 
                     // Special markers and sec_sent passes skip repeat suppression.
-                    if (!ServerCommon.IsSpecial(m_plateITC.m_plate) && emergency!=(int)ESPZcamAemerg.sec_sent)
+                    if (!ServerCommon.IsSpecial(m_plateITC.m_plate) && emergency!=(int)ESPZcamAemerg.eGeneralCam)
                     {
                         // PlateStack maps first-seen time to plate, keyed by time; two plates at
                         // the exact same DateTime would make Add throw and end in the catch.
@@ -238,7 +238,7 @@ namespace SPZServerSerivce
                         }
                     }
                 }
-                if (emergency != (int)ESPZcamAemerg.sec_sent)
+                if (emergency != (int)ESPZcamAemerg.eGeneralCam)
                 {
                     SaveImage(ref plate, time.Ticks, true);
                 }
@@ -248,17 +248,17 @@ namespace SPZServerSerivce
                 }
                 
                 bool prenos = true;
-                ESPZInList inList = ESPZInList.no;
+                ESPZInList inList = ESPZInList.eNotInList;
                 DriverInfo driverInfo = new DriverInfo();
-                WriteAction written = WriteAction.none;
+                WriteAction written = WriteAction.eNoWrite;
                 // Emergency without counting skips the driver lookup and writes by input type
                 // alone.
                 if (emergency == 1 && !m_inp.m_bDoCount)
                 {
-                    if (m_inp.m_type == ESPZInputType.normalout)
-                        written = WriteAction.writeOutput;
-                    else if (m_inp.m_type == ESPZInputType.normalInp)
-                        written = WriteAction.writeInput;
+                    if (m_inp.m_type == ESPZInputType.eOutput)
+                        written = WriteAction.eWriteOutput;
+                    else if (m_inp.m_type == ESPZInputType.eInput)
+                        written = WriteAction.eWriteInput;
                 }
                 else
                 {
@@ -270,15 +270,15 @@ namespace SPZServerSerivce
                 // Invisible drivers are not written unless marked as one-pass.
                 if (!driverInfo.m_invisible||driverInfo.m_onePass==1)
                 {
-                    if (emergency != (int)ESPZcamAemerg.sec_sent)
+                    if (emergency != (int)ESPZcamAemerg.eGeneralCam)
                         SaveImage(ref plate, time.Ticks, true);
-                    if (written == WriteAction.writeInput)
+                    if (written == WriteAction.eWriteInput)
                         m_connection.WriteInput(time.Ticks, plate, m_inp.m_inputName, (int)inList,
                             driverInfo.m_name, driverInfo.m_company, driverInfo.m_note, m_inp.m_id, prenos, emergency);
-                    else if (written == WriteAction.writeOutput)
+                    else if (written == WriteAction.eWriteOutput)
                         m_connection.WriteOutput(plate, time.Ticks, m_inp.m_id, 0, prenos,
                             (int)inList, driverInfo.m_name, driverInfo.m_company, driverInfo.m_note, emergency);
-                    else if (written == WriteAction.writeMan)
+                    else if (written == WriteAction.eWriteInOut)
                         m_connection.WriteOutput(plate, time.Ticks, m_inp.m_id, 0, prenos,
                             (int)inList, driverInfo.m_name, driverInfo.m_company, driverInfo.m_note, emergency);
                 }

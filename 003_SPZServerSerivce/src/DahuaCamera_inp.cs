@@ -352,7 +352,7 @@ namespace SPZServerSerivce
                 DeleteInputs();
                 // Lanes with no input type or not allowed by the license stay torn down; the timer
                 // is not restarted.
-                if (ffInfo.m_input.m_type == ESPZInputType.eNoInput)
+                if (ffInfo.m_input.m_type == ESPZInputType.eDisabled)
                     return;
                 if (!MainThread.IsEngineAllowed(license, (int)ffInfo.m_input.m_version))
                     return;

@@ -178,7 +178,7 @@ namespace SPZServerSerivce
                 DeleteInputs();// zabranuje genom fungovat zaroven
                 // An unused or unlicensed input returns with the timer stopped, so Execute never
                 // runs for it.
-                if (ffInfo.m_input.m_type == ESPZInputType.notUsed) return;
+                if (ffInfo.m_input.m_type == ESPZInputType.eDisabled) return;
                 if (!MainThread.IsEngineAllowed(license, (int) ffInfo.m_input.m_version)) return;
                 // Dictionary.Add throws if this input id is already present; the exception is
                 // caught below and leaves the timer stopped.
