@@ -34,6 +34,7 @@ namespace SPZServerSerivce
         private static Dictionary<string, DriverInfo> m_blackList = new Dictionary<string, DriverInfo>();
 
         internal Barix[][] m_barixs;
+        internal DahuaCamera_inp[] m_itcs = new DahuaCamera_inp[8];
         internal Dictionary<string, Camera> m_cameras = new Dictionary<string, Camera>();
         internal Dictionary<string, Pair> m_pairs = new Dictionary<string, Pair>();
         internal Dictionary<string, BarixIndex> m_folderToBarixIndex = new Dictionary<string, BarixIndex>();
@@ -43,7 +44,7 @@ namespace SPZServerSerivce
 
         private readonly object m_lock = new object();
         private Connection m_db = null;
-        private IRPCService m_connection = null;
+        internal IRPCService m_connection = null;
         private RecognitionSetting m_settings = new RecognitionSetting();
         private string m_hwToken = "";
         private string m_mac = "";
@@ -190,6 +191,14 @@ namespace SPZServerSerivce
                         m_barixs[kind][id] = barix;
                     }
                 }
+                // The ITC lanes come after the Barix devices, whose relay boards they borrow by address.
+                for (int id = 0; settings.m_ITClist != null && id < m_itcs.Length; id++)
+                {
+                    if (settings.m_ITClist[id] == null || settings.m_ITClist[id].m_activated == (int)SPZCommons.Enum.ESPZItcState.Disabled)
+                        continue;
+                    m_itcs[id] = new DahuaCamera_inp { m_refConnection = m_connection };
+                    m_itcs[id].OnNewSettings(settings.m_ITClist[id], m_cameras, license, m_pairs, m_folderToBarixIndex, ref m_barixsComunicators);
+                }
                 Logger.Log("MainThread: built " + m_folderToBarixIndex.Count + " inputs, licence " + license + ", " + count + " of " + m_licenseCount + " left");
             }
         }
@@ -288,6 +297,10 @@ namespace SPZServerSerivce
                     barixs[id] = null;
                 }
             }
+            foreach (DahuaCamera_inp itc in m_itcs)
+                if (itc != null)
+                    itc.DeleteInputs();
+            m_itcs = new DahuaCamera_inp[m_itcs.Length];
             // The devices fill these with Add, so every build starts them anew.
             m_cameras = new Dictionary<string, Camera>();
             m_pairs = new Dictionary<string, Pair>();

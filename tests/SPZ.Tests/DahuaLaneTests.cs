@@ -1,0 +1,128 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using SPZCommons;
+using SPZServerSerivce;
+using Xunit;
+
+namespace SPZ.Tests
+{
+    // Job 8 (a Dahua ITC lane, <dahuaitc>) and its waiting orders (job 9), as MainThread builds the
+    // lane behind a licence of the test's own: the camera stand-in pushes plate reads, the relay board
+    // is a Barix device of the same settings.
+    public class DahuaLaneTests
+    {
+        sealed class Lane : IDisposable
+        {
+            public readonly StandIn Camera, Board;
+            public readonly MainThread Main = new MainThread();
+            public readonly string Gate = "D" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            readonly string m_jpeg = Path.GetTempFileName();
+            readonly Connection m_db = new Connection();
+
+            public Lane()
+            {
+                int camera = FreePort(), board = FreePort();
+                Camera = new StandIn("DahuaItc", camera + " admin secret");
+                Board = new StandIn("BarixModule", board.ToString());
+                Camera.WaitFor("listening");
+                Board.WaitFor("listening");
+                using (var bitmap = new Bitmap(64, 32))
+                    bitmap.Save(m_jpeg, ImageFormat.Jpeg);
+                var settings = new RecognitionSetting();
+                RecognitionSetting.GetSettings("<settings><inputs>"
+                    + $"<barix id=\"0\" activated=\"1\" ip=\"127.0.0.1\" port=\"{board}\"/>"
+                    + $"<dahuaitc id=\"0\" activated=\"1\"><input><type>1</type><id>{Gate}</id><engine>0</engine>"
+                    + "<camera>itc</camera><cameraOut>itc</cameraOut><output>1</output><outputCH>1</outputCH><outputId>127.0.0.1</outputId>"
+                    + "<passSettings>0</passSettings><samePlateAfter>60</samePlateAfter><BXHoldIntputTime>1</BXHoldIntputTime><RecEx>XX</RecEx>"
+                    + "</input></dahuaitc></inputs><cameras><camera><name>itc</name>"
+                    + $"<ip>127.0.0.1:{camera}</ip><user>admin</user><password>secret</password></camera></cameras></settings>", settings);
+                m_db.Init();
+                Main.m_connection = new RPCMiddleLayer(m_db);
+                Main.Build(settings, (int)ESPZLicenseType.eBasic, 10);
+                // The board's communicator connects on its first heartbeat tick (10 s).
+                Board.WaitFor("connected", 20000);
+            }
+
+            public void Read(string plate)
+            {
+                Camera.Send($"plate {plate} {m_jpeg}");
+            }
+
+            public long Passes(string plate)
+            {
+                return m_db.GetCountofSelect($"SELECT COUNT(*) FROM carresults WHERE inputGate='{Gate}' AND plate='{plate}'");
+            }
+
+            public void Dispose()
+            {
+                Main.Stop();
+                Camera.Dispose();
+                Board.Dispose();
+                File.Delete(m_jpeg);
+                m_db.CustomExecuteNonQuery("DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
+                    + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{Gate}'; DELETE FROM waitingcarsall WHERE gate='{Gate}'");
+            }
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        static int Count(StandIn standIn, string text)
+        {
+            return standIn.Lines.Count(l => l.Contains(text));
+        }
+
+        static bool Until(Func<bool> condition)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(15); DateTime.Now < end; Thread.Sleep(100))
+                if (condition())
+                    return true;
+            return false;
+        }
+
+        // The gate opened once: a setio on the board (relay 1 for 1 s), the camera's relay 1 on, then off.
+        static bool OpenedOnce(Lane lane)
+        {
+            return Until(() => Count(lane.Board, "setio,1,10") == 1 && Count(lane.Camera, "relay 1 on") == 1 && Count(lane.Camera, "relay 1 off") == 1);
+        }
+
+        [Fact]
+        public void CameraReadBecomesAPassAndOpensTheGate_OnceInsideSamePlateAfter_RecExMakesItExcept()
+        {
+            using (var lane = new Lane())
+            {
+                lane.Read("BA123CD");
+                Assert.True(Until(() => lane.Passes("BA123CD") == 1));
+                Assert.True(OpenedOnce(lane));
+
+                lane.Read("BA123CD");
+                lane.Read("XX123AB");
+                Assert.True(Until(() => lane.Passes("EXCEPT") == 1));
+                Assert.Equal(1, lane.Passes("BA123CD"));
+            }
+        }
+
+        [Fact]
+        public void WaitingOrderOpensTheGate()
+        {
+            using (var lane = new Lane())
+            {
+                BarixIndex index = lane.Main.m_folderToBarixIndex[lane.Gate];
+                lane.Main.m_itcs[index.m_barixIndex].ProcessWaitingOrder(index.m_inputIndex, 0);
+                Assert.True(OpenedOnce(lane));
+            }
+        }
+    }
+}
