@@ -21,9 +21,9 @@ namespace SPZ.Tests
         {
             public readonly StandIn Camera, Board;
             public readonly MainThread Main = new MainThread();
-            public readonly string Gate = "D" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            public readonly string Gate = Db.Unique("D");
             readonly string m_jpeg = Path.GetTempFileName();
-            readonly Connection m_db = new Connection();
+            readonly Connection m_db = Db.Connect();
 
             public Lane()
             {
@@ -42,7 +42,6 @@ namespace SPZ.Tests
                     + "<passSettings>0</passSettings><samePlateAfter>60</samePlateAfter><BXHoldIntputTime>1</BXHoldIntputTime><RecEx>XX</RecEx>"
                     + "</input></dahuaitc></inputs><cameras><camera><name>itc</name>"
                     + $"<ip>127.0.0.1:{camera}</ip><user>admin</user><password>secret</password></camera></cameras></settings>", settings);
-                m_db.Init();
                 Main.m_connection = new RPCMiddleLayer(m_db);
                 Main.Build(settings, (int)ESPZLicenseType.eBasic, 10);
                 // The board's communicator connects on its first heartbeat tick (10 s).
