@@ -34,6 +34,7 @@ namespace SPZServerSerivce
         private static Dictionary<string, DriverInfo> m_blackList = new Dictionary<string, DriverInfo>();
 
         internal Barix[][] m_barixs;
+        internal DahuaCamera_inp[] m_itcs = new DahuaCamera_inp[8];
         internal Dictionary<string, Camera> m_cameras = new Dictionary<string, Camera>();
         internal Dictionary<string, Pair> m_pairs = new Dictionary<string, Pair>();
         internal Dictionary<string, BarixIndex> m_folderToBarixIndex = new Dictionary<string, BarixIndex>();
@@ -43,7 +44,7 @@ namespace SPZServerSerivce
 
         private readonly object m_lock = new object();
         private Connection m_db = null;
-        private IRPCService m_connection = null;
+        internal IRPCService m_connection = null;
         private RecognitionSetting m_settings = new RecognitionSetting();
         private string m_hwToken = "";
         private string m_mac = "";
@@ -76,15 +77,15 @@ namespace SPZServerSerivce
                     m_hwToken = ServerCommon.GenerateHWToken();
                     m_mac = ServerCommon.GetMacAddress();
                     m_ip = GetLocalAddress();
-                    Connect();
+                    string server = Connect();
                     int settingsId = m_connection.CheckDatabase(m_dtbVersion, m_dtbMinVersion, m_hwToken, m_mac, m_ip);
                     if (settingsId == -1)
                     {
-                        Logger.Log("MainThread: the database cannot be reached, retrying");
+                        Logger.Log("MainThread: the database on " + server + " cannot be reached, retrying");
                         return 1;
                     }
                     InitLog(settingsId.ToString());
-                    Logger.Log("MainThread: connected, settings id " + settingsId);
+                    Logger.Log("MainThread: connected to " + server + ", settings id " + settingsId);
 
                     RecognitionSetting settings = ReadSettings();
                     string numbers;
@@ -190,6 +191,14 @@ namespace SPZServerSerivce
                         m_barixs[kind][id] = barix;
                     }
                 }
+                // The ITC lanes come after the Barix devices, whose relay boards they borrow by address.
+                for (int id = 0; settings.m_ITClist != null && id < m_itcs.Length; id++)
+                {
+                    if (settings.m_ITClist[id] == null || settings.m_ITClist[id].m_activated == (int)SPZCommons.Enum.ESPZItcState.Disabled)
+                        continue;
+                    m_itcs[id] = new DahuaCamera_inp { m_refConnection = m_connection };
+                    m_itcs[id].OnNewSettings(settings.m_ITClist[id], m_cameras, license, m_pairs, m_folderToBarixIndex, ref m_barixsComunicators);
+                }
                 Logger.Log("MainThread: built " + m_folderToBarixIndex.Count + " inputs, licence " + license + ", " + count + " of " + m_licenseCount + " left");
             }
         }
@@ -261,9 +270,9 @@ namespace SPZServerSerivce
 
         /// <summary>
         /// The database named by the registry (HKLM\...\MainService); the main server's host, when
-        /// -server has set one, takes the place of its server.
+        /// -server has set one, takes the place of its server. Returns the server's host.
         /// </summary>
-        private void Connect()
+        private string Connect()
         {
             if (m_db == null)
             {
@@ -276,6 +285,7 @@ namespace SPZServerSerivce
             string mainServer = SPZCommons.Settings.GetServerAddress(1);
             if (mainServer != "")
                 m_db.ChangeServer(mainServer);
+            return mainServer != "" ? mainServer : SPZCommons.Settings.GetServerAddress(2);
         }
 
         private void TearDown()
@@ -291,6 +301,10 @@ namespace SPZServerSerivce
                     barixs[id] = null;
                 }
             }
+            foreach (DahuaCamera_inp itc in m_itcs)
+                if (itc != null)
+                    itc.DeleteInputs();
+            m_itcs = new DahuaCamera_inp[m_itcs.Length];
             // The devices fill these with Add, so every build starts them anew.
             m_cameras = new Dictionary<string, Camera>();
             m_pairs = new Dictionary<string, Pair>();
