@@ -224,6 +224,8 @@ namespace SPZ.Tests
             string logs = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48", "logs");
             for (DateTime end = DateTime.Now.AddMilliseconds(timeoutMs); DateTime.Now < end; Thread.Sleep(200))
             {
+                if (!Directory.Exists(logs))
+                    continue;
                 string log = Directory.GetFiles(logs, "*L.txt").Where(f => File.GetLastWriteTime(f) >= since).Select(File.ReadAllText).FirstOrDefault(l => l.Contains(text));
                 if (log != null)
                     return log;
