@@ -52,17 +52,26 @@ build()
     dotnet build SPZ.sln -nologo -v q
 }
 
+# A lane's COM port may be the pty of the speed-sensor stand-in: Mono opens a pty only with the
+# modem lines stubs/ptyserial gives it (README, Stand-ins).
+preload()
+{
+    export LD_PRELOAD="$PWD/stubs/ptyserial/libptyserial.so"
+}
+
 case "${1:-}" in
     test)
         install_deps
         db_up
         build
+        preload
         dotnet test SPZ.sln --no-build -nologo
         ;;
     start)
         install_deps
         db_up
         build
+        preload
         cd 003_SPZServerSerivce/bin/Debug/net48
         exec mono-service --no-daemon SPZServerService.exe
         ;;

@@ -56,7 +56,7 @@ namespace SPZServerSerivce {
         MySerialPort.ReadBufferSize = 8;
         MySerialPort.DataReceived += DataReceivedHandler;
         MySerialPort.ErrorReceived += ErrorRecievedHandler;
-        MySerialPort.Open();
+        Open();
 
         return true;
       } catch (Exception error) {
@@ -79,7 +79,7 @@ namespace SPZServerSerivce {
         MySerialPort.RtsEnable = true;
         MySerialPort.DataReceived += DataReceivedHandler;
          MySerialPort.ErrorReceived += ErrorRecievedHandler;
-        MySerialPort.Open();
+        Open();
         
         return true;
       } catch (Exception error) {
@@ -87,6 +87,28 @@ namespace SPZServerSerivce {
         MySerialPort.Close();
       }
       return false;
+    }
+
+    /// <summary>
+    /// Opens MySerialPort. Mono's SerialPort never raises DataReceived, so under Mono a thread hands
+    /// what arrives to DataReceivedHandler until the port is closed or fails.
+    /// </summary>
+    private void Open() {
+      SerialPort port = MySerialPort;
+      port.Open();
+      if (Type.GetType("Mono.Runtime") == null)
+        return;
+      new System.Threading.Thread(() => {
+        try {
+          while (port.IsOpen) {
+            if (port.BytesToRead > 0)
+              DataReceivedHandler(port, null);
+            System.Threading.Thread.Sleep(20);
+          }
+        } catch (Exception error) {
+          Logger.Log(error, "COMComunication.Open");
+        }
+      }) { IsBackground = true }.Start();
     }
 
     private void ErrorRecievedHandler(object sender, SerialErrorReceivedEventArgs e)  {

@@ -51,7 +51,7 @@ namespace SPZ.Tests
         }
 
         // A grey scene with a white plate and dark characters, 24 bpp as RecognZalviniaLpr hands it on.
-        static Bitmap Draw(Rectangle plate, string text)
+        internal static Bitmap Draw(Rectangle plate, string text)
         {
             var bmp = new Bitmap(600, 250, PixelFormat.Format24bppRgb);
             using (Graphics g = Graphics.FromImage(bmp))

@@ -30,7 +30,7 @@ namespace SPZ.Tests
             return settings;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

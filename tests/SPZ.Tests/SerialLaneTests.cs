@@ -1,0 +1,89 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SPZCommons;
+using SPZServerSerivce;
+using Xunit;
+
+namespace SPZ.Tests
+{
+    // Job 6: a serial speed-sensor lane (<COM>) as MainThread builds it (Init, then the build step with a
+    // licence of the test's own), with the speed-sensor and Barix module stand-ins, the stream camera
+    // (FreeFlowCamera playing a video of a plate) and MariaDB. The lane's port N is both its serial port
+    // "COM"+N (the sensor's pty, linked in the working folder) and the module's TCP port.
+    public class SerialLaneTests
+    {
+        static RecognitionSetting Lane(int port, string gate, string tcpID, string video)
+        {
+            var settings = new RecognitionSetting();
+            RecognitionSetting.GetSettings($"<settings><inputs><COM id=\"0\" activated=\"1\" ip=\"127.0.0.1\" port=\"{port}\">"
+                + $"<input id=\"0\"><id>{gate}</id><type>1</type><engine>0</engine><camera>cam</camera><output>1</output>"
+                + $"<passSettings>{(int)ESPZOutputRestriction.eNoRestriction}</passSettings><tcpID>{tcpID}</tcpID></input></COM></inputs>"
+                + $"<cameras><camera><name>cam</name><stream>{video}</stream><res>600x250</res></camera></cameras></settings>", settings);
+            return settings;
+        }
+
+        [Fact]
+        public void ASpeedSequenceIsOnePassWithItsPeakSpeedAndARelayPulse_UnframedTextNothing()
+        {
+            Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("libptyserial"), "run.sh test preloads stubs/ptyserial");
+            string gate = Db.Unique("C"), jpeg = Path.GetTempFileName(), video = jpeg + ".mp4";
+            using (Bitmap bmp = LprEngineTests.Draw(new Rectangle(60, 70, 480, 110), "BA123CD"))
+                bmp.Save(jpeg, ImageFormat.Jpeg);
+            Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -loop 1 -i {jpeg} -t 300 -r 5 -pix_fmt yuv420p {video}") { UseShellExecute = false }).WaitForExit();
+            Connection db = Db.Connect();
+            Func<DataTable> rows = () => db.GetTableAsDatasetCustom($"SELECT plate, speed FROM carresults WHERE inputGate='{gate}'").GetDatatable();
+            var main = new MainThread();
+            using (var module = new StandIn("BarixModule", "0"))
+            {
+                int port = int.Parse(module.WaitFor("listening").Split(':').Last());
+                // The sensor frames each reading as "+<reading>\r", the input's tcpID "+<speed><r>".
+                using (var sensor = new StandIn("SpeedSensor", $"\"{Path.Combine(Environment.CurrentDirectory, "COM" + port)}\" + \"<r>\""))
+                {
+                    Assert.NotNull(sensor.WaitFor("ready"));
+                    try
+                    {
+                        Assert.Equal(0, main.Init());
+                        main.Build(Lane(port, gate, "+&lt;speed&gt;&lt;r&gt;", video), (int)ESPZLicenseType.eBasic, 10);
+                        // The lane connects to the module on its first heartbeat tick (10 s).
+                        Assert.NotNull(module.WaitFor("connected", 25000));
+                        Send(sensor, "42", "61", "57", "000");
+                        Assert.NotNull(module.WaitFor("received: setio,1,10", 20000));
+                        Thread.Sleep(1000);
+                        DataRow pass = rows().Rows.Cast<DataRow>().Single();
+                        Assert.Equal("61", pass["speed"]);
+                        Assert.Equal("BA123CD", pass["plate"]);
+
+                        main.Build(Lane(port, gate, "S&lt;speed&gt;E", video), (int)ESPZLicenseType.eBasic, 10);
+                        Send(sensor, "42", "61", "57", "000");
+                        Thread.Sleep(3000);
+                        Assert.Equal(1, rows().Rows.Count);
+                    }
+                    finally
+                    {
+                        main.Stop();
+                        db.CustomExecuteNonQuery($"DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
+                            + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{gate}'");
+                        File.Delete(jpeg);
+                        File.Delete(video);
+                    }
+                }
+            }
+        }
+
+        // One reading at a time, as a sensor sends them: each is read on its own.
+        static void Send(StandIn sensor, params string[] readings)
+        {
+            foreach (string reading in readings)
+            {
+                sensor.Send(reading);
+                Thread.Sleep(300);
+            }
+        }
+    }
+}
