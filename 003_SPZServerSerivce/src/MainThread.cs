@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Timers;
 using SPZCommons;
 
 namespace SPZServerSerivce
@@ -49,12 +51,15 @@ namespace SPZServerSerivce
         private string m_mac = "";
         private string m_ip = "";
         private string m_logId = null;
+        private Folder m_folder = new Folder("");
+        private readonly System.Timers.Timer m_pollTimer = new System.Timers.Timer(Input.defaultTimeout);
 
         public MainThread()
         {
             m_barixs = new Barix[m_kinds][];
             for (int kind = 0; kind < m_kinds; kind++)
                 m_barixs[kind] = new Barix[m_devicesOfKind];
+            m_pollTimer.Elapsed += OnPoll;
         }
 
         public static string LogDirectory
@@ -190,6 +195,8 @@ namespace SPZServerSerivce
                         m_barixs[kind][id] = barix;
                     }
                 }
+                m_folder = new Folder(settings.m_folderPath ?? "");
+                m_pollTimer.Start();
                 Logger.Log("MainThread: built " + m_folderToBarixIndex.Count + " inputs, licence " + license + ", " + count + " of " + m_licenseCount + " left");
             }
         }
@@ -275,8 +282,67 @@ namespace SPZServerSerivce
                 m_db.ChangeServer(mainServer);
         }
 
+        /// <summary>
+        /// Each image of the folder goes to its input (the one onlyOneName names, else the input
+        /// whose id begins the file's name, as the inputs name their saved images) and is deleted;
+        /// each waiting order opens its gate and is deleted. Those for no built input stay.
+        /// </summary>
+        private void OnPoll(object source, ElapsedEventArgs e)
+        {
+            if (!Monitor.TryEnter(m_lock))
+                return;
+            try
+            {
+                int slot;
+                Barix barix;
+                foreach (string file in m_folder.GetFiles() ?? new string[0])
+                {
+                    string name = Path.GetFileName(file);
+                    if ((barix = BuiltInput(m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.FirstOrDefault(id => name.StartsWith(id + "_")), out slot)) == null)
+                        continue;
+                    barix.ProcessFolderInput(slot, file);
+                    File.Delete(file);
+                }
+                foreach (KeyValuePair<string, int> order in m_connection.GetWaitingOrders().m_list)
+                {
+                    if ((barix = BuiltInput(order.Key, out slot)) == null)
+                        continue;
+                    barix.ProcessWaitingOrder(slot, order.Value);
+                    m_connection.DeleteWaitingOrder(order.Key);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex, "MainThread.OnPoll");
+            }
+            finally
+            {
+                Monitor.Exit(m_lock);
+            }
+        }
+
+        /// <summary>
+        /// The device that built the input and its slot, or null. Its index's type 2 is a TCP-message
+        /// device, 0 a relay-polling or a serial one, told apart by the settings that hold the id.
+        /// </summary>
+        private Barix BuiltInput(string id, out int slot)
+        {
+            BarixIndex index;
+            slot = -1;
+            if (id == null || !m_folderToBarixIndex.TryGetValue(id, out index))
+                return null;
+            slot = index.m_inputIndex;
+            BarixInfo[][] devices = { m_settings.m_barixList, m_settings.m_TCPList, m_settings.m_COMList };
+            foreach (int kind in index.m_iputType == 2 ? new[] { 1 } : index.m_iputType == 0 ? new[] { 0, 2 } : new int[0])
+                if (devices[kind] != null && devices[kind][index.m_barixIndex] != null && devices[kind][index.m_barixIndex].m_inputs[slot]?.m_id == id)
+                    return m_barixs[kind][index.m_barixIndex];
+            return null;
+        }
+
         private void TearDown()
         {
+            m_pollTimer.Stop();
+            m_folder.DeleteInput();
             foreach (Barix[] barixs in m_barixs)
             {
                 for (int id = 0; id < barixs.Length; id++)
