@@ -298,7 +298,8 @@ namespace SPZServerSerivce
         /// <summary>
         /// Each image of the folder goes to its input (the one onlyOneName names, else the input
         /// whose id begins the file's name, as the inputs name their saved images) and is deleted;
-        /// each waiting order opens its gate and is deleted. Those for no built input stay.
+        /// each waiting order opens its gate (a Barix slot or an ITC lane) and is deleted. Those for
+        /// no built input stay.
         /// </summary>
         private void OnPoll(object source, ElapsedEventArgs e)
         {
@@ -311,16 +312,21 @@ namespace SPZServerSerivce
                 foreach (string file in m_folder.GetFiles() ?? new string[0])
                 {
                     string name = Path.GetFileName(file);
-                    if ((barix = BuiltInput(m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.FirstOrDefault(id => name.StartsWith(id + "_")), out slot)) == null)
+                    string id = m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.FirstOrDefault(k => name.StartsWith(k + "_"));
+                    if ((barix = BuiltInput(id, out slot)) == null)
                         continue;
                     barix.ProcessFolderInput(slot, file);
                     File.Delete(file);
                 }
                 foreach (KeyValuePair<string, int> order in m_connection.GetWaitingOrders().m_list)
                 {
-                    if ((barix = BuiltInput(order.Key, out slot)) == null)
+                    BarixIndex index;
+                    if ((barix = BuiltInput(order.Key, out slot)) != null)
+                        barix.ProcessWaitingOrder(slot, order.Value);
+                    else if (m_folderToBarixIndex.TryGetValue(order.Key, out index) && index.m_iputType == 3)
+                        m_itcs[index.m_barixIndex].ProcessWaitingOrder(index.m_inputIndex, order.Value);
+                    else
                         continue;
-                    barix.ProcessWaitingOrder(slot, order.Value);
                     m_connection.DeleteWaitingOrder(order.Key);
                 }
             }

@@ -27,7 +27,7 @@ namespace SPZ.Tests
 
         // kind is "barix" (relay polling: the lane connects to the module) or "tcp" as a TCP server (the
         // module connects to the lane); inputs gets the gates' ids and gives the device's <input>s.
-        public BarixLane(string kind, Func<string[], string> inputs, Func<string[], string> pairings = null)
+        public BarixLane(string kind, Func<string[], string> inputs, Func<string[], string> pairings = null, string folder = "")
         {
             int camera = MainThreadTests.FreePort(), port = MainThreadTests.FreePort();
             bool server = kind == "tcp";
@@ -40,7 +40,7 @@ namespace SPZ.Tests
             }
             var settings = new RecognitionSetting();
             RecognitionSetting.GetSettings($"<settings><inputs><{kind} id=\"0\" activated=\"1\" ip=\"127.0.0.1\" port=\"{port}\" isTCPServer=\"{(server ? 1 : 0)}\">"
-                + inputs(Gates) + $"</{kind}></inputs><cameras><camera><name>cam</name><ip>127.0.0.1:{camera}</ip></camera></cameras>"
+                + inputs(Gates) + $"</{kind}><folder>{folder}</folder></inputs><cameras><camera><name>cam</name><ip>127.0.0.1:{camera}</ip></camera></cameras>"
                 + $"<pairings>{pairings?.Invoke(Gates)}</pairings></settings>", settings);
             Assert.Equal(0, Main.Init());
             Main.Build(settings, (int)ESPZLicenseType.eBasic, 10);
@@ -50,9 +50,9 @@ namespace SPZ.Tests
             Assert.NotNull(Module.WaitFor("connected", 25000));
         }
 
-        /// <summary>What the camera shows from now on: the plate in black on white, as PNG (JPEG's blur now
+        /// <summary>What the camera (or the file given) shows from now on: the plate in black on white, as PNG (JPEG's blur now
         /// and then makes Tesseract, behind both engines' stand-ins, see a character twice).</summary>
-        public void Draw(string plate)
+        public void Draw(string plate, string file = null)
         {
             using (var bmp = new Bitmap(640, 480, PixelFormat.Format24bppRgb))
             using (Graphics g = Graphics.FromImage(bmp))
@@ -60,7 +60,7 @@ namespace SPZ.Tests
             {
                 g.Clear(Color.White);
                 g.DrawString(plate, font, Brushes.Black, new Rectangle(80, 180, 480, 110), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
-                bmp.Save(m_image, ImageFormat.Png);
+                bmp.Save(file ?? m_image, ImageFormat.Png);
             }
         }
 

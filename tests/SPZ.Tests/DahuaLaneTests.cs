@@ -118,8 +118,7 @@ namespace SPZ.Tests
         {
             using (var lane = new Lane())
             {
-                BarixIndex index = lane.Main.m_folderToBarixIndex[lane.Gate];
-                lane.Main.m_itcs[index.m_barixIndex].ProcessWaitingOrder(index.m_inputIndex, 0);
+                Db.Connect().WriteWaitingOrder(DateTime.Now.Ticks, lane.Gate, 0);
                 Assert.True(OpenedOnce(lane));
             }
         }
