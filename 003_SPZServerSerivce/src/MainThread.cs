@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Timers;
 using SPZCommons;
 
 namespace SPZServerSerivce
@@ -50,12 +52,15 @@ namespace SPZServerSerivce
         private string m_mac = "";
         private string m_ip = "";
         private string m_logId = null;
+        private Folder m_folder = new Folder("");
+        private readonly System.Timers.Timer m_pollTimer = new System.Timers.Timer(Input.defaultTimeout);
 
         public MainThread()
         {
             m_barixs = new Barix[m_kinds][];
             for (int kind = 0; kind < m_kinds; kind++)
                 m_barixs[kind] = new Barix[m_devicesOfKind];
+            m_pollTimer.Elapsed += OnPoll;
         }
 
         public static string LogDirectory
@@ -199,6 +204,8 @@ namespace SPZServerSerivce
                     m_itcs[id] = new DahuaCamera_inp { m_refConnection = m_connection };
                     m_itcs[id].OnNewSettings(settings.m_ITClist[id], m_cameras, license, m_pairs, m_folderToBarixIndex, ref m_barixsComunicators);
                 }
+                m_folder = new Folder(settings.m_folderPath ?? "");
+                m_pollTimer.Start();
                 Logger.Log("MainThread: built " + m_folderToBarixIndex.Count + " inputs, licence " + license + ", " + count + " of " + m_licenseCount + " left");
             }
         }
@@ -288,8 +295,73 @@ namespace SPZServerSerivce
             return mainServer != "" ? mainServer : SPZCommons.Settings.GetServerAddress(2);
         }
 
+        /// <summary>
+        /// Each image of the folder goes to its input (the one onlyOneName names, else the input
+        /// whose id begins the file's name, as the inputs name their saved images) and is deleted;
+        /// each waiting order opens its gate (a Barix slot or an ITC lane) and is deleted. Those for
+        /// no built input stay.
+        /// </summary>
+        private void OnPoll(object source, ElapsedEventArgs e)
+        {
+            if (!Monitor.TryEnter(m_lock))
+                return;
+            try
+            {
+                int slot;
+                Barix barix;
+                foreach (string file in m_folder.GetFiles() ?? new string[0])
+                {
+                    string name = Path.GetFileName(file);
+                    string id = m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.FirstOrDefault(k => name.StartsWith(k + "_"));
+                    if ((barix = BuiltInput(id, out slot)) == null)
+                        continue;
+                    barix.ProcessFolderInput(slot, file);
+                    File.Delete(file);
+                }
+                foreach (KeyValuePair<string, int> order in m_connection.GetWaitingOrders().m_list)
+                {
+                    BarixIndex index;
+                    if ((barix = BuiltInput(order.Key, out slot)) != null)
+                        barix.ProcessWaitingOrder(slot, order.Value);
+                    else if (m_folderToBarixIndex.TryGetValue(order.Key, out index) && index.m_iputType == 3)
+                        m_itcs[index.m_barixIndex].ProcessWaitingOrder(index.m_inputIndex, order.Value);
+                    else
+                        continue;
+                    m_connection.DeleteWaitingOrder(order.Key);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(ex, "MainThread.OnPoll");
+            }
+            finally
+            {
+                Monitor.Exit(m_lock);
+            }
+        }
+
+        /// <summary>
+        /// The device that built the input and its slot, or null. Its index's type 2 is a TCP-message
+        /// device, 0 a relay-polling or a serial one, told apart by the settings that hold the id.
+        /// </summary>
+        private Barix BuiltInput(string id, out int slot)
+        {
+            BarixIndex index;
+            slot = -1;
+            if (id == null || !m_folderToBarixIndex.TryGetValue(id, out index))
+                return null;
+            slot = index.m_inputIndex;
+            BarixInfo[][] devices = { m_settings.m_barixList, m_settings.m_TCPList, m_settings.m_COMList };
+            foreach (int kind in index.m_iputType == 2 ? new[] { 1 } : index.m_iputType == 0 ? new[] { 0, 2 } : new int[0])
+                if (devices[kind] != null && devices[kind][index.m_barixIndex] != null && devices[kind][index.m_barixIndex].m_inputs[slot]?.m_id == id)
+                    return m_barixs[kind][index.m_barixIndex];
+            return null;
+        }
+
         private void TearDown()
         {
+            m_pollTimer.Stop();
+            m_folder.DeleteInput();
             foreach (Barix[] barixs in m_barixs)
             {
                 for (int id = 0; id < barixs.Length; id++)
