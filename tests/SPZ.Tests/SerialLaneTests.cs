@@ -12,9 +12,9 @@ using Xunit;
 
 namespace SPZ.Tests
 {
-    // Job 6: a serial speed-sensor lane (<COM>) as MainThread builds it (Init, then the build step with a
-    // licence of the test's own), with the speed-sensor and Barix module stand-ins, the stream camera
-    // (FreeFlowCamera playing a video of a plate) and MariaDB. The lane's port N is both its serial port
+    // Jobs 6 and 14: a serial speed-sensor lane (<COM>) as MainThread builds it (Init, then the build step
+    // with a licence of the test's own), with the speed-sensor and Barix module stand-ins, the stream camera
+    // (FreeFlowCamera playing a video of a plate), the free-flow engine reading its frame, and MariaDB. The lane's port N is both its serial port
     // "COM"+N (the sensor's pty, linked in the working folder) and the module's TCP port.
     public class SerialLaneTests
     {
@@ -22,7 +22,8 @@ namespace SPZ.Tests
         {
             var settings = new RecognitionSetting();
             RecognitionSetting.GetSettings($"<settings><inputs><COM id=\"0\" activated=\"1\" ip=\"127.0.0.1\" port=\"{port}\">"
-                + $"<input id=\"0\"><id>{gate}</id><type>1</type><engine>0</engine><camera>cam</camera><output>1</output>"
+                + $"<input id=\"0\"><id>{gate}</id><type>1</type><engine>2</engine><camera>cam</camera><output>1</output>"
+                + $"<engineSettings engineType=\"2\"><engineName>ff</engineName><dt2>5000</dt2></engineSettings>"
                 + $"<passSettings>{(int)ESPZOutputRestriction.eNoRestriction}</passSettings><tcpID>{tcpID}</tcpID></input></COM></inputs>"
                 + $"<cameras><camera><name>cam</name><stream>{video}</stream><res>600x250</res></camera></cameras></settings>", settings);
             return settings;
@@ -37,7 +38,7 @@ namespace SPZ.Tests
                 bmp.Save(jpeg, ImageFormat.Jpeg);
             Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -loop 1 -i {jpeg} -t 300 -r 5 -pix_fmt yuv420p {video}") { UseShellExecute = false }).WaitForExit();
             Connection db = Db.Connect();
-            Func<DataTable> rows = () => db.GetTableAsDatasetCustom($"SELECT plate, speed FROM carresults WHERE inputGate='{gate}'").GetDatatable();
+            Func<DataTable> rows = () => db.GetTableAsDatasetCustom($"SELECT plate, speed, country FROM carresults WHERE inputGate='{gate}'").GetDatatable();
             var main = new MainThread();
             using (var module = new StandIn("BarixModule", "0"))
             {
@@ -52,12 +53,22 @@ namespace SPZ.Tests
                         main.Build(Lane(port, gate, "+&lt;speed&gt;&lt;r&gt;", video), (int)ESPZLicenseType.eBasic, 10);
                         // The lane connects to the module on its first heartbeat tick (10 s).
                         Assert.NotNull(module.WaitFor("connected", 25000));
-                        Send(sensor, "42", "61", "57", "000");
+                        // The first reading after a build ends the sequence before it (none here). The task it
+                        // queues takes whatever slot is queued when the thread pool (often busy) gets to it, so
+                        // the next sequence waits until a work item queued after that task has run.
+                        Send(sensor, "42");
+                        var started = new ManualResetEvent(false);
+                        ThreadPool.QueueUserWorkItem(_ => started.Set());
+                        Assert.True(started.WaitOne(30000));
+                        Thread.Sleep(300);
+                        Send(sensor, "61", "57", "000");
                         Assert.NotNull(module.WaitFor("received: setio,1,10", 20000));
                         Thread.Sleep(1000);
                         DataRow pass = rows().Rows.Cast<DataRow>().Single();
                         Assert.Equal("61", pass["speed"]);
                         Assert.Equal("BA123CD", pass["plate"]);
+                        // The free-flow engine's own read: its name is the plate's country.
+                        Assert.Equal("ff", pass["country"]);
 
                         main.Build(Lane(port, gate, "S&lt;speed&gt;E", video), (int)ESPZLicenseType.eBasic, 10);
                         Send(sensor, "42", "61", "57", "000");
