@@ -5,6 +5,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# Tesseract, behind the engines' stand-ins, reads on the caller's thread alone (no OpenMP team inside the service).
+export OMP_THREAD_LIMIT=1
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 PACKAGES="mono-complete mariadb-server mariadb-client libtesseract-dev tesseract-ocr-eng socat libvlc-dev vlc-plugin-base vlc-plugin-video-output ffmpeg gcc make"

@@ -52,7 +52,7 @@ typedef struct
     ErrorInfo *lastError;
 } Engine;
 
-typedef struct { Object obj; Engine *engine; TessBaseAPI *api; } Processor;
+typedef struct { Object obj; Engine *engine; TessBaseAPI *api; pthread_mutex_t lock; } Processor;
 
 typedef struct
 {
@@ -174,6 +174,7 @@ static void destroyProcessor(Object *o)
 {
     Processor *p = (Processor *)o;
     TessBaseAPIDelete(p->api);
+    pthread_mutex_destroy(&p->lock);
     release(p->engine);
 }
 
@@ -305,7 +306,7 @@ static void addCandidate(Candidates *cs, Candidate *c)
 }
 
 /* One candidate per text line Tesseract finds in the 8-bit image; lines taller than maxCharHeight are skipped. */
-static Candidates *recognize(Processor *p, const unsigned char *gray, uint32_t stride, uint32_t width, uint32_t height, uint32_t maxCharHeight)
+static Candidates *recognizeLocked(Processor *p, const unsigned char *gray, uint32_t stride, uint32_t width, uint32_t height, uint32_t maxCharHeight)
 {
     if (!gray || width == 0 || height == 0 || stride < width)
     {
@@ -372,6 +373,15 @@ static Candidates *recognize(Processor *p, const unsigned char *gray, uint32_t s
     else
         release(c);
     TessResultIteratorDelete(ri);
+    return cs;
+}
+
+/* A processor's Tesseract instance reads one image at a time, whichever thread asks. */
+static Candidates *recognize(Processor *p, const unsigned char *gray, uint32_t stride, uint32_t width, uint32_t height, uint32_t maxCharHeight)
+{
+    pthread_mutex_lock(&p->lock);
+    Candidates *cs = recognizeLocked(p, gray, stride, width, height, maxCharHeight);
+    pthread_mutex_unlock(&p->lock);
     return cs;
 }
 
@@ -519,6 +529,7 @@ EXPORT Processor *SIMPLELPR_createProcessor(Engine *hEngine)
     TessBaseAPISetPageSegMode(api, PSM_AUTO);
     Processor *p = newObject(sizeof(Processor), destroyProcessor);
     p->api = api;
+    pthread_mutex_init(&p->lock, NULL);
     p->engine = hEngine;
     addRef(hEngine);
     return p;
