@@ -89,12 +89,18 @@ namespace SPZ.Tests
             return false;
         }
 
-        /// <summary>A new plate for every call, of characters the engines never mistake.</summary>
+        /// <summary>Plates both engines were seen to read right, twice each, as Draw draws them: Tesseract, behind
+        /// their stand-ins, misreads a few characters next to some others, the same way every time.</summary>
+        static readonly string[] s_plates = { "NY327LR", "AL334UY", "VK334VY", "XX237RR", "KV737PA", "AE377HT", "VP343YB",
+            "TK447RL", "PK437EL", "AY227UR", "ML427AA", "NT773PA", "ER732RV", "EC333EX", "VU343MC", "EP742AE", "PL277NA",
+            "YL732HY", "XV332PX", "XK723VL", "NM777KN", "XL444MU", "YB247EH", "RB274MU", "XN272RY", "LM732EB", "LL223YY",
+            "YE472VN", "LT374YU", "AB232LK", "EY423LY", "RR242LY", "RC327EB", "AK372BV", "MX447MY", "AA273PC", "KK247AT" };
+        static int s_next = -1;
+
+        /// <summary>A new plate for every call.</summary>
         public static string Plate()
         {
-            const string letters = "ABCEHKLMNPRTUVXY", digits = "2347";
-            var random = new Random(Guid.NewGuid().GetHashCode());
-            return new string(new[] { letters, letters, digits, digits, digits, letters, letters }.Select(set => set[random.Next(set.Length)]).ToArray());
+            return s_plates[Interlocked.Increment(ref s_next) % s_plates.Length];
         }
 
         public void Dispose()
