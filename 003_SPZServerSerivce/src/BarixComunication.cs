@@ -86,7 +86,9 @@ namespace SPZServerSerivce{
         if (m_client != null) m_client.Close();
         if (m_server != null) m_server.Stop();
         m_stream = null;
-        if (listenThread != null) listenThread.Abort();
+        // The stopped listener ends the accept thread; it is aborted only if it does not end (under
+        // Mono an abort that meets the thread's own SocketException brings the process down).
+        if (listenThread != null && !listenThread.Join(1000)) listenThread.Abort();
       } catch (Exception ex) {
         Logger.Log(ex, "");
         m_stream = null;
@@ -133,7 +135,7 @@ namespace SPZServerSerivce{
           if (m_server != null) m_server.Stop();
           m_server = new TcpListener(IPAddress.Any, m_port);
           // Stops any earlier accept thread before binding a new one to the same port.
-          if (listenThread != null) listenThread.Abort();
+          if (listenThread != null && !listenThread.Join(1000)) listenThread.Abort();
 
           listenThread = new Thread(new ThreadStart(ListenForClients));
           listenThread.Start();
