@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using SPZCommons;
 using Xunit;
 
@@ -12,22 +10,13 @@ namespace SPZ.Tests
     // Issue 4: the lane camera's still image over HTTP, from the IP camera stand-in.
     public class CameraTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static Camera StartCamera(out StandIn standIn, out byte[] jpeg, string password)
         {
             string file = Path.Combine(Path.GetTempPath(), "ipcamera_" + System.Guid.NewGuid().ToString("N") + ".jpg");
             using (var bmp = new Bitmap(64, 48))
                 bmp.Save(file, ImageFormat.Jpeg);
             jpeg = File.ReadAllBytes(file);
-            int port = FreePort();
+            int port = MainThreadTests.FreePort();
             standIn = new StandIn("IpCamera", port + " \"" + file + "\" cam secret");
             Assert.NotNull(standIn.WaitFor("listening"));
             var info = new CameraInfo { m_IP = "127.0.0.1:" + port, m_picturePath = "snapshot.jpg", m_user = "cam", m_password = password, m_timeout = 3000 };
@@ -62,7 +51,7 @@ namespace SPZ.Tests
             {
                 AssertNullWithinTheTimeout(camera);
                 Assert.NotNull(standIn.WaitFor("401 with credentials"));
-                camera.m_IP = "127.0.0.1:" + FreePort();
+                camera.m_IP = "127.0.0.1:" + MainThreadTests.FreePort();
                 AssertNullWithinTheTimeout(camera);
             }
         }

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SPZCommons;
 using SPZServerSerivce;
@@ -27,7 +25,7 @@ namespace SPZ.Tests
 
             public Lane()
             {
-                int camera = FreePort(), board = FreePort();
+                int camera = MainThreadTests.FreePort(), board = MainThreadTests.FreePort();
                 Camera = new StandIn("DahuaItc", camera + " admin secret");
                 Board = new StandIn("BarixModule", board.ToString());
                 Camera.WaitFor("listening");
@@ -67,15 +65,6 @@ namespace SPZ.Tests
                 m_db.CustomExecuteNonQuery("DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
                     + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{Gate}'; DELETE FROM waitingcarsall WHERE gate='{Gate}'");
             }
-        }
-
-        static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         static int Count(StandIn standIn, string text)
