@@ -2807,7 +2807,7 @@ public class Connection : IRPCService
             sql = string.Format("DELETE FROM waitingcars WHERE id='{0}'", id_old);
             new MySqlCommand(sql, con).ExecuteNonQuery();
             sql = string.Format("DELETE FROM carresults WHERE id='{0}'", id_old);
-            string ret=new MySqlCommand(sql, con).ExecuteScalar().ToString();
+            int ret=new MySqlCommand(sql, con).ExecuteNonQuery();
             Logger.Log("DELETE from carresults: "+ ret);
 
             LineItOt = 3003;
@@ -3199,7 +3199,7 @@ public class Connection : IRPCService
             fs.Seek(bufferSize * count, SeekOrigin.Begin);
             int n = fs.Read(buffer, 0, bufferSize);
             fs.Close();
-            string retstr = Convert.ToBase64String(buffer);
+            string retstr = Convert.ToBase64String(buffer, 0, n);
             return retstr;
 
         }

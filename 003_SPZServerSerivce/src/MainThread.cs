@@ -312,7 +312,7 @@ namespace SPZServerSerivce
                 foreach (string file in m_folder.GetFiles() ?? new string[0])
                 {
                     string name = Path.GetFileName(file);
-                    string id = m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.FirstOrDefault(k => name.StartsWith(k + "_"));
+                    string id = m_settings.m_onlyOneInput ? m_settings.m_oneInputName : m_folderToBarixIndex.Keys.Where(k => name.StartsWith(k + "_")).OrderByDescending(k => k.Length).FirstOrDefault();
                     if ((barix = BuiltInput(id, out slot)) == null)
                         continue;
                     barix.ProcessFolderInput(slot, file);

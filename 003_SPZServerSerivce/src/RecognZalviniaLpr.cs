@@ -95,10 +95,9 @@ namespace SPZServerSerivce
                     byte[] tmpKey = System.Text.Encoding.UTF8.GetBytes(strKey);
                     m_lpr.set_productKey(tmpKey);
                 var tmp = "";
-                // The first loop clears country weights so that only the configured countries are
-                // enabled; it stops one short of numSupportedCountries, so the last index is left
-                // unchanged.
-                for (uint k = 0; k < m_lpr.numSupportedCountries - 1; k++)
+                // The first loop clears every country weight so that only the configured countries
+                // are enabled.
+                for (uint k = 0; k < m_lpr.numSupportedCountries; k++)
                 {
                     try
                     {

@@ -98,8 +98,9 @@ namespace TcpVysielac
             lock (m_responses)
             {
                 DateTime end = DateTime.Now.AddMilliseconds(responseTimeout);
-                while (id != noMessage && !m_responses.ContainsKey(id) && DateTime.Now < end)
-                    Monitor.Wait(m_responses, end - DateTime.Now);
+                TimeSpan left;
+                while (id != noMessage && !m_responses.ContainsKey(id) && (left = end - DateTime.Now) > TimeSpan.Zero)
+                    Monitor.Wait(m_responses, left);
                 string response;
                 if (!m_responses.TryGetValue(id, out response))
                     return "";

@@ -26,8 +26,9 @@ typedef struct { int32_t left, top, width, height; } TALVOTOR_Rect;
 typedef struct { float fConfidence; TALVOTOR_Rect boundingBox; char glyph; } TALVOTOR_Element;
 typedef struct { uint32_t A, B, C, D; } TALVOTOR_VersionNumber;
 
-/* The countries the project names (002 LprSettings.cs); every country starts enabled. */
-static const char *const s_countries[] = { "Czech-Republic", "Slovakia" };
+/* The countries at the indices the project names (002 LprSettings.cs); the indices between have
+   placeholder names (Country-N). Every country starts enabled. */
+static const char *const s_countries[] = { [5] = "Czech-Republic", [25] = "Slovakia" };
 #define NUM_COUNTRIES (sizeof(s_countries) / sizeof(s_countries[0]))
 
 enum { ERR_ARGUMENT = 1, ERR_IMAGE = 2, ERR_OCR = 3, ERR_FILE = 4 };
@@ -348,7 +349,8 @@ static Candidates *recognizeLocked(Processor *p, const unsigned char *gray, uint
                 release(c);
             c = newObject(sizeof(Candidate), destroyCandidate);
             c->text = calloc(1, sizeof(char16_t));
-            c->country = u16dup(s_countries[country]);
+            size_t size = (u16len(p->engine->codes[country]) + 1) * sizeof(char16_t);
+            c->country = memcpy(malloc(size), p->engine->codes[country], size);
             c->confidence = TessResultIteratorConfidence(ri, RIL_TEXTLINE) / 100.0f;
             tallest = 0;
             sum = area = 0;
@@ -592,7 +594,9 @@ EXPORT Engine *SIMPLELPR_Setup(void)
     pthread_mutex_init(&e->lock, NULL);
     for (uint32_t i = 0; i < NUM_COUNTRIES; i++)
     {
-        e->codes[i] = u16dup(s_countries[i]);
+        char name[16];
+        snprintf(name, sizeof(name), "Country-%u", i);
+        e->codes[i] = u16dup(s_countries[i] ? s_countries[i] : name);
         e->weights[i] = e->realized[i] = 1.0f;
     }
     return e;

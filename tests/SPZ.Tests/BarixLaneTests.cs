@@ -210,8 +210,8 @@ namespace SPZ.Tests
 
             L.Arrive(4, fallback);
             Assert.True(BarixLane.Until(() => L.Rows(fallback).Rows.Count == 1));
-            // Engine 0 (the fallback) names the country it read for.
-            Assert.Equal("Slovakia", L.Rows(fallback).Rows[0]["country"]);
+            // Engine 0 (the fallback) names the country it read for: one its default settings enable.
+            Assert.Contains((string)L.Rows(fallback).Rows[0]["country"], new LprSettings().Countries.Values);
         }
 
         static byte[] Read(NetworkStream stream, int atLeast)

@@ -41,6 +41,14 @@ namespace SPZ.Tests
             string refused = Db.Unique("R");
             db.WriteInput(ticksIn, new PlateInfo { m_plate = refused, m_TypZakazu = ESPZNotAllowed.eInBlacklist }, "in", 2, "", "", "", gateIn, false, 0);
             Assert.Equal((long)ESPZNotAllowed.eInBlacklist, db.GetCountofSelect($"SELECT typNotAllowed FROM waitingcars JOIN carresults USING(id) WHERE plate='{refused}'"));
+
+            // The operator lets the refused car out as a parked one: that pass is closed, the refused one goes.
+            string parked = Db.Unique("P");
+            db.WriteInput(ticksIn, new PlateInfo { m_plate = parked }, "in", 0, "", "", "", gateIn, true, 0);
+            long idParked = db.GetCountofSelect($"SELECT id FROM carresults WHERE plate='{parked}'"), idRefused = db.GetCountofSelect($"SELECT id FROM carresults WHERE plate='{refused}'");
+            Assert.True(db.DelFromCWOandInsertToCarResults((int)idParked, (int)idRefused, parked, "", "", "", ticksIn + TimeSpan.TicksPerMinute, gateOut));
+            Assert.Equal(1, Count(db, $"carstoday JOIN carresults USING(id) WHERE id={idParked} AND outputGate='{gateOut}'"));
+            Assert.Equal(0, Count(db, $"carresults WHERE id={idRefused}"));
         }
 
         [Fact]
@@ -209,7 +217,7 @@ namespace SPZ.Tests
 
             Assert.Equal(2, db.GetCountofSizeSPZupdateFile());
             byte[] back = Convert.FromBase64String(db.DownloadPartOfSpzserverUpdate(0))
-                .Concat(Convert.FromBase64String(db.DownloadPartOfSpzserverUpdate(1))).Take(data.Length).ToArray();
+                .Concat(Convert.FromBase64String(db.DownloadPartOfSpzserverUpdate(1))).ToArray();
             Assert.Equal(data, back);
         }
 

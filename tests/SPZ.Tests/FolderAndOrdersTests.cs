@@ -7,7 +7,8 @@ using Xunit;
 namespace SPZ.Tests
 {
     // Jobs 7 and 9: the folder of images and the waiting orders as MainThread polls them, for the
-    // entry in slot 2 of a relay-polling lane (engine 0, relay 1 for 2 s).
+    // entry in slot 2 of a relay-polling lane (engine 0, relay 1 for 2 s) and the one in slot 3, whose
+    // id is slot 2's with "_B" after it.
     public class FolderAndOrdersTests : IClassFixture<FolderAndOrdersTests.Lane>
     {
         public sealed class Lane : IDisposable
@@ -18,12 +19,15 @@ namespace SPZ.Tests
             public Lane()
             {
                 L = new BarixLane("barix", g => $"<input id=\"2\"><id>{g[2]}</id><type>1</type><engine>0</engine><camera>cam</camera><passSettings>0</passSettings>"
+                    + "<output>1</output><BXHoldIntputTime>2</BXHoldIntputTime></input>"
+                    + $"<input id=\"3\"><id>{g[2]}_B</id><type>1</type><engine>0</engine><camera>cam</camera><passSettings>0</passSettings>"
                     + "<output>1</output><BXHoldIntputTime>2</BXHoldIntputTime></input>", folder: Folder);
             }
 
             public void Dispose()
             {
-                L.Db.CustomExecuteNonQuery($"DELETE e FROM carsemergency e JOIN carresults c USING(id) WHERE c.inputGate='{L.Gates[2]}'; DELETE FROM waitingOrders WHERE gateID='{L.Gates[2]}'");
+                L.Db.CustomExecuteNonQuery($"DELETE e FROM carsemergency e JOIN carresults c USING(id) WHERE c.inputGate='{L.Gates[2]}'; DELETE FROM waitingOrders WHERE gateID='{L.Gates[2]}'; "
+                    + $"DELETE c, o FROM carresults c LEFT JOIN carswithoutoutput o USING(id) WHERE c.inputGate='{L.Gates[2]}_B'");
                 L.Dispose();
                 Directory.Delete(Folder, true);
             }
@@ -40,9 +44,9 @@ namespace SPZ.Tests
         }
 
         [Fact]
-        public void ImageInTheFolderIsAPassOfItsInputAndASetio_OneForAnUnknownInputStays()
+        public void ImageInTheFolderIsAPassOfTheLongestInputItBeginsWithAndASetio_OneForAnUnknownInputStays()
         {
-            string plate = BarixLane.Plate(), unknown = Path.Combine(m_folder, Db.Unique("U") + "_10_00_00_00.jpg"), image = Path.Combine(m_folder, m_gate + "_10_00_00_00.jpg");
+            string plate = BarixLane.Plate(), unknown = Path.Combine(m_folder, Db.Unique("U") + "_10_00_00_00.jpg"), image = Path.Combine(m_folder, m_gate + "_B_10_00_00_00.jpg");
             L.Draw(plate, unknown);
             int setios = L.Count("setio,1,20");
             // Written whole under another name, as a drop into the folder should be.
@@ -50,7 +54,7 @@ namespace SPZ.Tests
             File.Move(image + ".part", image);
 
             Assert.True(BarixLane.Until(() => !File.Exists(image) && L.Count("setio,1,20") == setios + 1));
-            Assert.Equal(m_gate, L.Rows(plate).Rows[0]["inputGate"]);
+            Assert.Equal(m_gate + "_B", L.Rows(plate).Rows[0]["inputGate"]);
             Assert.True(File.Exists(unknown));
         }
 

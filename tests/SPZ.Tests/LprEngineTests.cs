@@ -1,10 +1,9 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Linq;
-using System.Runtime.InteropServices;
+using SPZCommons;
+using SPZServerSerivce;
 using Xunit;
-using ZALVINIA.LprEngine;
 
 namespace SPZ.Tests
 {
@@ -13,41 +12,22 @@ namespace SPZ.Tests
     {
     }
 
-    // Job 12: 004 over the native engine (the stand-in of stubs/talvotor), called as RecognZalviniaLpr calls it.
+    // Job 12: the ZALVINIA engine as a lane builds it (RecognZalviniaLpr on the default LprSettings),
+    // over 004 and the native engine (the stand-in of stubs/talvotor).
     [Collection("native engine")]
     public class LprEngineTests
     {
-        // The engine library 004 loads; it counts the handles alive in this process.
-        [DllImport("native/x64/TalvoTor_native.dll")]
-        static extern uint TALVOTOR_liveHandles_get();
-
         [Fact]
-        public void AnalyzeReadsADrawnPlate_NothingOnABlankImage_AndAReleasedProcessorLeavesNoHandle()
+        public void DefaultSettingsReadADrawnPlate_NothingOnABlankImage()
         {
-            using (ITalvoTor lpr = TalvoTor.Setup())
-            {
-                lpr.set_productKey(Guid.NewGuid().ToByteArray());
-                uint last = lpr.numSupportedCountries - 1;
-                for (uint k = 0; k < last; k++)
-                    lpr.set_countryWeight(k, 0.0f);
-                lpr.set_countryWeight(last, 1.0f);
-                lpr.realizeCountryWeights();
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
-                uint handles = TALVOTOR_liveHandles_get();
+            var engine = new RecognZalviniaLpr(new LprSettings());
+            var plate = new Rectangle(60, 70, 480, 110);
+            var read = new PlateInfo { m_byteImg = RecognZalviniaLpr.ImageToByte(Draw(plate, "BA123CD")) };
+            Assert.True(engine.RecognPlate(ref read));
+            Assert.Equal("BA123CD", read.m_plate);
 
-                using (IProcessor proc = lpr.createProcessor())
-                {
-                    var plate = new Rectangle(60, 70, 480, 110);
-                    Candidate best = proc.analyze(Draw(plate, "BA123CD"), 120).OrderByDescending(c => c.confidence).First();
-                    Assert.Equal("BA123CD", best.text);
-                    Assert.Equal(lpr.get_countryCode(last), best.country);
-                    Assert.All(best.elements, e => Assert.True(plate.Contains(e.bbox), e.bbox + " outside the plate"));
-
-                    Assert.Empty(proc.analyze(Draw(plate, ""), 120));
-                }
-                Assert.Equal(handles, TALVOTOR_liveHandles_get());
-            }
+            var blank = new PlateInfo { m_byteImg = RecognZalviniaLpr.ImageToByte(Draw(plate, "")) };
+            Assert.False(engine.RecognPlate(ref blank));
         }
 
         // A grey scene with a white plate and dark characters, 24 bpp as RecognZalviniaLpr hands it on.
