@@ -63,16 +63,15 @@ namespace SPZCommons
         }
 
         /// <summary>
-        /// The picture path is an address of its own when it names its scheme, else it is taken on
-        /// the camera's ip.
+        /// The picture path is taken on the camera's ip.
         /// </summary>
         public virtual byte[] GetPicture()
         {
             try
             {
-                if (string.IsNullOrEmpty(m_IP) && !m_picturePath.Contains("://"))
+                if (string.IsNullOrEmpty(m_IP))
                     return null;
-                string url = m_picturePath.Contains("://") ? m_picturePath : "http://" + m_IP + (m_picturePath.StartsWith("/") ? "" : "/") + m_picturePath;
+                string url = "http://" + m_IP + (m_picturePath.StartsWith("/") ? "" : "/") + m_picturePath;
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Timeout = m_timeout;
                 request.ReadWriteTimeout = m_timeout;

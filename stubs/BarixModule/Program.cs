@@ -1,7 +1,7 @@
 // Stands in for a Barix I/O module (a device): its ASCII commands over TCP as 003's
 // BarixComunication speaks them. Commands end with "\r". The lane sends "getio,N" as a heartbeat
-// (answered "state,N,V" with relay N's state V) and "setio,R,V" to switch relay R (V: 0 off, 1 on,
-// more: on for V tenths of a second); the module sends "statechange,20N,1" when input N goes on.
+// (answered "state,N,0": the stand-in keeps no relay state) and "setio,R,V" to switch relay R (V: 0
+// off, 1 on, more: on for V tenths of a second); the module sends "statechange,20N,1" when input N goes on.
 //
 //   BarixModule <port>                  listens on 127.0.0.1:<port> (0 picks a free one), as the module does
 //   BarixModule --connect <host> <port> connects to a lane that is itself a TCP server (isTCPServer)
@@ -20,7 +20,6 @@ namespace BarixModule
     static class Program
     {
         static readonly List<NetworkStream> m_streams = new List<NetworkStream>();
-        static readonly Dictionary<int, DateTime> m_relayOffAt = new Dictionary<int, DateTime>();
 
         static int Main(string[] args)
         {
@@ -132,18 +131,11 @@ namespace BarixModule
             int io, value;
             if (f.Length == 2 && f[0] == "getio" && int.TryParse(f[1], out io))
             {
-                DateTime offAt;
-                bool on;
-                lock (m_relayOffAt) on = m_relayOffAt.TryGetValue(io, out offAt) && offAt > DateTime.Now;
-                byte[] answer = Encoding.ASCII.GetBytes("state," + io + "," + (on ? 1 : 0) + "\r");
+                byte[] answer = Encoding.ASCII.GetBytes("state," + io + ",0\r");
                 stream.Write(answer, 0, answer.Length);
             }
             else if (f.Length == 3 && f[0] == "setio" && int.TryParse(f[1], out io) && int.TryParse(f[2], out value))
-            {
-                DateTime offAt = value == 0 ? DateTime.MinValue : value == 1 ? DateTime.MaxValue : DateTime.Now.AddMilliseconds(value * 100);
-                lock (m_relayOffAt) m_relayOffAt[io] = offAt;
                 Console.WriteLine("relay " + io + (value == 0 ? " off" : value == 1 ? " on" : " on for " + (value / 10.0).ToString(System.Globalization.CultureInfo.InvariantCulture) + " s"));
-            }
         }
 
         static void Send(string text)

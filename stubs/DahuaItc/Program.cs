@@ -1,5 +1,5 @@
-// Stands in for a Dahua ITC camera (a device) on 127.0.0.1:<port>, behind digest authentication
-// (basic is taken too). It serves
+// Stands in for a Dahua ITC camera (a device) on 127.0.0.1:<port>, behind digest authentication.
+// It serves
 //   GET /cgi-bin/snapManager.cgi?action=attachFileProc...  the plate event stream: a multipart
 //       stream in which each plate read is a text/plain part holding Events[0].Object.Text=<plate>,
 //       then an image/jpeg part with the read's picture;
@@ -181,11 +181,7 @@ namespace DahuaItc
 
         static bool Authorized(string method, string uri, string authorization)
         {
-            if (authorization == null)
-                return false;
-            if (authorization.StartsWith("Basic "))
-                return Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(6))) == s_user + ":" + s_password;
-            if (!authorization.StartsWith("Digest "))
+            if (authorization == null || !authorization.StartsWith("Digest "))
                 return false;
             Dictionary<string, string> p = new Dictionary<string, string>();
             foreach (Match m in Regex.Matches(authorization.Substring(7), @"(\w+)=(?:""([^""]*)""|([^,\s]*))"))

@@ -8,7 +8,6 @@
  * success; every handle (engine, processor, candidate list, candidate, error) is reference-counted
  * and freed by SIMPLELPR_ReferenceCounted_release; strings are UTF-16 owned by their object; on
  * failure the error is kept on the engine and handed out by SIMPLELPR_lastError_get.
- * One export of its own, TALVOTOR_liveHandles_get, counts the objects alive (read by the tests).
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -68,15 +67,11 @@ typedef struct
 
 typedef struct { Object obj; uint32_t count; Candidate **items; } Candidates;
 
-/* Objects alive in this process. */
-static int s_live;
-
 static void *newObject(size_t size, void (*destroy)(Object *))
 {
     Object *o = calloc(1, size);
     o->refs = 1;
     o->destroy = destroy;
-    __atomic_add_fetch(&s_live, 1, __ATOMIC_SEQ_CST);
     return o;
 }
 
@@ -92,7 +87,6 @@ static void release(void *h)
     {
         o->destroy(o);
         free(o);
-        __atomic_sub_fetch(&s_live, 1, __ATOMIC_SEQ_CST);
     }
 }
 
@@ -230,11 +224,6 @@ EXPORT ErrorInfo *SIMPLELPR_lastError_get(Engine *hEngine, uint32_t bClear)
     }
     pthread_mutex_unlock(&hEngine->lock);
     return err;
-}
-
-EXPORT uint32_t TALVOTOR_liveHandles_get(void)
-{
-    return __atomic_load_n(&s_live, __ATOMIC_SEQ_CST);
 }
 
 /* ---- candidates ---- */

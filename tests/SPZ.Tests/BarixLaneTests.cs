@@ -73,7 +73,7 @@ namespace SPZ.Tests
 
         public DataTable Rows(string plate)
         {
-            return Db.GetTableAsDatasetCustom($"SELECT * FROM carresults LEFT JOIN waitingcars USING(id) WHERE plate='{plate}'").GetDatatable();
+            return SPZ.Tests.Db.Sql("SELECT * FROM carresults LEFT JOIN waitingcars USING(id) WHERE plate=@p0", plate);
         }
 
         public int Count(string line)
@@ -109,9 +109,7 @@ namespace SPZ.Tests
             Module.Dispose();
             Camera.Dispose();
             File.Delete(m_image);
-            string gates = string.Join(",", Gates.Select(g => "'" + g + "'"));
-            Db.CustomExecuteNonQuery("DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
-                + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate IN ({gates}) OR c.outputGate IN ({gates}); DELETE FROM waitingcarsall WHERE gate IN ({gates})");
+            SPZ.Tests.Db.ForgetGates(Gates);
         }
     }
 
@@ -128,8 +126,7 @@ namespace SPZ.Tests
             public Lane()
             {
                 // The lists are read by Init.
-                Connection db = Db.Connect();
-                db.CustomExecuteNonQuery($"INSERT INTO blackList (plate, name) VALUES ('{Black}', 'Bad'); INSERT INTO whiteList (plate, name, priority) VALUES ('{White}', 'Boss', 1)");
+                Db.Sql("INSERT INTO blackList (plate, name) VALUES (@p0, 'Bad'); INSERT INTO whiteList (plate, name, priority) VALUES (@p1, 'Boss', 1)", Black, White);
                 L = new BarixLane("barix", g => Input(0, g[0], 1, 0, "<output>1</output><outputPriority>2</outputPriority><BXHoldIntputTime>3</BXHoldIntputTime>"
                         + $"<secCamera>cam</secCamera><tcpPort>{TcpPort}</tcpPort><tcpFormat>;PLATE;|;LIST;|;NAME;|;TIME;|;IMAGE;</tcpFormat>")
                     + Input(1, g[1], 2, 0, "<output>3</output>", ESPZOutputRestriction.eInsideOnly)
@@ -145,7 +142,7 @@ namespace SPZ.Tests
             public void Dispose()
             {
                 L.Dispose();
-                Db.Connect().CustomExecuteNonQuery($"DELETE FROM blackList WHERE plate='{Black}'; DELETE FROM whiteList WHERE plate='{White}'");
+                Db.Sql("DELETE FROM blackList WHERE plate=@p0; DELETE FROM whiteList WHERE plate=@p1", Black, White);
             }
         }
 

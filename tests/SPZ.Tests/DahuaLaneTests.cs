@@ -53,7 +53,7 @@ namespace SPZ.Tests
 
             public long Passes(string plate)
             {
-                return m_db.GetCountofSelect($"SELECT COUNT(*) FROM carresults WHERE inputGate='{Gate}' AND plate='{plate}'");
+                return Db.Count("carresults WHERE inputGate=@p0 AND plate=@p1", Gate, plate);
             }
 
             public void Dispose()
@@ -62,8 +62,7 @@ namespace SPZ.Tests
                 Camera.Dispose();
                 Board.Dispose();
                 File.Delete(m_jpeg);
-                m_db.CustomExecuteNonQuery("DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
-                    + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{Gate}'; DELETE FROM waitingcarsall WHERE gate='{Gate}'");
+                Db.ForgetGates(Gate);
             }
         }
 

@@ -15,11 +15,6 @@ namespace SPZ.Tests
     {
         const string Ip = "127.0.0.1";
 
-        static long Count(IRPCService db, string where)
-        {
-            return db.GetCountofSelect("SELECT COUNT(*) FROM " + where);
-        }
-
         [Fact]
         public void PassInThenOut_AndARefusedPassWaitsWithItsReason()
         {
@@ -27,28 +22,35 @@ namespace SPZ.Tests
             string plate = Db.Unique("P"), gateIn = Db.Unique("IN"), gateOut = Db.Unique("OUT");
             long ticksIn = DateTime.Now.Ticks;
             db.WriteInput(ticksIn, new PlateInfo { m_plate = plate, m_confidence = 90 }, "in", 0, "Jan", "Firma", "", gateIn, true, 0);
-            Assert.Equal(1, Count(db, $"carswithoutoutput JOIN carresults USING(id) WHERE plate='{plate}'"));
+            Assert.Equal(1, Db.Count("carswithoutoutput JOIN carresults USING(id) WHERE plate=@p0", plate));
             OutputCandidateMsg candidate = db.GetCandidateForOutput(plate);
             Assert.True(candidate.bRet);
             Assert.Equal(ticksIn, candidate.m_inputTicks);
             Assert.Equal("Firma", candidate.m_driverInfo.m_company);
 
             db.WriteOutput(new PlateInfo { m_plate = plate, m_confidence = 90 }, ticksIn + TimeSpan.TicksPerMinute, gateOut, 0, true, 0, "", "", "", 0);
-            Assert.Equal(1, Count(db, $"carstoday JOIN carresults USING(id) WHERE plate='{plate}' AND inputGate='{gateIn}' AND outputGate='{gateOut}'"));
-            Assert.Equal(0, Count(db, $"carswithoutoutput JOIN carresults USING(id) WHERE plate='{plate}'"));
+            Assert.Equal(1, Db.Count("carstoday JOIN carresults USING(id) WHERE plate=@p0 AND inputGate=@p1 AND outputGate=@p2", plate, gateIn, gateOut));
+            Assert.Equal(0, Db.Count("carswithoutoutput JOIN carresults USING(id) WHERE plate=@p0", plate));
             Assert.False(db.GetCandidateForOutput(plate).bRet);
 
             string refused = Db.Unique("R");
             db.WriteInput(ticksIn, new PlateInfo { m_plate = refused, m_TypZakazu = ESPZNotAllowed.eInBlacklist }, "in", 2, "", "", "", gateIn, false, 0);
-            Assert.Equal((long)ESPZNotAllowed.eInBlacklist, db.GetCountofSelect($"SELECT typNotAllowed FROM waitingcars JOIN carresults USING(id) WHERE plate='{refused}'"));
+            Assert.Equal((int)ESPZNotAllowed.eInBlacklist, Db.Sql("SELECT typNotAllowed FROM waitingcars JOIN carresults USING(id) WHERE plate=@p0", refused).Rows[0][0]);
 
             // The operator lets the refused car out as a parked one: that pass is closed, the refused one goes.
             string parked = Db.Unique("P");
             db.WriteInput(ticksIn, new PlateInfo { m_plate = parked }, "in", 0, "", "", "", gateIn, true, 0);
-            long idParked = db.GetCountofSelect($"SELECT id FROM carresults WHERE plate='{parked}'"), idRefused = db.GetCountofSelect($"SELECT id FROM carresults WHERE plate='{refused}'");
-            Assert.True(db.DelFromCWOandInsertToCarResults((int)idParked, (int)idRefused, parked, "", "", "", ticksIn + TimeSpan.TicksPerMinute, gateOut));
-            Assert.Equal(1, Count(db, $"carstoday JOIN carresults USING(id) WHERE id={idParked} AND outputGate='{gateOut}'"));
-            Assert.Equal(0, Count(db, $"carresults WHERE id={idRefused}"));
+            int idParked = Id(parked), idRefused = Id(refused);
+            Assert.True(db.DelFromCWOandInsertToCarResults(idParked, idRefused, parked, "", "", "", ticksIn + TimeSpan.TicksPerMinute, gateOut));
+            Assert.Equal(1, Db.Count("carstoday JOIN carresults USING(id) WHERE id=@p0 AND outputGate=@p1", idParked, gateOut));
+            Assert.Equal(0, Db.Count("carresults WHERE id=@p0", idRefused));
+            Db.ForgetGates(gateIn, gateOut);
+            Db.Sql("DELETE FROM carstoday WHERE id=@p0", idRefused);
+        }
+
+        static int Id(string plate)
+        {
+            return (int)Db.Sql("SELECT id FROM carresults WHERE plate=@p0", plate).Rows[0][0];
         }
 
         [Fact]
@@ -76,22 +78,13 @@ namespace SPZ.Tests
                 Assert.True(driver.m_priority);
                 db.UpdateOnePass(list.Item1, plate, 3);
                 Assert.Equal(3, db.GetList(list.Item1).m_list[plate].m_onePass);
+                Db.Sql($"DELETE FROM {list.Item2} WHERE plate=@p0", plate);
             }
 
             string company = Db.Unique("C");
-            db.CustomExecuteNonQuery($"INSERT INTO companies (name, capacity) VALUES ('{company}', 12)");
+            Db.Sql("INSERT INTO companies (name, capacity) VALUES (@p0, 12)", company);
             Assert.Equal(12, db.GetCompanies().m_list[company]);
-        }
-
-        [Fact]
-        public void WaitingOrderIsListedUntilDeleted()
-        {
-            IRPCService db = Db.Connect();
-            string gate = Db.Unique("G");
-            db.WriteWaitingOrder(DateTime.Now.Ticks, gate, 1);
-            Assert.Equal(1, db.GetWaitingOrders().m_list[gate]);
-            Assert.True(db.DeleteWaitingOrder(gate));
-            Assert.False(db.GetWaitingOrders().m_list.ContainsKey(gate));
+            Db.Sql("DELETE FROM companies WHERE name=@p0", company);
         }
 
         [Fact]
@@ -101,8 +94,8 @@ namespace SPZ.Tests
             string hw = Db.Unique("HW");
             int id = db.CheckDatabase(1, 1, hw, "mac", Ip);
             Assert.True(id > 0);
-            Assert.Equal(0, Count(db, "settings" + id));
-            Assert.Equal(0, Count(db, "log" + id));
+            Assert.Equal(0, Db.Count("settings" + id));
+            Assert.Equal(0, Db.Count("log" + id));
             Assert.Equal(-1, db.GetRealTimeTicks(hw, "mac", Ip).m_from[1]);
 
             db.WriteNewSettings("<settings/>", 1, hw);
@@ -119,7 +112,7 @@ namespace SPZ.Tests
             string hw = Db.Unique("HW"), text = Db.Unique("log");
             int id = db.CheckDatabase(1, 1, hw, "mac", Ip);
             db.WriteLog(text, id.ToString(), DateTime.Now.Ticks, 1, "12.00.00 01.01.2024");
-            Assert.Equal(1, Count(db, $"log{id} WHERE log='{text}'"));
+            Assert.Equal(1, Db.Count($"log{id} WHERE log=@p0", text));
             db.UpdateVersionOfSPZserver(hw, "1.2.3");
             Assert.Equal("1.2.3", db.GetVersionOfSPZserver(hw));
             Forget(db, hw, id);
@@ -127,7 +120,7 @@ namespace SPZ.Tests
 
         static void Forget(IRPCService db, string hw, int id)
         {
-            db.CustomExecuteNonQuery($"DELETE FROM servers WHERE hwToken='{hw}'; DROP TABLE settings{id}, log{id}");
+            Db.Sql($"DELETE FROM servers WHERE hwToken=@p0; DROP TABLE settings{id}, log{id}", hw);
         }
 
         [Fact]
@@ -145,7 +138,7 @@ namespace SPZ.Tests
 
             db.ChangeUserPass(user, newPass);
             Assert.Equal(user, db.CheckUser(user, newPass).m_userName);
-            int id = (int)db.GetCountofSelect($"SELECT id FROM users WHERE userName='{user}'");
+            int id = (int)Db.Sql("SELECT id FROM users WHERE userName=@p0", user).Rows[0][0];
             Assert.Equal(0, db.DeleteUser(user, id));
             Assert.Equal("", db.CheckUser(user, newPass).m_userName);
         }
@@ -184,13 +177,15 @@ namespace SPZ.Tests
         public void OldPassesMoveToTheMirror_OldImageFoldersAreDeleted()
         {
             IRPCService db = Db.Connect();
-            string plate = Db.Unique("M");
-            db.WriteInput(new DateTime(2000, 6, 1).Ticks, new PlateInfo { m_plate = plate }, "in", 0, "", "", "", Db.Unique("G"), true, 0);
-            long id = db.GetCountofSelect($"SELECT id FROM carresults WHERE plate='{plate}'");
+            string plate = Db.Unique("M"), gate = Db.Unique("G");
+            db.WriteInput(new DateTime(2000, 6, 1).Ticks, new PlateInfo { m_plate = plate }, "in", 0, "", "", "", gate, true, 0);
+            int id = Id(plate);
             db.MoveToMirror((DateTime.Today - new DateTime(2001, 1, 1)).Days, 0);
-            Assert.Equal(0, Count(db, $"carresults WHERE id={id}"));
-            Assert.Equal(0, Count(db, $"carswithoutoutput WHERE id={id}"));
-            Assert.Equal(1, Count(db, $"carresults_mirror WHERE id={id} AND plate='{plate}'"));
+            Assert.Equal(0, Db.Count("carresults WHERE id=@p0", id));
+            Assert.Equal(0, Db.Count("carswithoutoutput WHERE id=@p0", id));
+            Assert.Equal(1, Db.Count("carresults_mirror WHERE id=@p0 AND plate=@p1", id, plate));
+            Db.Sql("DELETE FROM carresults_mirror WHERE id=@p0", id);
+            Db.ForgetGates(gate);
 
             string dir = TempDir();
             string old = Directory.CreateDirectory(Path.Combine(dir, "2000_01_01")).FullName;
@@ -231,8 +226,9 @@ namespace SPZ.Tests
             db.WriteInput(ticks, new PlateInfo { m_plate = first }, "in", 0, "", "", "", gate, false, 0);
             db.WriteInput(ticks + TimeSpan.TicksPerSecond, new PlateInfo { m_plate = last }, "in", 0, "", "", "", gate, false, 0);
             db.SaveCustomParam("v", gate, 2, 1, true);
-            Assert.Equal(1, Count(db, $"carresults WHERE plate='{last}' AND customp2='v'"));
-            Assert.Equal(0, Count(db, $"carresults WHERE plate='{first}' AND customp2='v'"));
+            Assert.Equal(1, Db.Count("carresults WHERE plate=@p0 AND customp2='v'", last));
+            Assert.Equal(0, Db.Count("carresults WHERE plate=@p0 AND customp2='v'", first));
+            Db.ForgetGates(gate);
         }
 
         [Fact]

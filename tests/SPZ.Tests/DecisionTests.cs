@@ -106,8 +106,7 @@ namespace SPZ.Tests
         {
             MainThread.m_parkingSize = m_parkingSize;
             MainThread.m_companies = m_companies;
-            m_db.CustomExecuteNonQuery("DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
-                + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{m_gate}'; DELETE FROM waitingcarsall WHERE gate='{m_gate}'");
+            Db.ForgetGates(m_gate);
         }
     }
 }

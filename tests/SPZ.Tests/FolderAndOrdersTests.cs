@@ -26,9 +26,8 @@ namespace SPZ.Tests
 
             public void Dispose()
             {
-                L.Db.CustomExecuteNonQuery($"DELETE e FROM carsemergency e JOIN carresults c USING(id) WHERE c.inputGate='{L.Gates[2]}'; DELETE FROM waitingOrders WHERE gateID='{L.Gates[2]}'; "
-                    + $"DELETE c, o FROM carresults c LEFT JOIN carswithoutoutput o USING(id) WHERE c.inputGate='{L.Gates[2]}_B'");
                 L.Dispose();
+                Db.ForgetGates(L.Gates[2] + "_B");
                 Directory.Delete(Folder, true);
             }
         }
@@ -71,7 +70,7 @@ namespace SPZ.Tests
                 Assert.True(L.Db.GetWaitingOrders().m_list.ContainsKey(other));
 
                 L.Db.WriteWaitingOrder(DateTime.Now.Ticks, m_gate, 1);
-                Func<DataTable> emergency = () => L.Db.GetTableAsDatasetCustom($"SELECT * FROM carresults WHERE inputGate='{m_gate}' AND plate='{ServerCommon.EmergPlate}'").GetDatatable();
+                Func<DataTable> emergency = () => Db.Sql("SELECT * FROM carresults WHERE inputGate=@p0 AND plate=@p1", m_gate, ServerCommon.EmergPlate);
                 Assert.True(BarixLane.Until(() => emergency().Rows.Count == 1 && L.Count("setio,1,20") == setios + 2));
                 DataRow row = emergency().Rows[0];
                 string day = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pics", new DateTime((long)row["ticksInput"]).ToString("yyyy_MM_dd"));

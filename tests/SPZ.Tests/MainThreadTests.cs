@@ -178,9 +178,7 @@ namespace SPZ.Tests
         public void IsInListReadsTheListsInit_Loaded_AndIsEngineAllowedNeedsALicence()
         {
             string black = Db.Unique("B"), white = Db.Unique("W");
-            Connection db = Db.Connect();
-            db.CustomExecuteNonQuery($"INSERT INTO blackList (plate, name) VALUES ('{black}', 'Bad')");
-            db.CustomExecuteNonQuery($"INSERT INTO whiteList (plate, name, fromTime, toTime) VALUES ('{white}', 'Jan', '08:00', '09:00')");
+            Db.Sql("INSERT INTO blackList (plate, name) VALUES (@p0, 'Bad'); INSERT INTO whiteList (plate, name, fromTime, toTime) VALUES (@p1, 'Jan', '08:00', '09:00')", black, white);
             try
             {
                 var main = new MainThread();
@@ -203,7 +201,7 @@ namespace SPZ.Tests
             }
             finally
             {
-                db.CustomExecuteNonQuery($"DELETE FROM blackList WHERE plate='{black}'; DELETE FROM whiteList WHERE plate='{white}'");
+                Db.Sql("DELETE FROM blackList WHERE plate=@p0; DELETE FROM whiteList WHERE plate=@p1", black, white);
             }
         }
 

@@ -37,8 +37,7 @@ namespace SPZ.Tests
             using (Bitmap bmp = LprEngineTests.Draw(new Rectangle(60, 70, 480, 110), "BA123CD"))
                 bmp.Save(jpeg, ImageFormat.Jpeg);
             Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -loop 1 -i {jpeg} -t 300 -r 5 -pix_fmt yuv420p {video}") { UseShellExecute = false }).WaitForExit();
-            Connection db = Db.Connect();
-            Func<DataTable> rows = () => db.GetTableAsDatasetCustom($"SELECT plate, speed, country FROM carresults WHERE inputGate='{gate}'").GetDatatable();
+            Func<DataTable> rows = () => Db.Sql("SELECT plate, speed, country FROM carresults WHERE inputGate=@p0", gate);
             var main = new MainThread();
             using (var module = new StandIn("BarixModule", "0"))
             {
@@ -78,8 +77,7 @@ namespace SPZ.Tests
                     finally
                     {
                         main.Stop();
-                        db.CustomExecuteNonQuery($"DELETE c, t, o, w FROM carresults c LEFT JOIN carstoday t USING(id) LEFT JOIN carswithoutoutput o USING(id) "
-                            + $"LEFT JOIN waitingcars w USING(id) WHERE c.inputGate='{gate}'");
+                        Db.ForgetGates(gate);
                         File.Delete(jpeg);
                         File.Delete(video);
                     }
