@@ -9,7 +9,7 @@ export MONO_IOMAP=all
 export OMP_THREAD_LIMIT=1
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
-PACKAGES="mono-complete mariadb-server mariadb-client libtesseract-dev tesseract-ocr-eng socat libvlc-dev vlc-plugin-base vlc-plugin-video-output ffmpeg gcc make"
+PACKAGES="mono-complete mariadb-server mariadb-client libtesseract-dev tesseract-ocr-eng socat libvlc-dev vlc-plugin-base vlc-plugin-video-output ffmpeg gcc make xvfb xauth"
 DB_NAME=spz
 DB_USER=spz
 
@@ -67,7 +67,8 @@ case "${1:-}" in
         db_up
         build
         preload
-        dotnet test SPZ.sln --no-build -nologo
+        # WinForms (the grid of job 20's test) needs a display: Xvfb's.
+        xvfb-run -a dotnet test SPZ.sln --no-build -nologo
         ;;
     start)
         install_deps
