@@ -24,22 +24,29 @@ namespace SPZ.Tests
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpperInvariant();
         }
 
-        /// <summary>Runs a test's own SQL on the same database, its values given as the parameters
-        /// @p0, @p1, ...; gives the rows it selects.</summary>
-        public static DataTable Sql(string sql, params object[] values)
+        /// <summary>The registry's values that Connection reads too; run.sh gives the user an empty password.</summary>
+        static readonly string s_conString = ConString();
+
+        static string ConString()
         {
             string server = "", database = "", user = "";
             Settings.GetValue("server", ref server, "", 2);
             Settings.GetValue("database", ref database, "", 2);
             Settings.GetValue("user", ref user, "", 2);
-            // run.sh gives the user an empty password.
-            using (var command = new MySqlCommand(sql, new MySqlConnection($"Server={server};Database={database};Uid={user};Pwd=;")))
+            return $"Server={server};Database={database};Uid={user};Pwd=;";
+        }
+
+        /// <summary>Runs a test's own SQL on the same database, its values given as the parameters
+        /// @p0, @p1, ...; gives the rows it selects.</summary>
+        public static DataTable Sql(string sql, params object[] values)
+        {
+            using (var connection = new MySqlConnection(s_conString))
+            using (var command = new MySqlCommand(sql, connection))
             {
                 for (int i = 0; i < values.Length; i++)
                     command.Parameters.AddWithValue("@p" + i, values[i]);
                 var rows = new DataTable();
                 new MySqlDataAdapter(command).Fill(rows);
-                command.Connection.Dispose();
                 return rows;
             }
         }
