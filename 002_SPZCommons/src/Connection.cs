@@ -151,7 +151,7 @@ public class Connection : IRPCService
                         ProcessStartInfo info = proc.StartInfo;
                         info.FileName = "cmd.exe";
                         info.WindowStyle = ProcessWindowStyle.Hidden;
-                        info.Arguments = string.Format("/c mklink /D C:\\xampp\\htdocs\\ecv\\pic \"{0}\"", m_imageDirectory);
+                        info.Arguments = string.Format("/c mklink /D C:\\xampp\\htdocs\\ecv\\pic \"{0}\"", dir);
                         proc.Start();
                         proc.WaitForExit();
                     }
@@ -383,6 +383,7 @@ public class Connection : IRPCService
 
                 if (bLast >= 0)
                 {
+                    conlast.Close();
                     if ((conlast = NewConnection()) == null) return;
                     lastcmd = string.Format("UPDATE carresults SET plate2In = {0} WHERE id = {1}", plate.m_secondPlate.ToSQLString(), bLast);
                     cmdlast = new MySqlCommand(lastcmd, conlast);
@@ -398,6 +399,7 @@ public class Connection : IRPCService
                     msginfoLast.id = gate;
                     SaveImage(msginfoLast);
                 }
+                conlast.Close();
 
             }
 
@@ -704,7 +706,7 @@ public class Connection : IRPCService
 
                         InsertToOtherTables(newIdofOutputAux, tablename, plate.m_plate, (int)ESPZInputType.eOutput);
 
-                        InsertToOtherTables(newIdofOutput, "waitingcars", plate.m_plate, (int)ESPZInputType.eOutput, plate.m_TypZakazu);
+                        InsertToOtherTables(newIdofOutputAux, "waitingcars", plate.m_plate, (int)ESPZInputType.eOutput, plate.m_TypZakazu);
 
                     }
                 }
@@ -729,6 +731,7 @@ public class Connection : IRPCService
                 }
                 if (bLast >= 0)
                 {
+                    con.Close();
                     if ((con = NewConnection()) == null) return;
                     lastcmd = string.Format("UPDATE {0} SET plate2Out = {1} WHERE id = {2}", "carresults", plate.m_secondPlate.ToSQLString(), bLast);
                     cmdlast = new MySqlCommand(lastcmd, con);
@@ -744,6 +747,7 @@ public class Connection : IRPCService
                     msginfoLast.id = outputGate;
                     SaveImage(msginfoLast);
                 }
+                con.Close();
                
             }
 
@@ -813,7 +817,7 @@ public class Connection : IRPCService
                     sql = string.Format("SELECT outputGate FROM {0} WHERE id = '{1}'", "carresults", pom2);
                     cmd = new MySqlCommand(sql, con);
                     object res1 = cmd.ExecuteScalar();
-                    InsertToOtherTables(pom2, res1 == null ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
+                    InsertToOtherTables(pom2, Convert.ToString(res1) == "" ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
                 }
 
                 if (pom >= 0)
@@ -1244,7 +1248,11 @@ public class Connection : IRPCService
 
             if ((con = NewConnection()) == null) return retMsg;
             DataTable retTable = GetTable(sql);
-            if (retTable == null || retTable.Rows.Count == 0) return retMsg;
+            if (retTable == null || retTable.Rows.Count == 0)
+            {
+                con.Close();
+                return retMsg;
+            }
 
             retMsg.m_settings = retTable.Rows[0]["value"].ToString();
             long.TryParse(retTable.Rows[0]["ticks"].ToString(), out retMsg.m_lastTicks);
@@ -2574,6 +2582,7 @@ public class Connection : IRPCService
                 {
                     Image image = Image.FromFile(Path.GetFullPath(fullPath + ".jpg"));
                     retMsg.imgArray = ServerCommon.Image2Byte(image);
+                    image.Dispose();
                 }
                 else
                 {
@@ -2587,6 +2596,7 @@ public class Connection : IRPCService
                         }
                         Image image = Image.FromFile(s);
                         retMsg.imgArray = ServerCommon.Image2Byte(image);
+                        image.Dispose();
                     }
                 }
             }

@@ -66,10 +66,7 @@ namespace SPZCommons
             {
                 if (File.Exists(filePath))
                 {
-                    using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite))
-                    {
-                        return System.Drawing.Image.FromStream(fs, false, false);
-                    }
+                    return System.Drawing.Image.FromStream(new MemoryStream(File.ReadAllBytes(filePath)), false, false);
                 }
                 return null;
             }

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using MySql.Data.MySqlClient;
 using SPZCommons;
 using Xunit;
 
@@ -51,6 +52,54 @@ namespace SPZ.Tests
         static int Id(string plate)
         {
             return (int)Db.Sql("SELECT id FROM carresults WHERE plate=@p0", plate).Rows[0][0];
+        }
+
+        [Fact]
+        public void RefusedPassesAreFiledAsDeniedInputOrOutput()
+        {
+            // Through the middle layer, pointed again at the registry's server.
+            IRPCService db = new RPCMiddleLayer(Db.Connect());
+            string server = "";
+            Settings.GetValue("server", ref server, "", 2);
+            db.ChangeServer(server);
+            Assert.True(db.SPZTSSTESTCONNECTION());
+
+            // A refused output is filed as a denied output when another car leaves by its gate.
+            string gate = Db.Unique("G"), refusedOut = Db.Unique("O");
+            db.WriteOutput(new PlateInfo { m_plate = refusedOut }, DateTime.Now.Ticks, gate, 0, false, 0, "", "", "", 0);
+            db.DelFromWCAndInsertToCDIorCDOafterOutput(Db.Unique("P"), gate);
+            Assert.Equal(1, Db.Count("carsdeniedoutput WHERE id=@p0", Id(refusedOut)));
+
+            // A refused input still waiting but also without output is filed as a denied input when the car comes in again.
+            string plate = Db.Unique("I");
+            db.WriteInput(DateTime.Now.Ticks, new PlateInfo { m_plate = plate }, "in", 0, "", "", "", gate, false, 0);
+            int refusedIn = Id(plate);
+            Db.Sql("INSERT INTO carswithoutoutput (id) VALUES (@p0)", refusedIn);
+            db.WriteInput(DateTime.Now.Ticks, new PlateInfo { m_plate = plate }, "in", 0, "", "", "", gate, true, 0);
+            Assert.Equal(1, Db.Count("carsdeniedinput WHERE id=@p0", refusedIn));
+            Assert.Equal(0, Db.Count("carsdeniedoutput WHERE id=@p0", refusedIn));
+            Db.ForgetGates(gate);
+        }
+
+        [Fact]
+        public void SecondPlatesAndMissingSettingsLeaveNoConnectionOpen()
+        {
+            IRPCService db = Db.Connect();
+            string gate = Db.Unique("G"), plate = Db.Unique("S");
+            long ticks = DateTime.Now.Ticks;
+            MySqlConnection.ClearAllPools();
+            long before = OpenConnections();
+            db.WriteInput(ticks, new PlateInfo { m_plate = plate, m_secondPlate = Db.Unique("T") }, "in", 0, "", "", "", gate, true, 0);
+            db.WriteOutput(new PlateInfo { m_plate = plate, m_secondPlate = Db.Unique("T") }, ticks + TimeSpan.TicksPerMinute, gate, 0, true, 0, "", "", "", 0);
+            Assert.False(db.GetSettings(-1, "", "", "").bRet);
+            MySqlConnection.ClearAllPools();
+            Assert.Equal(before, OpenConnections());
+            Db.ForgetGates(gate);
+        }
+
+        static long OpenConnections()
+        {
+            return Db.Count("information_schema.PROCESSLIST WHERE DB=DATABASE()");
         }
 
         [Fact]
