@@ -116,7 +116,7 @@ namespace SPZServerSerivce
                                 else
                                 {
                                     Logger.Log("BLOK*[ROVNAKA ZNACKA :]_| " + m_plateITC.m_plate + " |+>POVOLENE o "
-                                               + (m_inp.m_samePlateAfter - (nowTime - oldTime).Seconds) + " s" + m_inp.m_id + Environment.NewLine);
+                                               + (m_inp.m_samePlateAfter - (int)(nowTime - oldTime).TotalSeconds) + " s" + m_inp.m_id + Environment.NewLine);
                                     // Marked as saved so the blocked repeat is not treated as a
                                     // pending unsaved pass.
                                     m_bLastWasSave = true;//dole uz ukladane nebude a tu sa to nastavi na true na pripad  ...
@@ -238,15 +238,6 @@ namespace SPZServerSerivce
                         }
                     }
                 }
-                if (emergency != (int)ESPZcamAemerg.eGeneralCam)
-                {
-                    SaveImage(ref plate, time.Ticks, true);
-                }
-                else
-                {
-                    
-                }
-                
                 bool prenos = true;
                 ESPZInList inList = ESPZInList.eNotInList;
                 DriverInfo driverInfo = new DriverInfo();

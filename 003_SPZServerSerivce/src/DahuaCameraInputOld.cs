@@ -77,14 +77,12 @@ namespace SPZServerSerivce{
     {
       // Convert Base64 String to byte[]
       byte[] imageBytes = Convert.FromBase64String(base64String);
-      // Image.FromStream needs its stream kept open for the image's whole life, so it matters that
-      // this image is returned while the stream is disposed.
-      using (MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-      {
+      // Image.FromStream needs its stream kept open for the image's whole life, so the stream is
+      // left to the image rather than disposed here.
+      MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
       // Convert byte[] to Image
       Image image = Image.FromStream(ms, false, false);
       return image;
-      }
     }
 
     /// <summary>

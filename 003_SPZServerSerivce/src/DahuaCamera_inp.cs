@@ -104,6 +104,8 @@ namespace SPZServerSerivce
                                 // for the hold time. Holding the lock that long would make
                                 // TryEnter drop every read in the meantime. The thread starts even
                                 // when the relay board send failed.
+                                // Taken now: a settings reload may clear m_input while this thread sleeps.
+                                InputInfo inp = m_input.m_inp;
                                 new Thread(() =>
                                 {
                                     try
@@ -111,16 +113,16 @@ namespace SPZServerSerivce
                                         // The output camera must be registered in m_cameras as an
                                         // ItcCamera. A missing key or a plain Camera throws, and
                                         // the inner catch only logs it.
-                                        Camera cam = (Camera)m_cameras[m_input.m_inp.m_camID_Output];
-                                        Logger.Log(m_input.m_inp.m_camID_Output);
+                                        Camera cam = (Camera)m_cameras[inp.m_camID_Output];
+                                        Logger.Log(inp.m_camID_Output);
                                         ItcCamera itcCam = (ItcCamera)cam;
                                         int R2 = 3;
                                         // 3 attempts of RelayOn, each with a 2000 ms timeout. A
                                         // 700 ms pause and a log line happen only when a relay is
                                         // configured; with -1 the retries run without delay.
-                                        while (R2 > 0 && !itcCam.RelayOn(m_input.m_inp.m_outputCamRele, 2000))
+                                        while (R2 > 0 && !itcCam.RelayOn(inp.m_outputCamRele, 2000))
                                         {
-                                            if (m_input.m_inp.m_outputCamRele != -1)
+                                            if (inp.m_outputCamRele != -1)
                                             {
                                                 Logger.Log("SendData_Fail_REALAY_open: " + R2 + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                                 Thread.Sleep(700);
@@ -131,11 +133,11 @@ namespace SPZServerSerivce
                                         // seconds, then switch it off with the same retry rule. If
                                         // every RelayOn attempt failed, RelayOff is still
                                         // attempted.
-                                        System.Threading.Thread.Sleep((int)m_input.m_inp.m_BxHoldInputTimne * 1000);
+                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
                                         R2 = 3;
-                                        while (R2 > 0 && !itcCam.RelayOff(m_input.m_inp.m_outputCamRele, 2000))
+                                        while (R2 > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                                         {
-                                            if (m_input.m_inp.m_outputCamRele != -1)
+                                            if (inp.m_outputCamRele != -1)
                                             {
                                                 Logger.Log("SendData_Fail_REALAY_close: " + R2 + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                                 Thread.Sleep(700);
@@ -236,28 +238,30 @@ namespace SPZServerSerivce
                                     m_input.ResetSaveInCaseOfFailure();
                                 }
                                 
+                                // Taken now: a settings reload may clear m_input while this thread sleeps.
+                                InputInfo inp = m_input.m_inp;
                                 new Thread(() =>
                                 {
                                     try
                                     {
-                                        Camera cam = (Camera)m_cameras[m_input.m_inp.m_camID_Output];
-                                        Logger.Log(m_input.m_inp.m_camID_Output);
+                                        Camera cam = (Camera)m_cameras[inp.m_camID_Output];
+                                        Logger.Log(inp.m_camID_Output);
                                         ItcCamera itcCam = (ItcCamera)cam;
                                         int R2 = 3;
-                                        while (R2 > 0 && !itcCam.RelayOn(m_input.m_inp.m_outputCamRele, 2000))
+                                        while (R2 > 0 && !itcCam.RelayOn(inp.m_outputCamRele, 2000))
                                         {
-                                            if (m_input.m_inp.m_outputCamRele != -1)
+                                            if (inp.m_outputCamRele != -1)
                                             {
                                                 Logger.Log("SendData_Fail_REALAY_open: " + R2 + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                                 Thread.Sleep(700);
                                             }
                                             R2--;
                                         }
-                                        System.Threading.Thread.Sleep((int)m_input.m_inp.m_BxHoldInputTimne * 1000);
+                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
                                         R2 = 3;
-                                        while (R2 > 0 && !itcCam.RelayOff(m_input.m_inp.m_outputCamRele, 2000))
+                                        while (R2 > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                                         {
-                                            if (m_input.m_inp.m_outputCamRele != -1)
+                                            if (inp.m_outputCamRele != -1)
                                             {
                                                 Logger.Log("SendData_Fail_REALAY_close: " + R2 + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                                 Thread.Sleep(700);
@@ -507,6 +511,8 @@ namespace SPZServerSerivce
                     }
                     Logger.Log("SendData_BF_ITC:+>time from:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine + m_barixComunicator.ipAddress + ":");
                     m_barixComunicator.SendData(rele, rt, "");
+                    // Taken now: a settings reload may clear m_input while this thread sleeps.
+                    InputInfo inp = m_input.m_inp;
                     new Thread(() =>
                     {
                         try
@@ -516,24 +522,24 @@ namespace SPZServerSerivce
                             // error is logged.
                             if (m_cameras.Count == 0)
                                 return;
-                            Camera cam = (Camera)m_cameras[m_input.m_inp.m_camID_Output];
+                            Camera cam = (Camera)m_cameras[inp.m_camID_Output];
                             ItcCamera itcCam = (ItcCamera)cam;
-                            Logger.Log(m_input.m_inp.m_camID_Output);
+                            Logger.Log(inp.m_camID_Output);
                             int R = 3;
-                            while (R > 0 && !itcCam.RelayOn(m_input.m_inp.m_outputCamRele, 2000))
+                            while (R > 0 && !itcCam.RelayOn(inp.m_outputCamRele, 2000))
                             {
-                                if (m_input.m_inp.m_outputCamRele != -1)
+                                if (inp.m_outputCamRele != -1)
                                 {
                                     Logger.Log("SendData_Fail_REALAY_open: " + R + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                     Thread.Sleep(700);
                                 }
                                 R--;
                             }
-                            System.Threading.Thread.Sleep((int)m_input.m_inp.m_BxHoldInputTimne * 1000);
+                            System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
                             R = 3;
-                            while (R > 0 && !itcCam.RelayOff(m_input.m_inp.m_outputCamRele, 2000))
+                            while (R > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                             {
-                                if (m_input.m_inp.m_outputCamRele != -1)
+                                if (inp.m_outputCamRele != -1)
                                 {
                                     Logger.Log("SendData_Fail_REALAY_close: " + R + "+ >>time to:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
                                     Thread.Sleep(700);

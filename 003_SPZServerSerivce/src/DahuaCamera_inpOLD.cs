@@ -174,8 +174,12 @@ namespace SPZServerSerivce
                                         + (m_input == null ? " NULL" : m_input.m_inp.m_id));
 
                 // Tears down the previous input and relay connection first so the old and new
-                // configuration never run together.
+                // configuration never run together; a relay connection that other inputs share
+                // through the dictionary is connected again, since they keep using it.
+                BarixComunication shared = m_barixComunicator;
                 DeleteInputs();// zabranuje genom fungovat zaroven
+                if (barixComunicators.ContainsValue(shared))
+                    shared.Connect(shared.ipAddress, shared.GetPort());
                 // An unused or unlicensed input returns with the timer stopped, so Execute never
                 // runs for it.
                 if (ffInfo.m_input.m_type == ESPZInputType.eDisabled) return;

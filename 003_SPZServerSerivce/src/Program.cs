@@ -173,9 +173,12 @@ namespace SPZServerSerivce
 							return true;
 
 						case "-server":
-							// If -server is the last argument, Current throws; the outer catch
-							// logs this and false is returned.
-							stringEnum.MoveNext();
+							// A -server without a value writes nothing, and the service is not run.
+							if (!stringEnum.MoveNext())
+							{
+								Console.WriteLine("-server needs the main server's host");
+								return true;
+							}
 							ChangeSettings("mainServer", stringEnum.Current.ToString());
 							bServerFound = true;
 							// Keeps scanning, so several -server switches each write the setting

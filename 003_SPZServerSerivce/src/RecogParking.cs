@@ -128,15 +128,12 @@ namespace SPZServerSerivce
                 int width = 800;
                 int height = 600;
 
-                // Only the part before 'x' is parsed first; if the height does not parse, both
-                // fall back to 800x600.
-                if (int.TryParse(plateInfo.m_resolution.Split('x')[0], out width))
+                // Unless both parts of "WxH" parse, both fall back to 800x600.
+                string[] resolution = plateInfo.m_resolution.Split('x');
+                if (resolution.Length != 2 || !int.TryParse(resolution[0], out width) || !int.TryParse(resolution[1], out height))
                 {
-                    if (!int.TryParse(plateInfo.m_resolution.Split('x')[1], out height))
-                    {
-                        width = 800;
-                        height = 600;
-                    }
+                    width = 800;
+                    height = 600;
                 }
                 image.Create(1, width, height, 0);
 
@@ -145,18 +142,21 @@ namespace SPZServerSerivce
                 {
                     
                     // Start, AddImage and the result wait must run in this order; the engine is
-                    // closed only after results are read.
+                    // closed only after results are read, or after any of them throws.
                     CPD.Start();
                     CPD.AddImage(1, image);
                     rtn = CheckResult(ref CPD, plateInfo);
-                    CPD.Close();
-                    CPD.Dispose();
                     // A successful pass returns true regardless of what CheckResult reported.
                     return true;
                 }
                 catch (Exception ex)
                 {
                     Logger.Log(ex, "");
+                }
+                finally
+                {
+                    CPD.Close();
+                    CPD.Dispose();
                 }
             }
             catch (Exception ex)
@@ -189,14 +189,12 @@ namespace SPZServerSerivce
                 cpd.SetProperty("anpr1/size_min", m_settings.SizeMin); Logger.Log("CPD size_min=" + m_settings.SizeMin);
                 cpd.SetProperty("anpr1/size", m_settings.Size); Logger.Log("CPD size=" + m_settings.Size);
                 cpd.SetProperty("anpr1/size_max", m_settings.SizeMax); Logger.Log("CPD size_max=" + m_settings.SizeMax);
-                // The same "anpr1/slope" key is set three times, so only SlopeMax stays in effect;
-                // the same holds for slant below.
-                cpd.SetProperty("anpr1/slope", m_settings.SlopeMin); Logger.Log("CPD m_slope_min=" + m_settings.SlopeMin);
+                cpd.SetProperty("anpr1/slope_min", m_settings.SlopeMin); Logger.Log("CPD m_slope_min=" + m_settings.SlopeMin);
                 cpd.SetProperty("anpr1/slope", m_settings.Slope); Logger.Log("CPD m_slope=" + m_settings.Slope);
-                cpd.SetProperty("anpr1/slope", m_settings.SlopeMax); Logger.Log("CPD m_slope_max=" + m_settings.SlopeMax);
-                cpd.SetProperty("anpr1/slant", m_settings.SlantMin); Logger.Log("CPD m_slant_min=" + m_settings.SlantMin);
+                cpd.SetProperty("anpr1/slope_max", m_settings.SlopeMax); Logger.Log("CPD m_slope_max=" + m_settings.SlopeMax);
+                cpd.SetProperty("anpr1/slant_min", m_settings.SlantMin); Logger.Log("CPD m_slant_min=" + m_settings.SlantMin);
                 cpd.SetProperty("anpr1/slant", m_settings.Slant); Logger.Log("CPD m_slant=" + m_settings.Slant);
-                cpd.SetProperty("anpr1/slant", m_settings.SlantMax); Logger.Log("CPD m_slant_max=" + m_settings.SlantMax);
+                cpd.SetProperty("anpr1/slant_max", m_settings.SlantMax); Logger.Log("CPD m_slant_max=" + m_settings.SlantMax);
             }
             catch (Exception ex)
             {
@@ -284,7 +282,7 @@ namespace SPZServerSerivce
                     {
                         result.Dispose();
                         Logger.Log("NENASIEL L");
-                        basic.RecognPlate(ref plateInfo);
+                        basic?.RecognPlate(ref plateInfo);
                         Logger.Log("B ?>>> " + plateInfo.m_plate);
                     }
                     result.Dispose();

@@ -26,7 +26,7 @@ namespace SPZServerSerivce
         int w = -1;
 
         /// <summary>
-        /// Serialises calls to the shared processor.
+        /// Serialises calls to the shared processor and to the crop window.
         /// </summary>
         object oLock = new object();
         public override void DeleteEngine()
@@ -252,8 +252,10 @@ namespace SPZServerSerivce
             var cropRect = new Rectangle(x, y, w, h);
             // Clone throws if the rectangle leaves the bitmap; RecognPlate then logs the error and
             // returns false.
-            var cropped = new Bitmap((Image)bitmap).Clone(cropRect, bitmap.PixelFormat);
-            return cropped;
+            using (var copy = new Bitmap((Image)bitmap))
+            {
+                return copy.Clone(cropRect, bitmap.PixelFormat);
+            }
 
         }
         /// <summary>
@@ -263,20 +265,24 @@ namespace SPZServerSerivce
         public override bool RecognPlate(ref PlateInfo plateInfo)
         {
             bool rtn = false;
-
+            MemoryStream mem = null;
+            Bitmap img = null, cropped = null, tmp = null;
             try
             {
 
                 if (plateInfo.m_byteImg == null)
                     return rtn;
-                var mem = new MemoryStream(plateInfo.m_byteImg);
-                var tmp = new Bitmap(mem);
+                mem = new MemoryStream(plateInfo.m_byteImg);
+                img = cropped = new Bitmap(mem);
                 // Cropping is tried only while a valid window exists, because ComputeArea sets
                 // resX to -1 when the window is invalid.
-                if (resX != -1 && resY != -1)
-                    tmp = CropBitmap(tmp);
+                lock (oLock)
+                {
+                    if (resX != -1 && resY != -1)
+                        cropped = CropBitmap(img);
+                }
                 // The image is converted to 24-bit RGB before analysis.
-                tmp = Get24bppRgb(tmp);
+                tmp = Get24bppRgb(cropped);
                 if (proc == null)
                 {
                     return rtn;
@@ -345,6 +351,16 @@ namespace SPZServerSerivce
                 Logger.Log(ex, "");
                 rtn = false;
             }
+            finally
+            {
+                // Each step may return its input, so only distinct bitmaps are disposed.
+                if (tmp != cropped)
+                    tmp?.Dispose();
+                if (cropped != img)
+                    cropped?.Dispose();
+                img?.Dispose();
+                mem?.Dispose();
+            }
             return rtn;
         }
 
@@ -357,14 +373,16 @@ namespace SPZServerSerivce
         {
             try
             {
-                var tmp = new Bitmap((Image)image);
-                var newImage = new Bitmap(tmp.Width, tmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-
-                using (Graphics gr = Graphics.FromImage(newImage))
+                using (var tmp = new Bitmap((Image)image))
                 {
-                    gr.DrawImage(tmp, new Rectangle(0, 0, newImage.Width, newImage.Height));
+                    var newImage = new Bitmap(tmp.Width, tmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+
+                    using (Graphics gr = Graphics.FromImage(newImage))
+                    {
+                        gr.DrawImage(tmp, new Rectangle(0, 0, newImage.Width, newImage.Height));
+                    }
+                    return newImage;
                 }
-                return newImage;
             }
             catch (Exception)
             {

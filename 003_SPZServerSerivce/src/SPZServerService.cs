@@ -20,21 +20,21 @@ public enum ServiceState
 }
 
 /// <summary>
-/// Mirrors the native SERVICE_STATUS layout passed by ref to SetServiceStatus; field order must not
-/// change.
+/// Mirrors the native SERVICE_STATUS layout passed by ref to SetServiceStatus: seven 32-bit
+/// DWORDs; field order must not change.
 /// </summary>
 public struct ServiceStatus
 {
 	/// <summary>
 	/// dwServiceType stays 0 here, since OnStart and OnStop only set the state and the wait hint.
 	/// </summary>
-	public long dwServiceType;
+	public int dwServiceType;
 	public ServiceState dwCurrentState;
-	public long dwControlsAccepted;
-	public long dwWin32ExitCode;
-	public long dwServiceSpecificExitCode;
-	public long dwCheckPoint;
-	public long dwWaitHint;
+	public int dwControlsAccepted;
+	public int dwWin32ExitCode;
+	public int dwServiceSpecificExitCode;
+	public int dwCheckPoint;
+	public int dwWaitHint;
 };
 
 namespace SPZServerSerivce
@@ -145,12 +145,12 @@ namespace SPZServerSerivce
             switch ((Defines.eCommands)command)
             {
                 case Defines.eCommands.SETTINGS_CHANGE:
-                    // m_mainThrd is set only once ServiceMain runs, so a command that arrives
-                    // earlier meets a null field.
-                    m_mainThrd.OnNewSettinigs();
+                    // m_mainThrd is set only once ServiceMain runs; a command that arrives earlier
+                    // is dropped, since Init reads the settings and licence anyway.
+                    m_mainThrd?.OnNewSettinigs();
                     break;
                 case Defines.eCommands.CHECK_LICENSE:
-                    m_mainThrd.CheckLicense();
+                    m_mainThrd?.CheckLicense();
                     break;
             }
         }

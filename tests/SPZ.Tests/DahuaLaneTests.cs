@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -108,6 +109,40 @@ namespace SPZ.Tests
             {
                 Db.Connect().WriteWaitingOrder(DateTime.Now.Ticks, lane.Gate, 0);
                 Assert.True(OpenedOnce(lane));
+            }
+        }
+
+        // The old lane stays compiled: its second settings load must leave the relay board it
+        // shares with other inputs connected.
+        [Fact]
+        public void OldLaneReloadKeepsTheSharedBoardConnected()
+        {
+            int port = MainThreadTests.FreePort();
+            using (var board = new StandIn("BarixModule", port.ToString()))
+            {
+                board.WaitFor("listening");
+                var shared = new BarixComunication(false);
+                shared.Connect("127.0.0.1", port);
+                var boards = new Dictionary<string, BarixComunication> { { "127.0.0.1", shared } };
+                var info = new ITCinfo { m_id = 0 };
+                info.m_input.m_type = ESPZInputType.eInput;
+                info.m_input.m_version = ESPZEngineVersion.eZALVINIALpr;
+                info.m_input.m_id = Db.Unique("O");
+                info.m_input.m_outputBarixID = "127.0.0.1";
+                var lane = new DahuaCamera_inpOLD();
+                for (int load = 0; load < 2; load++)
+                    lane.OnNewSettings(info, new Dictionary<string, Camera>(), (int)ESPZLicenseType.eBasic,
+                        new Dictionary<string, Pair>(), new Dictionary<string, BarixIndex>(), ref boards);
+                try
+                {
+                    Assert.NotNull(board.WaitFor("connected:", 20000));
+                    Assert.True(shared.SendData(1, 1));
+                    Assert.NotNull(board.WaitFor("setio,1,10"));
+                }
+                finally
+                {
+                    lane.DeleteInputs();
+                }
             }
         }
     }
