@@ -151,13 +151,13 @@ namespace SPZCommons
         {
             try
             {
+                // Set before stopping the player so a tick seeing it stopped neither restarts it
+                // nor re-arms the timer.
+                forceStopTimer = true;
                 if (m_player.IsPlaying)
                 {
                     m_player.Stop();
                 }
-                // Set after stopping the player so a tick already running cannot re-arm the timer
-                // once this returns.
-                forceStopTimer = true;
                 m_playingCheckTimer.Stop();
             }
             catch (Exception e)
@@ -259,12 +259,17 @@ namespace SPZCommons
             {
                 // Another caller may already have restored playback while this one waited for the
                 // lock.
+                // The tick stopped the timer, so it is re-armed here as Play would have done.
                 if (m_player.IsPlaying)
+                {
+                    if (forceStopTimer==false) m_playingCheckTimer.Start();
                     return;
+                }
 
                  m_player.Stop();
                  m_player.Dispose();
-                 m_media.Dispose();
+                 // Null when no media was ever made (no stream path, or Play failed making it).
+                 if (m_media != null) m_media.Dispose();
 
                  m_player = m_factory.CreatePlayer<IVideoPlayer>();
                  m_memRenderer = m_player.CustomRenderer;
@@ -287,18 +292,27 @@ namespace SPZCommons
 
         public Image GetPictureImage()
         {
+            // Like GetPicture: null rather than waiting while a restart replaces the renderer.
+            if (!Monitor.TryEnter(m_lockMonitorRestartStream))
+                return null;
             try
             {
 
                  // Returns a clone so the caller does not share the renderer's current frame
                  // object; null on any failure.
-                 Image copyOfYourFrame = (System.Drawing.Image)(m_memRenderer.CurrentFrame.Clone());               
-                return copyOfYourFrame;
+                 using (Bitmap frame = m_memRenderer.CurrentFrame)
+                 {
+                     return (System.Drawing.Image)(frame.Clone());
+                 }
             }
             catch (Exception e)
             {
                 Logger.Log(System.Reflection.MethodBase.GetCurrentMethod() + " > " + e);
                 return null;
+            }
+            finally
+            {
+                Monitor.Exit(m_lockMonitorRestartStream);
             }
         }
 
@@ -316,20 +330,28 @@ namespace SPZCommons
             {
                 try
                 {
-                       Bitmap bmp = new Bitmap(m_memRenderer.CurrentFrame);
-
+                    // Only the bytes leave here, so both bitmaps are disposed.
+                    using (Bitmap frame = m_memRenderer.CurrentFrame)
+                    using (Bitmap bmp = new Bitmap(frame))
+                    {
                         return ServerCommon.Image2Byte(bmp);
+                    }
                 }
                 catch (Exception e)
                 {
                     Logger.Log(System.Reflection.MethodBase.GetCurrentMethod() + " > FAIL_GetPicture" + e);
                     //exceptions - return blank image to prevent crash
-                    Bitmap WhiteBorder = new Bitmap(1, 1);
-                    WhiteBorder.SetPixel(0, 0, Color.White);
-                    // Stretches the single white pixel to a 1024x1024 blank image so callers still
-                    // receive a valid picture.
-                    Bitmap bmpOrig = new Bitmap((Image)WhiteBorder, 1024, 1024);
-                    byte[] byteArrayIn2 = ServerCommon.Image2Byte(bmpOrig);
+                    byte[] byteArrayIn2;
+                    using (Bitmap WhiteBorder = new Bitmap(1, 1))
+                    {
+                        WhiteBorder.SetPixel(0, 0, Color.White);
+                        // Stretches the single white pixel to a 1024x1024 blank image so callers
+                        // still receive a valid picture.
+                        using (Bitmap bmpOrig = new Bitmap((Image)WhiteBorder, 1024, 1024))
+                        {
+                            byteArrayIn2 = ServerCommon.Image2Byte(bmpOrig);
+                        }
+                    }
                     Logger.Log(System.Reflection.MethodBase.GetCurrentMethod() + " > FAIL_GetPicture____________________RETURN BLANK BITMAP " + m_name + "THREAD " + Thread.CurrentThread.ManagedThreadId);
                     return byteArrayIn2;
                 }

@@ -55,13 +55,12 @@ namespace SPZCommons
 
             // Create a player to play the media
             _factory = new MediaPlayerFactory(true);
-            _factory.CreatePlayer<IAudioPlayer>();
-            // Only this second player is kept and hooked; the one created on the line above is
-            // discarded.
             this._player = _factory.CreatePlayer<IAudioPlayer>();
 
             // Hook player events
             this._player.Events.MediaEnded += (sender, args) => this._waiting.Set();
+            // A file that cannot be played ends in an error instead of MediaEnded.
+            this._player.Events.PlayerEncounteredError += (sender, args) => this._waiting.Set();
 
             _player.Play();
 
@@ -124,12 +123,13 @@ namespace SPZCommons
 
                     _player.Open(media);
 
-                    // MediaEnded sets _waiting; without that event firing, this loop waits forever
-                    // on the current file.
+                    // MediaEnded or PlayerEncounteredError sets _waiting; without either event
+                    // firing, this loop waits forever on the current file.
                     _player.Play();
 
                     // wait until this is finished
                     _waiting.WaitOne();
+                    media.Dispose();
                 }
             }
         }

@@ -69,6 +69,7 @@ namespace Declarations.Players
     public interface IMediaPlayerEvents
     {
         event EventHandler MediaEnded;
+        event EventHandler PlayerEncounteredError;
     }
 
     public interface IAudioPlayer : IPlayer

@@ -128,11 +128,14 @@ namespace Implementation
             m_player.SetAudioFormat("S16N", Rate, 2);
             m_player.SetAudioCallbacks(m_play, null, null, null, null);
             m_player.EndReached += (sender, args) => MediaEnded?.Invoke(this, EventArgs.Empty);
+            m_player.EncounteredError += (sender, args) => PlayerEncounteredError?.Invoke(this, EventArgs.Empty);
         }
 
         public IMediaPlayerEvents Events => this;
 
         public event EventHandler MediaEnded;
+
+        public event EventHandler PlayerEncounteredError;
     }
 
     class VideoPlayer : BasePlayer, IVideoPlayer

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using SPZCommons;
 using Xunit;
@@ -42,7 +43,7 @@ namespace SPZ.Tests
         }
 
         [Fact]
-        public void InitPlaysTheStreamIntoPicturesOfTheCameraResolution_AndStopStopsIt()
+        public void InitPlaysTheStreamIntoPicturesOfTheCameraResolution_ARestartFindingItPlayingKeepsTheWatchdog_AndStopStopsIt()
         {
             string video = TestMedia.Make("testsrc=size=320x240:rate=25:duration=10", ".mp4");
             var cam = new FreeFlowCamera(StreamCamera(video));
@@ -51,6 +52,12 @@ namespace SPZ.Tests
                 cam.Init();
                 Assert.True(cam.m_player.IsPlaying);
                 Assert.Equal(new Size(200, 150), WaitForFrame(cam, 5000));
+
+                // A tick stops the watchdog, then its Restart finds the stream up again.
+                var timer = (System.Timers.Timer)typeof(FreeFlowCamera).GetField("m_playingCheckTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cam);
+                timer.Stop();
+                typeof(FreeFlowCamera).GetMethod("Restart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(cam, null);
+                Assert.True(timer.Enabled);
 
                 cam.Stop();
                 Assert.False(cam.m_player.IsPlaying);
@@ -84,6 +91,27 @@ namespace SPZ.Tests
             {
                 cam.Stop();
                 File.Delete(made);
+                File.Delete(video);
+            }
+        }
+
+        [Fact]
+        public void WithoutAStreamPathTheWatchdogRestartsAFreshPlayer_WhichPlaysOnceThePathIsGiven()
+        {
+            string video = TestMedia.Make("testsrc=size=320x240:rate=25:duration=10", ".mp4");
+            var cam = new FreeFlowCamera(StreamCamera(""));
+            try
+            {
+                cam.Init();
+                Assert.False(cam.m_player.IsPlaying);
+
+                // Given before the watchdog's next look (2 s), which then restarts the player.
+                cam.SetStreamPath(video);
+                Assert.Equal(new Size(200, 150), WaitForFrame(cam, 8000));
+            }
+            finally
+            {
+                cam.Stop();
                 File.Delete(video);
             }
         }

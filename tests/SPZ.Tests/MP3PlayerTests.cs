@@ -10,15 +10,18 @@ namespace SPZ.Tests
     public class MP3PlayerTests
     {
         [Fact]
-        public void QueuedSoundsPlayOneAfterTheOther_AndAMissingFileIsSkipped()
+        public void QueuedSoundsPlayOneAfterTheOther_AndAMissingOrUndecodableFileIsSkipped()
         {
             string first = TestMedia.Make("sine=frequency=440:duration=1", ".mp3");
             string second = TestMedia.Make("sine=frequency=880:duration=1", ".mp3");
+            string broken = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mp3");
+            File.WriteAllText(broken, "not a sound");
             try
             {
                 var player = new MP3Player();
                 player.AddToQueue(first);
                 player.AddToQueue(first + ".missing");
+                player.AddToQueue(broken);
                 player.AddToQueue(second);
 
                 // Dispose returns once the queue has been played: each sound to its end (its
@@ -33,6 +36,7 @@ namespace SPZ.Tests
             {
                 File.Delete(first);
                 File.Delete(second);
+                File.Delete(broken);
             }
         }
     }

@@ -1,6 +1,8 @@
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using SPZCommons.Vypocty;
 using Xunit;
@@ -34,6 +36,21 @@ namespace SPZ.Tests
             finally
             {
                 File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void ToSQLStringWritesADecimalWithADotUnderACultureOfDecimalComma()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("sk-SK");
+            try
+            {
+                Assert.Equal("12.5", 12.5m.ToSQLString());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }

@@ -32,7 +32,7 @@ namespace SPZCommons.Vypocty
             {
                 if (Convert.ToDecimal(o) == 0)
                     return "0";
-                else return o.ToString();
+                else return Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture);
             }
             if (o.GetType() == typeof(uint))
             {
@@ -153,6 +153,7 @@ namespace SPZCommons.Vypocty
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                return false;
             }
 
             var csv = "";
@@ -178,9 +179,9 @@ namespace SPZCommons.Vypocty
                         string hearder = "";
                         for (int i = 0; i < dataGridView1.Columns.Count; i++)
                         {
-                            // Every header line and data row ends with a comma. Values are written
-                            // without quoting.
-                            hearder = hearder + dataGridView1.Columns[i].DataPropertyName + ',';
+                            // Every header line and data row ends with a comma. A value holding a
+                            // comma, quote or line break is quoted, its quotes doubled.
+                            hearder = hearder + CsvField(dataGridView1.Columns[i].DataPropertyName) + ',';
                         }
                         sb.Append(hearder + Environment.NewLine);
                         foreach (DataGridViewRow dr in dataGridView1.Rows)
@@ -189,7 +190,7 @@ namespace SPZCommons.Vypocty
                             {
                                 for (int i = 0; i < dr.Cells.Count; i++)
                                 {
-                                    sb.Append(dr.Cells[i].Value + ",");
+                                    sb.Append(CsvField(Convert.ToString(dr.Cells[i].Value)) + ",");
                                 }
                                 sb.Append(Environment.NewLine);
                             }
@@ -203,25 +204,29 @@ namespace SPZCommons.Vypocty
                         }
                         return true;
                     }
-                    var wb = new XLWorkbook();
-                    var dataTable = (DataTable)dataGridView1.DataSource;
-
-                    wb.Worksheets.Add(dataTable, "sheet");
-                    if (dialogResult == DialogResult.OK)
+                    using (var wb = new XLWorkbook())
                     {
-                        wb.SaveAs(sfd.FileName);
-                        return true;
+                        var dataTable = (DataTable)dataGridView1.DataSource;
+
+                        wb.Worksheets.Add(dataTable, "sheet");
+                        if (dialogResult == DialogResult.OK)
+                        {
+                            wb.SaveAs(sfd.FileName);
+                            return true;
+                        }
                     }
                 }
                 else
                 {
                     // When a path is given, the output is always xlsx, whatever the extension.
-                    var wb = new XLWorkbook();
-                    var dataTable = (DataTable)dataGridView1.DataSource;
+                    using (var wb = new XLWorkbook())
+                    {
+                        var dataTable = (DataTable)dataGridView1.DataSource;
 
-                    wb.Worksheets.Add(dataTable, "sheet");
-                    wb.SaveAs(path);
-                    return true;
+                        wb.Worksheets.Add(dataTable, "sheet");
+                        wb.SaveAs(path);
+                        return true;
+                    }
                 }
                 return false;
 
@@ -232,6 +237,13 @@ namespace SPZCommons.Vypocty
                 Logger.Log(ex, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                 return false;
             }
+        }
+
+        private static string CsvField(string value)
+        {
+            if (value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+                return value;
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         public static DataTable fromCSV(this DataTable o, string path, bool firstRowHeader)
@@ -312,11 +324,14 @@ namespace SPZCommons.Vypocty
                     IXLWorksheet workSheet = workBook.Worksheet(1);
                     DataTable dt = new DataTable();
                     bool firstRow = true;
+                    int firstColumn = 1;
                     foreach (IXLRow row in workSheet.Rows())
                     {
                         if (firstRow)
                         {
-                            foreach (IXLCell cell in row.Cells())
+                            // Blank header cells are kept so that every column keeps its place.
+                            firstColumn = row.FirstCellUsed().Address.ColumnNumber;
+                            foreach (IXLCell cell in row.Cells(firstColumn, row.LastCellUsed().Address.ColumnNumber))
                             {
                                 Type tt = cell.Value.GetType();
                                 dt.Columns.Add(cell.Value.ToString(), tt);
@@ -330,7 +345,7 @@ namespace SPZCommons.Vypocty
                             foreach (IXLCell cell in row.Cells())
                             {
                                 Type tt = cell.Value.GetType();
-                                dt.Rows[dt.Rows.Count - 1][cell.WorksheetColumn().ColumnNumber() - 1] = cell.Value.ToString();
+                                dt.Rows[dt.Rows.Count - 1][cell.WorksheetColumn().ColumnNumber() - firstColumn] = cell.Value.ToString();
                                 i++;
                             }
                         }
