@@ -295,9 +295,9 @@ namespace Helper
                 // The +2 keeps the "\r\n" on the line, so the lines appended to info stay
                 // separated.
                 string line = temp.Substring(0, temp.IndexOf("\r\n") + 2);
-                nextLine = line.Substring(line.LastIndexOf(" "));
                 try
                 {
+                    nextLine = line.Substring(line.LastIndexOf(" "));
                     Convert.ToInt32(nextLine);
                     // Example: "   at A.B() in C:\src\x\F.cs:line 12" keeps "   at A.B() in " and
                     // then adds "F.cs:line 12". The cut point y is one before the first colon,
@@ -317,9 +317,9 @@ namespace Helper
             // The last line has no trailing "\r\n" and so is never reached by the loop. It gets
             // the same shortening here.
             nextLine = null;
-            nextLine = temp.Substring(temp.LastIndexOf(" "));
             try
             {
+                nextLine = temp.Substring(temp.LastIndexOf(" "));
                 Convert.ToInt32(nextLine);
                 string tmp = temp.Substring(0, temp.LastIndexOf("\\"));
                 int w = tmp.LastIndexOf("\\");
@@ -332,13 +332,7 @@ namespace Helper
             { }
             info.Append(temp);
 
-            // The inner exception is added in full. Its own path shortening only happens if it is
-            // part of ex.ToString().
-            if (ex.InnerException != null)
-            {
-                info.AppendLine();
-                info.Append(ex.InnerException.ToString());
-            }
+            // The inner exception is already part of ex.ToString(), so it is not added again.
             // The exception goes through the normal timestamped path, so it is dropped when output
             // is disabled, just like any other message.
             WriteWithTime(info.ToString());

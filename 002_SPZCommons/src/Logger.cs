@@ -121,7 +121,7 @@ namespace SPZCommons
                 info = info + " Function: " + fn;
                 info = info + "\n";
 
-                WriteLogMessage(info, stackTrace, 2);
+                WriteLogMessage(info + stackTrace, "", 2);
                 if (logMessage != "")
                     WriteLogMessage(logMessage, "", 1);
             }

@@ -21,6 +21,7 @@ namespace SPZCommons
 
         private string BufferAppendstring = "";
         private static readonly object Locker = new object();
+        private readonly object m_bufferLocker = new object();
 
         public MainLogger(string fileDirectory)
         {
@@ -139,8 +140,12 @@ namespace SPZCommons
             {
                 try
                 {
-                    string appendString = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
-                    BufferAppendstring = "";
+                    string appendString;
+                    lock (m_bufferLocker)
+                    {
+                        appendString = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
+                        BufferAppendstring = "";
+                    }
                     File.AppendAllText(m_fileName, appendString);
                 }
                 catch (Exception ex)
@@ -155,7 +160,8 @@ namespace SPZCommons
             }
             else
             {
-                BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
+                lock (m_bufferLocker)
+                    BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
             }
         }
         public void RemoveLogsOlderThan(int months = 1, int days = 0)

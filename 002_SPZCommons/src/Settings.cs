@@ -81,7 +81,8 @@ namespace SPZCommons
                 // Reached only when type is not 0, 1 or 2.
                 if (regKey == null) return; // nepodaril sa precitat registry !!!
 
-                regKey.SetValue(name, value);
+                using (regKey)
+                    regKey.SetValue(name, value);
             }
             catch (Exception ex)
             {
@@ -141,6 +142,10 @@ namespace SPZCommons
                         regKey = Registry.LocalMachine.OpenSubKey(m_rootMain, true);
                     regKey.SetValue(name, defValue, RegistryValueKind.String);
                     value = defValue;
+                }
+                finally
+                {
+                    regKey?.Close();
                 }
             }
             catch (Exception ex)

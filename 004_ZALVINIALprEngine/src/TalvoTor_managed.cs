@@ -175,7 +175,10 @@ namespace ZALVINIA.LprEngine.COM {
         }
 
         private void cleanup(){
-            _lpr.Dispose ();
+            // _lpr stays null when Setup threw in the constructor; the finalizer still runs then.
+            if(_lpr != null){
+                _lpr.Dispose ();
+            }
         }
 
         public void Dispose(){

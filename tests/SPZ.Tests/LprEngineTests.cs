@@ -1,6 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
+using Microsoft.CSharp;
 using SPZCommons;
 using SPZServerSerivce;
 using Xunit;
@@ -28,6 +32,32 @@ namespace SPZ.Tests
 
             var blank = new PlateInfo { m_byteImg = RecognZalviniaLpr.ImageToByte(Draw(plate, "")) };
             Assert.False(engine.RecognPlate(ref blank));
+        }
+
+        // An engine whose native library is missing fails in its constructor; its finalizer must not
+        // then take the process down. A tiny program runs 004 from a folder without native\.
+        [Fact]
+        public void FailedSetupLeavesTheProcessAliveAfterFinalizing()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lprsetup_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string engine = typeof(ZALVINIA.LprEngine.ITalvoTor).Assembly.Location;
+            foreach (string f in new[] { engine, engine + ".config", Path.Combine(Path.GetDirectoryName(engine), "libwinapi.so") })
+                File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+            var parameters = new CompilerParameters(new[] { engine, "System.Drawing.dll" }, Path.Combine(dir, "Lpr.exe")) { GenerateExecutable = true };
+            CompilerResults built = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+                "class P { static void Main() { try { new ZALVINIA.LprEngine.COM.TalvoTor(); } catch (System.Exception e) { System.Console.WriteLine(e.Message); } " +
+                "System.GC.Collect(); System.GC.WaitForPendingFinalizers(); } }");
+            Assert.Empty(built.Errors);
+
+            using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Lpr.exe") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(30000));
+                Assert.Contains("TalvoTor_native.dll not found", output);
+                Assert.Equal(0, p.ExitCode);
+            }
+            Directory.Delete(dir, true);
         }
 
         // A grey scene with a white plate and dark characters, 24 bpp as RecognZalviniaLpr hands it on.
