@@ -80,14 +80,11 @@ namespace SPZCommons
         {
             try
             {
-                bool insideOfDay = false;
                 if (m_from != "")
                 {
                     DateTime from = DateTime.Parse(m_from);
                     if (from.Date > now.Date)
                         return false;
-                    else if (from.Date == now.Date)
-                        insideOfDay = true;
                 }
 
                 if (m_to != "")
@@ -95,25 +92,21 @@ namespace SPZCommons
                     DateTime to = DateTime.Parse(m_to);
                     if (to.Date < now.Date)
                         return false;
-                    else if (to.Date == now.Date)
-                        insideOfDay = true;
                 }
 
-                if (insideOfDay || (m_from == "" && m_to == ""))
+                // The time window holds on every day of the date range.
+                if (m_fromTime != "")
                 {
-                    if (m_fromTime != "")
-                    {
-                        TimeSpan from = TimeSpan.Parse(m_fromTime);
-                        if (from > now.TimeOfDay)
-                            return false;
-                    }
+                    TimeSpan from = TimeSpan.Parse(m_fromTime);
+                    if (from > now.TimeOfDay)
+                        return false;
+                }
 
-                    if (m_toTime != "")
-                    {
-                        TimeSpan to = TimeSpan.Parse(m_toTime);
-                        if (to < now.TimeOfDay)
-                            return false;
-                    }
+                if (m_toTime != "")
+                {
+                    TimeSpan to = TimeSpan.Parse(m_toTime);
+                    if (to < now.TimeOfDay)
+                        return false;
                 }
 
                 return true;

@@ -548,6 +548,19 @@ namespace SPZCommons
                     }
                 }
 
+                XmlNode colortypeNode = settingsNode.SelectSingleNode("colortype");
+                if (colortypeNode != null)
+                {
+                    try
+                    {
+                        m_colortype = int.Parse(colortypeNode.InnerText);
+                    }
+                    catch
+                    {
+                        m_colortype = 0;
+                    }
+                }
+
                 XmlNode gaptospaceNode = settingsNode.SelectSingleNode("gaptospace");
                 if (gaptospaceNode != null)
                 {

@@ -91,7 +91,7 @@ namespace SPZCommons
             m_port = -1;
             m_id = -1;
             m_name = "";
-            m_inputs = new InputInfo[4];
+            m_inputs = new InputInfo[] { new InputInfo(), new InputInfo(), new InputInfo(), new InputInfo() };
             m_tcpID = "";
             m_isTCPServer = false;
         }
@@ -167,7 +167,8 @@ namespace SPZCommons
                 input_id.Value = "0";
                 input.Attributes.Append(input_id);
                 // Each input ID is the device ID followed by the input digit, e.g. "S1,T2" plus
-                // "0" gives "S1,T20". A null input throws, and the catch returns an empty element.
+                // "0" gives "S1,T20". A null input throws, and the catch logs it and returns an
+                // empty element.
                 m_inputs[0].CreateXML(ref root, ref input, uniqueBarixID + "0");
 
                 XmlNode input1 = root.CreateElement("input");
@@ -192,11 +193,12 @@ namespace SPZCommons
 
                 return barixChild;
             }
-            catch
+            catch (System.Exception ex)
             {
-                // Any failure returns an empty element, so the device is written without
-                // attributes or inputs.
-                XmlNode tempA = root.CreateElement("barix");
+                // Any failure is logged and returns an empty element of the device's kind, so the
+                // device is written without attributes or inputs.
+                Logger.Log(ex);
+                XmlNode tempA = root.CreateElement(bTCP == 1 ? "tcp" : bTCP == 2 ? "COM" : "barix");
                 return tempA;
             }
 

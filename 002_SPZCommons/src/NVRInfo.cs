@@ -55,12 +55,12 @@ namespace SPZCommons
 
 
                 XmlNode type = settnode.SelectSingleNode("type");
-                if (type != null)
-                    int.TryParse(type.InnerText, out nvr.m_nvrType);
+                if (type != null && !int.TryParse(type.InnerText, out nvr.m_nvrType))
+                    nvr.m_nvrType = -1;
 
                 XmlNode id = settnode.SelectSingleNode("id");
-                if (id != null)
-                    int.TryParse(id.InnerText, out nvr.m_nvrId);
+                if (id != null && !int.TryParse(id.InnerText, out nvr.m_nvrId))
+                    nvr.m_nvrId = -1;
 
                 return nvr;
             }

@@ -288,13 +288,10 @@ namespace SPZCommons
                                 else
                                     m_actualMode = ESPZPairingModes.eIgnoreAll;
 
-                                // It is always set to the second gate, whichever gate the signal
-                                // came from.
-                                m_lastGate = m_secondGate;
+                                // The last gate stays the gate whose signal this is.
                                 m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
-                                // The value is used as ticks directly, unlike the seconds values
-                                // that are converted above.
-                                m_timeout = toch;
+                                // The "after" timeout is in seconds, like the others.
+                                m_timeout = new TimeSpan(0, 0, (int)toch).Ticks;
                                 result = 0;
                             }
 

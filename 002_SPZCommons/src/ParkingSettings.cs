@@ -177,9 +177,6 @@ namespace SPZCommons{
 					depthNode.InnerText = Depth.ToString();
 					engineNode.AppendChild(depthNode);
 					var adapt_environmentNode = root.CreateElement("adapt_environment");
-					// The element list has no "slant" group gaps but does hold "colortype", which
-					// ParseFromXml never reads back, so Colortype does not survive a save and
-					// load.
 					adapt_environmentNode.InnerText = AdaptEnvironment.ToString();
 					engineNode.AppendChild(adapt_environmentNode);
 					return engineNode;
@@ -421,6 +418,14 @@ namespace SPZCommons{
 						Xtoyres = int.Parse(xtoyresNode.InnerText);
 					} catch {
 						Xtoyres = -1;
+					}
+				}
+				XmlNode colortypeNode = settingsNode.SelectSingleNode("colortype");
+				if (colortypeNode != null) {
+					try {
+						Colortype = int.Parse(colortypeNode.InnerText);
+					} catch {
+						Colortype = 0;
 					}
 				}
 				XmlNode gaptospaceNode = settingsNode.SelectSingleNode("gaptospace");

@@ -5,9 +5,13 @@ using ProtoBuf;
 namespace SPZCommons{
 	[ProtoContract]
 	public class PlateInfoAfter{
+		[ProtoMember(1)]
 		public int m_after;
+		[ProtoMember(2)]
 		public long m_ticks;
+		[ProtoMember(3)]
 		public string m_id;
+		[ProtoMember(4)]
 		public string m_plate;
 		public PlateInfoAfter() {
 			m_after = 0;

@@ -227,6 +227,23 @@ namespace SPZ.Tests
         }
     }
 
+    // Job 10's Pair on its own: after the first gate's signal (eIgnoreAfterSignal) the pair ignores the
+    // opposite gate for the "after" timeout, given in seconds, and shows it again once that has passed.
+    public class PairTests
+    {
+        [Fact]
+        public void AfterTheSignalTheOppositeGateIsIgnoredForTheAfterTimeout()
+        {
+            var pair = new Pair(new PairingInfo { m_firstGate = "A", m_secondGate = "B", m_signalGate1 = "S",
+                m_ignoreMode = ESPZPairingModes.eIgnoreAfterSignal, m_timeout = 600, m_timeoutAfter = 60 });
+            DateTime t = DateTime.Now;
+            Assert.True(pair.ProcessNewPlate("A", new PlateInfo(), t));
+            Assert.False(pair.ProcessNewPlate("S", null, t.AddSeconds(1)));
+            Assert.False(pair.ProcessNewPlate("B", new PlateInfo(), t.AddSeconds(10)));
+            Assert.True(pair.ProcessNewPlate("B", new PlateInfo(), t.AddSeconds(62)));
+        }
+    }
+
     // A TCP-message lane that serves its port (the module connects to it): input 0 reads a plate when a
     // message holds its text, input 1 is a custom trigger (signal); one pairing joins them and ignores
     // the plate input's repeats until the signal (eIgnoreUntilSignalBoth).

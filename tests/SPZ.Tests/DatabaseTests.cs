@@ -231,6 +231,17 @@ namespace SPZ.Tests
             Db.ForgetGates(gate);
         }
 
+        // The contracts the services send each other keep their values through protobuf.
+        [Fact]
+        public void APlateForLaterKeepsItsValuesThroughProtobuf()
+        {
+            var stream = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(stream, new PlateInfoAfter { m_after = 5, m_ticks = 42, m_id = "S1,B10", m_plate = "BA123CD" });
+            stream.Position = 0;
+            PlateInfoAfter got = ProtoBuf.Serializer.Deserialize<PlateInfoAfter>(stream);
+            Assert.Equal((5, 42L, "S1,B10", "BA123CD"), (got.m_after, got.m_ticks, got.m_id, got.m_plate));
+        }
+
         [Fact]
         public void UnreachableServerGivesEmptyMessages()
         {

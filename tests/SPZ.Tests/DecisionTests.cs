@@ -88,6 +88,13 @@ namespace SPZ.Tests
             Assert.Equal(ESPZNotAllowed.eNotPayedNote, entry.Decide(BarixLane.Plate(), country: "CZE"));
         }
 
+        [Fact]
+        public void ACountryIsOneHashKey_WhateverItsAlternatives()
+        {
+            var countries = new HashSet<Country> { new CountryCondition(new Country("SVK")).Country, new Country("SVK") };
+            Assert.Single(countries);
+        }
+
         // As GeneralInput writes a free-until note.
         static string Note(DateTime until)
         {

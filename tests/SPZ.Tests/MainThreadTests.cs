@@ -177,8 +177,9 @@ namespace SPZ.Tests
         [Fact]
         public void IsInListReadsTheListsInit_Loaded_AndIsEngineAllowedNeedsALicence()
         {
-            string black = Db.Unique("B"), white = Db.Unique("W");
-            Db.Sql("INSERT INTO blackList (plate, name) VALUES (@p0, 'Bad'); INSERT INTO whiteList (plate, name, fromTime, toTime) VALUES (@p1, 'Jan', '08:00', '09:00')", black, white);
+            string black = Db.Unique("B"), white = Db.Unique("W"), dated = Db.Unique("D");
+            Db.Sql("INSERT INTO blackList (plate, name) VALUES (@p0, 'Bad'); INSERT INTO whiteList (plate, name, fromTime, toTime) VALUES (@p1, 'Jan', '08:00', '09:00');"
+                + " INSERT INTO whiteList (plate, name, fromDate, fromTime, toTime) VALUES (@p2, 'Eva', '2000-01-01', '08:00', '09:00')", black, white, dated);
             try
             {
                 var main = new MainThread();
@@ -194,6 +195,9 @@ namespace SPZ.Tests
                 Assert.Equal("Jan", driver.m_name);
                 Assert.Equal(ESPZInList.eNotInList, MainThread.IsInList(white, ref driver, today.AddHours(10)));
                 Assert.Equal(ESPZInList.eNotInList, MainThread.IsInList(Db.Unique("U"), ref driver, today.AddHours(8.5)));
+                // A date range's days keep the daily window too.
+                Assert.Equal(ESPZInList.eInWhitelist, MainThread.IsInList(dated, ref driver, today.AddHours(8.5)));
+                Assert.Equal(ESPZInList.eNotInList, MainThread.IsInList(dated, ref driver, today.AddHours(10)));
 
                 Assert.True(MainThread.IsEngineAllowed((int)ESPZLicenseType.eBasic, (int)ESPZEngineVersion.eParking));
                 Assert.False(MainThread.IsEngineAllowed((int)ESPZLicenseType.eNoLicense, (int)ESPZEngineVersion.eZALVINIALpr));
@@ -201,7 +205,7 @@ namespace SPZ.Tests
             }
             finally
             {
-                Db.Sql("DELETE FROM blackList WHERE plate=@p0; DELETE FROM whiteList WHERE plate=@p1", black, white);
+                Db.Sql("DELETE FROM blackList WHERE plate=@p0; DELETE FROM whiteList WHERE plate IN (@p1, @p2)", black, white, dated);
             }
         }
 

@@ -1,3 +1,4 @@
+using System.Xml;
 using SPZCommons;
 using Xunit;
 
@@ -60,6 +61,23 @@ namespace SPZ.Tests
             Assert.Equal((ESPZPairingModes.eIgnoreOposite, 60L, -1L), (pair.m_ignoreMode, pair.m_timeout, pair.m_timeout2));
             Assert.Equal("S1,B12", rs.m_inputsInPairs["Entry"]);
             Assert.Equal("S1,T00", rs.m_inputsInPairs["Exit"]);
+        }
+
+        // A device parsed with inputs missing is written back whole, and each engine's colour type
+        // comes back from its saved XML.
+        [Fact]
+        public void ParsedSettingsAreWrittenBackAndReadAgain()
+        {
+            var doc = new XmlDocument();
+            XmlNode inputs = doc.AppendChild(doc.CreateElement("inputs"));
+            inputs.AppendChild(Parse(Inputs).m_barixList[1].CreateXML(ref doc, "S1"));
+            BarixInfo barix = BarixInfo.ParseBarixs(inputs)[1];
+            Assert.Equal(("10.1.1.5", "S1,B12", "cam1"), (barix.m_ipAddress, barix.m_inputs[2].m_id, barix.m_inputs[2].m_camID));
+
+            XmlNode parking = new ParkingSettings { Colortype = 3 }.CreateXML(doc);
+            XmlNode freeFlow = new FreeFlowSettings { m_colortype = 3 }.CreateXML(doc);
+            Assert.Equal(3, ((ParkingSettings)EngineSettings.CreateFromXML(parking, 1)).Colortype);
+            Assert.Equal(3, ((FreeFlowSettings)EngineSettings.CreateFromXML(freeFlow, 2)).m_colortype);
         }
 
         [Fact]

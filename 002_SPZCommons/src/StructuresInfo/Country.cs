@@ -96,10 +96,7 @@ namespace SPZCommons.StructuresInfo
         }
         public override int GetHashCode()
         {
-            unchecked
-            {
-                return ((Key != null ? Key.GetHashCode() : 0) * 397) ^ (ListOfAlternativesCodes != null ? ListOfAlternativesCodes.GetHashCode() : 0);
-            }
+            return Key != null ? Key.GetHashCode() : 0;
         }
     }
 
