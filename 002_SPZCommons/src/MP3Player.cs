@@ -55,6 +55,9 @@ namespace SPZCommons
 
             // Create a player to play the media
             _factory = new MediaPlayerFactory(true);
+            // The player created first is not used, so it is disposed at once; only the second is
+            // kept and hooked.
+            _factory.CreatePlayer<IAudioPlayer>().Dispose();
             this._player = _factory.CreatePlayer<IAudioPlayer>();
 
             // Hook player events

@@ -142,7 +142,8 @@ namespace SPZServerSerivce
                 {
                     
                     // Start, AddImage and the result wait must run in this order; the engine is
-                    // closed only after results are read, or after any of them throws.
+                    // closed, and the image disposed, only after results are read, or after any of
+                    // them throws.
                     CPD.Start();
                     CPD.AddImage(1, image);
                     rtn = CheckResult(ref CPD, plateInfo);
@@ -157,6 +158,7 @@ namespace SPZServerSerivce
                 {
                     CPD.Close();
                     CPD.Dispose();
+                    image.Dispose();
                 }
             }
             catch (Exception ex)

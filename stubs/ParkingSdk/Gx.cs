@@ -29,9 +29,9 @@ namespace gx
     }
 
     /// <summary>
-    /// An 8-bit grey image held in memory.
+    /// An 8-bit grey image held in memory; Dispose lets its pixels go.
     /// </summary>
-    public class gxImage
+    public class gxImage : IDisposable
     {
         internal byte[] m_pixels = new byte[0];
         internal int m_width;
@@ -84,6 +84,13 @@ namespace gx
             {
                 throw new gxException("gxImage " + m_name + ": cannot decode the image: " + ex.Message);
             }
+        }
+
+        public void Dispose()
+        {
+            m_pixels = new byte[0];
+            m_width = 0;
+            m_height = 0;
         }
     }
 
