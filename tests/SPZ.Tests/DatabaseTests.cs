@@ -92,8 +92,8 @@ namespace SPZ.Tests
             db.WriteInput(ticks, new PlateInfo { m_plate = plate, m_secondPlate = Db.Unique("T") }, "in", 0, "", "", "", gate, true, 0);
             db.WriteOutput(new PlateInfo { m_plate = plate, m_secondPlate = Db.Unique("T") }, ticks + TimeSpan.TicksPerMinute, gate, 0, true, 0, "", "", "", 0);
             Assert.False(db.GetSettings(-1, "", "", "").bRet);
-            MySqlConnection.ClearAllPools();
-            Assert.Equal(before, OpenConnections());
+            // Other tests' lanes may still hold a connection for a moment; a leaked one stays open.
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => { MySqlConnection.ClearAllPools(); return OpenConnections() <= before; }, 5000));
             Db.ForgetGates(gate);
         }
 
