@@ -236,7 +236,7 @@ namespace SPZServerSerivce
         private BarixInput[] m_inputs;
 
         /// <summary>
-        /// Slot indices waiting for a serial sequence to finish; dequeued by worker tasks.
+        /// Slot indices waiting for a serial sequence to finish; dequeued when it finishes.
         /// </summary>
         private Queue<int> input_stack = new Queue<int>();
         private DateTime startSekveceTime;
@@ -272,7 +272,7 @@ namespace SPZServerSerivce
         /// <summary>
         /// Serial handler. A message containing "000" or a '+' closes the current speed sequence;
         /// other messages start or extend one. A finished sequence is handed to a task that
-        /// processes the oldest queued slot.
+        /// processes the slot its start queued.
         /// </summary>
         private void MComComunicatorOnOnRecieved(object sender, EventArgs eventArgs)
         {
@@ -290,16 +290,19 @@ namespace SPZServerSerivce
                         startSekveceTime = DateTime.Now;
                         stringSekvencie = sender.ToString();
 
-                        // Queues every configured slot; frominput ends as the highest configured
-                        // slot, whose picture is taken immediately as the first image.
+                        // Queues the highest configured slot, once per sequence; it is frominput,
+                        // whose picture is taken immediately as the first image.
+                        int slot = -1;
                         for (var i = 0; i < m_inputFormats.Length; i++)
                         {
                             if (m_inputFormats[i] != null)
                             {
                                 frominput = m_inputs[i];
-                                input_stack.Enqueue(i);
+                                slot = i;
                             }
                         }
+                        if (slot >= 0)
+                            lock (input_stack) input_stack.Enqueue(slot);
 
                         try
                         {
@@ -320,18 +323,22 @@ namespace SPZServerSerivce
                         newsekvence = true;
                         if (newsekvence)
                         {
-                            // A copy is captured because stringSekvencie is reset right after the
-                            // task is started.
+                            // Copies are captured because stringSekvencie and firstSecPic change
+                            // with the next sequence.
                             var sequence = stringSekvencie.Clone() as string;
+                            var picture = firstSecPic;
+                            // The slot this sequence's start queued, if any, taken in sequence order.
+                            int slot;
+                            lock (input_stack) slot = input_stack.Count > 0 ? input_stack.Dequeue() : -1;
                             Task.Factory.StartNew(() =>
                             {
                                 try
                                 {
                                     Console.WriteLine(BarixInput.GetCurrentDateTimeString() + "\tThread started");
 
-                                    if (input_stack.Count > 0)
+                                    if (slot >= 0)
                                     {
-                                        UkonciStaruSekvenciuAvyvolajInput(input_stack.Dequeue(), sequence);
+                                        UkonciStaruSekvenciuAvyvolajInput(slot, sequence, picture);
                                     }
 
                                     Console.WriteLine(BarixInput.GetCurrentDateTimeString() + "\tThread ended");
@@ -354,15 +361,19 @@ namespace SPZServerSerivce
                     if (newsekvence)
                     {
                         var sequence = stringSekvencie.Clone() as string;
+                        var picture = firstSecPic;
+                        // The slot this sequence's start queued, if any, taken in sequence order.
+                        int slot;
+                        lock (input_stack) slot = input_stack.Count > 0 ? input_stack.Dequeue() : -1;
                         Task.Factory.StartNew(() =>
                         {
                             try
                             {
                                 Console.WriteLine(BarixInput.GetCurrentDateTimeString() + "Thread started");
 
-                                if (input_stack.Count > 0)
+                                if (slot >= 0)
                                 {
-                                    UkonciStaruSekvenciuAvyvolajInput(input_stack.Dequeue(), sequence);
+                                    UkonciStaruSekvenciuAvyvolajInput(slot, sequence, picture);
                                 }
 
                                 Console.WriteLine(BarixInput.GetCurrentDateTimeString() + "Thread ended");
@@ -390,11 +401,10 @@ namespace SPZServerSerivce
         /// Processes one slot with the picture taken at sequence start and the peak speed as extra
         /// data, then pulses the relay if access is granted.
         /// </summary>
-        private void UkonciStaruSekvenciuAvyvolajInput(int fromInputId, string sequence)
+        private void UkonciStaruSekvenciuAvyvolajInput(int fromInputId, string sequence, byte[] picture)
         {
             try
             {
-                newsekvence = false;
                 var speed = "speed";
                 var priority = false;
                 byte[] data = null;
@@ -403,7 +413,7 @@ namespace SPZServerSerivce
                 // Example: a peak of 57 gives "speed%57".
                 var substituteData = speed + string.Format("%{0}", signalSpeed);
 
-                var resultInput = frominput.ProcessNewInput(0, ref priority, ref data, firstSecPic, substituteData);
+                var resultInput = frominput.ProcessNewInput(0, ref priority, ref data, picture, substituteData);
 
                 if (resultInput)
                 {
@@ -788,7 +798,7 @@ namespace SPZServerSerivce
                         // empty end marker.
                         if (keychar == "")
                         {
-                            m_COMComunicator.StartKeyEndValue.Add(input.m_tcpID, "");
+                            m_COMComunicator.StartKeyEndValue[input.m_tcpID] = "";
                         }
                         else
                         {
@@ -797,7 +807,7 @@ namespace SPZServerSerivce
                             {
                                 customdatasplit[1] = "\r";
                             }
-                            m_COMComunicator.StartKeyEndValue.Add(customdatasplit[0], customdatasplit[1]);
+                            m_COMComunicator.StartKeyEndValue[customdatasplit[0]] = customdatasplit[1];
 
                         }
 

@@ -80,8 +80,10 @@ namespace SPZServerSerivce{
 
         // Clients are closed but never removed, so the list keeps disposed clients until
         // ReceiveData removes them.
-        foreach (TcpClient itm in m_clients) {
-          itm.Close();
+        lock (m_clientsLock) {
+          foreach (TcpClient itm in m_clients) {
+            itm.Close();
+          }
         }
         if (m_client != null) m_client.Close();
         if (m_server != null) m_server.Stop();
@@ -142,6 +144,7 @@ namespace SPZServerSerivce{
         } else {
           m_timer.Stop();
           if (bRun && ipAddress != "" && !isTCPServer) {
+            if (m_client != null) m_client.Close();
             m_client = new TcpClient(ipAddress, m_port);
             m_stream = m_client.GetStream();
             m_stream.WriteTimeout = 3000;
@@ -164,6 +167,7 @@ namespace SPZServerSerivce{
 
         if (isTCPServer) {
           /// cte vsechny klienty  
+          lock (m_clientsLock)
           foreach (TcpClient item in m_clients.ToArray()) {
             NetworkStream tmpStream = null;
             if (item.Connected == false) {
@@ -275,6 +279,7 @@ namespace SPZServerSerivce{
 
     public void SendMsg(byte[] msg) {
       try {
+        lock (m_clientsLock)
         foreach (TcpClient item in m_clients) {
           try {
             NetworkStream tmpStream = item.GetStream();
@@ -312,7 +317,7 @@ namespace SPZServerSerivce{
           TcpClient client = m_server.AcceptTcpClient();
           NetworkStream tmpStream = client.GetStream();
           tmpStream.WriteTimeout = 3000;
-          m_clients.Add(client);
+          lock (m_clientsLock) m_clients.Add(client);
         }
       } catch (Exception ex) {
         Console.WriteLine(GetType().FullName + " EX>>>  " + ex);
@@ -326,7 +331,7 @@ namespace SPZServerSerivce{
         TcpClient tcpClient = (TcpClient)client;
         NetworkStream tmpStream = tcpClient.GetStream();
         tmpStream.WriteTimeout = 3000;
-        m_clients.Add(tcpClient);
+        lock (m_clientsLock) m_clients.Add(tcpClient);
       }
       catch (Exception ex) {
         Console.WriteLine(GetType().FullName + " EX>>>  " + ex);

@@ -27,7 +27,7 @@ namespace SPZServerSerivce {
      
       /// <summary>
       /// The watchdog timer starts here, before any Connect call. OnTimer does nothing until
-      /// MySerialPort exists and is open.
+      /// Connect has made MySerialPort.
       /// </summary>
       public COMComunication(int comport) {
       ComPort = comport;
@@ -37,9 +37,13 @@ namespace SPZServerSerivce {
     }
 
     public SerialPort MySerialPort { get; set; }
+    // Set by Connect and cleared by Disconect: the watchdog reopens the port only while it is wanted.
+    private bool m_wanted = false;
+    private readonly object m_lock = new object();
     public bool Connect(string format, int port)
     {
       try {
+        m_wanted = true;
         // The assignment inside the string also stores the port number in ComPort, so a later
         // reconnect through Connect() reopens the same port.
         MySerialPort = new SerialPort("COM" + (ComPort = port));
@@ -70,6 +74,7 @@ namespace SPZServerSerivce {
 
     public bool Connect() {
       try {
+        m_wanted = true;
         MySerialPort = new SerialPort("COM" + ComPort);
         MySerialPort.BaudRate = Baud;
         MySerialPort.Parity = (Parity) Parity;
@@ -162,6 +167,7 @@ namespace SPZServerSerivce {
 
     public void Disconect() {
       try {
+        m_wanted = false;
         MySerialPort.Close();
       } catch (Exception error) {
         Logger.Log(error, MethodBase.GetCurrentMethod().Name);
@@ -190,12 +196,15 @@ namespace SPZServerSerivce {
 
     public void OnTimer(Object source, Object e) {
       try {
-        // The port is reopened when it has been open but silent for more than 5 seconds, and this
-        // is checked every 5 seconds by the timer.
-        if (MySerialPort != null && MySerialPort.IsOpen && DateTime.Now > LastDataTime.AddSeconds(5)) {
-          Logger.Log($"RECCONECT ComPort: {ComPort} ");
-          Disconect();
-          Connect();
+        // The port is reopened when it has been open but silent for more than 5 seconds, or when
+        // it is wanted but closed (its opening failed), and this is checked every 5 seconds by the
+        // timer. The lock keeps a line error's call and the timer's from reconnecting together.
+        lock (m_lock) {
+          if (MySerialPort != null && (MySerialPort.IsOpen ? DateTime.Now > LastDataTime.AddSeconds(5) : m_wanted)) {
+            Logger.Log($"RECCONECT ComPort: {ComPort} ");
+            Disconect();
+            Connect();
+          }
         }
       } catch (Exception error) {
         Logger.Log(error, MethodBase.GetCurrentMethod().Name);

@@ -628,11 +628,10 @@ namespace SPZServerSerivce
                                 }
                                 else if (item.Od.TimeOfDay > dtNow.TimeOfDay && dtNow.TimeOfDay <= item.Do.TimeOfDay)
                                 {
-                                    // Now is before Do on the morning side of the window. This
-                                    // adds Do's minutes to now itself, not to midnight. For
-                                    // example, at 02:00 with Do 06:00 and FreeHours 60, the result
-                                    // is 09:00.
-                                    DateTime dif = dtNow.AddMinutes(item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
+                                    // Now is before Do on the morning side of the window: from
+                                    // today's midnight to Do, then FreeHours. For example, at
+                                    // 02:00 with Do 06:00 and FreeHours 60, the result is 07:00.
+                                    DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
                                     retVal = DatetimeToStrng(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay > item.Do.TimeOfDay)
@@ -643,9 +642,9 @@ namespace SPZServerSerivce
                                 }
                                 else if (item.Od.TimeOfDay > addDate.TimeOfDay && addDate.TimeOfDay <= item.Do.TimeOfDay)
                                 {
-                                    // Here FreeHours is added on top of addDate, which already
-                                    // includes it once.
-                                    DateTime dif = addDate.AddMinutes(item.FreeHours);
+                                    // The window starts during the free period, so the free time
+                                    // simply runs from now.
+                                    DateTime dif = dtNow.AddMinutes(item.FreeHours);
                                     retVal = DatetimeToStrng(dif);
 
                                 }
@@ -694,7 +693,7 @@ namespace SPZServerSerivce
                                 }
                                 else if (item.Od.TimeOfDay > dtNow.TimeOfDay && dtNow.TimeOfDay <= item.Do.TimeOfDay)
                                 {
-                                    DateTime dif = dtNow.AddMinutes(item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
+                                    DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
                                     retVal = DatetimeToStrng(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay > item.Do.TimeOfDay)
@@ -705,7 +704,7 @@ namespace SPZServerSerivce
                                 }
                                 else if (item.Od.TimeOfDay > addDate.TimeOfDay && addDate.TimeOfDay <= item.Do.TimeOfDay)
                                 {
-                                    DateTime dif = addDate.AddMinutes(item.FreeHours);
+                                    DateTime dif = dtNow.AddMinutes(item.FreeHours);
                                     retVal = DatetimeToStrng(dif);
 
                                 }
@@ -1067,9 +1066,7 @@ namespace SPZServerSerivce
                     {
                         string ret = System.Text.Encoding.UTF8.GetString(img);
 
-                        // This re-encodes from tcpString and discards any ;IMAGE; replacement
-                        // already made. With both tokens present, only ;2IMAGE; is substituted.
-                        msgArray = System.Text.Encoding.UTF8.GetBytes(tcpString);
+                        // Replaces in msgArray, which keeps any ;IMAGE; replacement already made.
                         msgArray = Replace(msgArray, System.Text.Encoding.UTF8.GetBytes(";2IMAGE;"), img);
 
                     }

@@ -269,4 +269,56 @@ namespace SPZ.Tests
             L.Dispose();
         }
     }
+
+    // Jobs 5 and 15 below the lane: the TCP server's list of connected modules, and the TCP message's format.
+    public class BarixServerAndMessageTests
+    {
+        [Fact]
+        public void AMessageReachesEveryModule_WhileOthersConnect()
+        {
+            int port = MainThreadTests.FreePort(), early = 50, sends = 300;
+            var server = new BarixComunication(true);
+            server.Connect("", port);
+            var clients = new List<TcpClient>();
+            try
+            {
+                Assert.True(BarixLane.Until(() => { try { clients.Add(new TcpClient("127.0.0.1", port)); return true; } catch (SocketException) { return false; } }));
+                for (int i = 0; i < early; i++)
+                    clients.Add(new TcpClient("127.0.0.1", port));
+                Thread.Sleep(1000);
+                var late = new List<TcpClient>();
+                var connecting = new Thread(() => { for (int i = 0; i < sends; i++) late.Add(new TcpClient("127.0.0.1", port)); });
+                connecting.Start();
+                for (int i = 0; i < sends; i++)
+                    server.SendMsg(new[] { (byte)'x' });
+                connecting.Join();
+                clients.AddRange(late);
+                // The last module connected before: every message reached it.
+                Assert.True(BarixLane.Until(() => clients[early].Available == sends, 5));
+            }
+            finally
+            {
+                server.Disconect();
+                clients.ForEach(c => c.Close());
+            }
+        }
+
+        [Fact]
+        public void BothImageTokensBecomeTheirImagesBytes()
+        {
+            byte[] jpeg;
+            using (Bitmap bmp = LprEngineTests.Draw(new Rectangle(10, 10, 100, 30), "X"))
+            using (var ms = new MemoryStream())
+            {
+                bmp.Save(ms, ImageFormat.Jpeg);
+                jpeg = ms.ToArray();
+            }
+            var input = new BarixInput();
+            input.SetTCPServer(-1, "A;IMAGE;B;2IMAGE;C");
+            byte[] message = input.SendTCP(new PlateInfo { m_plate = "X", m_byteImg = jpeg, m_byteSecImg = jpeg }, "", new DriverInfo(), DateTime.Now, ESPZInputType.eInput);
+            string text = Encoding.ASCII.GetString(message);
+            Assert.DoesNotContain("IMAGE;", text);
+            Assert.Equal(new byte[] { (byte)'A', 0xFF, 0xD8 }, message.Take(3));
+        }
+    }
 }

@@ -46,6 +46,16 @@ namespace SPZ.Tests
                 WriteAction action = WriteAction.eNoWrite;
                 return DecideAction(info, ref driver, ref list, ref action, DateTime.Now) ? (ESPZNotAllowed?)null : info.m_TypZakazu;
             }
+
+            /// <summary>The free-until note the decision writes for a car from this country arriving at this time.</summary>
+            public string FreeUntil(string country, DateTime now)
+            {
+                var driver = new DriverInfo();
+                ESPZInList list = ESPZInList.eNotInList;
+                WriteAction action = WriteAction.eNoWrite;
+                DecideAction(new PlateInfo { m_plate = BarixLane.Plate(), m_country_str = country }, ref driver, ref list, ref action, now);
+                return driver.m_note;
+            }
         }
 
         readonly Connection m_db = Db.Connect();
@@ -86,6 +96,21 @@ namespace SPZ.Tests
             entry.Countries.Add(new CountryCondition(new Country("SVK"), DateTime.Today, DateTime.Today.AddMinutes(1439), 30));
             Assert.Null(entry.Decide(BarixLane.Plate(), country: "SVK"));
             Assert.Equal(ESPZNotAllowed.eNotPayedNote, entry.Decide(BarixLane.Plate(), country: "CZE"));
+        }
+
+        [Fact]
+        public void AFreeWindowAcrossMidnight_FreeUntilItsEndPlusTheFreeTime_OrFromNowWhenItStartsWithinIt()
+        {
+            var entry = new Gate(m_gate, ESPZInputType.eInput, ESPZOutputRestriction.eNoRestriction, true);
+            var day = new DateTime(2030, 1, 15);
+            // Free from 22:00 to 06:00 and then 3 hours, for SVK and (ALL) every other country.
+            foreach (string country in new[] { "SVK", "ALL" })
+                entry.Countries.Add(new CountryCondition(new Country(country), day.AddHours(22), day.AddHours(6), 180));
+            foreach (string country in new[] { "SVK", "CZE" })
+            {
+                Assert.Equal(Note(day.AddHours(9)), entry.FreeUntil(country, day.AddHours(2)));
+                Assert.Equal(Note(day.AddHours(24.5)), entry.FreeUntil(country, day.AddHours(21.5)));
+            }
         }
 
         // As GeneralInput writes a free-until note.

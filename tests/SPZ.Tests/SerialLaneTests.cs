@@ -18,26 +18,27 @@ namespace SPZ.Tests
     // "COM"+N (the sensor's pty, linked in the working folder) and the module's TCP port.
     public class SerialLaneTests
     {
-        static RecognitionSetting Lane(int port, string gate, string tcpID, string video)
+        // The lane's slots 0, 1, ... are the gates given, all on the stream camera.
+        static RecognitionSetting Lane(int port, string tcpID, string video, params string[] gates)
         {
             var settings = new RecognitionSetting();
             RecognitionSetting.GetSettings($"<settings><inputs><COM id=\"0\" activated=\"1\" ip=\"127.0.0.1\" port=\"{port}\">"
-                + $"<input id=\"0\"><id>{gate}</id><type>1</type><engine>2</engine><camera>cam</camera><output>1</output>"
+                + string.Concat(gates.Select((gate, slot) => $"<input id=\"{slot}\"><id>{gate}</id><type>1</type><engine>2</engine><camera>cam</camera><output>1</output>"
                 + $"<engineSettings engineType=\"2\"><engineName>ff</engineName><dt2>5000</dt2></engineSettings>"
-                + $"<passSettings>{(int)ESPZOutputRestriction.eNoRestriction}</passSettings><tcpID>{tcpID}</tcpID></input></COM></inputs>"
+                + $"<passSettings>{(int)ESPZOutputRestriction.eNoRestriction}</passSettings><tcpID>{tcpID}</tcpID></input>")) + "</COM></inputs>"
                 + $"<cameras><camera><name>cam</name><stream>{video}</stream><res>600x250</res></camera></cameras></settings>", settings);
             return settings;
         }
 
         [Fact]
-        public void ASpeedSequenceIsOnePassWithItsPeakSpeedAndARelayPulse_UnframedTextNothing()
+        public void ASpeedSequenceIsOnePassWithItsPeakSpeedAndARelayPulse_UnframedTextNothing_OnTwoSlotsStillOnePass()
         {
             Assert.True((Environment.GetEnvironmentVariable("LD_PRELOAD") ?? "").Contains("libptyserial"), "run.sh test preloads stubs/ptyserial");
-            string gate = Db.Unique("C"), jpeg = Path.GetTempFileName(), video = jpeg + ".mp4";
+            string gate = Db.Unique("C"), first = Db.Unique("C"), last = Db.Unique("C"), jpeg = Path.GetTempFileName(), video = jpeg + ".mp4";
             using (Bitmap bmp = LprEngineTests.Draw(new Rectangle(60, 70, 480, 110), "BA123CD"))
                 bmp.Save(jpeg, ImageFormat.Jpeg);
             Process.Start(new ProcessStartInfo("ffmpeg", $"-v error -loop 1 -i {jpeg} -t 300 -r 5 -pix_fmt yuv420p {video}") { UseShellExecute = false }).WaitForExit();
-            Func<DataTable> rows = () => Db.Sql("SELECT plate, speed, country FROM carresults WHERE inputGate=@p0", gate);
+            Func<string, DataTable> rows = g => Db.Sql("SELECT plate, speed, country FROM carresults WHERE inputGate=@p0", g);
             var main = new MainThread();
             using (var module = new StandIn("BarixModule", "0"))
             {
@@ -49,39 +50,67 @@ namespace SPZ.Tests
                     try
                     {
                         Assert.Equal(0, main.Init());
-                        main.Build(Lane(port, gate, "+&lt;speed&gt;&lt;r&gt;", video), (int)ESPZLicenseType.eBasic, 10);
+                        main.Build(Lane(port, "+&lt;speed&gt;&lt;r&gt;", video, gate), (int)ESPZLicenseType.eBasic, 10);
                         // The lane connects to the module on its first heartbeat tick (10 s).
                         Assert.NotNull(module.WaitFor("connected", 25000));
-                        // The first reading after a build ends the sequence before it (none here). The task it
-                        // queues takes whatever slot is queued when the thread pool (often busy) gets to it, so
-                        // the next sequence waits until a work item queued after that task has run.
-                        Send(sensor, "42");
-                        var started = new ManualResetEvent(false);
-                        ThreadPool.QueueUserWorkItem(_ => started.Set());
-                        Assert.True(started.WaitOne(30000));
-                        Thread.Sleep(300);
-                        Send(sensor, "61", "57", "000");
+                        // The first reading after a build ends the sequence before it (none here), which
+                        // queued no slot, so it processes nothing.
+                        Send(sensor, "42", "61", "57", "000");
                         Assert.NotNull(module.WaitFor("received: setio,1,10", 20000));
                         Thread.Sleep(1000);
-                        DataRow pass = rows().Rows.Cast<DataRow>().Single();
+                        DataRow pass = rows(gate).Rows.Cast<DataRow>().Single();
                         Assert.Equal("61", pass["speed"]);
                         Assert.Equal("BA123CD", pass["plate"]);
                         // The free-flow engine's own read: its name is the plate's country.
                         Assert.Equal("ff", pass["country"]);
 
-                        main.Build(Lane(port, gate, "S&lt;speed&gt;E", video), (int)ESPZLicenseType.eBasic, 10);
+                        main.Build(Lane(port, "S&lt;speed&gt;E", video, gate), (int)ESPZLicenseType.eBasic, 10);
                         Send(sensor, "42", "61", "57", "000");
                         Thread.Sleep(3000);
-                        Assert.Equal(1, rows().Rows.Count);
+                        Assert.Equal(1, rows(gate).Rows.Count);
+
+                        // Two slots: each sequence is one pass, at the slot whose camera took its picture (the last).
+                        main.Build(Lane(port, "+&lt;speed&gt;&lt;r&gt;", video, first, last), (int)ESPZLicenseType.eBasic, 10);
+                        Send(sensor, "42", "61", "57", "000", "42", "58", "000");
+                        Assert.True(BarixLane.Until(() => rows(last).Rows.Count == 2, 40));
+                        Assert.Equal(new[] { "58", "61" }, rows(last).Rows.Cast<DataRow>().Select(r => (string)r["speed"]).OrderBy(v => v));
+                        Assert.Equal(0, rows(first).Rows.Count);
                     }
                     finally
                     {
                         main.Stop();
-                        Db.ForgetGates(gate);
+                        Db.ForgetGates(gate, first, last);
                         File.Delete(jpeg);
                         File.Delete(video);
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void APortThatIsNotThereWhenOpened_IsOpenedByTheWatchdogOnceItIs()
+        {
+            int port = MainThreadTests.FreePort();
+            var com = new COMComunication(port);
+            com.StartKeyEndValue["+"] = "\r";
+            var read = new ManualResetEvent(false);
+            com.OnRecieved += (s, e) => read.Set();
+            try
+            {
+                Assert.False(com.Connect("", port));
+                using (var sensor = new StandIn("SpeedSensor", $"\"{Path.Combine(Environment.CurrentDirectory, "COM" + port)}\" + \"<r>\""))
+                {
+                    Assert.NotNull(sensor.WaitFor("ready"));
+                    // The watchdog looks every 5 s.
+                    Assert.True(BarixLane.Until(() => com.MySerialPort.IsOpen, 15));
+                    Send(sensor, "42");
+                    Assert.True(read.WaitOne(5000));
+                }
+            }
+            finally
+            {
+                com.m_timer.Stop();
+                com.Disconect();
             }
         }
 
