@@ -135,7 +135,9 @@ namespace SPZ.Tests
                         new Dictionary<string, Pair>(), new Dictionary<string, BarixIndex>(), ref boards);
                 try
                 {
-                    Assert.NotNull(board.WaitFor("connected:", 20000));
+                    // The heartbeat's tick (every 10 s, on the busy thread pool) connects a wanted board; driven here at once.
+                    new Thread(() => shared.OnTimer(null, null)) { IsBackground = true }.Start();
+                    Assert.NotNull(board.WaitFor("connected:", 5000));
                     Assert.True(shared.SendData(1, 1));
                     Assert.NotNull(board.WaitFor("setio,1,10"));
                 }
