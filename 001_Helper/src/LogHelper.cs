@@ -30,9 +30,9 @@ namespace Helper
         }
 
         private static string outPath = "";                                 //输出路径
-        private static string outTpye = "";                                 //输出类型
+        private static string outTypeText = "";                             //输出类型
         private static string logName = "Log.txt";                          //日志文件名
-        private static bool isReadly = false;                               //是否已经初始化
+        private static bool isReady = false;                                //是否已经初始化
         private static bool isOutPut = false;                               //是否可以输出
 
         private static string currentPath = AppDomain.CurrentDomain.BaseDirectory;
@@ -43,16 +43,16 @@ namespace Helper
 
         private static void Init()
         {
-            // Setup happens at most once after it succeeds. For None, isReadly stays false, so the
+            // Setup happens at most once after it succeeds. For None, isReady stays false, so the
             // configuration is read again on every later write.
-            if (false == isReadly)
+            if (false == isReady)
             {
                 OutType outType = GetConfig();
 
                 switch (outType)
                 {
                     case OutType.None:
-                        isReadly = false;
+                        isReady = false;
                         isOutPut = false;
                         // Clearing the listeners also removes any that other code added to Trace,
                         // so the None setting silences the whole process's trace output.
@@ -60,7 +60,7 @@ namespace Helper
                         break;
 
                     case OutType.DeBug:
-                        isReadly = true;
+                        isReady = true;
                         isOutPut = true;
                         Trace.AutoFlush = true;
                         break;
@@ -72,7 +72,7 @@ namespace Helper
                         logListener = new TextWriterTraceListener(fileStream);
                         Trace.Listeners.Add(logListener);
                         Trace.AutoFlush = true;
-                        isReadly = true;
+                        isReady = true;
                         isOutPut = true;
                         break;
 
@@ -81,7 +81,7 @@ namespace Helper
                         logListener = new TextWriterTraceListener(fileStream);
                         Trace.Listeners.Add(logListener);
                         Trace.AutoFlush = true;
-                        isReadly = true;
+                        isReady = true;
                         isOutPut = true;
                         break;
 
@@ -106,10 +106,10 @@ namespace Helper
                 AppSettingsSection app = cfa.AppSettings;
                 if (app != null)
                 {
-                    outTpye = app.Settings["Type"].Value;
+                    outTypeText = app.Settings["Type"].Value;
                 
                     // Values outside 0 to 3 disable logging. That is the full range of OutType.
-                    if (Convert.ToInt32(outTpye) < 0 || Convert.ToInt32(outTpye) > 3) //判断输出类型是否正确
+                    if (Convert.ToInt32(outTypeText) < 0 || Convert.ToInt32(outTypeText) > 3) //判断输出类型是否正确
                     {
                         return OutType.None;
                     }
@@ -134,9 +134,9 @@ namespace Helper
                         {
                             // For None and DeBug the configured Path is kept as it is and never
                             // used, because only the file types open outPath.
-                            if (Convert.ToInt32(outTpye) != (int)OutType.None)
+                            if (Convert.ToInt32(outTypeText) != (int)OutType.None)
                             { 
-                                if (Convert.ToInt32(outTpye) != (int)OutType.DeBug)
+                                if (Convert.ToInt32(outTypeText) != (int)OutType.DeBug)
                                 {
                                     if (outPath.Contains("%") == true)             //当配置文件名中含有一些特殊标示符，如%user%时，通过函数进行转换
                                     {
@@ -196,7 +196,7 @@ namespace Helper
                         }
                         outPath += "\\" + logName;
                     }
-                    return (OutType)Convert.ToInt32(outTpye);
+                    return (OutType)Convert.ToInt32(outTypeText);
                     
 
                 }
@@ -218,7 +218,7 @@ namespace Helper
         /// 检查方法参数是否为null
         /// </summary>
         /// <param name="args">参数</param>
-        private static void CheckParmasNull(params object[] args)
+        private static void CheckParamsNull(params object[] args)
         {
             // Nulls are replaced in the caller's array in place with "Null", so string.Format
             // never receives a null argument.
@@ -248,8 +248,7 @@ namespace Helper
             }
             try
             {
-                CheckParmasNull(args);
-                string.Format(format, args);
+                CheckParamsNull(args);
                 Trace.WriteLine(string.Format(format, args));
             }
             catch (Exception ex)
@@ -284,30 +283,30 @@ namespace Helper
             StringBuilder info = new StringBuilder(caption);
             info.AppendLine();
             string temp = ex.ToString();
-            string nextLine = null;
+            string lineNumber = null;
             // Each stack-trace line that ends in a number (a line number) is rewritten to keep
             // only the text before the drive letter plus the file name, dropping the directory
             // part of the source path. Lines that don't end in a number fail the conversion and
             // are appended unchanged.
             while (-1 != temp.IndexOf("\r\n"))
             {
-                nextLine = null;
+                lineNumber = null;
                 // The +2 keeps the "\r\n" on the line, so the lines appended to info stay
                 // separated.
                 string line = temp.Substring(0, temp.IndexOf("\r\n") + 2);
                 try
                 {
-                    nextLine = line.Substring(line.LastIndexOf(" "));
-                    Convert.ToInt32(nextLine);
+                    lineNumber = line.Substring(line.LastIndexOf(" "));
+                    Convert.ToInt32(lineNumber);
                     // Example: "   at A.B() in C:\src\x\F.cs:line 12" keeps "   at A.B() in " and
-                    // then adds "F.cs:line 12". The cut point y is one before the first colon,
-                    // which is where the drive letter sits.
-                    string tmp = line.Substring(0, line.LastIndexOf("\\"));
-                    int w = tmp.LastIndexOf("\\");
-                    int y = line.IndexOf(":") - 1;
-                    string bu = line.Substring(0, y);
-                    string bu1 = line.Substring(w + 1);
-                    line = bu + bu1;
+                    // then adds "F.cs:line 12". The cut point driveLetterIndex is one before the first
+                    // colon, which is where the drive letter sits.
+                    string pathPart = line.Substring(0, line.LastIndexOf("\\"));
+                    int lastSeparator = pathPart.LastIndexOf("\\");
+                    int driveLetterIndex = line.IndexOf(":") - 1;
+                    string beforePath = line.Substring(0, driveLetterIndex);
+                    string fileAndLine = line.Substring(lastSeparator + 1);
+                    line = beforePath + fileAndLine;
                 }
                 catch
                 { }
@@ -316,17 +315,17 @@ namespace Helper
             }
             // The last line has no trailing "\r\n" and so is never reached by the loop. It gets
             // the same shortening here.
-            nextLine = null;
+            lineNumber = null;
             try
             {
-                nextLine = temp.Substring(temp.LastIndexOf(" "));
-                Convert.ToInt32(nextLine);
-                string tmp = temp.Substring(0, temp.LastIndexOf("\\"));
-                int w = tmp.LastIndexOf("\\");
-                int y = temp.IndexOf(":") - 1;
-                string bu = temp.Substring(0, y);
-                string bu1 = temp.Substring(w + 1);
-                temp = bu + bu1;
+                lineNumber = temp.Substring(temp.LastIndexOf(" "));
+                Convert.ToInt32(lineNumber);
+                string pathPart = temp.Substring(0, temp.LastIndexOf("\\"));
+                int lastSeparator = pathPart.LastIndexOf("\\");
+                int driveLetterIndex = temp.IndexOf(":") - 1;
+                string beforePath = temp.Substring(0, driveLetterIndex);
+                string fileAndLine = temp.Substring(lastSeparator + 1);
+                temp = beforePath + fileAndLine;
             }
             catch
             { }
@@ -356,7 +355,7 @@ namespace Helper
         /// <param name="message">消息内容</param>
         public static void WriteWithTime(string message)
         {
-            Write2Param(DateTime.Now.ToString(formatDateTime), (object)message);
+            Write2Param(DateTime.Now.ToString(formatDateTime), message);
         }
 
         /// <summary>
@@ -379,7 +378,7 @@ namespace Helper
             // message is not written. The exception is logged instead.
             try
             {
-                CheckParmasNull(args);
+                CheckParamsNull(args);
                 WriteWithTime(string.Format(format, args));
             }
             catch (Exception ex)
@@ -395,7 +394,7 @@ namespace Helper
         /// </summary>
         private static void WriteWithTime(string message, string format)
         {
-            Write2Param(DateTime.Now.ToString(formatDateTime), (object)message, format);
+            Write2Param(DateTime.Now.ToString(formatDateTime), message, format);
         }
 
         ///<summary>
@@ -417,7 +416,7 @@ namespace Helper
 
         #endregion
         
-        #region MyRegion
+        #region Method Info
 
         /// <summary>
         /// 获取当前方法签名
