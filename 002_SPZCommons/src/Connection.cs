@@ -261,9 +261,7 @@ public class Connection : IRPCService
     {
         try
         {
-            MySqlConnection conn = new MySqlConnection();
-            
-                conn = new MySqlConnection(m_conString);
+            MySqlConnection conn = new MySqlConnection(m_conString);
             conn.Open();
             return conn;
         }
