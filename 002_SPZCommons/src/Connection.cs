@@ -431,7 +431,7 @@ public class Connection : IRPCService
         {
             try
             {
-                DirectoryInfo lResultsDIC = System.IO.Directory.CreateDirectory(DICFORRESULT);
+                System.IO.Directory.CreateDirectory(DICFORRESULT);
                 File.Create(DICFORRESULT + gate + ".dat").Close();
             }
             catch (Exception ex)
@@ -542,15 +542,15 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return;
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate = @gate) AS TABLEPOM);" 
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate = @gate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            int ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate <> ('') AND plate = @plate) AS TABLEPOM);"
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID)  WHERE outputgate <> ('') AND plate = @plate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate <> ('') AND plate = @plate) AS TABLEPOM);"
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID)  WHERE inputgate <> ('') AND plate = @plate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             con.Close();
         }
         catch (Exception ex)
@@ -573,14 +573,14 @@ public class Connection : IRPCService
 
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate = @gate ) AS TABLEPOM);" +
                     "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate = @gate) AS TABLEPOM)", gate, "waitingcars", plate);
-            int ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate <> ('') AND plate = @plate) AS TABLEPOM);" +
                "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE  inputgate <> ('')  AND plate = @plate) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate <> ('') AND plate = @plate) AS TABLEPOM);" +
                "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE  outputgate <> ('')  AND plate = @plate) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             con.Close();
             }
         catch (Exception ex)
@@ -1014,7 +1014,7 @@ public class Connection : IRPCService
             cmd.Parameters.AddWithValue("@cp2", uStruct.m_cp2);
             cmd.Parameters.AddWithValue("@cp3", uStruct.m_cp3);
             cmd.Parameters.AddWithValue("@cp4", uStruct.m_cp4);
-            int result = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
             return true;
         }
@@ -1606,7 +1606,7 @@ public class Connection : IRPCService
                     cmd1.Parameters.AddWithValue("@toTime", row["toTime"].ToString());
                     cmd1.Parameters.AddWithValue("@cardNum", row["cardNum"].ToString());
                     cmd1.Parameters.AddWithValue("@allow", row["allow"].ToString());
-                    object res = cmd1.ExecuteScalar();
+                    cmd1.ExecuteScalar();
                 }
 
                 if (sql == "") return false;
@@ -2751,7 +2751,7 @@ public class Connection : IRPCService
             {
                 try
                 {
-                    System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(dirPath);
+                    System.IO.Directory.CreateDirectory(dirPath);
                     return dirPath;
                 }
                 catch
@@ -2782,7 +2782,7 @@ public class Connection : IRPCService
             MySqlCommand cmd = new MySqlCommand(sql, con);
             cmd.Parameters.AddWithValue("@log", message);
             cmd.Parameters.AddWithValue("@dateTime", dateTime);
-            object pomObject= cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
             return;
         }
@@ -3228,7 +3228,7 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return ;
             string sql = string.Format("DELETE FROM settings{0} WHERE type={1}", id, type);
             MySqlCommand cmd = new MySqlCommand(sql, con);
-            int result = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
         }
         catch (Exception ex)
