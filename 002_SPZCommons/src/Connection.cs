@@ -1052,8 +1052,7 @@ public class Connection : IRPCService
         {
             if ((con = NewConnection()) == null) return;
 
-            string sqlq = "";
-            sqlq = string.Format("INSERT into waitingCars ({7}) Values({0},@plate,@name,@company,@note,{5},@gateId)",
+            string sqlq = string.Format("INSERT into waitingCars ({7}) Values({0},@plate,@name,@company,@note,{5},@gateId)",
                 ticks, plate.m_plate, driver.m_name, driver.m_company, driver.m_note, gateType, gateId, SWAITINGCARSIN);
 
             MySqlCommand cmdq = new MySqlCommand(sqlq, con);
@@ -1086,8 +1085,7 @@ public class Connection : IRPCService
 
             if ((con = NewConnection()) == null) return retMsg;
 
-            string sql = "";
-            sql = "SELECT * from carswithoutoutput JOIN carresults using(id) WHERE plate = @plate LIMIT 1 ";
+            string sql = "SELECT * from carswithoutoutput JOIN carresults using(id) WHERE plate = @plate LIMIT 1 ";
 
             DataTable retTable = GetTable(sql, new MySqlParameter("@plate", plate ?? ""));
             con.Close();
@@ -1112,8 +1110,7 @@ public class Connection : IRPCService
                 
             else con.Close();
             logMain.Log(ex, "");
-            OutputCandidateMsg retMsg = new OutputCandidateMsg();
-            return retMsg;
+            return new OutputCandidateMsg();
         }
     }
 
@@ -1825,8 +1822,7 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            GetListMsg retMsg = new GetListMsg();
-            return retMsg;
+            return new GetListMsg();
         }
     }
 
@@ -2024,8 +2020,7 @@ public class Connection : IRPCService
         {
             if (con != null) con.Close();
             logMain.Log(ex, "");
-            WaitingOrdersMsg retMsg = new WaitingOrdersMsg();
-            return retMsg;
+            return new WaitingOrdersMsg();
         }
     }
 
@@ -2222,8 +2217,7 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            ServersInfo retMsg = new ServersInfo();
-            return retMsg;
+            return new ServersInfo();
         }
     }
 
@@ -2381,8 +2375,7 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            UserPermissions retMsg = new UserPermissions();
-            return retMsg;
+            return new UserPermissions();
         }
     }
     private string CreateImagePath(ImageInfoMsg imageInfo)
@@ -2603,8 +2596,7 @@ public class Connection : IRPCService
         catch (Exception ex)
         {
             logMain.Log(ex, "");
-            ImageInfoMsg retMsg = new ImageInfoMsg();
-            return retMsg;
+            return new ImageInfoMsg();
         }
     }
 
@@ -2688,8 +2680,7 @@ public class Connection : IRPCService
         catch (Exception ex)
         {
             logMain.Log(ex, "");
-            ImagesInfoMsg retMsg = new ImagesInfoMsg();
-            return retMsg;
+            return new ImagesInfoMsg();
         }
     }
 
@@ -2775,8 +2766,7 @@ public class Connection : IRPCService
         try
         {
             if ((con = NewConnection()) == null) return;
-            string tableName = "";
-            tableName = "`log" + id.Replace("`", "``") + "`";
+            string tableName = "`log" + id.Replace("`", "``") + "`";
             string sql = string.Format("INSERT INTO {0} (ticks, log, type,dateTime) VALUES({1},@log,{2},@dateTime)", tableName, ticks, msgType);
             
             MySqlCommand cmd = new MySqlCommand(sql, con);
@@ -3027,9 +3017,7 @@ public class Connection : IRPCService
             conn = NewConnection();
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(
                                                     System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string ProductName = versionInfo.ProductName;
-            string ProductVersion = versionInfo.FileVersion;
-            string strver = ProductVersion;
+            string strver = versionInfo.FileVersion;
             if (conn != null) conn.Close();
             return strver;
         }
@@ -3048,9 +3036,7 @@ public class Connection : IRPCService
         {
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(
                                                             System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string ProductName = versionInfo.ProductName;
-            string ProductVersion = versionInfo.FileVersion;
-            string strver = ProductVersion;
+            string strver = versionInfo.FileVersion;
          
             return strver;
         }
@@ -3074,10 +3060,8 @@ public class Connection : IRPCService
                 System.IO.Directory.CreateDirectory(dirPath);
             newFile = new FileStream(dirPath + Filename, FileMode.Append);
             if (Filename.Contains("spzserver")) pom = 1;
-            int len = size;
-            byte[] bytes = null;
-            bytes = Convert.FromBase64String(file);
-            newFile.Write(bytes, 0, len);
+            byte[] bytes = Convert.FromBase64String(file);
+            newFile.Write(bytes, 0, size);
             newFile.Close();
             return true;
         }
@@ -3207,8 +3191,7 @@ public class Connection : IRPCService
             fs.Seek(bufferSize * count, SeekOrigin.Begin);
             int n = fs.Read(buffer, 0, bufferSize);
             fs.Close();
-            string retstr = Convert.ToBase64String(buffer, 0, n);
-            return retstr;
+            return Convert.ToBase64String(buffer, 0, n);
 
         }
         catch (Exception)
