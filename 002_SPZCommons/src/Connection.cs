@@ -67,9 +67,9 @@ public class Connection : IRPCService
     private const string SWAITINGCARSIN = @"ticks,plate,name,company,note,gateType,gateId";
     static int m_dtbVersion = 1;
     static int m_dtbMinimumVersion = 1;
-    private static readonly string DICFORRESULT = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results\\");
+    private static readonly string RESULTSDIR = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results\\");
 
-    private int pom = -1;
+    private int m_spzserverUpdateState = -1;
     public static int LineItOt = 0;
     public Connection(bool client = false)
     {
@@ -370,24 +370,24 @@ public class Connection : IRPCService
             if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
-                int bLast = -2;
+                int lastId = -2;
                 MySqlConnection conlast = null;
                 if ((conlast = NewConnection()) == null) return;
                 string lastcmd = "SELECT ID FROM carstoday JOIN carresults USING(ID) WHERE inputgate = @gate ORDER by ticksInput DESC LIMIT 1";
                 MySqlCommand cmdlast = new MySqlCommand(lastcmd, conlast);
                 cmdlast.Parameters.AddWithValue("@gate", gate ?? "");
                 object retlast = cmdlast.ExecuteScalar();
-                bLast = retlast == null ? -2 : Convert.ToInt32(retlast);
+                lastId = retlast == null ? -2 : Convert.ToInt32(retlast);
 
-                if (bLast >= 0)
+                if (lastId >= 0)
                 {
                     conlast.Close();
                     if ((conlast = NewConnection()) == null) return;
-                    lastcmd = string.Format("UPDATE carresults SET plate2In = {0} WHERE id = {1}", plate.m_secondPlate.ToSQLString(), bLast);
+                    lastcmd = string.Format("UPDATE carresults SET plate2In = {0} WHERE id = {1}", plate.m_secondPlate.ToSQLString(), lastId);
                     cmdlast = new MySqlCommand(lastcmd, conlast);
                     cmdlast.ExecuteNonQuery();
 
-                    lastcmd = string.Format("SELECT ticksInput FROM carstoday JOIN carresults USING(ID) WHERE id={0} ", bLast);
+                    lastcmd = string.Format("SELECT ticksInput FROM carstoday JOIN carresults USING(ID) WHERE id={0} ", lastId);
                     cmdlast = new MySqlCommand(lastcmd, conlast);
                     object objticksLast = cmdlast.ExecuteScalar();
                     ImageInfoMsg msginfoLast = new ImageInfoMsg();
@@ -408,14 +408,14 @@ public class Connection : IRPCService
                                                      linputTime.ToSQLString(),
                                                      plate.m_plate.ToSQLString(),
                                                      inList.ToSQLString());
-            MySqlConnection por = NewConnection();
-            if (por != null)
+            MySqlConnection conWaiting = NewConnection();
+            if (conWaiting != null)
             {
-                MySqlCommand cmd = new MySqlCommand(sqlformated, por);
+                MySqlCommand cmd = new MySqlCommand(sqlformated, conWaiting);
                 cmd.ExecuteNonQuery();
             }
-            if (por == null) { }
-            else por.Close();
+            if (conWaiting == null) { }
+            else conWaiting.Close();
 
         }
         catch (Exception ex)
@@ -431,15 +431,15 @@ public class Connection : IRPCService
         {
             try
             {
-                System.IO.Directory.CreateDirectory(DICFORRESULT);
-                File.Create(DICFORRESULT + gate + ".dat").Close();
+                System.IO.Directory.CreateDirectory(RESULTSDIR);
+                File.Create(RESULTSDIR + gate + ".dat").Close();
             }
             catch (Exception ex)
             {
                 Console.WriteLine(GetType().FullName + " EX>>>  " + ex.ToString());
             }
 
-            using (FileStream Stream = new FileStream(DICFORRESULT + gate + ".dat", FileMode.Truncate))
+            using (FileStream Stream = new FileStream(RESULTSDIR + gate + ".dat", FileMode.Truncate))
             {
                 Stream.Write(System.Text.Encoding.ASCII.GetBytes(plate.m_plate), 0, System.Text.Encoding.ASCII.GetBytes(plate.m_plate).Length);
 
@@ -715,27 +715,27 @@ public class Connection : IRPCService
             if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
-                int bLast=-2;
+                int lastId=-2;
                 if ((con = NewConnection()) == null) return;
                 string lastcmd = string.Format("SELECT ID FROM {0} JOIN carresults USING(ID) WHERE outputgate = @gate ORDER by ticksOutput DESC LIMIT 1", "carstoday");
                 MySqlCommand cmdlast = new MySqlCommand(lastcmd, con);
                 cmdlast.Parameters.AddWithValue("@gate", outputGate ?? "");
                 object retlast = cmdlast.ExecuteScalar();
-                bLast = retlast == null ? -2 : Convert.ToInt32(retlast);
+                lastId = retlast == null ? -2 : Convert.ToInt32(retlast);
                
                 if(emergency == 1 && plate.m_plate==ServerCommon.EmergPlate )  
                 {
-                    bLast = -3;
+                    lastId = -3;
                 }
-                if (bLast >= 0)
+                if (lastId >= 0)
                 {
                     con.Close();
                     if ((con = NewConnection()) == null) return;
-                    lastcmd = string.Format("UPDATE {0} SET plate2Out = {1} WHERE id = {2}", "carresults", plate.m_secondPlate.ToSQLString(), bLast);
+                    lastcmd = string.Format("UPDATE {0} SET plate2Out = {1} WHERE id = {2}", "carresults", plate.m_secondPlate.ToSQLString(), lastId);
                     cmdlast = new MySqlCommand(lastcmd, con);
                     cmdlast.ExecuteNonQuery();
 
-                    lastcmd = string.Format("SELECT ticksOutput FROM {0} JOIN carresults USING(ID) WHERE id={1} ", "carstoday", bLast);
+                    lastcmd = string.Format("SELECT ticksOutput FROM {0} JOIN carresults USING(ID) WHERE id={1} ", "carstoday", lastId);
                     cmdlast = new MySqlCommand(lastcmd, con);
                     object objticksLast = cmdlast.ExecuteScalar();
                     ImageInfoMsg msginfoLast = new ImageInfoMsg();
@@ -754,14 +754,14 @@ public class Connection : IRPCService
                                                      outputTime.ToSQLString(),
                                                      plate.m_plate.ToSQLString(),
                                                      inList.ToSQLString());
-            MySqlConnection por = NewConnection();
-            if (por != null)
+            MySqlConnection conWaiting = NewConnection();
+            if (conWaiting != null)
             {
-                MySqlCommand cmd = new MySqlCommand(sqlformated, por);
+                MySqlCommand cmd = new MySqlCommand(sqlformated, conWaiting);
                 cmd.ExecuteNonQuery();
             }
-            if (por == null) { }
-            else por.Close();
+            if (conWaiting == null) { }
+            else conWaiting.Close();
 
         }
         catch (Exception ex)
@@ -791,8 +791,8 @@ public class Connection : IRPCService
             MySqlCommand cmd = new MySqlCommand(sql, con);
             cmd.Parameters.AddWithValue("@plate", plate ?? "");
             object ret = cmd.ExecuteScalar();
-            int pom = ret == null ? -2 : Convert.ToInt32(ret);
-            msg += " pom=" + pom;
+            int existingId = ret == null ? -2 : Convert.ToInt32(ret);
+            msg += " pom=" + existingId;
 
 
 
@@ -803,25 +803,25 @@ public class Connection : IRPCService
                 cmd = new MySqlCommand(sql, con);
                 cmd.Parameters.AddWithValue("@plate", plate ?? "");
                 ret = cmd.ExecuteScalar();
-                int pom2 = ret == null ? -2 : Convert.ToInt32(ret);
-                msg += " pom2=" + pom2 + Environment.NewLine;
+                int waitingId = ret == null ? -2 : Convert.ToInt32(ret);
+                msg += " pom2=" + waitingId + Environment.NewLine;
 
-                if (pom2 >= 0)
+                if (waitingId >= 0)
                 {
-                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", pom2, "waitingcars");
+                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", waitingId, "waitingcars");
                     cmd = new MySqlCommand(sql, con);
                     cmd.ExecuteNonQuery();
 
-                    sql = string.Format("SELECT outputGate FROM {0} WHERE id = '{1}'", "carresults", pom2);
+                    sql = string.Format("SELECT outputGate FROM {0} WHERE id = '{1}'", "carresults", waitingId);
                     cmd = new MySqlCommand(sql, con);
                     object res1 = cmd.ExecuteScalar();
-                    InsertToOtherTables(pom2, Convert.ToString(res1) == "" ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
+                    InsertToOtherTables(waitingId, Convert.ToString(res1) == "" ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
                 }
 
-                if (pom >= 0)
+                if (existingId >= 0)
                 {
-                    InsertToOtherTables(pom, "carswithoutmergeoutput", plate, action);
-                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", pom, table);
+                    InsertToOtherTables(existingId, "carswithoutmergeoutput", plate, action);
+                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", existingId, table);
                     cmd = new MySqlCommand(sql, con);
                     cmd.ExecuteNonQuery();
                 }
@@ -1574,8 +1574,8 @@ public class Connection : IRPCService
 
                     priority = (object.Equals(row["priority"], true)) ? 1 : 0;
                     invisible = (object.Equals(row["invisible"], true)) ? 1 : 0;
-                    bool isdelcom = !String.IsNullOrEmpty(row["id"].ToString());
-                      sql = string.Format("REPLACE INTO {0} (" + (isdelcom ? "`id`,":"")+ "`plate`,`name`, `company`, `note`, `fromDate`, `toDate`, `fromTime`, `toTime`, `cardNum`, `priority`, `allow`,`invisible`) VALUES ({12} UPPER(@plate), @name, @company, @note, @fromDate, @toDate, @fromTime, @toTime, @cardNum, '{10}',@allow,'{13}'); ",
+                    bool hasId = !String.IsNullOrEmpty(row["id"].ToString());
+                      sql = string.Format("REPLACE INTO {0} (" + (hasId ? "`id`,":"")+ "`plate`,`name`, `company`, `note`, `fromDate`, `toDate`, `fromTime`, `toTime`, `cardNum`, `priority`, `allow`,`invisible`) VALUES ({12} UPPER(@plate), @name, @company, @note, @fromDate, @toDate, @fromTime, @toTime, @cardNum, '{10}',@allow,'{13}'); ",
                                                     t.TableName,
                                                     row["plate"],
                                                     row["name"],
@@ -1588,7 +1588,7 @@ public class Connection : IRPCService
                                                     row["cardNum"],
                                                     priority,
                                                     row["allow"],
-                                                    (isdelcom ? row["id"].ToSQLString() + "," :""),
+                                                    (hasId ? row["id"].ToSQLString() + "," :""),
                                                     invisible);
                     cmd1.CommandText = sql;
                     cmd1.Connection = con;
@@ -2341,10 +2341,10 @@ public class Connection : IRPCService
             if (userRows == null || userRows.Rows.Count == 0) { }
             else
             {
-                String hpss = userRows.Rows[0]["hashPass"].ToString();
+                String storedHash = userRows.Rows[0]["hashPass"].ToString();
                 String role = userRows.Rows[0]["role"].ToString();
                 int.TryParse(role, out urole);
-                if (hashPass == hpss) retMsg.m_userRole = urole;
+                if (hashPass == storedHash) retMsg.m_userRole = urole;
                 else return retMsg;
                 bool.TryParse(userRows.Rows[0]["Edit"].ToString(), out retMsg.m_bEdit);
                 bool.TryParse(userRows.Rows[0]["Popup"].ToString(), out retMsg.m_bPopup);
@@ -2434,13 +2434,13 @@ public class Connection : IRPCService
                 {
                     PointF firstLocation = new PointF(10f, 10f);
                     PointF secondLocation = new PointF(10f, 40f);
-                    PointF pomLocation = new PointF(10f, 70f);
+                    PointF pathLocation = new PointF(10f, 70f);
                     Graphics graphics = Graphics.FromImage(image);
                     Font goodFont = new Font("Arial", 17);
 
                     graphics.DrawString(inputT.ToString(m_fileFormat), goodFont, Brushes.Red, firstLocation);
                     graphics.DrawString(inputT.ToString("HH_mm_ss_ff"), goodFont, Brushes.Red, secondLocation);
-                    graphics.DrawString(pathImg, goodFont, Brushes.Red, pomLocation);
+                    graphics.DrawString(pathImg, goodFont, Brushes.Red, pathLocation);
 
                 }
 
@@ -2506,12 +2506,12 @@ public class Connection : IRPCService
 
     private void DrawRegionRectangle(Image img, ImageInfoMsg imageInfo)
     {
-        string[] pomarr = imageInfo.rect.Split(new char[] { ',' });
+        string[] rectParts = imageInfo.rect.Split(new char[] { ',' });
         int top, left, bottom, right;
-        if (int.TryParse(pomarr[0], out top) &&
-            int.TryParse(pomarr[1], out left) &&
-            int.TryParse(pomarr[2], out right) &&
-            int.TryParse(pomarr[3], out bottom))
+        if (int.TryParse(rectParts[0], out top) &&
+            int.TryParse(rectParts[1], out left) &&
+            int.TryParse(rectParts[2], out right) &&
+            int.TryParse(rectParts[3], out bottom))
         {
             var graphics = Graphics.FromImage(img);
             Rectangle rect = new Rectangle(left, top, right - left, bottom - top);
@@ -2841,8 +2841,8 @@ public class Connection : IRPCService
             sql = string.Format("SELECT ID FROM {0} JOIN carresults USING(ID) WHERE plate = @plate", "carswithoutoutput");
             MySqlCommand cmdSelect = new MySqlCommand(sql, con);
             cmdSelect.Parameters.AddWithValue("@plate", txtPlate ?? "");
-            object pom = cmdSelect.ExecuteScalar();
-            if (pom != null)
+            object existingId = cmdSelect.ExecuteScalar();
+            if (existingId != null)
             {
          
                 InsertToOtherTables(id, "carswithoutoutput", txtPlate, (int)ESPZInputType.eInput);
@@ -2903,9 +2903,9 @@ public class Connection : IRPCService
                    "REPLACE INTO carresults_mirror SELECT * FROM tableDel; " +
                    " DELETE FROM carresults WHERE id IN (SELECT id FROM tableDel); " +
                     "DROP TABLE tableDel;";
-            DateTime ss = DateTime.Today;
-            ss= ss.AddDays(-days);
-            sql = string.Format(sqlTemplate,ss.Ticks);
+            DateTime limitDate = DateTime.Today;
+            limitDate= limitDate.AddDays(-days);
+            sql = string.Format(sqlTemplate,limitDate.Ticks);
 
             new MySqlCommand(sql, con).ExecuteNonQuery();
             con.Close();
@@ -2948,8 +2948,8 @@ public class Connection : IRPCService
                 {
                     try
                     {
-                        string pomStr = d.Remove(0, dir.Length + 1);
-                        if (DateTime.ParseExact(pomStr, m_fileFormat, new System.Globalization.CultureInfo("en-US")).AddDays(days).Date < DateTime.Now.Date)
+                        string dirName = d.Remove(0, dir.Length + 1);
+                        if (DateTime.ParseExact(dirName, m_fileFormat, new System.Globalization.CultureInfo("en-US")).AddDays(days).Date < DateTime.Now.Date)
                         {
                             Directory.Delete(d, true);
                         }
@@ -3059,7 +3059,7 @@ public class Connection : IRPCService
             if (!System.IO.Directory.Exists(dirPath))
                 System.IO.Directory.CreateDirectory(dirPath);
             newFile = new FileStream(dirPath + Filename, FileMode.Append);
-            if (Filename.Contains("spzserver")) pom = 1;
+            if (Filename.Contains("spzserver")) m_spzserverUpdateState = 1;
             byte[] bytes = Convert.FromBase64String(file);
             newFile.Write(bytes, 0, size);
             newFile.Close();
@@ -3100,7 +3100,7 @@ public class Connection : IRPCService
                         }
                         WriteNewSettings("selfupdate", (int)Connection.ESPZSettingsTypes.eUpdateSettings, hwtoken);
 
-                        pom = -1;
+                        m_spzserverUpdateState = -1;
                     }
                     else
                         return false;
