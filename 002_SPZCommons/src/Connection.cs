@@ -2221,7 +2221,7 @@ public class Connection : IRPCService
         }
     }
 
-    public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete,bool companies, string gatesss ,bool popuphold,string company)
+    public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete,bool companies, string gateList ,bool popuphold,string company)
     {
         MySqlConnection con = null;
         try
@@ -2248,7 +2248,7 @@ public class Connection : IRPCService
                                             role, edit, popup, gates, companies, delete, popuphold), con);
             cmd.Parameters.AddWithValue("@hashPass", hashPass);
             cmd.Parameters.AddWithValue("@userName", userName);
-            cmd.Parameters.AddWithValue("@gate", gatesss);
+            cmd.Parameters.AddWithValue("@gate", gateList);
             cmd.Parameters.AddWithValue("@company", company);
             cmd.ExecuteNonQuery();
             con.Close();

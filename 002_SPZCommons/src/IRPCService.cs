@@ -86,7 +86,7 @@ namespace SPZCommons
         ImagesInfoMsg GetImages(ImageInfoMsg msg);
         UserPermissions CheckUser(string userName, string hashPass);
         bool UpdateRecord(UpdateRecordStruct uStruct);
-        int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete, bool companies, string gatesss, bool popuphold, string company);
+        int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete, bool companies, string gateList, bool popuphold, string company);
         int DeleteUser(string userName, int id);
         void ChangeUserPass(string userName, string hashPass);
         void WriteLog(string message, string id, long ticks, int msgType, string dateTime);

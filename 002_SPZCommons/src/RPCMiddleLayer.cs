@@ -305,7 +305,7 @@ namespace SPZCommons
         public int CreateUser(string userName, int role, string hashPass,
     bool edit, bool popup, bool gates,
     bool delete, bool companies,
-    string gatesss,
+    string gateList,
     bool popuphold,
     string company
             )
@@ -314,7 +314,7 @@ namespace SPZCommons
                 return m_connection.CreateUser(userName, role, hashPass,
     edit, popup, gates,
     delete, companies,
-    gatesss,
+    gateList,
     popuphold,
     company);
             else
