@@ -347,7 +347,7 @@ public class Connection : IRPCService
             {
                 logMain.Log(Environment.NewLine + Environment.NewLine + "...........start................WriteInput plate=" + plate.m_plate + Environment.NewLine + "allow=" + allow.ToString());
             }
-            if (emergency != 3)
+            if (emergency != (int)ESPZcamAemerg.eSecCam)
             {
                 DateTime InputTime = new DateTime(linputTime);
                 string sqlDate = ServerCommon.ToSQLDate(InputTime);
@@ -357,7 +357,7 @@ public class Connection : IRPCService
                 InsertToOtherTables(newIdofInput, "carstoday", plate.m_plate, (int)ESPZInputType.eInput);
                 Connection.LineItOt = 681;
 
-                if (emergency == 1)
+                if (emergency == (int)ESPZcamAemerg.eEmerg)
                 {
                     InsertToOtherTables(newIdofInput, "carsemergency", plate.m_plate, (int)ESPZInputType.eInput);
                 }
@@ -367,7 +367,7 @@ public class Connection : IRPCService
             }
 
 
-            if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
+            if (emergency == (int)ESPZcamAemerg.eSecCam || emergency == (int)ESPZcamAemerg.eBothCam || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
                 int lastId = -2;
@@ -606,7 +606,7 @@ public class Connection : IRPCService
                 logMain.Log("WriteOutput plate=" + plate.m_plate + Environment.NewLine + "allow=" + allow.ToString()
                     + Environment.NewLine + "..........start.................");
             }
-            if (emergency != 3)
+            if (emergency != (int)ESPZcamAemerg.eSecCam)
             {
                 DateTime OutputTime = new DateTime(outputTime);
                 string sqlDate = ServerCommon.ToSQLDate(OutputTime);
@@ -620,7 +620,7 @@ public class Connection : IRPCService
                 cmd.Parameters.AddWithValue("@plate", plate.m_plate ?? "");
                 object ret = cmd.ExecuteScalar();
                 Id_Old = ret == null ? -2 : Convert.ToInt32(ret);
-                if (emergency == 1 && plate.m_plate==ServerCommon.EmergPlate ) 
+                if (emergency == (int)ESPZcamAemerg.eEmerg && plate.m_plate==ServerCommon.EmergPlate ) 
                 {
                     Id_Old = -3;
                 }
@@ -650,7 +650,7 @@ public class Connection : IRPCService
                         Connection.LineItOt = 935;
                         InsertToOtherTables(Id_Old, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
 
-                        if (emergency == 1)
+                        if (emergency == (int)ESPZcamAemerg.eEmerg)
                         {
                             Connection.LineItOt = 958;
                             InsertToOtherTables(Id_Old, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
@@ -665,7 +665,7 @@ public class Connection : IRPCService
                         Connection.LineItOt = 945;
                         InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
                         InsertToOtherTables(newIdofOutput, "carswithoutmergeinput", plate.m_plate, (int)ESPZInputType.eOutput);
-                        if (emergency == 1)
+                        if (emergency == (int)ESPZcamAemerg.eEmerg)
                         {
                             Connection.LineItOt = 1027;
                             InsertToOtherTables(newIdofOutput, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
@@ -712,7 +712,7 @@ public class Connection : IRPCService
                 else con.Close();
             }
 
-            if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
+            if (emergency == (int)ESPZcamAemerg.eSecCam || emergency == (int)ESPZcamAemerg.eBothCam || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
                 int lastId=-2;
@@ -723,7 +723,7 @@ public class Connection : IRPCService
                 object retlast = cmdlast.ExecuteScalar();
                 lastId = retlast == null ? -2 : Convert.ToInt32(retlast);
                
-                if(emergency == 1 && plate.m_plate==ServerCommon.EmergPlate )  
+                if(emergency == (int)ESPZcamAemerg.eEmerg && plate.m_plate==ServerCommon.EmergPlate )  
                 {
                     lastId = -3;
                 }
@@ -911,7 +911,7 @@ public class Connection : IRPCService
                     ticksOUT = long.Parse(dataTablex.Rows[0]["ticksOutput"].ToString());
                 }
 
-                if (inputType == 1 || gateID == "LastInput")
+                if (inputType == (int)ESPZInputType.eInput || gateID == "LastInput")
                 {
                     if (ticksOUT > ticksIN)
                     {
@@ -925,7 +925,7 @@ public class Connection : IRPCService
                     }
 
                 }
-                else if (inputType == 2 || gateID == "LastOutput")
+                else if (inputType == (int)ESPZInputType.eOutput || gateID == "LastOutput")
                 {
                     if (ticksIN > ticksOUT)
                     {
@@ -958,9 +958,9 @@ public class Connection : IRPCService
                 else
                 {
                     sql =" SELECT id FROM   carresults NATURAL JOIN carstoday  WHERE ID NOT IN (SELECT ID FROM carsemergency ) ";
-                    if (inputType == 2)
+                    if (inputType == (int)ESPZInputType.eOutput)
                     sql += " AND outputGate=@gateID ORDER BY ticksOutput DESC LIMIT 1"; 
-                    else if (inputType == 1) 
+                    else if (inputType == (int)ESPZInputType.eInput) 
                     sql += " AND inputGate=@gateID ORDER BY ticksInput DESC LIMIT 1";
                 }
                 MySqlCommand cmd = new MySqlCommand(sql, con);
