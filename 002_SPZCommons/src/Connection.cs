@@ -1181,7 +1181,7 @@ public class Connection : IRPCService
                 retMsg.m_from[(int)ESPZSettingsTypes.eWhitelist] = -1;
                 retMsg.m_from[(int)ESPZSettingsTypes.eBlacklist] = -2;
 
-                retTable = GetTable(string.Format("SELECT type,ticks from settings where type={0} or type={1} or type={2}", 15, 3, 4));
+                retTable = GetTable(string.Format("SELECT type,ticks from settings where type={0} or type={1} or type={2}", (int)ESPZSettingsTypes.eServerInfo, (int)ESPZSettingsTypes.eWhitelist, (int)ESPZSettingsTypes.eBlacklist));
                 if (retTable == null || retTable.Rows.Count == 0) return retMsg;
                 foreach (DataRow row in retTable.Rows)
                 {
@@ -1736,12 +1736,12 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return;
             string tableName = "";
             int typeOfSetting = 0;
-            if (listType == 2)
+            if (listType == (int)ESPZInList.eInBlacklist)
             {
                 typeOfSetting = (int)ESPZSettingsTypes.eBlacklist;
                 tableName = "blackList";
             }
-            else if (listType == 1)
+            else if (listType == (int)ESPZInList.eInWhitelist)
             {
                 typeOfSetting = (int)ESPZSettingsTypes.eWhitelist;
                 tableName = "whiteList";
@@ -1781,9 +1781,9 @@ public class Connection : IRPCService
             GetListMsg retMsg = new GetListMsg();
             if ((con = NewConnection()) == null) return retMsg;
             string tableName = "";
-            if (listType == 2)
+            if (listType == (int)ESPZInList.eInBlacklist)
                 tableName = "blackList";
-            else if (listType == 1)
+            else if (listType == (int)ESPZInList.eInWhitelist)
                 tableName = "whiteList";
             else
             {
@@ -2202,7 +2202,7 @@ public class Connection : IRPCService
                     info.m_license = gsmLicense.m_settings;
                 }
 
-                GetSettingsMsg gsmServerSet = GetSettings(15, info.m_hwToken, info.m_macAddress, info.m_ip);
+                GetSettingsMsg gsmServerSet = GetSettings((int)ESPZSettingsTypes.eServerInfo, info.m_hwToken, info.m_macAddress, info.m_ip);
                 if (gsmServerSet.bRet)
                 {
                     info.m_serverSetting = gsmServerSet.m_settings;
