@@ -3186,7 +3186,6 @@ public class Connection : IRPCService
             if (!System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);
             fs = new System.IO.FileStream(path + file, System.IO.FileMode.OpenOrCreate);
-            int countPartsfile = Convert.ToInt32(Math.Ceiling((decimal)fs.Length / bufferSize));
             buffer = new Byte[bufferSize];
             fs.Seek(bufferSize * count, SeekOrigin.Begin);
             int n = fs.Read(buffer, 0, bufferSize);
