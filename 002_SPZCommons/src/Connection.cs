@@ -1401,7 +1401,7 @@ public class Connection : IRPCService
                             "\tADD COLUMN `typNotAllowed` INT(2) NULL DEFAULT '0' AFTER `id`;\r\n" +
                             "";
                         #endregion
-                        #region v88 -> v9
+                        #region v8 -> v9
                         goto case 9;
                     }
                 case 9:
