@@ -19,8 +19,7 @@ namespace SPZCommons
 
         private bool TestConnection()
         {
-            DateTime start, end;
-            start = end = DateTime.Now;
+            DateTime start = DateTime.Now;
             try
             {
                 if (Properties.Settings.Default.logsmore)
@@ -37,7 +36,7 @@ namespace SPZCommons
             }
             catch
             {
-                Logger.Log("TestConnection F: Test_duration@: " + (DateTime.Now - end).TotalSeconds + Environment.NewLine);
+                Logger.Log("TestConnection F: Test_duration@: " + (DateTime.Now - start).TotalSeconds + Environment.NewLine);
                 return false;
             }
         }
