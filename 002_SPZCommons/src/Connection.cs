@@ -870,7 +870,7 @@ public class Connection : IRPCService
         MySqlConnection con = null;
         try
         {
-            long ticks = -1;
+            long recordId = -1;
             if ((con = NewConnection()) == null) return;
             string sql="";
             if(bIfLast)
@@ -921,7 +921,7 @@ public class Connection : IRPCService
                     }
                     else
                     {
-                        ticks = idIN;
+                        recordId = idIN;
                     }
 
                 }
@@ -935,7 +935,7 @@ public class Connection : IRPCService
                     }
                     else
                     {
-                        ticks = idOUT;
+                        recordId = idOUT;
                     }
                 }
 #endregion
@@ -967,13 +967,13 @@ public class Connection : IRPCService
                 cmd.Parameters.AddWithValue("@gateID", gateID ?? "");
                 object res = cmd.ExecuteScalar();
                 int i = (int)res;
-                ticks =  Convert.ToInt64( res);
+                recordId =  Convert.ToInt64( res);
             }
 
             {
                 try
                 {
-                    sql = string.Format("UPDATE carresults set customp{0}=@data where id={1}", paramNumber, ticks);
+                    sql = string.Format("UPDATE carresults set customp{0}=@data where id={1}", paramNumber, recordId);
                     MySqlCommand cmd = new MySqlCommand(sql, con);
                     cmd.Parameters.AddWithValue("@data", data ?? "");
                     cmd.ExecuteNonQuery();
