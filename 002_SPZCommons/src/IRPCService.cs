@@ -73,7 +73,7 @@ namespace SPZCommons
         GetListMsg GetList(int listType);
         GetCompaniesMsg GetCompanies();
         void UpdateOnePass(int listType, string plate, int value);
-        GetTableMSG GetFirstWaiting(string tableName);
+        GetTableMSG GetFirstWaiting(string gates);
         bool DeleteWaitingCar(int id, int action, string plate);
         bool StillExistWaitingCar(int id);
         void WriteWaitingOrder(long ticks, string gateID, int emergency);

@@ -203,10 +203,10 @@ namespace SPZCommons
             m_connection.UpdateOnePass(listType, plate, value);
         }
 
-        public GetTableMSG GetFirstWaiting(string tableName)
+        public GetTableMSG GetFirstWaiting(string gates)
         {
             if (TestConnection())
-                return m_connection.GetFirstWaiting(tableName);
+                return m_connection.GetFirstWaiting(gates);
             else
                 return new GetTableMSG();
         }
