@@ -67,9 +67,9 @@ public class Connection : IRPCService
     private const string SWAITINGCARSIN = @"ticks,plate,name,company,note,gateType,gateId";
     static int m_dtbVersion = 1;
     static int m_dtbMinimumVersion = 1;
-    private static readonly string DICFORRESULT = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results\\");
+    private static readonly string RESULTSDIR = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "results\\");
 
-    private int pom = -1;
+    private int m_spzserverUpdateState = -1;
     public static int LineItOt = 0;
     public Connection(bool client = false)
     {
@@ -261,9 +261,7 @@ public class Connection : IRPCService
     {
         try
         {
-            MySqlConnection conn = new MySqlConnection();
-            
-                conn = new MySqlConnection(m_conString);
+            MySqlConnection conn = new MySqlConnection(m_conString);
             conn.Open();
             return conn;
         }
@@ -349,7 +347,7 @@ public class Connection : IRPCService
             {
                 logMain.Log(Environment.NewLine + Environment.NewLine + "...........start................WriteInput plate=" + plate.m_plate + Environment.NewLine + "allow=" + allow.ToString());
             }
-            if (emergency != 3)
+            if (emergency != (int)ESPZcamAemerg.eSecCam)
             {
                 DateTime InputTime = new DateTime(linputTime);
                 string sqlDate = ServerCommon.ToSQLDate(InputTime);
@@ -359,7 +357,7 @@ public class Connection : IRPCService
                 InsertToOtherTables(newIdofInput, "carstoday", plate.m_plate, (int)ESPZInputType.eInput);
                 Connection.LineItOt = 681;
 
-                if (emergency == 1)
+                if (emergency == (int)ESPZcamAemerg.eEmerg)
                 {
                     InsertToOtherTables(newIdofInput, "carsemergency", plate.m_plate, (int)ESPZInputType.eInput);
                 }
@@ -369,27 +367,27 @@ public class Connection : IRPCService
             }
 
 
-            if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
+            if (emergency == (int)ESPZcamAemerg.eSecCam || emergency == (int)ESPZcamAemerg.eBothCam || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
-                int bLast = -2;
+                int lastId = -2;
                 MySqlConnection conlast = null;
                 if ((conlast = NewConnection()) == null) return;
                 string lastcmd = "SELECT ID FROM carstoday JOIN carresults USING(ID) WHERE inputgate = @gate ORDER by ticksInput DESC LIMIT 1";
                 MySqlCommand cmdlast = new MySqlCommand(lastcmd, conlast);
                 cmdlast.Parameters.AddWithValue("@gate", gate ?? "");
                 object retlast = cmdlast.ExecuteScalar();
-                bLast = retlast == null ? -2 : Convert.ToInt32(retlast);
+                lastId = retlast == null ? -2 : Convert.ToInt32(retlast);
 
-                if (bLast >= 0)
+                if (lastId >= 0)
                 {
                     conlast.Close();
                     if ((conlast = NewConnection()) == null) return;
-                    lastcmd = string.Format("UPDATE carresults SET plate2In = {0} WHERE id = {1}", plate.m_secondPlate.ToSQLString(), bLast);
+                    lastcmd = string.Format("UPDATE carresults SET plate2In = {0} WHERE id = {1}", plate.m_secondPlate.ToSQLString(), lastId);
                     cmdlast = new MySqlCommand(lastcmd, conlast);
                     cmdlast.ExecuteNonQuery();
 
-                    lastcmd = string.Format("SELECT ticksInput FROM carstoday JOIN carresults USING(ID) WHERE id={0} ", bLast);
+                    lastcmd = string.Format("SELECT ticksInput FROM carstoday JOIN carresults USING(ID) WHERE id={0} ", lastId);
                     cmdlast = new MySqlCommand(lastcmd, conlast);
                     object objticksLast = cmdlast.ExecuteScalar();
                     ImageInfoMsg msginfoLast = new ImageInfoMsg();
@@ -410,14 +408,14 @@ public class Connection : IRPCService
                                                      linputTime.ToSQLString(),
                                                      plate.m_plate.ToSQLString(),
                                                      inList.ToSQLString());
-            MySqlConnection por = NewConnection();
-            if (por != null)
+            MySqlConnection conWaiting = NewConnection();
+            if (conWaiting != null)
             {
-                MySqlCommand cmd = new MySqlCommand(sqlformated, por);
+                MySqlCommand cmd = new MySqlCommand(sqlformated, conWaiting);
                 cmd.ExecuteNonQuery();
             }
-            if (por == null) { }
-            else por.Close();
+            if (conWaiting == null) { }
+            else conWaiting.Close();
 
         }
         catch (Exception ex)
@@ -433,15 +431,15 @@ public class Connection : IRPCService
         {
             try
             {
-                DirectoryInfo lResultsDIC = System.IO.Directory.CreateDirectory(DICFORRESULT);
-                File.Create(DICFORRESULT + gate + ".dat").Close();
+                System.IO.Directory.CreateDirectory(RESULTSDIR);
+                File.Create(RESULTSDIR + gate + ".dat").Close();
             }
             catch (Exception ex)
             {
                 Console.WriteLine(GetType().FullName + " EX>>>  " + ex.ToString());
             }
 
-            using (FileStream Stream = new FileStream(DICFORRESULT + gate + ".dat", FileMode.Truncate))
+            using (FileStream Stream = new FileStream(RESULTSDIR + gate + ".dat", FileMode.Truncate))
             {
                 Stream.Write(System.Text.Encoding.ASCII.GetBytes(plate.m_plate), 0, System.Text.Encoding.ASCII.GetBytes(plate.m_plate).Length);
 
@@ -544,15 +542,15 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return;
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate = @gate) AS TABLEPOM);" 
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate = @gate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            int ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate <> ('') AND plate = @plate) AS TABLEPOM);"
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID)  WHERE outputgate <> ('') AND plate = @plate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate <> ('') AND plate = @plate) AS TABLEPOM);"
                 + "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID)  WHERE inputgate <> ('') AND plate = @plate ) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             con.Close();
         }
         catch (Exception ex)
@@ -575,14 +573,14 @@ public class Connection : IRPCService
 
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate = @gate ) AS TABLEPOM);" +
                     "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate = @gate) AS TABLEPOM)", gate, "waitingcars", plate);
-            int ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             sql = string.Format(@"INSERT INTO carsdeniedinput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE inputgate <> ('') AND plate = @plate) AS TABLEPOM);" +
                "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE  inputgate <> ('')  AND plate = @plate) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
 
             sql = string.Format(@"INSERT INTO carsdeniedoutput (id) (SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE outputgate <> ('') AND plate = @plate) AS TABLEPOM);" +
                "DELETE FROM  {1} WHERE id IN ( SELECT ID FROM (SELECT ID FROM {1} JOIN carresults USING(ID) WHERE  outputgate <> ('')  AND plate = @plate) AS TABLEPOM)", gate, "waitingcars", plate);
-            ret = ExecutePlateGateNonQuery(sql, con, plate, gate);
+            ExecutePlateGateNonQuery(sql, con, plate, gate);
             con.Close();
             }
         catch (Exception ex)
@@ -608,7 +606,7 @@ public class Connection : IRPCService
                 logMain.Log("WriteOutput plate=" + plate.m_plate + Environment.NewLine + "allow=" + allow.ToString()
                     + Environment.NewLine + "..........start.................");
             }
-            if (emergency != 3)
+            if (emergency != (int)ESPZcamAemerg.eSecCam)
             {
                 DateTime OutputTime = new DateTime(outputTime);
                 string sqlDate = ServerCommon.ToSQLDate(OutputTime);
@@ -622,7 +620,7 @@ public class Connection : IRPCService
                 cmd.Parameters.AddWithValue("@plate", plate.m_plate ?? "");
                 object ret = cmd.ExecuteScalar();
                 Id_Old = ret == null ? -2 : Convert.ToInt32(ret);
-                if (emergency == 1 && plate.m_plate==ServerCommon.EmergPlate ) 
+                if (emergency == (int)ESPZcamAemerg.eEmerg && plate.m_plate==ServerCommon.EmergPlate ) 
                 {
                     Id_Old = -3;
                 }
@@ -652,7 +650,7 @@ public class Connection : IRPCService
                         Connection.LineItOt = 935;
                         InsertToOtherTables(Id_Old, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
 
-                        if (emergency == 1)
+                        if (emergency == (int)ESPZcamAemerg.eEmerg)
                         {
                             Connection.LineItOt = 958;
                             InsertToOtherTables(Id_Old, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
@@ -667,7 +665,7 @@ public class Connection : IRPCService
                         Connection.LineItOt = 945;
                         InsertToOtherTables(newIdofOutput, "carstoday", plate.m_plate, (int)ESPZInputType.eOutput);
                         InsertToOtherTables(newIdofOutput, "carswithoutmergeinput", plate.m_plate, (int)ESPZInputType.eOutput);
-                        if (emergency == 1)
+                        if (emergency == (int)ESPZcamAemerg.eEmerg)
                         {
                             Connection.LineItOt = 1027;
                             InsertToOtherTables(newIdofOutput, "carsemergency", plate.m_plate, (int)ESPZInputType.eOutput);
@@ -714,30 +712,30 @@ public class Connection : IRPCService
                 else con.Close();
             }
 
-            if (emergency == 3 || emergency == 4 || !String.IsNullOrEmpty(plate.m_secondPlate))
+            if (emergency == (int)ESPZcamAemerg.eSecCam || emergency == (int)ESPZcamAemerg.eBothCam || !String.IsNullOrEmpty(plate.m_secondPlate))
             {
 
-                int bLast=-2;
+                int lastId=-2;
                 if ((con = NewConnection()) == null) return;
                 string lastcmd = string.Format("SELECT ID FROM {0} JOIN carresults USING(ID) WHERE outputgate = @gate ORDER by ticksOutput DESC LIMIT 1", "carstoday");
                 MySqlCommand cmdlast = new MySqlCommand(lastcmd, con);
                 cmdlast.Parameters.AddWithValue("@gate", outputGate ?? "");
                 object retlast = cmdlast.ExecuteScalar();
-                bLast = retlast == null ? -2 : Convert.ToInt32(retlast);
+                lastId = retlast == null ? -2 : Convert.ToInt32(retlast);
                
-                if(emergency == 1 && plate.m_plate==ServerCommon.EmergPlate )  
+                if(emergency == (int)ESPZcamAemerg.eEmerg && plate.m_plate==ServerCommon.EmergPlate )  
                 {
-                    bLast = -3;
+                    lastId = -3;
                 }
-                if (bLast >= 0)
+                if (lastId >= 0)
                 {
                     con.Close();
                     if ((con = NewConnection()) == null) return;
-                    lastcmd = string.Format("UPDATE {0} SET plate2Out = {1} WHERE id = {2}", "carresults", plate.m_secondPlate.ToSQLString(), bLast);
+                    lastcmd = string.Format("UPDATE {0} SET plate2Out = {1} WHERE id = {2}", "carresults", plate.m_secondPlate.ToSQLString(), lastId);
                     cmdlast = new MySqlCommand(lastcmd, con);
                     cmdlast.ExecuteNonQuery();
 
-                    lastcmd = string.Format("SELECT ticksOutput FROM {0} JOIN carresults USING(ID) WHERE id={1} ", "carstoday", bLast);
+                    lastcmd = string.Format("SELECT ticksOutput FROM {0} JOIN carresults USING(ID) WHERE id={1} ", "carstoday", lastId);
                     cmdlast = new MySqlCommand(lastcmd, con);
                     object objticksLast = cmdlast.ExecuteScalar();
                     ImageInfoMsg msginfoLast = new ImageInfoMsg();
@@ -756,14 +754,14 @@ public class Connection : IRPCService
                                                      outputTime.ToSQLString(),
                                                      plate.m_plate.ToSQLString(),
                                                      inList.ToSQLString());
-            MySqlConnection por = NewConnection();
-            if (por != null)
+            MySqlConnection conWaiting = NewConnection();
+            if (conWaiting != null)
             {
-                MySqlCommand cmd = new MySqlCommand(sqlformated, por);
+                MySqlCommand cmd = new MySqlCommand(sqlformated, conWaiting);
                 cmd.ExecuteNonQuery();
             }
-            if (por == null) { }
-            else por.Close();
+            if (conWaiting == null) { }
+            else conWaiting.Close();
 
         }
         catch (Exception ex)
@@ -793,8 +791,8 @@ public class Connection : IRPCService
             MySqlCommand cmd = new MySqlCommand(sql, con);
             cmd.Parameters.AddWithValue("@plate", plate ?? "");
             object ret = cmd.ExecuteScalar();
-            int pom = ret == null ? -2 : Convert.ToInt32(ret);
-            msg += " pom=" + pom;
+            int existingId = ret == null ? -2 : Convert.ToInt32(ret);
+            msg += " pom=" + existingId;
 
 
 
@@ -805,25 +803,25 @@ public class Connection : IRPCService
                 cmd = new MySqlCommand(sql, con);
                 cmd.Parameters.AddWithValue("@plate", plate ?? "");
                 ret = cmd.ExecuteScalar();
-                int pom2 = ret == null ? -2 : Convert.ToInt32(ret);
-                msg += " pom2=" + pom2 + Environment.NewLine;
+                int waitingId = ret == null ? -2 : Convert.ToInt32(ret);
+                msg += " pom2=" + waitingId + Environment.NewLine;
 
-                if (pom2 >= 0)
+                if (waitingId >= 0)
                 {
-                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", pom2, "waitingcars");
+                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", waitingId, "waitingcars");
                     cmd = new MySqlCommand(sql, con);
                     cmd.ExecuteNonQuery();
 
-                    sql = string.Format("SELECT outputGate FROM {0} WHERE id = '{1}'", "carresults", pom2);
+                    sql = string.Format("SELECT outputGate FROM {0} WHERE id = '{1}'", "carresults", waitingId);
                     cmd = new MySqlCommand(sql, con);
                     object res1 = cmd.ExecuteScalar();
-                    InsertToOtherTables(pom2, Convert.ToString(res1) == "" ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
+                    InsertToOtherTables(waitingId, Convert.ToString(res1) == "" ? "carsdeniedinput" : "carsdeniedoutput", plate, action);
                 }
 
-                if (pom >= 0)
+                if (existingId >= 0)
                 {
-                    InsertToOtherTables(pom, "carswithoutmergeoutput", plate, action);
-                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", pom, table);
+                    InsertToOtherTables(existingId, "carswithoutmergeoutput", plate, action);
+                    sql = string.Format("DELETE FROM  {1} WHERE id = {0}", existingId, table);
                     cmd = new MySqlCommand(sql, con);
                     cmd.ExecuteNonQuery();
                 }
@@ -872,7 +870,7 @@ public class Connection : IRPCService
         MySqlConnection con = null;
         try
         {
-            long ticks = -1;
+            long recordId = -1;
             if ((con = NewConnection()) == null) return;
             string sql="";
             if(bIfLast)
@@ -913,7 +911,7 @@ public class Connection : IRPCService
                     ticksOUT = long.Parse(dataTablex.Rows[0]["ticksOutput"].ToString());
                 }
 
-                if (inputType == 1 || gateID == "LastInput")
+                if (inputType == (int)ESPZInputType.eInput || gateID == "LastInput")
                 {
                     if (ticksOUT > ticksIN)
                     {
@@ -923,11 +921,11 @@ public class Connection : IRPCService
                     }
                     else
                     {
-                        ticks = idIN;
+                        recordId = idIN;
                     }
 
                 }
-                else if (inputType == 2 || gateID == "LastOutput")
+                else if (inputType == (int)ESPZInputType.eOutput || gateID == "LastOutput")
                 {
                     if (ticksIN > ticksOUT)
                     {
@@ -937,7 +935,7 @@ public class Connection : IRPCService
                     }
                     else
                     {
-                        ticks = idOUT;
+                        recordId = idOUT;
                     }
                 }
 #endregion
@@ -960,22 +958,22 @@ public class Connection : IRPCService
                 else
                 {
                     sql =" SELECT id FROM   carresults NATURAL JOIN carstoday  WHERE ID NOT IN (SELECT ID FROM carsemergency ) ";
-                    if (inputType == 2)
+                    if (inputType == (int)ESPZInputType.eOutput)
                     sql += " AND outputGate=@gateID ORDER BY ticksOutput DESC LIMIT 1"; 
-                    else if (inputType == 1) 
+                    else if (inputType == (int)ESPZInputType.eInput) 
                     sql += " AND inputGate=@gateID ORDER BY ticksInput DESC LIMIT 1";
                 }
                 MySqlCommand cmd = new MySqlCommand(sql, con);
                 cmd.Parameters.AddWithValue("@gateID", gateID ?? "");
                 object res = cmd.ExecuteScalar();
                 int i = (int)res;
-                ticks =  Convert.ToInt64( res);
+                recordId =  Convert.ToInt64( res);
             }
 
             {
                 try
                 {
-                    sql = string.Format("UPDATE carresults set customp{0}=@data where id={1}", paramNumber, ticks);
+                    sql = string.Format("UPDATE carresults set customp{0}=@data where id={1}", paramNumber, recordId);
                     MySqlCommand cmd = new MySqlCommand(sql, con);
                     cmd.Parameters.AddWithValue("@data", data ?? "");
                     cmd.ExecuteNonQuery();
@@ -1016,7 +1014,7 @@ public class Connection : IRPCService
             cmd.Parameters.AddWithValue("@cp2", uStruct.m_cp2);
             cmd.Parameters.AddWithValue("@cp3", uStruct.m_cp3);
             cmd.Parameters.AddWithValue("@cp4", uStruct.m_cp4);
-            int result = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
             return true;
         }
@@ -1054,8 +1052,7 @@ public class Connection : IRPCService
         {
             if ((con = NewConnection()) == null) return;
 
-            string sqlq = "";
-            sqlq = string.Format("INSERT into waitingCars ({7}) Values({0},@plate,@name,@company,@note,{5},@gateId)",
+            string sqlq = string.Format("INSERT into waitingCars ({7}) Values({0},@plate,@name,@company,@note,{5},@gateId)",
                 ticks, plate.m_plate, driver.m_name, driver.m_company, driver.m_note, gateType, gateId, SWAITINGCARSIN);
 
             MySqlCommand cmdq = new MySqlCommand(sqlq, con);
@@ -1088,8 +1085,7 @@ public class Connection : IRPCService
 
             if ((con = NewConnection()) == null) return retMsg;
 
-            string sql = "";
-            sql = "SELECT * from carswithoutoutput JOIN carresults using(id) WHERE plate = @plate LIMIT 1 ";
+            string sql = "SELECT * from carswithoutoutput JOIN carresults using(id) WHERE plate = @plate LIMIT 1 ";
 
             DataTable retTable = GetTable(sql, new MySqlParameter("@plate", plate ?? ""));
             con.Close();
@@ -1114,8 +1110,7 @@ public class Connection : IRPCService
                 
             else con.Close();
             logMain.Log(ex, "");
-            OutputCandidateMsg retMsg = new OutputCandidateMsg();
-            return retMsg;
+            return new OutputCandidateMsg();
         }
     }
 
@@ -1186,7 +1181,7 @@ public class Connection : IRPCService
                 retMsg.m_from[(int)ESPZSettingsTypes.eWhitelist] = -1;
                 retMsg.m_from[(int)ESPZSettingsTypes.eBlacklist] = -2;
 
-                retTable = GetTable(string.Format("SELECT type,ticks from settings where type={0} or type={1} or type={2}", 15, 3, 4));
+                retTable = GetTable(string.Format("SELECT type,ticks from settings where type={0} or type={1} or type={2}", (int)ESPZSettingsTypes.eServerInfo, (int)ESPZSettingsTypes.eWhitelist, (int)ESPZSettingsTypes.eBlacklist));
                 if (retTable == null || retTable.Rows.Count == 0) return retMsg;
                 foreach (DataRow row in retTable.Rows)
                 {
@@ -1406,7 +1401,7 @@ public class Connection : IRPCService
                             "\tADD COLUMN `typNotAllowed` INT(2) NULL DEFAULT '0' AFTER `id`;\r\n" +
                             "";
                         #endregion
-                        #region v88 -> v9
+                        #region v8 -> v9
                         goto case 9;
                     }
                 case 9:
@@ -1579,8 +1574,8 @@ public class Connection : IRPCService
 
                     priority = (object.Equals(row["priority"], true)) ? 1 : 0;
                     invisible = (object.Equals(row["invisible"], true)) ? 1 : 0;
-                    bool isdelcom = !String.IsNullOrEmpty(row["id"].ToString());
-                      sql = string.Format("REPLACE INTO {0} (" + (isdelcom ? "`id`,":"")+ "`plate`,`name`, `company`, `note`, `fromDate`, `toDate`, `fromTime`, `toTime`, `cardNum`, `priority`, `allow`,`invisible`) VALUES ({12} UPPER(@plate), @name, @company, @note, @fromDate, @toDate, @fromTime, @toTime, @cardNum, '{10}',@allow,'{13}'); ",
+                    bool hasId = !String.IsNullOrEmpty(row["id"].ToString());
+                      sql = string.Format("REPLACE INTO {0} (" + (hasId ? "`id`,":"")+ "`plate`,`name`, `company`, `note`, `fromDate`, `toDate`, `fromTime`, `toTime`, `cardNum`, `priority`, `allow`,`invisible`) VALUES ({12} UPPER(@plate), @name, @company, @note, @fromDate, @toDate, @fromTime, @toTime, @cardNum, '{10}',@allow,'{13}'); ",
                                                     t.TableName,
                                                     row["plate"],
                                                     row["name"],
@@ -1593,7 +1588,7 @@ public class Connection : IRPCService
                                                     row["cardNum"],
                                                     priority,
                                                     row["allow"],
-                                                    (isdelcom ? row["id"].ToSQLString() + "," :""),
+                                                    (hasId ? row["id"].ToSQLString() + "," :""),
                                                     invisible);
                     cmd1.CommandText = sql;
                     cmd1.Connection = con;
@@ -1608,7 +1603,7 @@ public class Connection : IRPCService
                     cmd1.Parameters.AddWithValue("@toTime", row["toTime"].ToString());
                     cmd1.Parameters.AddWithValue("@cardNum", row["cardNum"].ToString());
                     cmd1.Parameters.AddWithValue("@allow", row["allow"].ToString());
-                    object res = cmd1.ExecuteScalar();
+                    cmd1.ExecuteScalar();
                 }
 
                 if (sql == "") return false;
@@ -1741,12 +1736,12 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return;
             string tableName = "";
             int typeOfSetting = 0;
-            if (listType == 2)
+            if (listType == (int)ESPZInList.eInBlacklist)
             {
                 typeOfSetting = (int)ESPZSettingsTypes.eBlacklist;
                 tableName = "blackList";
             }
-            else if (listType == 1)
+            else if (listType == (int)ESPZInList.eInWhitelist)
             {
                 typeOfSetting = (int)ESPZSettingsTypes.eWhitelist;
                 tableName = "whiteList";
@@ -1786,9 +1781,9 @@ public class Connection : IRPCService
             GetListMsg retMsg = new GetListMsg();
             if ((con = NewConnection()) == null) return retMsg;
             string tableName = "";
-            if (listType == 2)
+            if (listType == (int)ESPZInList.eInBlacklist)
                 tableName = "blackList";
-            else if (listType == 1)
+            else if (listType == (int)ESPZInList.eInWhitelist)
                 tableName = "whiteList";
             else
             {
@@ -1827,8 +1822,7 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            GetListMsg retMsg = new GetListMsg();
-            return retMsg;
+            return new GetListMsg();
         }
     }
 
@@ -2026,8 +2020,7 @@ public class Connection : IRPCService
         {
             if (con != null) con.Close();
             logMain.Log(ex, "");
-            WaitingOrdersMsg retMsg = new WaitingOrdersMsg();
-            return retMsg;
+            return new WaitingOrdersMsg();
         }
     }
 
@@ -2209,7 +2202,7 @@ public class Connection : IRPCService
                     info.m_license = gsmLicense.m_settings;
                 }
 
-                GetSettingsMsg gsmServerSet = GetSettings(15, info.m_hwToken, info.m_macAddress, info.m_ip);
+                GetSettingsMsg gsmServerSet = GetSettings((int)ESPZSettingsTypes.eServerInfo, info.m_hwToken, info.m_macAddress, info.m_ip);
                 if (gsmServerSet.bRet)
                 {
                     info.m_serverSetting = gsmServerSet.m_settings;
@@ -2224,12 +2217,11 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            ServersInfo retMsg = new ServersInfo();
-            return retMsg;
+            return new ServersInfo();
         }
     }
 
-    public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete,bool companies, string gatesss ,bool popuphold,string company)
+    public int CreateUser(string userName, int role, string hashPass, bool edit, bool popup, bool gates, bool delete,bool companies, string gateList ,bool popuphold,string company)
     {
         MySqlConnection con = null;
         try
@@ -2256,7 +2248,7 @@ public class Connection : IRPCService
                                             role, edit, popup, gates, companies, delete, popuphold), con);
             cmd.Parameters.AddWithValue("@hashPass", hashPass);
             cmd.Parameters.AddWithValue("@userName", userName);
-            cmd.Parameters.AddWithValue("@gate", gatesss);
+            cmd.Parameters.AddWithValue("@gate", gateList);
             cmd.Parameters.AddWithValue("@company", company);
             cmd.ExecuteNonQuery();
             con.Close();
@@ -2349,10 +2341,10 @@ public class Connection : IRPCService
             if (userRows == null || userRows.Rows.Count == 0) { }
             else
             {
-                String hpss = userRows.Rows[0]["hashPass"].ToString();
+                String storedHash = userRows.Rows[0]["hashPass"].ToString();
                 String role = userRows.Rows[0]["role"].ToString();
                 int.TryParse(role, out urole);
-                if (hashPass == hpss) retMsg.m_userRole = urole;
+                if (hashPass == storedHash) retMsg.m_userRole = urole;
                 else return retMsg;
                 bool.TryParse(userRows.Rows[0]["Edit"].ToString(), out retMsg.m_bEdit);
                 bool.TryParse(userRows.Rows[0]["Popup"].ToString(), out retMsg.m_bPopup);
@@ -2383,8 +2375,7 @@ public class Connection : IRPCService
             if (con == null) { }
             else con.Close();
             logMain.Log(ex, "");
-            UserPermissions retMsg = new UserPermissions();
-            return retMsg;
+            return new UserPermissions();
         }
     }
     private string CreateImagePath(ImageInfoMsg imageInfo)
@@ -2443,13 +2434,13 @@ public class Connection : IRPCService
                 {
                     PointF firstLocation = new PointF(10f, 10f);
                     PointF secondLocation = new PointF(10f, 40f);
-                    PointF pomLocation = new PointF(10f, 70f);
+                    PointF pathLocation = new PointF(10f, 70f);
                     Graphics graphics = Graphics.FromImage(image);
                     Font goodFont = new Font("Arial", 17);
 
                     graphics.DrawString(inputT.ToString(m_fileFormat), goodFont, Brushes.Red, firstLocation);
                     graphics.DrawString(inputT.ToString("HH_mm_ss_ff"), goodFont, Brushes.Red, secondLocation);
-                    graphics.DrawString(pathImg, goodFont, Brushes.Red, pomLocation);
+                    graphics.DrawString(pathImg, goodFont, Brushes.Red, pathLocation);
 
                 }
 
@@ -2515,12 +2506,12 @@ public class Connection : IRPCService
 
     private void DrawRegionRectangle(Image img, ImageInfoMsg imageInfo)
     {
-        string[] pomarr = imageInfo.rect.Split(new char[] { ',' });
+        string[] rectParts = imageInfo.rect.Split(new char[] { ',' });
         int top, left, bottom, right;
-        if (int.TryParse(pomarr[0], out top) &&
-            int.TryParse(pomarr[1], out left) &&
-            int.TryParse(pomarr[2], out right) &&
-            int.TryParse(pomarr[3], out bottom))
+        if (int.TryParse(rectParts[0], out top) &&
+            int.TryParse(rectParts[1], out left) &&
+            int.TryParse(rectParts[2], out right) &&
+            int.TryParse(rectParts[3], out bottom))
         {
             var graphics = Graphics.FromImage(img);
             Rectangle rect = new Rectangle(left, top, right - left, bottom - top);
@@ -2605,8 +2596,7 @@ public class Connection : IRPCService
         catch (Exception ex)
         {
             logMain.Log(ex, "");
-            ImageInfoMsg retMsg = new ImageInfoMsg();
-            return retMsg;
+            return new ImageInfoMsg();
         }
     }
 
@@ -2690,8 +2680,7 @@ public class Connection : IRPCService
         catch (Exception ex)
         {
             logMain.Log(ex, "");
-            ImagesInfoMsg retMsg = new ImagesInfoMsg();
-            return retMsg;
+            return new ImagesInfoMsg();
         }
     }
 
@@ -2753,7 +2742,7 @@ public class Connection : IRPCService
             {
                 try
                 {
-                    System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(dirPath);
+                    System.IO.Directory.CreateDirectory(dirPath);
                     return dirPath;
                 }
                 catch
@@ -2777,14 +2766,13 @@ public class Connection : IRPCService
         try
         {
             if ((con = NewConnection()) == null) return;
-            string tableName = "";
-            tableName = "`log" + id.Replace("`", "``") + "`";
+            string tableName = "`log" + id.Replace("`", "``") + "`";
             string sql = string.Format("INSERT INTO {0} (ticks, log, type,dateTime) VALUES({1},@log,{2},@dateTime)", tableName, ticks, msgType);
             
             MySqlCommand cmd = new MySqlCommand(sql, con);
             cmd.Parameters.AddWithValue("@log", message);
             cmd.Parameters.AddWithValue("@dateTime", dateTime);
-            object pomObject= cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
             return;
         }
@@ -2853,8 +2841,8 @@ public class Connection : IRPCService
             sql = string.Format("SELECT ID FROM {0} JOIN carresults USING(ID) WHERE plate = @plate", "carswithoutoutput");
             MySqlCommand cmdSelect = new MySqlCommand(sql, con);
             cmdSelect.Parameters.AddWithValue("@plate", txtPlate ?? "");
-            object pom = cmdSelect.ExecuteScalar();
-            if (pom != null)
+            object existingId = cmdSelect.ExecuteScalar();
+            if (existingId != null)
             {
          
                 InsertToOtherTables(id, "carswithoutoutput", txtPlate, (int)ESPZInputType.eInput);
@@ -2915,9 +2903,9 @@ public class Connection : IRPCService
                    "REPLACE INTO carresults_mirror SELECT * FROM tableDel; " +
                    " DELETE FROM carresults WHERE id IN (SELECT id FROM tableDel); " +
                     "DROP TABLE tableDel;";
-            DateTime ss = DateTime.Today;
-            ss= ss.AddDays(-days);
-            sql = string.Format(sqlTemplate,ss.Ticks);
+            DateTime limitDate = DateTime.Today;
+            limitDate= limitDate.AddDays(-days);
+            sql = string.Format(sqlTemplate,limitDate.Ticks);
 
             new MySqlCommand(sql, con).ExecuteNonQuery();
             con.Close();
@@ -2960,8 +2948,8 @@ public class Connection : IRPCService
                 {
                     try
                     {
-                        string pomStr = d.Remove(0, dir.Length + 1);
-                        if (DateTime.ParseExact(pomStr, m_fileFormat, new System.Globalization.CultureInfo("en-US")).AddDays(days).Date < DateTime.Now.Date)
+                        string dirName = d.Remove(0, dir.Length + 1);
+                        if (DateTime.ParseExact(dirName, m_fileFormat, new System.Globalization.CultureInfo("en-US")).AddDays(days).Date < DateTime.Now.Date)
                         {
                             Directory.Delete(d, true);
                         }
@@ -3029,9 +3017,7 @@ public class Connection : IRPCService
             conn = NewConnection();
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(
                                                     System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string ProductName = versionInfo.ProductName;
-            string ProductVersion = versionInfo.FileVersion;
-            string strver = ProductVersion;
+            string strver = versionInfo.FileVersion;
             if (conn != null) conn.Close();
             return strver;
         }
@@ -3050,9 +3036,7 @@ public class Connection : IRPCService
         {
             FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(
                                                             System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string ProductName = versionInfo.ProductName;
-            string ProductVersion = versionInfo.FileVersion;
-            string strver = ProductVersion;
+            string strver = versionInfo.FileVersion;
          
             return strver;
         }
@@ -3075,11 +3059,9 @@ public class Connection : IRPCService
             if (!System.IO.Directory.Exists(dirPath))
                 System.IO.Directory.CreateDirectory(dirPath);
             newFile = new FileStream(dirPath + Filename, FileMode.Append);
-            if (Filename.Contains("spzserver")) pom = 1;
-            int len = size;
-            byte[] bytes = null;
-            bytes = Convert.FromBase64String(file);
-            newFile.Write(bytes, 0, len);
+            if (Filename.Contains("spzserver")) m_spzserverUpdateState = 1;
+            byte[] bytes = Convert.FromBase64String(file);
+            newFile.Write(bytes, 0, size);
             newFile.Close();
             return true;
         }
@@ -3118,7 +3100,7 @@ public class Connection : IRPCService
                         }
                         WriteNewSettings("selfupdate", (int)Connection.ESPZSettingsTypes.eUpdateSettings, hwtoken);
 
-                        pom = -1;
+                        m_spzserverUpdateState = -1;
                     }
                     else
                         return false;
@@ -3204,13 +3186,11 @@ public class Connection : IRPCService
             if (!System.IO.Directory.Exists(path))
                 System.IO.Directory.CreateDirectory(path);
             fs = new System.IO.FileStream(path + file, System.IO.FileMode.OpenOrCreate);
-            int countPartsfile = Convert.ToInt32(Math.Ceiling((decimal)fs.Length / bufferSize));
             buffer = new Byte[bufferSize];
             fs.Seek(bufferSize * count, SeekOrigin.Begin);
             int n = fs.Read(buffer, 0, bufferSize);
             fs.Close();
-            string retstr = Convert.ToBase64String(buffer, 0, n);
-            return retstr;
+            return Convert.ToBase64String(buffer, 0, n);
 
         }
         catch (Exception)
@@ -3230,7 +3210,7 @@ public class Connection : IRPCService
             if ((con = NewConnection()) == null) return ;
             string sql = string.Format("DELETE FROM settings{0} WHERE type={1}", id, type);
             MySqlCommand cmd = new MySqlCommand(sql, con);
-            int result = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
             con.Close();
         }
         catch (Exception ex)

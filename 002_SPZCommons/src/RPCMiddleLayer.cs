@@ -19,8 +19,7 @@ namespace SPZCommons
 
         private bool TestConnection()
         {
-            DateTime start, end;
-            start = end = DateTime.Now;
+            DateTime start = DateTime.Now;
             try
             {
                 if (Properties.Settings.Default.logsmore)
@@ -37,7 +36,7 @@ namespace SPZCommons
             }
             catch
             {
-                Logger.Log("TestConnection F: Test_duration@: " + (DateTime.Now - end).TotalSeconds + Environment.NewLine);
+                Logger.Log("TestConnection F: Test_duration@: " + (DateTime.Now - start).TotalSeconds + Environment.NewLine);
                 return false;
             }
         }
@@ -204,10 +203,10 @@ namespace SPZCommons
             m_connection.UpdateOnePass(listType, plate, value);
         }
 
-        public GetTableMSG GetFirstWaiting(string tableName)
+        public GetTableMSG GetFirstWaiting(string gates)
         {
             if (TestConnection())
-                return m_connection.GetFirstWaiting(tableName);
+                return m_connection.GetFirstWaiting(gates);
             else
                 return new GetTableMSG();
         }
@@ -305,7 +304,7 @@ namespace SPZCommons
         public int CreateUser(string userName, int role, string hashPass,
     bool edit, bool popup, bool gates,
     bool delete, bool companies,
-    string gatesss,
+    string gateList,
     bool popuphold,
     string company
             )
@@ -314,7 +313,7 @@ namespace SPZCommons
                 return m_connection.CreateUser(userName, role, hashPass,
     edit, popup, gates,
     delete, companies,
-    gatesss,
+    gateList,
     popuphold,
     company);
             else
