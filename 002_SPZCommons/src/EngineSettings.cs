@@ -20,26 +20,26 @@ namespace SPZCommons
         {
             try
             {
-                if (engineVersion == 0)
+                if (engineVersion == (int)ESPZEngineVersion.eZALVINIALpr)
                 {
-                    LprSettings rr = new LprSettings();
+                    LprSettings settings = new LprSettings();
                     if(settingsNode != null)
-                        rr.ParseFromXml(settingsNode);
-                    return rr;
+                        settings.ParseFromXml(settingsNode);
+                    return settings;
                 }
-                else if (engineVersion == 1)
+                else if (engineVersion == (int)ESPZEngineVersion.eParking)
                 {
-                    ParkingSettings rr = new ParkingSettings();
+                    ParkingSettings settings = new ParkingSettings();
                     if (settingsNode != null)
-                            rr.ParseFromXml(settingsNode);
-                    return rr;       
+                            settings.ParseFromXml(settingsNode);
+                    return settings;       
                 }
-                else if (engineVersion == 2)
+                else if (engineVersion == (int)ESPZEngineVersion.eFreeFlow)
                 {
-                    FreeFlowSettings rr = new FreeFlowSettings();
+                    FreeFlowSettings settings = new FreeFlowSettings();
                     if(settingsNode != null)
-                        rr.ParseFromXml(settingsNode);
-                    return rr;
+                        settings.ParseFromXml(settingsNode);
+                    return settings;
                 }
             }
             catch (Exception e)

@@ -38,7 +38,7 @@ namespace SPZCommons
 
         public FreeFlowSettings()
         {
-            m_engineType = 2;  //ZALVINIA
+            m_engineType = (int)ESPZEngineVersion.eFreeFlow;
             m_nchar_min = 4;
             m_nchar_max = 8;
             m_n1 = 1;
@@ -59,7 +59,7 @@ namespace SPZCommons
                 XmlNode r = root.CreateElement("engineSettings");
 
                 XmlAttribute engineType = root.CreateAttribute("engineType");
-                engineType.Value = engineType.Value = m_engineType.ToString();
+                engineType.Value = m_engineType.ToString();
                 r.Attributes.Append(engineType);
 
                 try
@@ -108,9 +108,9 @@ namespace SPZCommons
                     imageYNode.InnerText = m_imageY.ToString();
                     r.AppendChild(imageYNode);
 
-                    XmlNode cotrast_minnode = root.CreateElement("contrast_min");
-                    cotrast_minnode.InnerText = m_contrast_min.ToString();
-                    r.AppendChild(cotrast_minnode);
+                    XmlNode contrastMinNode = root.CreateElement("contrast_min");
+                    contrastMinNode.InnerText = m_contrast_min.ToString();
+                    r.AppendChild(contrastMinNode);
 
                     XmlNode generalNode = root.CreateElement("general");
                     generalNode.InnerText = m_general.ToString();
@@ -207,7 +207,7 @@ namespace SPZCommons
                 if (!int.TryParse(engineType, out eType))
                     return;
 
-                if (eType != 1 && eType != 2)
+                if (eType != (int)ESPZEngineVersion.eParking && eType != (int)ESPZEngineVersion.eFreeFlow)
                     return;
 
                 XmlNode minLength = settingsNode.SelectSingleNode("minLength");
@@ -353,12 +353,12 @@ namespace SPZCommons
                     }
                 }
                 
-                XmlNode cotrast_minnode = settingsNode.SelectSingleNode("contrast_min");
-                if (cotrast_minnode != null)
+                XmlNode contrastMinNode = settingsNode.SelectSingleNode("contrast_min");
+                if (contrastMinNode != null)
                 {
                     try
                     {
-                        m_contrast_min = int.Parse(cotrast_minnode.InnerText);
+                        m_contrast_min = int.Parse(contrastMinNode.InnerText);
                     }
                     catch
                     {

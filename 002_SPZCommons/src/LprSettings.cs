@@ -51,7 +51,7 @@ namespace SPZCommons
             try
             {
                 System.Xml.XmlAttribute engineType = root.CreateAttribute("engineType");
-                engineType.Value = ((int)m_engineType).ToString();
+                engineType.Value = m_engineType.ToString();
                 System.Xml.XmlNode settingsNode = root.CreateElement("engineSettings");
                 settingsNode.Attributes.Append(engineType);
                 

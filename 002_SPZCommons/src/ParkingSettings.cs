@@ -60,7 +60,7 @@ namespace SPZCommons{
 		public ParkingSettings() {
 			// ParseFromXml ignores any node whose engineType attribute is not 1, so this value
 			// must match that check.
-			m_engineType = 1;
+			m_engineType = (int)ESPZEngineVersion.eParking;
 			NcharMin = 4;
 			NcharMax = 8;
 			N1 = 1;
@@ -83,18 +83,18 @@ namespace SPZCommons{
 				var atType = root.CreateAttribute("engineType");
 				// The engineType attribute is what ParseFromXml checks before reading anything, so
 				// it must always be written.
-				atType.Value = atType.Value = m_engineType.ToString();
+				atType.Value = m_engineType.ToString();
 				engineNode.Attributes.Append(atType);
 				try {
 					// Element names here must match the names ParseFromXml looks up; a renamed
 					// element is silently skipped on load and the property keeps its current
 					// value.
-					var minLenghtNode = root.CreateElement("minLength");
-					minLenghtNode.InnerText = NcharMin.ToString();
-					engineNode.AppendChild(minLenghtNode);
-					var maxLenghtNode = root.CreateElement("maxLength");
-					maxLenghtNode.InnerText = NcharMax.ToString();
-					engineNode.AppendChild(maxLenghtNode);
+					var minLengthNode = root.CreateElement("minLength");
+					minLengthNode.InnerText = NcharMin.ToString();
+					engineNode.AppendChild(minLengthNode);
+					var maxLengthNode = root.CreateElement("maxLength");
+					maxLengthNode.InnerText = NcharMax.ToString();
+					engineNode.AppendChild(maxLengthNode);
 					var engineNameNode = root.CreateElement("engineName");
 					engineNameNode.InnerText = EngineName;
 					engineNode.AppendChild(engineNameNode);
@@ -204,7 +204,7 @@ namespace SPZCommons{
 				int engineType = -1;
 				if (!int.TryParse(engineTypeStr, out engineType))
 					return;
-				if (engineType != 1)
+				if (engineType != (int)ESPZEngineVersion.eParking)
 					return;
 				XmlNode minLengthNode = settingsNode.SelectSingleNode("minLength");
 				if (minLengthNode != null) {
