@@ -9,8 +9,8 @@ namespace SPZCommons
     /// </summary>
     public class CameraInfo
     {
-        public const string defualResolution = "1280x720";
-        public const int defualTimeout = 6000;
+        public const string defaultResolution = "1280x720";
+        public const int defaultTimeout = 6000;
         public string m_IP;
         public string m_name;
         public NVRInfo m_nvrInfo;
@@ -21,14 +21,14 @@ namespace SPZCommons
         protected string m_streamPath;
         public int m_timeout;
         public string m_user;
-        public string m_res = defualResolution;
+        public string m_res = defaultResolution;
 
         public CameraInfo()
         {
             m_IP = "";
             m_picturePath = "";
             m_streamPath = "";
-            m_timeout = defualTimeout;
+            m_timeout = defaultTimeout;
             m_name = "";
             m_user = "";
             m_password = "";
@@ -36,7 +36,7 @@ namespace SPZCommons
             // are set separately.
             m_resX = 640;
             m_resY = 480;
-            m_res = defualResolution;
+            m_res = defaultResolution;
             m_nvrInfo = new NVRInfo();
         }
 
@@ -198,8 +198,7 @@ namespace SPZCommons
                 // Any failure is logged and returns an empty element of the device's kind, so the
                 // device is written without attributes or inputs.
                 Logger.Log(ex);
-                XmlNode tempA = root.CreateElement(bTCP == 1 ? "tcp" : bTCP == 2 ? "COM" : "barix");
-                return tempA;
+                return root.CreateElement(bTCP == 1 ? "tcp" : bTCP == 2 ? "COM" : "barix");
             }
 
         }
@@ -213,21 +212,21 @@ namespace SPZCommons
             try
             {
                 BarixInfo[] barixArray = new BarixInfo[4];
-                XmlNodeList bari = null;
+                XmlNodeList barixNodes = null;
                 if (bTcp == 1)
                 {
-                    bari = xmlBarixs.SelectNodes("tcp");
+                    barixNodes = xmlBarixs.SelectNodes("tcp");
                 }
                 if (bTcp == 0)
                 {
-                    bari = xmlBarixs.SelectNodes("barix");
+                    barixNodes = xmlBarixs.SelectNodes("barix");
                 }
                 if (bTcp == 2)
                 {
-                    bari = xmlBarixs.SelectNodes("COM");
+                    barixNodes = xmlBarixs.SelectNodes("COM");
                 }
 
-                foreach (XmlNode barixChild in bari)
+                foreach (XmlNode barixChild in barixNodes)
                 {
                     BarixInfo temp = new BarixInfo();
                     // A missing "activated" attribute counts as inactive.
@@ -235,7 +234,7 @@ namespace SPZCommons
                     temp.m_bActive = (tempActive == "1") ? true : false; //if the attribute is missing activated=0
                     try
                     {
-                        if (!int.TryParse(barixChild.Attributes["id"].Value.ToString(), out temp.m_id))
+                        if (!int.TryParse(barixChild.Attributes["id"].Value, out temp.m_id))
                         {
                             continue;
                         }
@@ -255,7 +254,7 @@ namespace SPZCommons
                     try
                     {
                         // A missing or invalid port falls back to defaultBarixPort.
-                        if (!int.TryParse(barixChild.Attributes["port"].Value.ToString(), out temp.m_port))
+                        if (!int.TryParse(barixChild.Attributes["port"].Value, out temp.m_port))
                             temp.m_port = defaultBarixPort;
                     }
                     catch
@@ -272,16 +271,16 @@ namespace SPZCommons
                     foreach (XmlNode input in inputList)
                     {
                         InputInfo inf = InputInfo.ParseFromXml(input);
-                        int tmp = -1;
+                        int inputId = -1;
                         // A non-numeric input ID makes int.Parse throw, which sends the whole
                         // parse to the catch and returns null.
-                        tmp = input.Attributes["id"] != null ? int.Parse(input.Attributes["id"].Value) : -1;
-                        if (tmp < 0 || tmp > 3)
+                        inputId = input.Attributes["id"] != null ? int.Parse(input.Attributes["id"].Value) : -1;
+                        if (inputId < 0 || inputId > 3)
                         {
                             continue;
                         }
 
-                        temp.m_inputs[tmp] = inf;
+                        temp.m_inputs[inputId] = inf;
                     }
 
                     barixArray[temp.m_id] = temp;
