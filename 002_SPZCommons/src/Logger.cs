@@ -54,7 +54,7 @@ namespace SPZCommons
                 m_fileName = m_fileDirectory + sNewFileName;
                 try
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(m_fileDirectory);
+                    Directory.CreateDirectory(m_fileDirectory);
                 }
                 catch (Exception exp)
                 {
@@ -114,10 +114,10 @@ namespace SPZCommons
                 
                 // frame can be null when the exception has no stack, so the line and method parts
                 // come out empty.
-                int? linefilenumber = frame?.GetFileLineNumber();
+                int? lineNumber = frame?.GetFileLineNumber();
                 System.Reflection.MethodBase fn = frame?.GetMethod();
 
-                info = info + " Line: " + linefilenumber;
+                info = info + " Line: " + lineNumber;
                 info = info + " Function: " + fn;
                 info = info + "\n";
 
@@ -276,7 +276,7 @@ namespace SPZCommons
             }
         }
 
-        static readonly object _internalSyncronizer = new Object();
+        static readonly object _internalSynchronizer = new Object();
         readonly static ConcurrentQueue<Action> _actionsQueue = new ConcurrentQueue<Action>();
         /// <summary>
         /// Each caller enqueues then dequeues one action under the lock, so only one file append
@@ -285,7 +285,7 @@ namespace SPZCommons
         public static void Vypis2(Action action)
         {
             _actionsQueue.Enqueue(action);
-            lock (_internalSyncronizer)
+            lock (_internalSynchronizer)
             {
                 Action result;
                 if (_actionsQueue.TryDequeue(out result))
@@ -310,14 +310,13 @@ namespace SPZCommons
 
             // E.g. today 31 Mar, months 1, days 0: limit is 28 or 29 Feb (AddMonths clamps), and
             // files last written before that date go.
-            DateTime now = DateTime.Now.Date.AddMonths(-months);
-            DateTime deleteLimit = now.AddDays(-days);
+            DateTime monthsBack = DateTime.Now.Date.AddMonths(-months);
+            DateTime deleteLimit = monthsBack.AddDays(-days);
 
             foreach (var file in files)
             {
                 FileInfo fi = new FileInfo(file);
-                now = fi.LastWriteTime;
-                DateTime lastWrite = now.Date;
+                DateTime lastWrite = fi.LastWriteTime.Date;
 
                 // Compared by date only, so a file written on the limit day is kept.
                 if (DateTime.Compare(lastWrite, deleteLimit) < 0)

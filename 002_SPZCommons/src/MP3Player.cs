@@ -70,7 +70,7 @@ namespace SPZCommons
             // Create the thread
             _soundThread = new Thread(ProcessQueue);
 
-            // Mark it as a background thread so it terminates when the main functiona.
+            // Mark it as a background thread so it terminates when the main function ends.
             _soundThread.IsBackground = true;
 
             // Start it

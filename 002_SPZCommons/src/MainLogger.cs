@@ -41,7 +41,7 @@ namespace SPZCommons
                 m_fileName = m_fileDirectory + fileName;
                 try
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(m_fileDirectory);
+                    Directory.CreateDirectory(m_fileDirectory);
                 }
                 catch (Exception ex)
                 {
