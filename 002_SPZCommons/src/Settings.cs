@@ -232,7 +232,7 @@ namespace SPZCommons
                     {
                         // A missing id attribute throws here. The catch sets -1, so the range
                         // check below skips that element.
-                        bool bRet = Int32.TryParse(xn.Attributes["id"].Value.ToString(), out freeFlowInfo.m_id);
+                        bool bRet = Int32.TryParse(xn.Attributes["id"].Value, out freeFlowInfo.m_id);
                         if (!bRet)
                         {
                             continue;
@@ -246,14 +246,12 @@ namespace SPZCommons
                     {
                         continue;
                     }
-                    InputInfo iif;
                     XmlNodeList inputList = xn.SelectNodes("input");
                     // If there are several input children, the last one wins. With none, m_input
                     // keeps the value the constructor gave it.
                     foreach (XmlNode xnn in inputList)//je tu len jeden input
                     {
-                        iif = InputInfo.ParseFromXml(xnn);
-                        freeFlowInfo.m_input = iif;
+                        freeFlowInfo.m_input = InputInfo.ParseFromXml(xnn);
                     }
                     arrayInputs[freeFlowInfo.m_id] = freeFlowInfo;
                 }
@@ -281,18 +279,18 @@ namespace SPZCommons
 
                 foreach (XmlNode xn in inputsList)
                 {
-                    ITCinfo freeFlowInfo = new ITCinfo();
+                    ITCinfo itcInfo = new ITCinfo();
 
                     string sA = xn.Attributes["activated"] != null ? xn.Attributes["activated"].Value : "0";
-                    freeFlowInfo.m_activated = Convert.ToInt32(sA);
+                    itcInfo.m_activated = Convert.ToInt32(sA);
 
                     string sB = xn.Attributes["secCameraMode"] != null ? xn.Attributes["secCameraMode"].Value : "0";
-                    freeFlowInfo.m_sec_camera_mode = Convert.ToInt32(sB);
+                    itcInfo.m_sec_camera_mode = Convert.ToInt32(sB);
 
 
                     try
                     {
-                        bool bRet = Int32.TryParse(xn.Attributes["id"].Value.ToString(), out freeFlowInfo.m_id);
+                        bool bRet = Int32.TryParse(xn.Attributes["id"].Value, out itcInfo.m_id);
                         if (!bRet)
                         {
                             continue;
@@ -300,24 +298,22 @@ namespace SPZCommons
                     }
                     catch
                     {
-                        Logger.Log("FAIL_ITC_ffinfo_id>" + freeFlowInfo.m_id);
-                        freeFlowInfo.m_id = -1;
+                        Logger.Log("FAIL_ITC_ffinfo_id>" + itcInfo.m_id);
+                        itcInfo.m_id = -1;
                     }
                     // The count also drops for elements whose id became -1, so those use up the
                     // cap too.
                     ffC--;
-                    if (freeFlowInfo.m_id < 0 || ffC < 0)
+                    if (itcInfo.m_id < 0 || ffC < 0)
                     {
                         continue;
                     }
-                    InputInfo iif;
                     XmlNodeList inputList = xn.SelectNodes("input");
                     foreach (XmlNode xnn in inputList)//je tu len jeden input
                     {
-                        iif = InputInfo.ParseFromXml(xnn);
-                        freeFlowInfo.m_input = iif;
+                        itcInfo.m_input = InputInfo.ParseFromXml(xnn);
                     }
-                    arrayInputs[freeFlowInfo.m_id] = freeFlowInfo;
+                    arrayInputs[itcInfo.m_id] = itcInfo;
                 }
 
                 return arrayInputs;
@@ -430,7 +426,7 @@ namespace SPZCommons
                     {
                         try
                         {
-                            cameraInfo.m_timeout = int.Parse(node.InnerText.ToString());
+                            cameraInfo.m_timeout = int.Parse(node.InnerText);
                         }
                         catch
                         {
@@ -455,7 +451,7 @@ namespace SPZCommons
                         }
                         catch
                         {
-                            cameraInfo.m_res = "1280x720";
+                            cameraInfo.m_res = CameraInfo.defaultResolution;
                         }
                     }
 
@@ -485,13 +481,13 @@ namespace SPZCommons
         public static List<CarNotificationSetting> ParseSoundSettings()
         {
             List<CarNotificationSetting> carNotificationSettings = new List<CarNotificationSetting>();
-            string xxx = "";
+            string soundSetting = "";
 
             try
             {
 
-                GetValueClient(m_soundSetting, ref xxx, "");
-                string[] arr = xxx.Split(',');
+                GetValueClient(m_soundSetting, ref soundSetting, "");
+                string[] arr = soundSetting.Split(',');
                 for (int x = 0; x < arr.Length; x += 3)
                 {
                     // Ticks is the time of parsing, not a stored value.
