@@ -59,7 +59,7 @@ namespace SPZCommons
         /// Returns 0 to ignore the read, 1 to show it, and 2 when the ignore window has expired and
         /// the mode has returned to eNoIgnore, so the read should be evaluated again.
         /// </summary>
-        public int ProcessNewPlate1(string m_input, PlateInfo plateInfo, DateTime plateTime)
+        public int ProcessNewPlate1(string input, PlateInfo plateInfo, DateTime plateTime)
         {
             try
             {
@@ -68,7 +68,7 @@ namespace SPZCommons
 
                 // The reset signal always clears the ignore state and counts as shown, whatever
                 // the current mode is.
-                if (m_input == m_resetSignal)
+                if (input == m_resetSignal)
                 {
                     m_actualMode = ESPZPairingModes.eNoIgnore;
                     return 1;
@@ -80,19 +80,19 @@ namespace SPZCommons
                     // and leaves the mode unchanged.
                     case ESPZPairingModes.eNoIgnore:
 
-                        if (m_input == m_firstGate)
+                        if (input == m_firstGate)
                         {
                             m_actualMode = m_ignoreMode;
-                            m_lastGate = m_input;
+                            m_lastGate = input;
                             m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
                             // The timeout is in seconds and stored as ticks; for example, 30 s
                             // becomes 300,000,000 ticks.
                             m_timeout = new TimeSpan(0, 0, (int)base.m_timeout).Ticks;
                         }
-                        else if (m_input == m_secondGate)
+                        else if (input == m_secondGate)
                         {
                             m_actualMode = m_ignoreMode2;
-                            m_lastGate = m_input;
+                            m_lastGate = input;
                             m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
                             m_timeout = new TimeSpan(0, 0, (int)m_timeout2).Ticks;
                         }
@@ -126,21 +126,21 @@ namespace SPZCommons
                     case ESPZPairingModes.eIgnoreOposite:
                         //bacha, jde o vetsi bratr ? Nebo jsou soucasti stejny brany
 
-                        if (m_input == m_lastGate)
+                        if (input == m_lastGate)
                         {
                             //jeste jednou
 
-                            if (m_input == m_firstGate)
+                            if (input == m_firstGate)
                             {
                                 m_actualMode = m_ignoreMode;
-                                m_lastGate = m_input;
+                                m_lastGate = input;
                                 m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
                                 m_timeout = new TimeSpan(0, 0, (int)base.m_timeout).Ticks;
                             }
-                            else if (m_input == m_secondGate)
+                            else if (input == m_secondGate)
                             {
                                 m_actualMode = m_ignoreMode2;
-                                m_lastGate = m_input;
+                                m_lastGate = input;
                                 m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
                                 m_timeout = new TimeSpan(0, 0, (int)m_timeout2).Ticks;
                             }
@@ -169,7 +169,7 @@ namespace SPZCommons
                     // timeout length.
                     case ESPZPairingModes.eIgnoreUntilOposite:
 
-                        if (m_input == m_lastGate)
+                        if (input == m_lastGate)
                         {
                             //Upadtej cas
                             m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
@@ -197,7 +197,7 @@ namespace SPZCommons
 
                                 // A read at the opposite gate ends the ignore state, but that read
                                 // itself is still ignored.
-                                if (m_input == other)
+                                if (input == other)
                                 {
                                     m_actualMode = ESPZPairingModes.eNoIgnore;
                                     m_lastGate = "";
@@ -234,7 +234,7 @@ namespace SPZCommons
                             // The signal input ends ignoring without showing; in the non-Both
                             // mode, a repeat read at the same gate also ends it, and the read is
                             // then evaluated again.
-                            if (m_input == other)
+                            if (input == other)
                             {
                                 m_actualMode = ESPZPairingModes.eNoIgnore;
                                 m_lastGate = "";
@@ -242,7 +242,7 @@ namespace SPZCommons
                                 m_timeout = 0;
                                 result = 0;
                             }
-                            else if (m_input == m_lastGate && m_actualMode == ESPZPairingModes.eIgnoreUntilSignal)
+                            else if (input == m_lastGate && m_actualMode == ESPZPairingModes.eIgnoreUntilSignal)
                             {
                                 m_actualMode = ESPZPairingModes.eNoIgnore;
                                 m_lastGate = "";
@@ -270,18 +270,18 @@ namespace SPZCommons
                             string other = "";
                             // It stays at -1 when the last gate matches neither gate, and
                             // CheckTime then never expires on a non-positive timeout.
-                            long toch = -1;
+                            long timeoutAfter = -1;
                             if (m_lastGate == m_firstGate)
                             {
                                 other = m_signalGate1;
-                                toch = m_timeoutAfter;
+                                timeoutAfter = m_timeoutAfter;
                             }
                             else if (m_lastGate == m_secondGate)
                             {
                                 other = m_signalGate2;
-                                toch = m_timeout2After;
+                                timeoutAfter = m_timeout2After;
                             }
-                            if (m_input == other)
+                            if (input == other)
                             {
                                 if (m_actualMode == ESPZPairingModes.eIgnoreAfterSignal)
                                     m_actualMode = ESPZPairingModes.eIgnoreOposite;
@@ -291,7 +291,7 @@ namespace SPZCommons
                                 // The last gate stays the gate whose signal this is.
                                 m_lastFrom[(int)ESPZPairingModes.eNoIgnore] = plateTime.Ticks;
                                 // The "after" timeout is in seconds, like the others.
-                                m_timeout = new TimeSpan(0, 0, (int)toch).Ticks;
+                                m_timeout = new TimeSpan(0, 0, (int)timeoutAfter).Ticks;
                                 result = 0;
                             }
 
@@ -346,7 +346,7 @@ namespace SPZCommons
         /// Wraps ProcessNewPlate1; on a result of 2 the state is already eNoIgnore, so the second
         /// call treats the read as new and may start a new ignore window.
         /// </summary>
-        public bool ProcessNewPlate(string m_input, PlateInfo plateInfo, DateTime plateTime)
+        public bool ProcessNewPlate(string input, PlateInfo plateInfo, DateTime plateTime)
         {
             try
             {
@@ -354,15 +354,15 @@ namespace SPZCommons
                 // against.
                 Logger.Log(  "DoSave Start " + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine +
                                     "Last  m_lastFrom = " + new DateTime(m_lastFrom[(int) ESPZPairingModes.eNoIgnore]).ToString("HH:mm:ss:ff") + Environment.NewLine +
-                                    "mINPUT = " + m_input + Environment.NewLine +
+                                    "mINPUT = " + input + Environment.NewLine +
                                     "Actualmode = " + m_actualMode + Environment.NewLine +
                                     "Last  Gate = " + m_lastGate + Environment.NewLine);
 
                 int lastRes;
-                lastRes = ProcessNewPlate1(m_input, plateInfo, plateTime);
+                lastRes = ProcessNewPlate1(input, plateInfo, plateTime);
 
                 if (lastRes == 2)
-                    lastRes = ProcessNewPlate1(m_input, plateInfo, plateTime);
+                    lastRes = ProcessNewPlate1(input, plateInfo, plateTime);
 
                 return (lastRes == 0 ? false : true);
             }

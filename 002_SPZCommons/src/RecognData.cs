@@ -63,7 +63,7 @@ namespace SPZCommons{
 		/// Returns true even when the XML is invalid or its root is not "settings"; false comes
 		/// only from an unexpected exception. tmpSettings is then left with its defaults.
 		/// </summary>
-		public static bool GetSettings(string strSettings, RecognitionSetting tmpSettings, int m_ffC = 4) {
+		public static bool GetSettings(string strSettings, RecognitionSetting tmpSettings, int ffCount = 4) {
 			try {
 				bool isError = false;
 				XmlDocument doc = new XmlDocument();
@@ -87,9 +87,9 @@ namespace SPZCommons{
 					tmpSettings.m_TCPList = BarixInfo.ParseBarixs(nodeInput, 1);
 					tmpSettings.m_COMList = BarixInfo.ParseBarixs(nodeInput, 2);
 					tmpSettings.m_ffList = Settings.ParseFreeFlow(nodeInput);
-					// Reads twice as many ITC entries as free-flow entries, e.g. 8 when m_ffC is
+					// Reads twice as many ITC entries as free-flow entries, e.g. 8 when ffCount is
 					// 4.
-					tmpSettings.m_ITClist = Settings.ParseDahuaITC(nodeInput, m_ffC * 2);
+					tmpSettings.m_ITClist = Settings.ParseDahuaITC(nodeInput, ffCount * 2);
 					XmlNodeList nodeListFolder = nodeInput.SelectNodes("folder");
 					// Only the first folder element is used; its onlyOne attribute counts as set
 					// only when it is exactly "1".
@@ -154,9 +154,9 @@ namespace SPZCommons{
 		/// Builds one setting per server, keyed by IP. A server whose settings call returns null is
 		/// left out, and a second server with the same IP is logged and dropped.
 		/// </summary>
-		public static Dictionary<string, RecognitionSetting> GetSettings(IRPCService connection, int m_ffC = 4) {
+		public static Dictionary<string, RecognitionSetting> GetSettings(IRPCService connection, int ffCount = 4) {
 			try {
-				Dictionary<string, RecognitionSetting> m_servset = new Dictionary<string, RecognitionSetting>();
+				Dictionary<string, RecognitionSetting> serverSettings = new Dictionary<string, RecognitionSetting>();
 				ServersInfo serv_list = connection.GetServersInfo();
 				foreach (ServerInfoMsg server in serv_list.m_list) {
 					RecognitionSetting tmpSettings = new RecognitionSetting();
@@ -167,14 +167,14 @@ namespace SPZCommons{
 					string strSettings = ret_val.m_settings;
 					// The result is ignored, so a server with unreadable settings is still added
 					// with default values.
-					GetSettings(strSettings, tmpSettings, m_ffC);
+					GetSettings(strSettings, tmpSettings, ffCount);
 					try {
-						m_servset.Add(server.m_ip, tmpSettings);
+						serverSettings.Add(server.m_ip, tmpSettings);
 					} catch (Exception ex) {
 						Console.WriteLine(string.Format("{0} EX 4>>>  ", "GetSettings") + ex);
 					}
 				}
-				return m_servset;
+				return serverSettings;
 			} catch {
 				return new Dictionary<string, RecognitionSetting>();
 			}
