@@ -232,11 +232,11 @@ namespace SPZCommons
                 node.AppendChild(input);
 
                 XmlNode name = root.CreateElement("name");
-                name.InnerText = m_name.ToString();
+                name.InnerText = m_name;
                 XmlNode type = root.CreateElement("type");
                 type.InnerText = m_type.ToString();  // 0 - display, 1 - number, 2 - text
                 XmlNode vals = root.CreateElement("values");
-                vals.InnerText = values.ToString();
+                vals.InnerText = values;
 
                 XmlNode fill = root.CreateElement("fill");
                 fill.InnerText = m_tcpFill.ToString();

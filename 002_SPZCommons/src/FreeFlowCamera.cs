@@ -341,19 +341,19 @@ namespace SPZCommons
                 {
                     Logger.Log(System.Reflection.MethodBase.GetCurrentMethod() + " > FAIL_GetPicture" + e);
                     //exceptions - return blank image to prevent crash
-                    byte[] byteArrayIn2;
-                    using (Bitmap WhiteBorder = new Bitmap(1, 1))
+                    byte[] blankPicture;
+                    using (Bitmap whitePixel = new Bitmap(1, 1))
                     {
-                        WhiteBorder.SetPixel(0, 0, Color.White);
+                        whitePixel.SetPixel(0, 0, Color.White);
                         // Stretches the single white pixel to a 1024x1024 blank image so callers
                         // still receive a valid picture.
-                        using (Bitmap bmpOrig = new Bitmap((Image)WhiteBorder, 1024, 1024))
+                        using (Bitmap bmpOrig = new Bitmap(whitePixel, 1024, 1024))
                         {
-                            byteArrayIn2 = ServerCommon.Image2Byte(bmpOrig);
+                            blankPicture = ServerCommon.Image2Byte(bmpOrig);
                         }
                     }
                     Logger.Log(System.Reflection.MethodBase.GetCurrentMethod() + " > FAIL_GetPicture____________________RETURN BLANK BITMAP " + m_name + "THREAD " + Thread.CurrentThread.ManagedThreadId);
-                    return byteArrayIn2;
+                    return blankPicture;
                 }
                 finally
                 {

@@ -99,8 +99,7 @@ namespace SPZCommons
                 XmlTextWriter xw = new XmlTextWriter(sw);
                 doc.WriteTo(xw);
 
-                string res = sw.ToString();
-                return res;
+                return sw.ToString();
             }
             catch
             {
@@ -128,8 +127,7 @@ namespace SPZCommons
                 {
                     try
                     {
-                        int Mreferential = int.Parse(node.InnerText);
-                        m_parkingMax = Mreferential;
+                        m_parkingMax = int.Parse(node.InnerText);
                     }
                     catch
                     {

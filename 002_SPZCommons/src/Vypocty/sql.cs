@@ -85,8 +85,7 @@ namespace SPZCommons.Vypocty
             {
                 // Decodes with the system ANSI code page and strips trailing NUL padding from
                 // fixed-size buffers.
-                var s = System.Text.Encoding.Default.GetString(b).TrimEnd('\0');
-                return s;
+                return System.Text.Encoding.Default.GetString(b).TrimEnd('\0');
             }
             catch (Exception ex)
             {
@@ -136,9 +135,6 @@ namespace SPZCommons.Vypocty
                 // to be visited.
                 for (int i = ((DataTable)dataGridView1.DataSource).Columns.Count - 1; i >= 0; i--)
                 {
-                    var headerTxt = dataGridView1.Columns[i].HeaderText;
-                    var ishadColumnName = ((DataTable)dataGridView1.DataSource).Columns[i].ColumnName;
-
                     if (!dataGridView1.Columns[i].Visible)
                     {
                         ((DataTable)dataGridView1.DataSource).Columns.RemoveAt(i);
@@ -176,14 +172,14 @@ namespace SPZCommons.Vypocty
                     if (sfd.FileName.Contains(".csv"))
                     {
                         StringBuilder sb = new StringBuilder();
-                        string hearder = "";
+                        string header = "";
                         for (int i = 0; i < dataGridView1.Columns.Count; i++)
                         {
                             // Every header line and data row ends with a comma. A value holding a
                             // comma, quote or line break is quoted, its quotes doubled.
-                            hearder = hearder + CsvField(dataGridView1.Columns[i].DataPropertyName) + ',';
+                            header = header + CsvField(dataGridView1.Columns[i].DataPropertyName) + ',';
                         }
-                        sb.Append(hearder + Environment.NewLine);
+                        sb.Append(header + Environment.NewLine);
                         foreach (DataGridViewRow dr in dataGridView1.Rows)
                         {
                             if (!dr.IsNewRow)
@@ -298,8 +294,7 @@ namespace SPZCommons.Vypocty
             {
                 if (!File.Exists(path)) return new DataTable();
 
-                var dataTable = ImportExcel(path);
-                return dataTable;
+                return ImportExcel(path);
             }
             catch (Exception ex)
             {
