@@ -33,7 +33,7 @@ namespace SPZCommons
         public ESPZInputType m_type;
         public ESPZEngineVersion m_version;
         public long m_samePlateAfter;
-        public long m_BxHoldInputTimne;
+        public long m_BxHoldInputTime;
         public bool m_workType;
         public bool m_sec_recognize;
         public bool m_sec_isITC;
@@ -81,7 +81,7 @@ namespace SPZCommons
             m_samePlateAfter = -1;
             m_RecException = "";
             // Default hold time is 1 when the XML has no BXHoldIntputTime node.
-            m_BxHoldInputTimne = 1;
+            m_BxHoldInputTime = 1;
             m_freeParkingMinutes = 0;
             m_sec_recognize = false;
             m_sec_isITC = false;
@@ -133,7 +133,7 @@ namespace SPZCommons
                 AddNode(root, inputNode, "samePlateAfter", m_samePlateAfter.ToString());
                 // The misspelled element name is the stored format; correcting it would make saved
                 // files unreadable for this field.
-                AddNode(root, inputNode, "BXHoldIntputTime", m_BxHoldInputTimne.ToString());
+                AddNode(root, inputNode, "BXHoldIntputTime", m_BxHoldInputTime.ToString());
                 AddNode(root, inputNode, "RecEx", m_RecException);
                 AddNode(root, inputNode, "RequiredNote", Flag(m_bRequiredNote));
                 AddNode(root, inputNode, "RequiredEmptyPlace", Flag(m_bRequiredEmptyPlace));
@@ -244,7 +244,7 @@ namespace SPZCommons
 
                 XmlNode holdNode = input.SelectSingleNode("BXHoldIntputTime");
                 if (holdNode != null)
-                    long.TryParse(holdNode.InnerText, out info.m_BxHoldInputTimne);
+                    long.TryParse(holdNode.InnerText, out info.m_BxHoldInputTime);
 
                 ReadText(input, "RecEx", ref info.m_RecException);
                 ReadFlag(input, "SecCamRecognize", ref info.m_sec_recognize);

@@ -424,7 +424,7 @@ namespace SPZServerSerivce
                     if (priority && frominput.m_inp.m_outputRelePriority > 0)
                         outputRele = frominput.m_inp.m_outputRelePriority;
 
-                    m_barixComunicator.SendData(outputRele, (int)frominput.m_inp.m_BxHoldInputTimne, "");
+                    m_barixComunicator.SendData(outputRele, (int)frominput.m_inp.m_BxHoldInputTime, "");
                 }
             }
             catch (Exception ex)
@@ -567,7 +567,7 @@ namespace SPZServerSerivce
                             else
                                 outputRele = m_inputs[i].m_inp.m_outputRele;
 
-                            m_barixComunicator.SendData(outputRele, (int)m_inputs[i].m_inp.m_BxHoldInputTimne, "");
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[i].m_inp.m_BxHoldInputTime, "");
                         }
                     }
                 }
@@ -885,7 +885,7 @@ namespace SPZServerSerivce
                             else
                                 outputRele = m_inputs[iInput].m_inp.m_outputRele;
 
-                            m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTimne, "");
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTime, "");
                         }
                     }
                     catch (Exception ex)
@@ -955,7 +955,7 @@ namespace SPZServerSerivce
                             int attemps = 3;
                             while (attemps > 0 && bCommandSent == false)
                             {
-                                bCommandSent = m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTimne);
+                                bCommandSent = m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTime);
                                 attemps--;
                             }
                         }
@@ -1000,7 +1000,7 @@ namespace SPZServerSerivce
                                 outputRele = m_inputs[inputIndex].m_inp.m_outputRelePriority;
                             else
                                 outputRele = m_inputs[inputIndex].m_inp.m_outputRele;
-                            m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
+                            m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTime);
                         }
                     }
                 }
@@ -1039,7 +1039,7 @@ namespace SPZServerSerivce
                     else
                         outputRele = m_inputs[inputIndex].m_inp.m_outputRele;
 
-                    m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTimne);
+                    m_barixComunicator.SendData(outputRele, (int)m_inputs[inputIndex].m_inp.m_BxHoldInputTime);
                 }
             }
             catch (System.Exception ex)

@@ -75,14 +75,14 @@ namespace SPZServerSerivce
                                 int rt = 1;
                                 // In night mode with a priority relay configured (> 0), the
                                 // priority output is used with a 1 s pulse. Otherwise the normal
-                                // output is pulsed for m_BxHoldInputTimne seconds, truncated to
+                                // output is pulsed for m_BxHoldInputTime seconds, truncated to
                                 // int (e.g. 2.7 gives 2).
                                 if (nightMode && m_input.m_inp.m_outputRelePriority > 0)
                                     rele = m_input.m_inp.m_outputRelePriority;
                                 else
                                 {
                                     rele = m_input.m_inp.m_outputRele;
-                                    rt = (int)m_input.m_inp.m_BxHoldInputTimne;
+                                    rt = (int)m_input.m_inp.m_BxHoldInputTime;
                                 }
                                 Logger.Log("SendData_BF:+>time from:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine + "rele=" + rele + " ip=" + m_barixComunicator.ipAddress);
                                 // Up to 3 attempts with no delay between them. R reaches 0 only if
@@ -133,7 +133,7 @@ namespace SPZServerSerivce
                                         // seconds, then switch it off with the same retry rule. If
                                         // every RelayOn attempt failed, RelayOff is still
                                         // attempted.
-                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
+                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTime * 1000);
                                         R2 = 3;
                                         while (R2 > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                                         {
@@ -224,7 +224,7 @@ namespace SPZServerSerivce
                                 else
                                 {
                                     rele = m_input.m_inp.m_outputRele;
-                                    rt = (int)m_input.m_inp.m_BxHoldInputTimne;
+                                    rt = (int)m_input.m_inp.m_BxHoldInputTime;
                                 }
                                 Logger.Log("SendData_BF:+>time from:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine + "rele=" + rele + " ip=" + m_barixComunicator.ipAddress);
                                 while (R > 0 && !m_barixComunicator.SendData(rele, rt, ""))
@@ -257,7 +257,7 @@ namespace SPZServerSerivce
                                             }
                                             R2--;
                                         }
-                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
+                                        System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTime * 1000);
                                         R2 = 3;
                                         while (R2 > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                                         {
@@ -507,7 +507,7 @@ namespace SPZServerSerivce
                     else
                     {
                         rele = m_input.m_inp.m_outputRele;
-                        rt = (int)m_input.m_inp.m_BxHoldInputTimne;
+                        rt = (int)m_input.m_inp.m_BxHoldInputTime;
                     }
                     Logger.Log("SendData_BF_ITC:+>time from:" + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine + m_barixComunicator.ipAddress + ":");
                     m_barixComunicator.SendData(rele, rt, "");
@@ -535,7 +535,7 @@ namespace SPZServerSerivce
                                 }
                                 R--;
                             }
-                            System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTimne * 1000);
+                            System.Threading.Thread.Sleep((int)inp.m_BxHoldInputTime * 1000);
                             R = 3;
                             while (R > 0 && !itcCam.RelayOff(inp.m_outputCamRele, 2000))
                             {

@@ -70,7 +70,7 @@ namespace SPZServerSerivce
                                 // three failed.
                                 while (tryIter > 0 && !m_barixComunicator.SendData(
                                                        rele,
-                                                       (int) m_input.m_inp.m_BxHoldInputTimne))
+                                                       (int) m_input.m_inp.m_BxHoldInputTime))
                                 {
                                         Logger.Log("SendData_FAILURE R:" + tryIter + "  +>time to:"
                                                + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine);
