@@ -225,8 +225,8 @@ namespace SPZCommons
                     FFinfo freeFlowInfo = new FFinfo();
 
                     // A missing activated attribute counts as 0.
-                    string sA = xn.Attributes["activated"] != null ? xn.Attributes["activated"].Value : "0";
-                    freeFlowInfo.m_activated = Convert.ToInt32(sA);
+                    string activated = xn.Attributes["activated"] != null ? xn.Attributes["activated"].Value : "0";
+                    freeFlowInfo.m_activated = Convert.ToInt32(activated);
 
                     try
                     {
@@ -281,11 +281,11 @@ namespace SPZCommons
                 {
                     ITCinfo itcInfo = new ITCinfo();
 
-                    string sA = xn.Attributes["activated"] != null ? xn.Attributes["activated"].Value : "0";
-                    itcInfo.m_activated = Convert.ToInt32(sA);
+                    string activated = xn.Attributes["activated"] != null ? xn.Attributes["activated"].Value : "0";
+                    itcInfo.m_activated = Convert.ToInt32(activated);
 
-                    string sB = xn.Attributes["secCameraMode"] != null ? xn.Attributes["secCameraMode"].Value : "0";
-                    itcInfo.m_sec_camera_mode = Convert.ToInt32(sB);
+                    string secCameraMode = xn.Attributes["secCameraMode"] != null ? xn.Attributes["secCameraMode"].Value : "0";
+                    itcInfo.m_sec_camera_mode = Convert.ToInt32(secCameraMode);
 
 
                     try

@@ -104,18 +104,18 @@ namespace SPZCommons.StructuresInfo
     {
         private Country _country;
 
-        public CountryCondition(Country cmbCountrysSelectedItem, int FreeHour = 0)
+        public CountryCondition(Country country, int FreeHour = 0)
         {
-            Country = cmbCountrysSelectedItem;
+            Country = country;
             FreeHours = FreeHour;
             DateTime dt = new DateTime(12, 12, 12, 12, 12, 12);
             Do = dt;
             Od = dt;
         }
 
-        public CountryCondition(Country cmbCountrysSelectedItem, DateTime pOd, DateTime pDo, int pFreeHour = 0, int pFreeHoursDef = 0)
+        public CountryCondition(Country country, DateTime pOd, DateTime pDo, int pFreeHour = 0, int pFreeHoursDef = 0)
         {
-            Country = cmbCountrysSelectedItem;
+            Country = country;
             FreeHours = pFreeHour;
             FreeHoursDef = pFreeHoursDef;
             Od = pOd;
