@@ -70,7 +70,7 @@ namespace SPZCommons
         /// <summary>
         /// info and msgtype are accepted but only message is written.
         /// </summary>
-        public static void WriteLogMessage(string message, string info, int msgtype = 1)
+        public static void WriteLogMessage(string message, string info, int msgtype = (int)MessageType.INFO)
         {
             try
             {
@@ -94,7 +94,7 @@ namespace SPZCommons
                 // Plain messages are written only when the logsmore setting is on; the exception
                 // overload below always writes.
                 if (Properties.Settings.Default.logsmore)
-                    WriteLogMessage(logMessage, "", 1);
+                    WriteLogMessage(logMessage, "", (int)MessageType.INFO);
             }
             catch (Exception e)
             {
@@ -121,9 +121,9 @@ namespace SPZCommons
                 info = info + " Function: " + fn;
                 info = info + "\n";
 
-                WriteLogMessage(info + stackTrace, "", 2);
+                WriteLogMessage(info + stackTrace, "", (int)MessageType.EXCEPTION);
                 if (logMessage != "")
-                    WriteLogMessage(logMessage, "", 1);
+                    WriteLogMessage(logMessage, "", (int)MessageType.INFO);
             }
             catch (Exception e)
             {
