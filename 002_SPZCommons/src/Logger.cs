@@ -115,10 +115,10 @@ namespace SPZCommons
                 // frame can be null when the exception has no stack, so the line and method parts
                 // come out empty.
                 int? lineNumber = frame?.GetFileLineNumber();
-                System.Reflection.MethodBase fn = frame?.GetMethod();
+                System.Reflection.MethodBase method = frame?.GetMethod();
 
                 info = info + " Line: " + lineNumber;
-                info = info + " Function: " + fn;
+                info = info + " Function: " + method;
                 info = info + "\n";
 
                 WriteLogMessage(info + stackTrace, "", (int)MessageType.EXCEPTION);
@@ -133,11 +133,11 @@ namespace SPZCommons
 
         public static void DtbLog(string message, int msgtype)
         {
-            DateTime log = DateTime.Now;
+            DateTime time = DateTime.Now;
             try
             {
                 if (m_connection != null)
-                    m_connection.WriteLog(message, m_id, log.Ticks, msgtype, log.ToString("HH.mm.ss dd.MM.yyyy"));
+                    m_connection.WriteLog(message, m_id, time.Ticks, msgtype, time.ToString("HH.mm.ss dd.MM.yyyy"));
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace SPZCommons
         {
             try
             {
-                DateTime log = DateTime.Now;
+                DateTime time = DateTime.Now;
                 bool acquiredLock = false;
                 // Waits at most 1 ms; if another thread holds the lock the message goes to the
                 // buffer and is written with the next successful call.
@@ -163,7 +163,7 @@ namespace SPZCommons
                         {
                             // Buffered text is taken and cleared under Locker2 so a concurrent
                             // buffering thread cannot lose or duplicate it.
-                            appendstr = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", log, m_id, message, Environment.NewLine);
+                            appendstr = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
                             BufferAppendstring = "";
                         }
                         System.IO.File.AppendAllText(m_fileName, appendstr);
@@ -187,7 +187,7 @@ namespace SPZCommons
                     Console.WriteLine("BUFFERED > " + Thread.CurrentThread.ManagedThreadId + Environment.NewLine + message);
                     lock (Locker2)
                     {
-                        BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", log, m_id, message, Environment.NewLine);
+                        BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
                     }
                 }
             }
