@@ -313,8 +313,7 @@ namespace SPZCommons.Vypocty
         {
             try
             {
-                string filePath = path;
-                using (XLWorkbook workBook = new XLWorkbook(filePath))
+                using (XLWorkbook workBook = new XLWorkbook(path))
                 {
                     IXLWorksheet workSheet = workBook.Worksheet(1);
                     DataTable dt = new DataTable();
@@ -328,20 +327,17 @@ namespace SPZCommons.Vypocty
                             firstColumn = row.FirstCellUsed().Address.ColumnNumber;
                             foreach (IXLCell cell in row.Cells(firstColumn, row.LastCellUsed().Address.ColumnNumber))
                             {
-                                Type tt = cell.Value.GetType();
-                                dt.Columns.Add(cell.Value.ToString(), tt);
+                                Type valueType = cell.Value.GetType();
+                                dt.Columns.Add(cell.Value.ToString(), valueType);
                             }
                             firstRow = false;
                         }
                         else
                         {
                             dt.Rows.Add();
-                            int i = 0;
                             foreach (IXLCell cell in row.Cells())
                             {
-                                Type tt = cell.Value.GetType();
                                 dt.Rows[dt.Rows.Count - 1][cell.WorksheetColumn().ColumnNumber() - firstColumn] = cell.Value.ToString();
-                                i++;
                             }
                         }
 
