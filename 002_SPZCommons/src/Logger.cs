@@ -54,7 +54,7 @@ namespace SPZCommons
                 m_fileName = m_fileDirectory + sNewFileName;
                 try
                 {
-                    DirectoryInfo di = Directory.CreateDirectory(m_fileDirectory);
+                    Directory.CreateDirectory(m_fileDirectory);
                 }
                 catch (Exception exp)
                 {
@@ -70,7 +70,7 @@ namespace SPZCommons
         /// <summary>
         /// info and msgtype are accepted but only message is written.
         /// </summary>
-        public static void WriteLogMessage(string message, string info, int msgtype = 1)
+        public static void WriteLogMessage(string message, string info, int msgtype = (int)MessageType.INFO)
         {
             try
             {
@@ -94,7 +94,7 @@ namespace SPZCommons
                 // Plain messages are written only when the logsmore setting is on; the exception
                 // overload below always writes.
                 if (Properties.Settings.Default.logsmore)
-                    WriteLogMessage(logMessage, "", 1);
+                    WriteLogMessage(logMessage, "", (int)MessageType.INFO);
             }
             catch (Exception e)
             {
@@ -114,16 +114,16 @@ namespace SPZCommons
                 
                 // frame can be null when the exception has no stack, so the line and method parts
                 // come out empty.
-                int? linefilenumber = frame?.GetFileLineNumber();
-                System.Reflection.MethodBase fn = frame?.GetMethod();
+                int? lineNumber = frame?.GetFileLineNumber();
+                System.Reflection.MethodBase method = frame?.GetMethod();
 
-                info = info + " Line: " + linefilenumber;
-                info = info + " Function: " + fn;
+                info = info + " Line: " + lineNumber;
+                info = info + " Function: " + method;
                 info = info + "\n";
 
-                WriteLogMessage(info + stackTrace, "", 2);
+                WriteLogMessage(info + stackTrace, "", (int)MessageType.EXCEPTION);
                 if (logMessage != "")
-                    WriteLogMessage(logMessage, "", 1);
+                    WriteLogMessage(logMessage, "", (int)MessageType.INFO);
             }
             catch (Exception e)
             {
@@ -133,11 +133,11 @@ namespace SPZCommons
 
         public static void DtbLog(string message, int msgtype)
         {
-            DateTime log = DateTime.Now;
+            DateTime time = DateTime.Now;
             try
             {
                 if (m_connection != null)
-                    m_connection.WriteLog(message, m_id, log.Ticks, msgtype, log.ToString("HH.mm.ss dd.MM.yyyy"));
+                    m_connection.WriteLog(message, m_id, time.Ticks, msgtype, time.ToString("HH.mm.ss dd.MM.yyyy"));
             }
             catch (Exception ex)
             {
@@ -149,7 +149,7 @@ namespace SPZCommons
         {
             try
             {
-                DateTime log = DateTime.Now;
+                DateTime time = DateTime.Now;
                 bool acquiredLock = false;
                 // Waits at most 1 ms; if another thread holds the lock the message goes to the
                 // buffer and is written with the next successful call.
@@ -163,7 +163,7 @@ namespace SPZCommons
                         {
                             // Buffered text is taken and cleared under Locker2 so a concurrent
                             // buffering thread cannot lose or duplicate it.
-                            appendstr = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", log, m_id, message, Environment.NewLine);
+                            appendstr = BufferAppendstring + string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
                             BufferAppendstring = "";
                         }
                         System.IO.File.AppendAllText(m_fileName, appendstr);
@@ -187,7 +187,7 @@ namespace SPZCommons
                     Console.WriteLine("BUFFERED > " + Thread.CurrentThread.ManagedThreadId + Environment.NewLine + message);
                     lock (Locker2)
                     {
-                        BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", log, m_id, message, Environment.NewLine);
+                        BufferAppendstring += string.Format("{0:HH.mm.ss dd.MM.yyyy} - {1} - {2}{3}", time, m_id, message, Environment.NewLine);
                     }
                 }
             }
@@ -276,7 +276,7 @@ namespace SPZCommons
             }
         }
 
-        static readonly object _internalSyncronizer = new Object();
+        static readonly object _internalSynchronizer = new Object();
         readonly static ConcurrentQueue<Action> _actionsQueue = new ConcurrentQueue<Action>();
         /// <summary>
         /// Each caller enqueues then dequeues one action under the lock, so only one file append
@@ -285,7 +285,7 @@ namespace SPZCommons
         public static void Vypis2(Action action)
         {
             _actionsQueue.Enqueue(action);
-            lock (_internalSyncronizer)
+            lock (_internalSynchronizer)
             {
                 Action result;
                 if (_actionsQueue.TryDequeue(out result))
@@ -310,14 +310,13 @@ namespace SPZCommons
 
             // E.g. today 31 Mar, months 1, days 0: limit is 28 or 29 Feb (AddMonths clamps), and
             // files last written before that date go.
-            DateTime now = DateTime.Now.Date.AddMonths(-months);
-            DateTime deleteLimit = now.AddDays(-days);
+            DateTime monthsBack = DateTime.Now.Date.AddMonths(-months);
+            DateTime deleteLimit = monthsBack.AddDays(-days);
 
             foreach (var file in files)
             {
                 FileInfo fi = new FileInfo(file);
-                now = fi.LastWriteTime;
-                DateTime lastWrite = now.Date;
+                DateTime lastWrite = fi.LastWriteTime.Date;
 
                 // Compared by date only, so a file written on the limit day is kept.
                 if (DateTime.Compare(lastWrite, deleteLimit) < 0)
