@@ -40,8 +40,8 @@ db_up()
         CREATE USER IF NOT EXISTS '$DB_USER'@'127.0.0.1' IDENTIFIED BY '';
         GRANT ALL ON $DB_NAME.* TO '$DB_USER'@'localhost';
         GRANT ALL ON $DB_NAME.* TO '$DB_USER'@'127.0.0.1';"
-    if [ -f 002_SPZCommons/sql/schema.sql ] && [ -z "$(mariadb -N -e "SHOW TABLES FROM $DB_NAME LIKE 'databaseInfo'")" ]; then
-        mariadb "$DB_NAME" < 002_SPZCommons/sql/schema.sql
+    if [ -f SPZCommons/sql/schema.sql ] && [ -z "$(mariadb -N -e "SHOW TABLES FROM $DB_NAME LIKE 'databaseInfo'")" ]; then
+        mariadb "$DB_NAME" < SPZCommons/sql/schema.sql
     fi
     # The values Connection reads (HKLM\Software\ZalviniaGroup\MainService); an empty password needs no decryption.
     csharp -e "var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"Software\\ZalviniaGroup\\MainService\");
