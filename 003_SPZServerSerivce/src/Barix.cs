@@ -260,7 +260,7 @@ namespace SPZServerSerivce
                 if (isTcp == 2)
                 {
                     m_COMComunicator = new COMComunication(m_port);
-                    m_COMComunicator.OnRecieved += new COMComunication.RecieveDataHendler(MComComunicatorOnOnRecieved);
+                    m_COMComunicator.OnReceived += new COMComunication.ReceiveDataHandler(MComComunicatorOnReceived);
                 }
             }
             catch (System.Exception ex)
@@ -274,7 +274,7 @@ namespace SPZServerSerivce
         /// other messages start or extend one. A finished sequence is handed to a task that
         /// processes the slot its start queued.
         /// </summary>
-        private void MComComunicatorOnOnRecieved(object sender, EventArgs eventArgs)
+        private void MComComunicatorOnReceived(object sender, EventArgs eventArgs)
         {
             try
             {

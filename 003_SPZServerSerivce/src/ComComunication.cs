@@ -7,7 +7,7 @@ using SPZCommons;
 
 namespace SPZServerSerivce {
   /// <summary>
-  /// Serial-port device that watches a COM port and raises OnRecieved with framed text cut out of
+  /// Serial-port device that watches a COM port and raises OnReceived with framed text cut out of
   /// each read. Only Connect, Disconect and OnTimer do work; the other interface members throw
   /// NotSupportedException.
   /// </summary>
@@ -17,7 +17,7 @@ namespace SPZServerSerivce {
       public int StopBits { get; set; } = 2;
       public int Parity   { get; set; } = 0;
       public int DataBits { get; set; } = 8;
-      public int HandSake { get; set; } = 0;
+      public int Handshake { get; set; } = 0;
       public int ComPort  { get; set; } = 1;
       public int Baud     { get; set; } = 9600;
       public int counter  { get; set; } = 0;
@@ -53,13 +53,13 @@ namespace SPZServerSerivce {
         MySerialPort.Parity = (Parity)Parity;
         MySerialPort.StopBits = (StopBits)StopBits;
         MySerialPort.DataBits = DataBits;
-        MySerialPort.Handshake = (Handshake)HandSake;
+        MySerialPort.Handshake = (Handshake)Handshake;
         MySerialPort.RtsEnable = true;
         // This overload sets an 8-byte ReadBufferSize, but the parameterless Connect used by the
         // watchdog does not.
         MySerialPort.ReadBufferSize = 8;
         MySerialPort.DataReceived += DataReceivedHandler;
-        MySerialPort.ErrorReceived += ErrorRecievedHandler;
+        MySerialPort.ErrorReceived += ErrorReceivedHandler;
         Open();
 
         return true;
@@ -80,10 +80,10 @@ namespace SPZServerSerivce {
         MySerialPort.Parity = (Parity) Parity;
         MySerialPort.StopBits = (StopBits) StopBits;
         MySerialPort.DataBits = DataBits;
-        MySerialPort.Handshake = (Handshake) HandSake;
+        MySerialPort.Handshake = (Handshake) Handshake;
         MySerialPort.RtsEnable = true;
         MySerialPort.DataReceived += DataReceivedHandler;
-         MySerialPort.ErrorReceived += ErrorRecievedHandler;
+         MySerialPort.ErrorReceived += ErrorReceivedHandler;
         Open();
         
         return true;
@@ -116,15 +116,15 @@ namespace SPZServerSerivce {
       }) { IsBackground = true }.Start();
     }
 
-    private void ErrorRecievedHandler(object sender, SerialErrorReceivedEventArgs e)  {
+    private void ErrorReceivedHandler(object sender, SerialErrorReceivedEventArgs e)  {
       Logger.Log($"ERROR COMPORT DATA RECIEVED {ComPort}");
       // A line error is handled like silence: OnTimer reconnects only if no data has arrived for
       // more than 5 seconds.
       OnTimer(null, null);
     }
 
-    public delegate void RecieveDataHendler(object sender, EventArgs e);
-    public event RecieveDataHendler OnRecieved;
+    public delegate void ReceiveDataHandler(object sender, EventArgs e);
+    public event ReceiveDataHandler OnReceived;
     private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e) {
       try  {
         LastDataTime = DateTime.Now;
@@ -146,18 +146,18 @@ namespace SPZServerSerivce {
                   // The +1 keeps the first character of the end marker. For example, with start at
                   // 2 and end at 7, the slice is 6 characters, indexes 2 to 7.
                   data = ret.Substring(from, toToEnd + 1);
-                  OnRecieved?.Invoke($@"{data}", e);
+                  OnReceived?.Invoke($@"{data}", e);
                 } else {
                   // If there is no end marker, or it comes before the start, everything from the
                   // start marker to the end of the read is passed on.
                   data = ret.Substring(from, ret.Length - from);
-                  OnRecieved?.Invoke($@"{data}", e);
+                  OnReceived?.Invoke($@"{data}", e);
                 }
             } else if (ret.Contains(end)) {
                 // If only the end marker arrived, the text from index 0 through its first
                 // character is passed on.
                 data = ret.Substring(from, to + 1);
-                OnRecieved?.Invoke($@"{data}", e);
+                OnReceived?.Invoke($@"{data}", e);
             }
         }
       } catch (Exception error) {

@@ -94,7 +94,7 @@ namespace SPZ.Tests
             var com = new COMComunication(port);
             com.StartKeyEndValue["+"] = "\r";
             var read = new ManualResetEvent(false);
-            com.OnRecieved += (s, e) => read.Set();
+            com.OnReceived += (s, e) => read.Set();
             try
             {
                 Assert.False(com.Connect("", port));
