@@ -40,7 +40,7 @@ namespace SPZServerSerivce {
     // Set by Connect and cleared by Disconect: the watchdog reopens the port only while it is wanted.
     private bool m_wanted = false;
     private readonly object m_lock = new object();
-    public bool Connect(string format, int port)
+    public bool Connect(string ip, int port)
     {
       try {
         m_wanted = true;
@@ -139,25 +139,25 @@ namespace SPZServerSerivce {
           // branches below never get a negative offset.
           int from = ret.IndexOf(start, StringComparison.Ordinal) == -1 ? 0 : ret.IndexOf(start, StringComparison.Ordinal);
           int to = ret.IndexOf(end, StringComparison.Ordinal) == -1 ? 0 : ret.IndexOf(end, StringComparison.Ordinal);
-          var toToEnd = (to - from);
+          var startToEnd = (to - from);
 
             if (ret.Contains(start)) {
-                if (toToEnd > 0) {
+                if (startToEnd > 0) {
                   // The +1 keeps the first character of the end marker. For example, with start at
                   // 2 and end at 7, the slice is 6 characters, indexes 2 to 7.
-                  data = ret.Substring(from, toToEnd + 1);
-                  OnReceived?.Invoke($@"{data}", e);
+                  data = ret.Substring(from, startToEnd + 1);
+                  OnReceived?.Invoke(data, e);
                 } else {
                   // If there is no end marker, or it comes before the start, everything from the
                   // start marker to the end of the read is passed on.
                   data = ret.Substring(from, ret.Length - from);
-                  OnReceived?.Invoke($@"{data}", e);
+                  OnReceived?.Invoke(data, e);
                 }
             } else if (ret.Contains(end)) {
                 // If only the end marker arrived, the text from index 0 through its first
                 // character is passed on.
                 data = ret.Substring(from, to + 1);
-                OnReceived?.Invoke($@"{data}", e);
+                OnReceived?.Invoke(data, e);
             }
         }
       } catch (Exception error) {
