@@ -103,10 +103,9 @@ namespace SPZServerSerivce{
     /// heart beat pro server client mozna bude eliminovano vypinanim barixu
     /// </summary>
 	  /// <param name="source"></param>
-	  /// <param name="ef"></param>
-    public void OnTimer(Object source, Object ef) {
+	  /// <param name="e"></param>
+    public void OnTimer(Object source, Object e) {
       try {
-        ElapsedEventArgs e = (ElapsedEventArgs)ef;
         // The timer is stopped while writing so that ticks do not overlap. It is only restarted
         // after a successful write, or after reconnecting and a 10 s pause.
         m_timer.Stop();
@@ -283,11 +282,10 @@ namespace SPZServerSerivce{
         foreach (TcpClient item in m_clients) {
           try {
             NetworkStream tmpStream = item.GetStream();
-            Byte[] data = msg;
 
             if (tmpStream.CanWrite) {
               try {
-                tmpStream.Write(data, 0, data.Length);
+                tmpStream.Write(msg, 0, msg.Length);
                 tmpStream.Flush();
               } catch (Exception ex) {
                 Console.WriteLine(GetType().FullName + " EX>>>  " + ex);
