@@ -21,9 +21,7 @@ namespace SPZServerSerivce
                 // An empty path, set by DeleteInput, means no folder and returns null, as does any
                 // I/O error; callers must handle null.
                 if (m_folderPath == "") return null;
-                string[] allfiles = null;
-                allfiles = Directory.GetFiles(m_folderPath, "*.jpg");
-                return allfiles;
+                return Directory.GetFiles(m_folderPath, "*.jpg");
             }
             catch (Exception e)
             {
