@@ -10,13 +10,13 @@ namespace SPZServerSerivce
     {
         public int m_barixIndex;
         public int m_inputIndex;
-        public int m_iputType;
+        public int m_inputType;
         public object m_lockObject;
         public BarixIndex(int barix, int index, int inputType = 0)
         {
             m_barixIndex = barix;
             m_inputIndex = index;
-            m_iputType = inputType;
+            m_inputType = inputType;
             // Each constructed value gets its own lock; default(BarixIndex) leaves m_lockObject
             // null.
             m_lockObject = new object();

@@ -323,7 +323,7 @@ namespace SPZServerSerivce
                     BarixIndex index;
                     if ((barix = BuiltInput(order.Key, out slot)) != null)
                         barix.ProcessWaitingOrder(slot, order.Value);
-                    else if (m_folderToBarixIndex.TryGetValue(order.Key, out index) && index.m_iputType == 3)
+                    else if (m_folderToBarixIndex.TryGetValue(order.Key, out index) && index.m_inputType == 3)
                         m_itcs[index.m_barixIndex].ProcessWaitingOrder(index.m_inputIndex, order.Value);
                     else
                         continue;
@@ -352,7 +352,7 @@ namespace SPZServerSerivce
                 return null;
             slot = index.m_inputIndex;
             BarixInfo[][] devices = { m_settings.m_barixList, m_settings.m_TCPList, m_settings.m_COMList };
-            foreach (int kind in index.m_iputType == 2 ? new[] { 1 } : index.m_iputType == 0 ? new[] { 0, 2 } : new int[0])
+            foreach (int kind in index.m_inputType == 2 ? new[] { 1 } : index.m_inputType == 0 ? new[] { 0, 2 } : new int[0])
                 if (devices[kind] != null && devices[kind][index.m_barixIndex] != null && devices[kind][index.m_barixIndex].m_inputs[slot]?.m_id == id)
                     return m_barixs[kind][index.m_barixIndex];
             return null;

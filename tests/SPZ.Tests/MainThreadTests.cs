@@ -159,7 +159,7 @@ namespace SPZ.Tests
                 Assert.Same(main.m_pairs[a], main.m_pairs[s]);
                 Assert.Equal(new[] { a, b, s }.OrderBy(k => k), main.m_folderToBarixIndex.Keys.OrderBy(k => k));
                 BarixIndex index = main.m_folderToBarixIndex[b];
-                Assert.Equal(new[] { 0, 2, 2 }, new[] { index.m_barixIndex, index.m_inputIndex, index.m_iputType });
+                Assert.Equal(new[] { 0, 2, 2 }, new[] { index.m_barixIndex, index.m_inputIndex, index.m_inputType });
 
                 main.Build(settings, (int)ESPZLicenseType.eNoLicense, 10);
                 Assert.Equal(new[] { s }, main.m_folderToBarixIndex.Keys.ToArray());
