@@ -169,7 +169,7 @@ namespace SPZServerSerivce
 
                     MemoryStream ms = new MemoryStream(imageInfo.imgArray);
 
-                    Image imgFromSrteam = Image.FromStream(ms);
+                    Image imgFromStream = Image.FromStream(ms);
 
                     string dirpath = CreateImageDirectory(dt.ToString(dateFormat));
 
@@ -185,14 +185,14 @@ namespace SPZServerSerivce
                         {
                             string path_s = dirpath + "\\" + imageInfo.id + "_" + dt.ToString("HH_mm_ss_ff") + pathImg + "_s.jpg";
                             debugIfc += "_s= " + path_s + Environment.NewLine;
-                            imgFromSrteam.Save(path_s, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            imgFromStream.Save(path_s, System.Drawing.Imaging.ImageFormat.Jpeg);
                             
                         }
                         else
                         {
                             string path_f = dirpath + "\\" + imageInfo.id + "_" + dt.ToString("HH_mm_ss_ff") + pathImg + ".jpg";
                             debugIfc += "_f =" + path_f + Environment.NewLine;
-                            imgFromSrteam.Save(path_f, System.Drawing.Imaging.ImageFormat.Jpeg);
+                            imgFromStream.Save(path_f, System.Drawing.Imaging.ImageFormat.Jpeg);
 
                         }
                         
@@ -241,7 +241,7 @@ namespace SPZServerSerivce
 
                     try
                     {
-                        DirectoryInfo di = System.IO.Directory.CreateDirectory(pathDat);
+                        System.IO.Directory.CreateDirectory(pathDat);
                         return pathDat;
                     }
                     catch
@@ -624,7 +624,7 @@ namespace SPZServerSerivce
                                     // FreeHours. Example: Do 06:00 and FreeHours 60 give 07:00 the
                                     // next day.
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + 24 * 60 + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay > dtNow.TimeOfDay && dtNow.TimeOfDay <= item.Do.TimeOfDay)
                                 {
@@ -632,12 +632,12 @@ namespace SPZServerSerivce
                                     // today's midnight to Do, then FreeHours. For example, at
                                     // 02:00 with Do 06:00 and FreeHours 60, the result is 07:00.
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay > item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
 
                                 }
                                 else if (item.Od.TimeOfDay > addDate.TimeOfDay && addDate.TimeOfDay <= item.Do.TimeOfDay)
@@ -645,7 +645,7 @@ namespace SPZServerSerivce
                                     // The window starts during the free period, so the free time
                                     // simply runs from now.
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
 
                                 }
 
@@ -658,19 +658,19 @@ namespace SPZServerSerivce
                                     // Example: window 08:00-18:00, now 10:00, FreeHours 30 gives
                                     // 18:30 today.
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay < item.Do.TimeOfDay)
                                 {
                                     // The window starts during the free period, so the free time
                                     // simply runs from now.
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (dtNow.TimeOfDay <= item.Od.TimeOfDay || item.Do.TimeOfDay <= dtNow.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                             }
 
@@ -689,23 +689,23 @@ namespace SPZServerSerivce
                                 if (item.Od.TimeOfDay <= dtNow.TimeOfDay && dtNow.TimeOfDay > item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + 24 * 60 + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay > dtNow.TimeOfDay && dtNow.TimeOfDay <= item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay > item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
 
                                 }
                                 else if (item.Od.TimeOfDay > addDate.TimeOfDay && addDate.TimeOfDay <= item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
 
                                 }
 
@@ -715,17 +715,17 @@ namespace SPZServerSerivce
                                 if (item.Od.TimeOfDay <= dtNow.TimeOfDay && dtNow.TimeOfDay < item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(-dtNow.TimeOfDay.TotalMinutes + item.Do.TimeOfDay.TotalMinutes + item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if (item.Od.TimeOfDay <= addDate.TimeOfDay && addDate.TimeOfDay < item.Do.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                                 else if ( dtNow.TimeOfDay <= item.Od.TimeOfDay || item.Do.TimeOfDay <= dtNow.TimeOfDay)
                                 {
                                     DateTime dif = dtNow.AddMinutes(item.FreeHours);
-                                    retVal = DatetimeToStrng(dif);
+                                    retVal = DatetimeToString(dif);
                                 }
                             }
                         }
@@ -736,7 +736,7 @@ namespace SPZServerSerivce
                         driverInfo.m_note = retVal;
                     else
                     {
-                        driverInfo.m_note = DatetimeToStrng(dtNow);
+                        driverInfo.m_note = DatetimeToString(dtNow);
                     }
 
                     return true;
@@ -753,7 +753,7 @@ namespace SPZServerSerivce
         /// Formats as dd.MM.yyyy HH:mm. The Second and Millisecond arguments are never referenced
         /// by the format string.
         /// </summary>
-        private static string DatetimeToStrng(DateTime d)
+        private static string DatetimeToString(DateTime d)
         {
             return string.Format("{1:00}.{0:00}.{2:0000} {3:00}:{4:00}",
                                 d.Month, d.Day, d.Year, d.Hour, d.Minute, d.Second, d.Millisecond);
@@ -826,7 +826,7 @@ namespace SPZServerSerivce
                 DateTime dtNow = DateTime.Now;
                 DateTime limitTime = DateTime.Now.AddMinutes(-1);
                 bool parsed = true;
-                // The format DatetimeToStrng writes for country conditions first, then the current
+                // The format DatetimeToString writes for country conditions first, then the current
                 // culture's.
                 if (parsed = DateTime.TryParseExact(pnote, "dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out limitTime) || DateTime.TryParse(pnote, out limitTime))
                 {
@@ -895,7 +895,7 @@ namespace SPZServerSerivce
 
                
 
-                bool ret = m_recognEngine.RecognPlate(ref plate);
+                m_recognEngine.RecognPlate(ref plate);
 
                
 
@@ -1043,8 +1043,6 @@ namespace SPZServerSerivce
                     }
                     if (img != null)
                     {
-                        string ret = System.Text.Encoding.UTF8.GetString(img);
-
                         msgArray = System.Text.Encoding.UTF8.GetBytes(tcpString);
                         Byte[] pattern = System.Text.Encoding.UTF8.GetBytes(";IMAGE;");
                         msgArray = Replace(msgArray, pattern, img);
@@ -1064,8 +1062,6 @@ namespace SPZServerSerivce
                     }
                     if (img != null)
                     {
-                        string ret = System.Text.Encoding.UTF8.GetString(img);
-
                         // Replaces in msgArray, which keeps any ;IMAGE; replacement already made.
                         msgArray = Replace(msgArray, System.Text.Encoding.UTF8.GetBytes(";2IMAGE;"), img);
 
@@ -1076,14 +1072,14 @@ namespace SPZServerSerivce
                 {
                     Byte[] rezerva = System.Text.Encoding.UTF8.GetBytes(tcpString);
                     Logger.Log("MSG= "+tcpString+"A1 = "+ msgArray.Length+" A2 = "+rezerva.Length);
-                    long tteq = m_tcpServer.SetMessageByte(msgArray, false);
+                    long messageId = m_tcpServer.SetMessageByte(msgArray, false);
 
                     Console.WriteLine(m_inp.m_id + "AF - " + tcpString + Environment.NewLine);
-                    string ret2 = m_tcpServer.GetResponse(tteq);
+                    string ret2 = m_tcpServer.GetResponse(messageId);
 
                     // Only non-empty replies are forwarded, wrapped in <id>…</id> tags so the
                     // receiver can tell which input answered. Sends that return 1 are ignored.
-                    if (tteq != 1 && !String.IsNullOrEmpty(ret2))
+                    if (messageId != TcpVysielac.TcpServerZALVINIA.noMessage && !String.IsNullOrEmpty(ret2))
                     {
                         string retMsg = "";
                         retMsg = "<" + m_inp.m_id + ">" + ret2 + "</" + m_inp.m_id + ">";
