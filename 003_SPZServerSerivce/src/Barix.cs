@@ -238,7 +238,7 @@ namespace SPZServerSerivce
         /// <summary>
         /// Slot indices waiting for a serial sequence to finish; dequeued when it finishes.
         /// </summary>
-        private Queue<int> input_stack = new Queue<int>();
+        private Queue<int> input_queue = new Queue<int>();
         private DateTime startSekveceTime;
 
         private bool newsekvence = true;
@@ -302,7 +302,7 @@ namespace SPZServerSerivce
                             }
                         }
                         if (slot >= 0)
-                            lock (input_stack) input_stack.Enqueue(slot);
+                            lock (input_queue) input_queue.Enqueue(slot);
 
                         try
                         {
@@ -329,7 +329,7 @@ namespace SPZServerSerivce
                             var picture = firstSecPic;
                             // The slot this sequence's start queued, if any, taken in sequence order.
                             int slot;
-                            lock (input_stack) slot = input_stack.Count > 0 ? input_stack.Dequeue() : -1;
+                            lock (input_queue) slot = input_queue.Count > 0 ? input_queue.Dequeue() : -1;
                             Task.Factory.StartNew(() =>
                             {
                                 try
@@ -364,7 +364,7 @@ namespace SPZServerSerivce
                         var picture = firstSecPic;
                         // The slot this sequence's start queued, if any, taken in sequence order.
                         int slot;
-                        lock (input_stack) slot = input_stack.Count > 0 ? input_stack.Dequeue() : -1;
+                        lock (input_queue) slot = input_queue.Count > 0 ? input_queue.Dequeue() : -1;
                         Task.Factory.StartNew(() =>
                         {
                             try
@@ -442,9 +442,9 @@ namespace SPZServerSerivce
             try
             {
                 sequence = sequence.Replace("+", "").Replace("\r", "$");
-                string[] seqence = sequence.Split('$');
+                string[] speedValues = sequence.Split('$');
                 int maxSpeed = 0;
-                foreach (string speedValue in seqence)
+                foreach (string speedValue in speedValues)
                 {
                     int speed = 0;
                     if (int.TryParse(speedValue, NumberStyles.Integer, null, out speed))
@@ -455,8 +455,7 @@ namespace SPZServerSerivce
 
                 }
 
-                sequence = maxSpeed.ToString();
-                return sequence;
+                return maxSpeed.ToString();
             }
             catch (Exception ex)
             {
@@ -481,7 +480,7 @@ namespace SPZServerSerivce
                 m_barixComunicator.Connect(m_ipAddress, m_port);
                 // Polling in modes 0 and 1 uses the timer; serial mode is event driven and
                 // connects the COM reader instead.
-                SetTimeout(1000);
+                SetTimeout(defaultTimeout);
 
                 if (m_isTCP < 2) m_timer.Start();
                 else m_COMComunicator.Connect(m_ipAddress, m_port);
@@ -528,7 +527,6 @@ namespace SPZServerSerivce
                     string inputformat = m_inputFormats[i];
                     if (inputformat != null)
                     {
-                        string[] customdatasplit = { "" };
                         string keychar = "";
 
                         if (inputformat.Contains("<customp0>")) keychar = "<customp0>";
@@ -553,7 +551,6 @@ namespace SPZServerSerivce
                         }
                         else
                         {
-                            customdatasplit = inputformat.Split(new[] { keychar }, StringSplitOptions.None);
                             string substituteData = keychar + string.Format("%{0}", recData.Replace("+", "").Replace("\r", ""));
                             ret = m_inputs[i].ProcessNewInput(0, ref priority, ref data, null, substituteData);
                         }
@@ -719,7 +716,7 @@ namespace SPZServerSerivce
                     }
 
                     m_inputs[inpInd].m_inp = input;
-                    bool serverOverLapp = false;
+                    bool serverOverlap = false;
                     // If another module already serves this TCP port, the slot gets -1 and shares
                     // it instead of opening a second listener.
                     foreach (KeyValuePair<string, BarixComunication> oComm in barixsComunicators)
@@ -729,12 +726,12 @@ namespace SPZServerSerivce
                             if (oComm.Value.GetPort() == input.m_tcpPort)
                             {
                                 m_inputs[inpInd].SetTCPServer(-1, input.m_tcpFormat);
-                                serverOverLapp = true;
+                                serverOverlap = true;
                                 break;
                             }
                         }
                     }
-                    if (!serverOverLapp) m_inputs[inpInd].SetTCPServer(input.m_tcpPort, input.m_tcpFormat);
+                    if (!serverOverlap) m_inputs[inpInd].SetTCPServer(input.m_tcpPort, input.m_tcpFormat);
 
 
 
@@ -844,27 +841,27 @@ namespace SPZServerSerivce
 
                 if (sMessage == "") return;
 
-                List<int> m_inputIndices = new List<int>();
+                List<int> inputIndices = new List<int>();
                 // The first & is non-short-circuit, but a null format is still caught by the != ""
                 // check and skipped before Contains.
                 if (m_inputFormats[0] != null & m_inputFormats[0] != "" && sMessage.Contains(m_inputFormats[0]))
                 {
-                    m_inputIndices.Add(0);
+                    inputIndices.Add(0);
                 }
                 if (m_inputFormats[1] != null & m_inputFormats[1] != "" && sMessage.Contains(m_inputFormats[1]))
                 {
-                    m_inputIndices.Add(1);
+                    inputIndices.Add(1);
                 }
                 if (m_inputFormats[2] != null & m_inputFormats[2] != "" && sMessage.Contains(m_inputFormats[2]))
                 {
-                    m_inputIndices.Add(2);
+                    inputIndices.Add(2);
                 }
                 if (m_inputFormats[3] != null & m_inputFormats[3] != "" && sMessage.Contains(m_inputFormats[3]))
                 {
-                    m_inputIndices.Add(3);
+                    inputIndices.Add(3);
                 }
 
-                foreach (var iInput in m_inputIndices)
+                foreach (var iInput in inputIndices)
                 {
                     try
                     {
@@ -910,27 +907,27 @@ namespace SPZServerSerivce
                 String sMessage = m_barixComunicator.ReceiveData();
                 if (sMessage == "") return "";
 
-                List<int> m_inputIndices = new List<int>();
+                List<int> inputIndices = new List<int>();
                 // The four relay-module inputs report as 201 to 204; only the transition to 1
                 // triggers, so several inputs in one message are processed in order.
                 if (sMessage.Contains("statechange,201,1"))
                 {
-                    m_inputIndices.Add(0);
+                    inputIndices.Add(0);
                 }
                 if (sMessage.Contains("statechange,202,1"))
                 {
-                    m_inputIndices.Add(1);
+                    inputIndices.Add(1);
                 }
                 if (sMessage.Contains("statechange,203,1"))
                 {
-                    m_inputIndices.Add(2);
+                    inputIndices.Add(2);
                 }
                 if (sMessage.Contains("statechange,204,1"))
                 {
-                    m_inputIndices.Add(3);
+                    inputIndices.Add(3);
                 }
 
-                foreach (var iInput in m_inputIndices)
+                foreach (var iInput in inputIndices)
                 {
                     try
                     {
@@ -952,11 +949,11 @@ namespace SPZServerSerivce
                             bool bCommandSent = false;
                             // The relay command is tried up to three times until SendData reports
                             // success.
-                            int attemps = 3;
-                            while (attemps > 0 && bCommandSent == false)
+                            int attempts = 3;
+                            while (attempts > 0 && bCommandSent == false)
                             {
                                 bCommandSent = m_barixComunicator.SendData(outputRele, (int)m_inputs[iInput].m_inp.m_BxHoldInputTimne);
-                                attemps--;
+                                attempts--;
                             }
                         }
                     }
