@@ -161,8 +161,7 @@ namespace SPZServerSerivce
                 imageInfo.id = m_inp.m_id;
                 imageInfo.plate = plate.m_plate;
                 if (imageInfo.imgArray == null) return;
-                DateTime dt;
-                dt = new DateTime(imageInfo.ticks);
+                DateTime dt = new DateTime(imageInfo.ticks);
 
                 if (imageInfo.imgArray != null)
                 {
@@ -213,8 +212,7 @@ namespace SPZServerSerivce
             {
                 if (m_pictureFormat == "") return "";
                 DateTime dt = new DateTime(imageInfo.ticks);
-                string pathImg = "";
-                pathImg = "_" + dt.ToString(m_pictureFormat);
+                string pathImg = "_" + dt.ToString(m_pictureFormat);
                 pathImg = pathImg.Replace("PLATE", imageInfo.plate);
                 return pathImg;
             }
@@ -410,7 +408,7 @@ namespace SPZServerSerivce
                 }
                 // Entry lanes count as paid. Exit lanes keep that default only while no output
                 // candidate exists; otherwise bRet decides.
-                bool nopayed = m_inp.m_type == ESPZInputType.eInput? true:false;
+                bool nopayed = m_inp.m_type == ESPZInputType.eInput;
                 if (m_inp.m_type == ESPZInputType.eOutput)
                     if (plateCand != null) nopayed = plateCand.bRet;
                 if (m_inp.m_type == ESPZInputType.eOutput)
@@ -1081,8 +1079,7 @@ namespace SPZServerSerivce
                     // receiver can tell which input answered. Sends that return 1 are ignored.
                     if (messageId != TcpVysielac.TcpServerZALVINIA.noMessage && !String.IsNullOrEmpty(ret2))
                     {
-                        string retMsg = "";
-                        retMsg = "<" + m_inp.m_id + ">" + ret2 + "</" + m_inp.m_id + ">";
+                        string retMsg = "<" + m_inp.m_id + ">" + ret2 + "</" + m_inp.m_id + ">";
                         m_connection.ResponseFromTcpAcquired(retMsg);
                     }
 
