@@ -120,7 +120,7 @@ namespace SPZServerSerivce
         /// <summary>
         /// Reads everything again (the main server too) and rebuilds the inputs.
         /// </summary>
-        public void OnNewSettinigs()
+        public void OnNewSettings()
         {
             Logger.Log("MainThread: new settings");
             Init();

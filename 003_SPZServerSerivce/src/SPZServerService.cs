@@ -147,7 +147,7 @@ namespace SPZServerSerivce
                 case Defines.eCommands.SETTINGS_CHANGE:
                     // m_mainThrd is set only once ServiceMain runs; a command that arrives earlier
                     // is dropped, since Init reads the settings and licence anyway.
-                    m_mainThrd?.OnNewSettinigs();
+                    m_mainThrd?.OnNewSettings();
                     break;
                 case Defines.eCommands.CHECK_LICENSE:
                     m_mainThrd?.CheckLicense();

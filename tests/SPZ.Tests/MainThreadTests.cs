@@ -125,7 +125,7 @@ namespace SPZ.Tests
                     Assert.Equal(new[] { signal }, main.m_folderToBarixIndex.Keys.ToArray());
 
                     Db.Connect().WriteNewSettings(Inputs(port, signal2, plate), 1, "");
-                    main.OnNewSettinigs();
+                    main.OnNewSettings();
                     Assert.Equal(new[] { signal2 }, main.m_folderToBarixIndex.Keys.ToArray());
                     Assert.True(Listens(port));
                 }
