@@ -63,21 +63,21 @@ namespace SPZServerSerivce
                         {
                             if (bMoreInputs)
                                 Logger.Log("ITC INPUT NOT NULL:" + Environment.NewLine);
-                            bool nightMode = false;
+                            bool priority = false;
                             
                             // A true result means access was granted and the barrier should open.
-                            // nightMode is an out-style flag that the call can set to select the
+                            // priority is an out-style flag that the call can set to select the
                             // priority relay.
-                            if (m_input.ProcessNewInput(emerg, bMoreInputs, ref nightMode, false, plateFromItc))
+                            if (m_input.ProcessNewInput(emerg, bMoreInputs, ref priority, false, plateFromItc))
                             {
                                 int R = 3;
                                 int rele = -1;
                                 int rt = 1;
-                                // In night mode with a priority relay configured (> 0), the
+                                // For a priority driver with a priority relay configured (> 0), the
                                 // priority output is used with a 1 s pulse. Otherwise the normal
                                 // output is pulsed for m_BxHoldInputTimne seconds, truncated to
                                 // int (e.g. 2.7 gives 2).
-                                if (nightMode && m_input.m_inp.m_outputRelePriority > 0)
+                                if (priority && m_input.m_inp.m_outputRelePriority > 0)
                                     rele = m_input.m_inp.m_outputRelePriority;
                                 else
                                 {
@@ -113,7 +113,7 @@ namespace SPZServerSerivce
                                         // The output camera must be registered in m_cameras as an
                                         // ItcCamera. A missing key or a plain Camera throws, and
                                         // the inner catch only logs it.
-                                        Camera cam = (Camera)m_cameras[inp.m_camID_Output];
+                                        Camera cam = m_cameras[inp.m_camID_Output];
                                         Logger.Log(inp.m_camID_Output);
                                         ItcCamera itcCam = (ItcCamera)cam;
                                         int R2 = 3;
@@ -191,7 +191,7 @@ namespace SPZServerSerivce
         {
             // The second camera's reads always go to ProcessNewInput with emergency 2, so its
             // handling differs from the primary camera path.
-            emerg = 2;
+            emerg = (int)ESPZcamAemerg.eGeneralCam;
             try
             {
 
@@ -212,14 +212,14 @@ namespace SPZServerSerivce
                         {
                             if (bMoreInputs)
                                 Logger.Log("ITC INPUT NOT NULL:" + Environment.NewLine);
-                            bool nightMode = false;
+                            bool priority = false;
                            
-                            if (m_input.ProcessNewInput(emerg, bMoreInputs, ref nightMode, false, plateFromItc))
+                            if (m_input.ProcessNewInput(emerg, bMoreInputs, ref priority, false, plateFromItc))
                             {
                                 int R = 3;
                                 int rele = -1;
                                 int rt = 1;
-                                if (nightMode && m_input.m_inp.m_outputRelePriority > 0)
+                                if (priority && m_input.m_inp.m_outputRelePriority > 0)
                                     rele = m_input.m_inp.m_outputRelePriority;
                                 else
                                 {
@@ -244,7 +244,7 @@ namespace SPZServerSerivce
                                 {
                                     try
                                     {
-                                        Camera cam = (Camera)m_cameras[inp.m_camID_Output];
+                                        Camera cam = m_cameras[inp.m_camID_Output];
                                         Logger.Log(inp.m_camID_Output);
                                         ItcCamera itcCam = (ItcCamera)cam;
                                         int R2 = 3;
@@ -376,7 +376,7 @@ namespace SPZServerSerivce
                     m_input = new DahuaCameraInput("", ffInfo.m_input.m_version, ffInfo.m_input.m_engineSettings);
                 }               
                 // Order matters: the engine is set up before m_inp is assigned, so calls before
-                // line 322 cannot rely on m_inp.
+                // that assignment cannot rely on m_inp.
                 m_input.SetTCPServer(ffInfo.m_input.m_tcpPort, ffInfo.m_input.m_tcpFormat);                
                 m_input.InitEngine(cam.ResX(), cam.ResY());
                 Camera secCam = new Camera();
@@ -468,12 +468,12 @@ namespace SPZServerSerivce
             {
                 if (m_input != null)
                 {
-                    bool nightMode = false;
+                    bool priority = false;
 
                     if (emergency != 0 && m_input != null)
                     {
                         // ProcessNewInput runs only for emergency orders when m_workType is false.
-                        // In every other case nightMode stays false, and the normal relay and hold
+                        // In every other case priority stays false, and the normal relay and hold
                         // time are used.
                         if (m_input != null && !m_input.m_inp.m_workType)
                         {
@@ -483,7 +483,7 @@ namespace SPZServerSerivce
                             try
                             {
                                 Logger.Log("ITC MONITOR(enter) LOCK try{} WAITINGorder" + (m_input == null ? " NULL" : m_input.m_inp.m_id));
-                                m_input.ProcessNewInput(emergency, true, ref nightMode, false, null);
+                                m_input.ProcessNewInput(emergency, true, ref priority, false, null);
                             }
                             catch (Exception ex)
                             { Console.WriteLine(this.GetType().FullName + " EX>>>  " + ex); }
@@ -497,12 +497,12 @@ namespace SPZServerSerivce
                     // This first relay selection is overwritten by the identical logic below,
                     // which also sets the hold time.
                     int rele = -1;
-                    if (nightMode && m_input.m_inp.m_outputRelePriority > 0)
+                    if (priority && m_input.m_inp.m_outputRelePriority > 0)
                         rele = m_input.m_inp.m_outputRelePriority;
                     else
                         rele = m_input.m_inp.m_outputRele;
                     int rt = 1;
-                    if (nightMode && m_input.m_inp.m_outputRelePriority > 0)
+                    if (priority && m_input.m_inp.m_outputRelePriority > 0)
                         rele = m_input.m_inp.m_outputRelePriority;
                     else
                     {
@@ -522,7 +522,7 @@ namespace SPZServerSerivce
                             // error is logged.
                             if (m_cameras.Count == 0)
                                 return;
-                            Camera cam = (Camera)m_cameras[inp.m_camID_Output];
+                            Camera cam = m_cameras[inp.m_camID_Output];
                             ItcCamera itcCam = (ItcCamera)cam;
                             Logger.Log(inp.m_camID_Output);
                             int R = 3;
@@ -559,7 +559,6 @@ namespace SPZServerSerivce
             {
                 Logger.Log(e, "");
             }
-            return;
         }
     }
 }
