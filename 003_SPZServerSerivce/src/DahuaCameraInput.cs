@@ -42,7 +42,7 @@ namespace SPZServerSerivce
                 bool bNormalPicture = true;
                 // Emergency 1 either reads the camera plate (when counting) or stores the image
                 // with the emergency plate marker, bypassing repeat suppression.
-                if (emergency == 1)
+                if (emergency == (int)ESPZcamAemerg.eEmerg)
                 {
                     PlateInfo plate = new PlateInfo();
                     if (m_inp.m_bDoCount)
@@ -53,10 +53,10 @@ namespace SPZServerSerivce
                         if (plate.m_plate == ServerCommon.NoPlate || plate.m_plate == "")
                         {
                             plate.m_plate = ServerCommon.NoPlate;
-                            PlateInfo _recplate = RecognPlate(plate.m_byteImg);
-                            Logger.Log("ROZPOZNANE Z B: " + _recplate);
-                            plate.m_plate = _recplate.m_plate;
-                            plate.m_country_str = plate.m_country_str == "" ? _recplate.m_country_str : plate.m_country_str;
+                            PlateInfo recognised = RecognPlate(plate.m_byteImg);
+                            Logger.Log("ROZPOZNANE Z B: " + recognised);
+                            plate.m_plate = recognised.m_plate;
+                            plate.m_country_str = plate.m_country_str == "" ? recognised.m_country_str : plate.m_country_str;
                         }
                         IsMinLenghtAcc(ref plate);
                         bSucc = DoSave(plate, actualTime, emergency, ref bpriority);
@@ -244,7 +244,7 @@ namespace SPZServerSerivce
                 WriteAction written = WriteAction.eNoWrite;
                 // Emergency without counting skips the driver lookup and writes by input type
                 // alone.
-                if (emergency == 1 && !m_inp.m_bDoCount)
+                if (emergency == (int)ESPZcamAemerg.eEmerg && !m_inp.m_bDoCount)
                 {
                     if (m_inp.m_type == ESPZInputType.eOutput)
                         written = WriteAction.eWriteOutput;
@@ -257,7 +257,7 @@ namespace SPZServerSerivce
                 }
                 bpriority = driverInfo.m_priority;
                 // Emergency always allows passage and returns true, whatever the lookup decided.
-                if (emergency == 1) prenos = true;
+                if (emergency == (int)ESPZcamAemerg.eEmerg) prenos = true;
                 // Invisible drivers are not written unless marked as one-pass.
                 if (!driverInfo.m_invisible||driverInfo.m_onePass==1)
                 {
@@ -281,7 +281,7 @@ namespace SPZServerSerivce
                            "allow=" + prenos.ToString() + Environment.NewLine +
                            "  " + DateTime.Now.ToString("HH:mm:ss:ff") + Environment.NewLine +
                            "...........end................");
-                if (emergency == 1) return true;
+                if (emergency == (int)ESPZcamAemerg.eEmerg) return true;
                 return prenos;
             }
             catch (Exception e)

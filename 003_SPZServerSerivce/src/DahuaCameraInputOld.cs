@@ -43,7 +43,7 @@ namespace SPZServerSerivce{
                                    //definuji podminku pri kterou ulozim jinak zahazuji
         bool bok = false;
         DateTime start = DateTime.Now;
-        if (emergency == 1) {
+        if (emergency == (int)ESPZcamAemerg.eEmerg) {
           PlateInfo pi = new PlateInfo {
               m_byteImg = this.GetPicture(),
               m_resolution = m_camera.m_res,
@@ -81,8 +81,7 @@ namespace SPZServerSerivce{
       // left to the image rather than disposed here.
       MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
       // Convert byte[] to Image
-      Image image = Image.FromStream(ms, false, false);
-      return image;
+      return Image.FromStream(ms, false, false);
     }
 
     /// <summary>
@@ -99,8 +98,7 @@ namespace SPZServerSerivce{
         image.Save(ms, format);
         byte[] imageBytes = ms.ToArray();
         // Convert byte[] to Base64 String
-        string base64String = Convert.ToBase64String(imageBytes);
-        return base64String;
+        return Convert.ToBase64String(imageBytes);
       }
     }
 
