@@ -22,8 +22,6 @@ namespace SPZServerSerivce
         }
         protected void Execute()
         {
-            long lStart_ticks = 0;
-            long lStop_ticks = 0;
             try
             {
                 // Every 6000 passes the verbose flag is raised for one pass, so the lock and relay
