@@ -152,7 +152,6 @@ namespace SPZServerSerivce{
           headerLength = 0;
           // The image is copied into the plate, which becomes the last read and goes to the callback.
           m_plateITC.m_byteImg = (byte[])image.Clone();
-          image = null;
           if (m_plateITC.m_byteImg != null) {
             m_plateITC.m_resolution = base.m_res;
             m_lastRead = m_plateITC;
@@ -190,12 +189,11 @@ namespace SPZServerSerivce{
         // stream.
         if (!binaryReader.BaseStream.CanRead) return -1;
         byte a = binaryReader.ReadByte();
-        byte[] idirBytes;
 
         if (a == 1.3) {
-          idirBytes = binaryReader.ReadBytes(56);
+          binaryReader.ReadBytes(56);
         } else {
-          idirBytes = binaryReader.ReadBytes(54);
+          binaryReader.ReadBytes(54);
         }
 
         byte[] dLen = new byte[10];
@@ -214,7 +212,7 @@ namespace SPZServerSerivce{
         }
 
         // These 3 bytes are skipped, which moves past the rest of the line ending before the body.
-        byte[] textSize = binaryReader.ReadBytes(3);
+        binaryReader.ReadBytes(3);
 
         string strInt = System.Text.Encoding.Default.GetString(dLen);
         ret = Int32.Parse(strInt);
@@ -233,7 +231,7 @@ namespace SPZServerSerivce{
         int ret = -1;
         // This prefix before the length digits is a fixed 55 bytes, unlike the 54 or 56 used for
         // the text part.
-        byte[] idirBytes = binaryReader.ReadBytes(55);
+        binaryReader.ReadBytes(55);
 
 
         byte[] dLen = new byte[10];
@@ -249,7 +247,7 @@ namespace SPZServerSerivce{
           i++;
         }
 
-        byte[] textSize = binaryReader.ReadBytes(3);
+        binaryReader.ReadBytes(3);
 
         string strInt = System.Text.Encoding.Default.GetString(dLen);
         ret = Int32.Parse(strInt);
@@ -277,12 +275,12 @@ namespace SPZServerSerivce{
         // The request is sent as HTTP/1.0, and each blocking read times out after 3 s. A timeout
         // ends the parse loop through the -1 length path.
         m_req.ProtocolVersion = HttpVersion.Version10;
-        m_req.Timeout = m_timeout == -1 ? -1 : m_timeout;
+        m_req.Timeout = m_timeout;
         m_req.ReadWriteTimeout = 3000;
         m_res = (HttpWebResponse) m_req.GetResponse();
         if (m_res.StatusCode == HttpStatusCode.OK) {
-          using(Stream strzr = m_res.GetResponseStream()) {
-            binaryReader = new BinaryReader(strzr);
+          using(Stream stream = m_res.GetResponseStream()) {
+            binaryReader = new BinaryReader(stream);
             // Each stream is parsed from its start: the state a timeout left behind would end it at once.
             actualState = ReadState.eStartNew;
             #region read header length i/and image length
