@@ -104,20 +104,20 @@ namespace SPZServerSerivce
 		{
 			try
 			{
-				string s1 = "";
+				string arg = "";
 
 				IEnumerator stringEnum = args.GetEnumerator();
 				bool bServerFound = false;
 				while (stringEnum.MoveNext())
 				{
-					s1 = stringEnum.Current.ToString();
+					arg = stringEnum.Current.ToString();
 
 					// Arguments that do not start with '-' or are shorter than 2 characters are
 					// skipped.
-					if ((s1.Length < 2) || (s1[0] != '-'))
+					if ((arg.Length < 2) || (arg[0] != '-'))
 						continue;
 
-					switch (s1)
+					switch (arg)
 					{
 						case "-install":
 							try
