@@ -53,13 +53,13 @@ namespace SPZServerSerivce
                     int height = (int)(m_settings.ImageY * actualDy);
                     // Here the window is four comma-separated numbers "x,y,w,h"; any other count
                     // leaves it unchanged.
-                    string[] pEngine = m_settings.Window.Split(',');
-                    if (pEngine.Length == 4)
+                    string[] window = m_settings.Window.Split(',');
+                    if (window.Length == 4)
                     {
-                        int xTmp = int.Parse(pEngine[0]);
-                        int wTmp = int.Parse(pEngine[2]);
-                        int yTmp = int.Parse(pEngine[1]);
-                        int hTmp = int.Parse(pEngine[3]);
+                        int xTmp = int.Parse(window[0]);
+                        int wTmp = int.Parse(window[2]);
+                        int yTmp = int.Parse(window[1]);
+                        int hTmp = int.Parse(window[3]);
                         // Each value is truncated toward zero after scaling, e.g. x 101 at scale
                         // 0.5 becomes 50.
                         xTmp = (int)(xTmp * actualDx);
@@ -114,9 +114,6 @@ namespace SPZServerSerivce
 
                 // A fresh engine object is made and disposed for every image.
                 var CPD = new cm.cParkingDigital();
-
-                if (CPD == null)
-                    return false;
 
                 // Properties are applied before Start; SetCpdProp also refreshes the static tim
                 // used by CheckResult.
@@ -215,7 +212,7 @@ namespace SPZServerSerivce
 
 
             // The first wait is 1.4 times Dt2, e.g. Dt2 1000 gives 1400.
-            uint timout = (uint)Math.Floor(tim * 1.4);
+            uint timeout = (uint)Math.Floor(tim * 1.4);
             try
             {
                 status = (CPD_END_STATUS)cpd.Status;
@@ -228,7 +225,7 @@ namespace SPZServerSerivce
                 var result = new gxVariant();
                 try
                 {
-                    cpd.GetResult(result, timout);
+                    cpd.GetResult(result, timeout);
                     while (true)
                     {
                         result._get_variant();
@@ -255,14 +252,14 @@ namespace SPZServerSerivce
 
                         result.Dispose();
                         // Later waits are 1.2 times the first, e.g. 1400 gives 1680.
-                        cpd.GetResult(result, (uint)Math.Floor(timout * 1.2));
+                        cpd.GetResult(result, (uint)Math.Floor(timeout * 1.2));
                     }
                 }
                 catch (gxException ex)
                 {
                     // Any engine exception ends the wait loop, including a timeout; the plate so
                     // far is logged.
-                    Logger.Log("CPD timeout status = " + cpd.Status + " timout = " + timout + "Plate = " + (plateInfo == null || plateInfo.m_plate == null ? "null" : plateInfo.m_plate) + Environment.NewLine + ex.Message);
+                    Logger.Log("CPD timeout status = " + cpd.Status + " timout = " + timeout + "Plate = " + (plateInfo == null || plateInfo.m_plate == null ? "null" : plateInfo.m_plate) + Environment.NewLine + ex.Message);
 
                     if (ex.Message == "Function timed out [cpd] cpd_process: Query timed out." && plateInfo.m_plate == ServerCommon.NoPlate)
                         result.Dispose();
@@ -323,15 +320,15 @@ namespace SPZServerSerivce
                 gxPG4 pg4;
                 variPosition._get_variant();
                 pg4 = variPosition.GetGxPG4();
-                Rectangle memory;
-                memory = new Rectangle();
-                memory.X = pg4.x1;
-                memory.Y = pg4.y1;
+                Rectangle frame;
+                frame = new Rectangle();
+                frame.X = pg4.x1;
+                frame.Y = pg4.y1;
                 // The frame is a four-corner polygon measured from corner 1; width uses the
                 // farther of x2 and x3, and height the farther of y3 and y4.
-                memory.Width = pg4.x2 > pg4.x3 ? pg4.x2 - pg4.x1 : pg4.x3 - pg4.x1;
-                memory.Height = pg4.y4 > pg4.y3 ? pg4.y4 - pg4.y1 : pg4.y3 - pg4.y1;
-                plateInfo.m_rec = memory;
+                frame.Width = pg4.x2 > pg4.x3 ? pg4.x2 - pg4.x1 : pg4.x3 - pg4.x1;
+                frame.Height = pg4.y4 > pg4.y3 ? pg4.y4 - pg4.y1 : pg4.y3 - pg4.y1;
+                plateInfo.m_rec = frame;
                 variPosition.Dispose();
 
             }
