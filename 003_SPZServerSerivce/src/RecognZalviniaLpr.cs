@@ -114,17 +114,15 @@ namespace SPZServerSerivce
 
                 if (m_settings.Countries.Count != 0)
                 {
-                    // The equal share computed here is not used; each listed country gets weight
-                    // 1.0.
-                    var weight = (float)(1.0 / ((float)m_settings.Countries.Count()));
-                    foreach (var add in m_settings.Countries)
+                    // Each listed country gets weight 1.0.
+                    foreach (var country in m_settings.Countries)
                     {
                         try
                         {
                             // Dictionary keys must be numeric country indexes; a key that does not
                             // parse is logged and skipped.
-                            uint tmpadd = uint.Parse(add.Key.ToString());
-                            m_lpr.set_countryWeight(tmpadd, 1.0f);
+                            uint countryIndex = uint.Parse(country.Key.ToString());
+                            m_lpr.set_countryWeight(countryIndex, 1.0f);
                         }
                         catch (Exception ex)
                         {
@@ -158,8 +156,8 @@ namespace SPZServerSerivce
             {
                 resX = rX;
                 resY = rY;
-                double actualDx = (double)rX / (double)m_settings.ImageX;
-                double actualDy = (double)rY / (double)m_settings.ImageY;
+                double actualDx = (double)rX / m_settings.ImageX;
+                double actualDy = (double)rY / m_settings.ImageY;
                 ComputeArea(actualDx, actualDy);
             }
             catch (Exception ex)
@@ -172,7 +170,7 @@ namespace SPZServerSerivce
         /// Window here is four ';'-separated "x,y" corner points; any parse failure or wrong count
         /// disables cropping with -1 values.
         /// </summary>
-        public void ComputeArea(double tmpX, double tmpY)
+        public void ComputeArea(double scaleX, double scaleY)
         {
             try
             {
@@ -188,19 +186,19 @@ namespace SPZServerSerivce
                     if (menej1.Length == 2 && vacsie1.Length == 2 && vacsie2.Length == 2 && menej2.Length == 2)
                     {
                         x = int.Parse(menej1[0]);
-                        x = (int)(x * tmpX);
+                        x = (int)(x * scaleX);
                         y = int.Parse(menej1[1]);
-                        y = (int)(y * tmpY);
+                        y = (int)(y * scaleY);
 
                         w = int.Parse(vacsie1[0]);
-                        w = (int)(w * tmpX);
+                        w = (int)(w * scaleX);
                         // Width is the second point's x minus the first point's x, e.g. points
                         // 100,50 and 500,50 give x 100 and w 400.
                         w -= x;
 
 
                         h = int.Parse(menej2[1]);
-                        h = (int)(h * tmpY);
+                        h = (int)(h * scaleY);
                         // Height comes from the y of the third point minus the first point's y.
                         h -= y;
                     }
@@ -252,7 +250,7 @@ namespace SPZServerSerivce
             var cropRect = new Rectangle(x, y, w, h);
             // Clone throws if the rectangle leaves the bitmap; RecognPlate then logs the error and
             // returns false.
-            using (var copy = new Bitmap((Image)bitmap))
+            using (var copy = new Bitmap(bitmap))
             {
                 return copy.Clone(cropRect, bitmap.PixelFormat);
             }
@@ -266,7 +264,7 @@ namespace SPZServerSerivce
         {
             bool rtn = false;
             MemoryStream mem = null;
-            Bitmap img = null, cropped = null, tmp = null;
+            Bitmap img = null, cropped = null, rgb = null;
             try
             {
 
@@ -282,7 +280,7 @@ namespace SPZServerSerivce
                         cropped = CropBitmap(img);
                 }
                 // The image is converted to 24-bit RGB before analysis.
-                tmp = Get24bppRgb(cropped);
+                rgb = Get24bppRgb(cropped);
                 if (proc == null)
                 {
                     return rtn;
@@ -292,37 +290,37 @@ namespace SPZServerSerivce
 
                 lock (oLock)
                 {
-                    results = proc.analyze(tmp, 120);
+                    results = proc.analyze(rgb, 120);
                 }
                 if (results == null)
                     return rtn;
 
                 // The start value of -1 lets the first length-valid candidate win; later ties
                 // replace it because only lower confidence is skipped.
-                var tmpConfidence = -1.0;
+                var bestConfidence = -1.0;
                 rtn = results.Count() != 0;
-                foreach (var Candidate in results)
+                foreach (var candidate in results)
                 {
-                    if (Candidate.confidence < tmpConfidence)
+                    if (candidate.confidence < bestConfidence)
                         continue;
-                    if (Candidate.text.Length < m_settings.MinLength || Candidate.text.Length > m_settings.MaxLength)
+                    if (candidate.text.Length < m_settings.MinLength || candidate.text.Length > m_settings.MaxLength)
                         continue;
-                    tmpConfidence = Candidate.confidence;
-                    plateInfo.m_plate = Candidate.text.Replace(" ", "");
+                    bestConfidence = candidate.confidence;
+                    plateInfo.m_plate = candidate.text.Replace(" ", "");
                     // Stored as a whole percentage, e.g. 0.876 becomes 87.
-                    plateInfo.m_confidence = Math.Truncate(tmpConfidence * 100);
-                    plateInfo.m_country_str = Candidate.country;
+                    plateInfo.m_confidence = Math.Truncate(bestConfidence * 100);
+                    plateInfo.m_country_str = candidate.country;
                     // The region is the bounding box of the single most confident element, written
                     // as top,left,right,bottom.
-                    var coord = Candidate.elements.Aggregate((i1, i2) => i1.confidence > i2.confidence ? i1 : i2).bbox;
+                    var coord = candidate.elements.Aggregate((i1, i2) => i1.confidence > i2.confidence ? i1 : i2).bbox;
 
                     plateInfo.m_region = coord.Top + "," + coord.Left + "," + coord.Right + "," + coord.Bottom;
 
                     var pos = new Rectangle();
-                    if (Candidate.elements != null)
+                    if (candidate.elements != null)
                     {
-                        pos = Candidate.elements.ElementAt(0).bbox;
-                        foreach (var l in Candidate.elements)
+                        pos = candidate.elements.ElementAt(0).bbox;
+                        foreach (var l in candidate.elements)
                         {
                             if (pos.X > l.bbox.X)
                                 pos.X = l.bbox.X;
@@ -342,8 +340,8 @@ namespace SPZServerSerivce
                     pos.X = (pos.X > 10 ? pos.X - 10 : 0);
                     // The box is grown by 10 pixels on each side and clamped to the image; this
                     // pos is computed but not stored.
-                    pos.Width = pos.X + pos.Width > tmp.Width - 20 ? tmp.Width : pos.Width + 20;
-                    pos.Height = pos.Y + pos.Height > tmp.Height - 20 ? tmp.Height : pos.Height + 20;
+                    pos.Width = pos.X + pos.Width > rgb.Width - 20 ? rgb.Width : pos.Width + 20;
+                    pos.Height = pos.Y + pos.Height > rgb.Height - 20 ? rgb.Height : pos.Height + 20;
                 }
             }
             catch (Exception ex)
@@ -354,8 +352,8 @@ namespace SPZServerSerivce
             finally
             {
                 // Each step may return its input, so only distinct bitmaps are disposed.
-                if (tmp != cropped)
-                    tmp?.Dispose();
+                if (rgb != cropped)
+                    rgb?.Dispose();
                 if (cropped != img)
                     cropped?.Dispose();
                 img?.Dispose();
@@ -373,7 +371,7 @@ namespace SPZServerSerivce
         {
             try
             {
-                using (var tmp = new Bitmap((Image)image))
+                using (var tmp = new Bitmap(image))
                 {
                     var newImage = new Bitmap(tmp.Width, tmp.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
