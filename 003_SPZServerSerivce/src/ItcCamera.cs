@@ -15,7 +15,7 @@ namespace SPZServerSerivce{
   class ItcCamera : Camera {
 
     HttpWebRequest m_req;
-    HttpWebResponse m_res;
+    HttpWebResponse m_response;
     protected string url { get; set; }
     enum ReadState {
       eStartNew   ,
@@ -277,9 +277,9 @@ namespace SPZServerSerivce{
         m_req.ProtocolVersion = HttpVersion.Version10;
         m_req.Timeout = m_timeout;
         m_req.ReadWriteTimeout = 3000;
-        m_res = (HttpWebResponse) m_req.GetResponse();
-        if (m_res.StatusCode == HttpStatusCode.OK) {
-          using(Stream stream = m_res.GetResponseStream()) {
+        m_response = (HttpWebResponse) m_req.GetResponse();
+        if (m_response.StatusCode == HttpStatusCode.OK) {
+          using(Stream stream = m_response.GetResponseStream()) {
             binaryReader = new BinaryReader(stream);
             // Each stream is parsed from its start: the state a timeout left behind would end it at once.
             actualState = ReadState.eStartNew;
@@ -299,11 +299,11 @@ namespace SPZServerSerivce{
           }
         }
         m_req.Abort();
-        m_res.Close();
+        m_response.Close();
         return $"<msg>{ret}</msg>{Environment.NewLine}";
       } catch(WebException ex) {
         if (m_req != null) m_req.Abort();
-        if (m_res != null) m_res.Close();
+        if (m_response != null) m_response.Close();
         Logger.Log($"ITC: {ex}");
         return "<msg>" + ex.Message + "</msg>" + Environment.NewLine;
       }
