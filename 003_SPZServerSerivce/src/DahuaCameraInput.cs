@@ -38,7 +38,6 @@ namespace SPZServerSerivce
                 }
                 bool bSucc = false;
                 DateTime actualTime = DateTime.Now;
-                PlateInfo plateITC = null;
                 bool bNormalPicture = true;
                 // Emergency 1 either reads the camera plate (when counting) or stores the image
                 // with the emergency plate marker, bypassing repeat suppression.
