@@ -87,15 +87,15 @@ namespace ZALVINIA.LprEngine
                 for (uint j = 0; j < nElements; ++j)
                 {
                     NativeBackground.TALVOTOR_Element
-                            stuff;
-                    _shimmy.Candidate_element_get(hCd, j, out stuff);
-                    el.glyph = stuff.glyph;
-                    el.confidence = stuff.fConfidence;
+                            nativeElement;
+                    _shimmy.Candidate_element_get(hCd, j, out nativeElement);
+                    el.glyph = nativeElement.glyph;
+                    el.confidence = nativeElement.fConfidence;
                     el.bbox = new Rectangle();
-                    el.bbox.X = stuff.boundingBox.left;
-                    el.bbox.Y = stuff.boundingBox.top;
-                    el.bbox.Width = stuff.boundingBox.width;
-                    el.bbox.Height = stuff.boundingBox.height;
+                    el.bbox.X = nativeElement.boundingBox.left;
+                    el.bbox.Y = nativeElement.boundingBox.top;
+                    el.bbox.Width = nativeElement.boundingBox.width;
+                    el.bbox.Height = nativeElement.boundingBox.height;
                     cd.elements.Add(el);
                 }
                 // Released only after all elements are copied, since the element reads go through
