@@ -51,8 +51,7 @@ namespace ZALVINIA.LprEngine
 			// The export is looked up by the delegate type's name, so every delegate type below
 			// must be named exactly like the native export (the SIMPLELPR_ prefix included).
 			// Renaming a delegate type breaks the lookup for that function.
-			Delegate func = Marshal.GetDelegateForFunctionPointer(GetProcAddress(_hTalvoTorNative, mytype.Name), mytype);
-			del = func as T;
+			del = Marshal.GetDelegateForFunctionPointer(GetProcAddress(_hTalvoTorNative, mytype.Name), mytype) as T;
 		}
 
 		[DllImport("kernel32.dll")]
