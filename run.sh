@@ -75,7 +75,7 @@ case "${1:-}" in
         db_up
         build
         preload
-        cd 003_SPZServerSerivce/bin/Debug/net48
+        cd SPZServerSerivce/bin/Debug/net48
         exec mono-service --no-daemon SPZServerService.exe
         ;;
     *)

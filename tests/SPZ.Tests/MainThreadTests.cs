@@ -223,7 +223,7 @@ namespace SPZ.Tests
         // The service's log file, written since then, that holds the text.
         static string LogSince(DateTime since, string text, int timeoutMs)
         {
-            string logs = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48", "logs");
+            string logs = Path.Combine(StandIn.Root, "SPZServerSerivce", "bin", "Debug", "net48", "logs");
             for (DateTime end = DateTime.Now.AddMilliseconds(timeoutMs); DateTime.Now < end; Thread.Sleep(200))
             {
                 if (!Directory.Exists(logs))
@@ -241,7 +241,7 @@ namespace SPZ.Tests
         [Fact]
         public void ServerSwitchPointsTheServiceAtTheMainServer_ItRetriesUntilSigterm()
         {
-            string dir = Path.Combine(StandIn.Root, "003_SPZServerSerivce", "bin", "Debug", "net48");
+            string dir = Path.Combine(StandIn.Root, "SPZServerSerivce", "bin", "Debug", "net48");
             string registry = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Db.Unique("registry"))).FullName;
             string host = Db.Unique("host").ToLower() + ".invalid";
             Start("mono", "SPZServerService.exe -server " + host, dir, registry).WaitForExit();
