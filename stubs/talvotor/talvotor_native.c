@@ -1,6 +1,6 @@
 /*
  * Stand-in for the native plate-recognition engine TalvoTor_native.dll that
- * 004_ZALVINIALprEngine/src/NativeBackground.cs loads from native/x64 and binds export by export.
+ * ZALVINIA.LprEngine/NativeBackground.cs loads from native/x64 and binds export by export.
  * Written from its callers (NativeBackground.cs, TalvoTor_managed.cs, ProcessorImpl.cs and
  * 003's RecognZalviniaLpr.cs); the reading of the text is handed to Tesseract's C API.
  *

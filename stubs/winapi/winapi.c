@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows API functions the program reaches by DllImport, mapped in with Mono
  * <dllmap> entries: kernel32's LoadLibrary, GetProcAddress, FreeLibrary and SetDllDirectory
- * (004_ZALVINIALprEngine/src/NativeBackground.cs, over dlopen, dlsym and dlclose) and advapi32's
+ * (ZALVINIA.LprEngine/NativeBackground.cs, over dlopen, dlsym and dlclose) and advapi32's
  * SetServiceStatus (SPZServerSerivce/SPZServerService.cs).
  */
 #include <dlfcn.h>
